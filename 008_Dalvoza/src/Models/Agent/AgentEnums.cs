@@ -1,0 +1,17 @@
+namespace Dalvoza.Models.Agent;
+
+public enum AgentRole
+{
+    User,
+    Assistant,
+    Tool,
+    System
+}
+
+public enum ResearchTier
+{
+    Unknown,
+    Practitioner,
+    VendorAdjacent,
+    Vendor
+}
