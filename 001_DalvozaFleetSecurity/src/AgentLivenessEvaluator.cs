@@ -95,6 +95,6 @@ public sealed class AgentLivenessEvaluator : IAgentLivenessEvaluator
             return AgentLiveness.Stale;
         }
 
-        return AgentLiveness.Reporting;
+        return AgentLiveness.Online;
     }
 }

@@ -39,16 +39,16 @@ public sealed record AuditEvent
 
     public static AuditEvent Create(
         AuditEventType eventType,
-        DateTimeOffset timestampUtc,
+        DateTimeOffset occurredAt,
         bool allowed,
         Guid? tenantId = null,
         Guid? agentId = null,
-        Guid? correlationId = null,
+        Guid? requestId = null,
         string? deviceId = null,
         string? deviceName = null,
         string? errorCode = null,
         string? reason = null,
-        string? actorIdentity = null,
+        string? actor = null,
         string? operation = null,
         IReadOnlyDictionary<string, string>? properties = null)
     {
@@ -57,16 +57,16 @@ public sealed record AuditEvent
         return new AuditEvent
         {
             EventType = eventType,
-            TimestampUtc = timestampUtc,
+            TimestampUtc = occurredAt,
             Allowed = allowed,
             TenantId = tenantId,
             AgentId = agentId,
-            CorrelationId = correlationId,
+            CorrelationId = requestId,
             DeviceId = Clean(deviceId, 128),
             DeviceName = Clean(deviceName, 128),
             ErrorCode = Clean(errorCode, 32),
             Reason = Clean(reason, 512),
-            ActorIdentity = Clean(actorIdentity, 128),
+            ActorIdentity = Clean(actor, 128),
             Operation = Clean(operation, 64),
             Properties = CleanProperties(properties)
         };

@@ -11,10 +11,10 @@ public enum AuditEventType
     /// Zero is the default of an uninitialised value, so it names no event.
     /// </summary>
     Unspecified = 0,
-    AgentRegistered = 1,
+    FleetRegistrationAccepted = 1,
     AgentReregistered = 2,
     AgentRegistrationApproved = 3,
-    AgentRegistrationDenied = 4,
+    FleetRegistrationRejected = 4,
     AgentAuthenticated = 5,
     AgentAuthenticationFailed = 6,
     AgentHeartbeat = 7,
@@ -46,11 +46,11 @@ public enum AuditEventType
     QueryResultRead = 30,
 
     ModelEgressAuthorized = 31,
-    ModelEgressDenied = 32,
-    ModelAnalysisPerformed = 33,
+    FleetModelEgressFailed = 32,
+    FleetModelEgressSucceeded = 33,
 
-    AgentEnrolled = 34,
-    EnrollmentRejected = 35,
+    FleetEnrollmentAccepted = 34,
+    FleetEnrollmentRejected = 35,
     EnrollmentTokenIssued = 36,
     EnrollmentTokenRevoked = 37,
     AgentReinstated = 38,

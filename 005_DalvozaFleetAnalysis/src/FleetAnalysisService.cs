@@ -65,7 +65,7 @@ public sealed record FleetAnalysisOptions
     /// Gets the redaction for the bundle disclosed to the model.
     /// </summary>
     public FleetAnalysisRedaction Redaction { get; init; }
-        = FleetAnalysisRedaction.ChannelsAndIdentity;
+        = FleetAnalysisRedaction.All;
 
     /// <summary>
     /// Gets the per-device character budget.
@@ -154,7 +154,7 @@ public sealed class FleetAnalysisService
     {
         ArgumentNullException.ThrowIfNull(result);
 
-        // A null options value means defaults: channel and identity redaction and the standard
+        // A null options value means defaults: every identity redaction (All) and the standard
         // character budgets.
         FleetAnalysisOptions settings = options ?? new FleetAnalysisOptions();
         // One timestamp serves the request issue time, the expiry check and the refusal audits, so
@@ -329,7 +329,7 @@ public sealed class FleetAnalysisService
         => _audit.WriteAsync(
             AuditEvent.Create(
                 eventType: eventType,
-                occurredAtUtc: at,
+                occurredAt: at,
                 allowed: allowed,
                 tenantId: tenantId == Guid.Empty ? null : tenantId,
                 operation: FleetOperations.IsApproved(operation) ? operation : null,

@@ -4,61 +4,7 @@ using System.Linq;
 
 namespace Dalvoza.Fleet.Contracts;
 
-/// <summary>
-/// The kinds of thing that can be wrong with one device against its expected
-/// set. Kept separate from the ledger's assignment-health codes because these
-/// and those are <em>different questions</em>, and one of them came later:
-///
-/// <list type="bullet">
-/// <item><description>assignment health (slice 18/19) asks whether the <b>inventory</b> found a set for the device;</description></item>
-/// <item><description>drift (slice 19) only ever asked "is the policy the device says it supports present and new enough";</description></item>
-/// <item><description>this asks the remaining question — is the device <b>actually enforcing</b> what it is expected to run.</description></item>
-/// </list>
-///
-/// <para>
-/// Collapsing them, or letting any one of them gate another, is how slice 17's
-/// <c>Update</c> button came to present a key that could not do the job — "is
-/// this passkey bound" and "is this machine's auth key honoured" were the same
-/// boolean (<c>docs/map/decisions.md#slice-16</c>).
-/// </para>
-/// </summary>
-public enum AppControlDeviceFinding
-{
-    /// <summary>An expected policy is on neither list — not on the disk, not enforcing.</summary>
-    Missing = 0,
-
-    /// <summary>Present, but older than the set's <see cref="AppControlExpectedPolicy.MinimumVersion"/>.</summary>
-    BelowMinimumVersion,
-
-    /// <summary>On the disk but not in the active list: present, yet not enforced.</summary>
-    NotActive,
-
-    /// <summary>
-    /// In the active list in <see cref="AppControlPolicyAction.Audit"/> where the
-    /// set expected enforcement — reporting, not blocking. Possible once multiple
-    /// policies are active at once: one can set the merged action while a source
-    /// still says audit.
-    /// </summary>
-    AuditOnly,
-
-    /// <summary>
-    /// A policy on the device that is outside any known lineage — never derived
-    /// from the flag silently; see <see cref="AppControlExpectedSet.FlagUnexpected"/>.
-    /// </summary>
-    Unexpected,
-
-    /// <summary>
-    /// A policy the set says must <b>not</b> be present, and it is
-    /// (<see cref="AppControlRequiredState.Absent"/>). The same answer as
-    /// <see cref="Unexpected"/>, reached deliberately: "this policy must go" and
-    /// "this policy is unknown" are checked through the same path so they cannot
-    /// disagree.
-    /// </summary>
-    Forbidden,
-
-    /// <summary>The device could not read either list, so nothing was concluded.</summary>
-    NoPolicyList,
-}
+// AppControlDeviceFinding is declared once, as [Flags], in Vocabulary.cs (Findings combine on a device).
 
 /// <summary>Label and slug for each finding.</summary>
 public static class AppControlFindings

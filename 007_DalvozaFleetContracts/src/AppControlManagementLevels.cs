@@ -15,8 +15,8 @@ namespace Dalvoza.Fleet.Contracts;
 /// policies in the store are a shape the product manages at all.
 /// </para>
 /// </summary>
-[JsonConverter(typeof(JsonStringEnumConverter<AppControlManagementMode>))]
-public enum AppControlManagementMode
+[JsonConverter(typeof(JsonStringEnumConverter<AppControlPolicyLayoutMode>))]
+public enum AppControlPolicyLayoutMode
 {
     /// <summary>
     /// The mode has not been reported. <b>No action is offered against an
@@ -66,9 +66,9 @@ public enum AppControlManagementMode
 /// possible.
 /// </para>
 /// </summary>
-[JsonConverter(typeof(JsonStringEnumConverter<AppControlCapability>))]
+[JsonConverter(typeof(JsonStringEnumConverter<AppControlAgentCapability>))]
 [Flags]
-public enum AppControlCapability
+public enum AppControlAgentCapability
 {
     /// <summary>Everything off: display only.</summary>
     None = 0,

@@ -17,8 +17,8 @@ namespace Dalvoza.Fleet.Contracts;
 /// </summary>
 public sealed record AppControlManagementSettingsRequest
 {
-    /// <summary><see cref="AppControlManagementMode.Unknown"/> means "as the platform defaults say", not "no mode".</summary>
-    public AppControlManagementMode Mode { get; init; }
+    /// <summary><see cref="AppControlPolicyLayoutMode.Unknown"/> means "as the platform defaults say", not "no mode".</summary>
+    public AppControlPolicyLayoutMode Mode { get; init; }
 
     /// <summary>Capabilities the default turns on. <see cref="AppControlCapability.None"/> is display-only.</summary>
     public AppControlCapability Capabilities { get; init; }

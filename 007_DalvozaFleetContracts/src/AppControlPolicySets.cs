@@ -9,7 +9,7 @@ namespace Dalvoza.Fleet.Contracts;
 /// operator actually has to choose. An expected policy alone is inert: nothing
 /// compares a device against it until a set might govern that device.
 /// </summary>
-public enum AppControlStrategy
+public enum AppControlExpectedSetStrategy
 {
     /// <summary>
     /// Assigned explicitly, and to each device only by its own
@@ -31,41 +31,7 @@ public enum AppControlStrategy
     Default,
 }
 
-/// <summary>
-/// How a policy <b>in</b> an expected set is treated.
-///
-/// <para>
-/// Slice.20 had only one stance per set — this policy is expected — so nothing
-/// could say the opposite: there was no way to flag a policy that must be
-/// <i>absent</i>, nor to say that the device's current service-supplemental
-/// policy is deliberately none of the set's business. Rather than make the
-/// member's name encode its meaning (a stored display name that one place
-/// writes and another parses is how the Reset tab's detection broke), it is a
-/// plain field.
-/// </para>
-/// </summary>
-public enum AppControlRequiredState
-{
-    /// <summary>On the disk and in the active list, at least the minimum version.</summary>
-    ActiveAndEnforcing,
-
-    /// <summary>On the disk regardless of activity — the slice.20 meaning.</summary>
-    Present,
-
-    /// <summary>
-    /// Must <b>not</b> be present. The device is flagged
-    /// <see cref="AppControlDeviceFinding.Forbidden"/> while it is.
-    ///
-    /// <para>
-    /// This is what lets a provisioning policy be tracked without breaking the
-    /// service: the set can say the policy must go from fleet machines, and the
-    /// device's current service policy can be named right here as one that must
-    /// leave, so a later compliance pass moves that machine onto the owner set.
-    /// Until then it stays exactly as it is — nothing in this slice moves it.
-    /// </para>
-    /// </summary>
-    Absent,
-}
+// AppControlRequiredState is declared once in Vocabulary.cs (the superset, with Active).
 
 /// <summary>One policy a device is expected to run — or, for <see cref="AppControlRequiredState.Absent"/>, not to run.</summary>
 public sealed record AppControlExpectedPolicy
@@ -112,7 +78,7 @@ public sealed record AppControlExpectedPolicy
 /// </summary>
 public sealed record AppControlExpectedSet
 {
-    /// <summary>Blank for a <see cref="AppControlStrategy.ByTag"/>/<see cref="AppControlStrategy.Default"/> given to a tag; set otherwise.</summary>
+    /// <summary>Blank for a <see cref="AppControlExpectedSetStrategy.ByTag"/>/<see cref="AppControlExpectedSetStrategy.Default"/> given to a tag; set otherwise.</summary>
     public string Scope { get; init; } = string.Empty;
 
     /// <summary>
@@ -121,8 +87,8 @@ public sealed record AppControlExpectedSet
     /// </summary>
     public bool FlagUnexpected { get; init; }
 
-    /// <summary>How the set is used. <see cref="AppControlStrategy.Selective"/> is the safe default.</summary>
-    public AppControlStrategy Strategy { get; init; } = AppControlStrategy.Selective;
+    /// <summary>How the set is used. <see cref="AppControlExpectedSetStrategy.Selective"/> is the safe default.</summary>
+    public AppControlExpectedSetStrategy Strategy { get; init; } = AppControlExpectedSetStrategy.Selective;
 
     /// <summary>The policies, in the order given — which <i>is</i> the order they must be laid down in.</summary>
     public IReadOnlyList<AppControlExpectedPolicy> Policies { get; init; } = [];

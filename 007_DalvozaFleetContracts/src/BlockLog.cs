@@ -27,14 +27,7 @@ public static class BlockSources
     };
 }
 
-/// <summary>
-/// One Windows computer and when it was last blocked.
-/// </summary>
-public sealed record BlockDevice
-{
-    public string DeviceName { get; init; } = string.Empty;
-    public DateTimeOffset LastUtc { get; init; }
-}
+// BlockDevice is declared once, in BlockDevice.cs (the fuller copy BlockRow.DeviceList uses).
 
 /// <summary>
 /// One policy and what it has blocked, totalled over the devices that reported.

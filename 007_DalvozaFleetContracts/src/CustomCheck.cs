@@ -30,7 +30,7 @@ public sealed record CustomCheckDefinition
     /// <summary>Registry value name; only meaningful when Kind is Registry.</summary>
     public string? ValueName { get; init; }
     public CustomCheckCondition Condition { get; init; }
-    /// <summary>Expected value; only meaningful for Equals / NotEquals.</summary>
+    /// <summary>Expected value; only meaningful for Matches / NotMatches.</summary>
     public string? Expected { get; init; }
     /// <summary>
     /// How Also combines with the primary check: All - the device must satisfy every

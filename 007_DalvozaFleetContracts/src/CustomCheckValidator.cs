@@ -155,7 +155,7 @@ public static partial class CustomCheckValidator
         {
             return "The expected value is too long.";
         }
-        if (check.Condition == CustomCheckCondition.Unknown || !Enum.IsDefined(check.Condition))
+        if (check.Condition == CustomCheckCondition.Unspecified || !Enum.IsDefined(check.Condition))
         {
             return "Choose a condition.";
         }
@@ -378,7 +378,7 @@ public static partial class CustomCheckValidator
                 => System.Version.TryParse(check.Expected, out _)
                     ? null
                     : "Give a file version such as 4.18.24090.11.",
-            CustomCheckCondition.Equals or CustomCheckCondition.NotEquals
+            CustomCheckCondition.Matches or CustomCheckCondition.NotMatches
                 => Sha256Pattern().IsMatch(check.Expected ?? "") ? null : "File equality compares a SHA-256 hash (64 hex characters).",
             _ => "Files can exist, be missing, compare their version (at least / at most) or their SHA-256 (equals).",
         };
@@ -395,7 +395,7 @@ public static partial class CustomCheckValidator
         {
             return "Service checks do not take a value name.";
         }
-        if (check.Condition is CustomCheckCondition.Equals or CustomCheckCondition.NotEquals)
+        if (check.Condition is CustomCheckCondition.Matches or CustomCheckCondition.NotMatches)
         {
             // Case is ignored, so "running" is accepted for "Running".
             if (!ServiceStates.Contains(check.Expected ?? "", StringComparer.OrdinalIgnoreCase))
@@ -404,7 +404,7 @@ public static partial class CustomCheckValidator
             }
         }
         return check.Condition is CustomCheckCondition.Exists or CustomCheckCondition.Missing
-            or CustomCheckCondition.Equals or CustomCheckCondition.NotEquals
+            or CustomCheckCondition.Matches or CustomCheckCondition.NotMatches
             ? null
             : "Services can exist, be missing, or equal / not equal a state or start type.";
     }

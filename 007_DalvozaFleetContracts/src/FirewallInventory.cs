@@ -19,10 +19,10 @@ public sealed record FirewallDeviceRow
     public required string ActiveProfiles { get; init; }
 
     /// <summary>Firewall collection readiness.</summary>
-    public string Readiness { get; init; } = FirewallFact.CollectionReadiness.NotEnabled;
+    public string Readiness { get; init; } = FirewallReadiness.NotEnabled;
 
     /// <summary>Evidence freshness such as Current, Stale, or NoEvidence.</summary>
-    public string Freshness { get; init; } = nameof(FirewallInventoryFreshness.Stale);
+    public string Freshness { get; init; } = nameof(FirewallFreshness.Stale);
 
     /// <summary>Latest accepted inventory or activity report time, or <see langword="null"/> when absent.</summary>
     public DateTimeOffset? LastReportUtc { get; init; }
@@ -96,7 +96,7 @@ public sealed record FirewallCollectionHealthRow
     public required string DeviceName { get; init; }
 
     /// <summary>Collection mechanism readiness.</summary>
-    public string Readiness { get; init; } = FirewallFact.CollectionReadiness.NotEnabled;
+    public string Readiness { get; init; } = FirewallReadiness.NotEnabled;
 
     /// <summary>Persisted audit-allow stream state, or <c>null</c> for legacy unknown state.</summary>
     public bool? AuditAllows { get; init; }
@@ -120,7 +120,7 @@ public sealed record FirewallCollectionHealthRow
     public required long EventsDropped24h { get; init; }
 
     /// <summary>Freshness relative to the accepted inventory freshness window.</summary>
-    public string Freshness { get; init; } = nameof(FirewallInventoryFreshness.Stale);
+    public string Freshness { get; init; } = nameof(FirewallFreshness.Stale);
 
     /// <summary>Actionable guidance without a user-identity claim.</summary>
     public string? Guidance { get; init; }

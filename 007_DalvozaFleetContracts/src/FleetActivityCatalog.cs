@@ -14,10 +14,10 @@ public static class FleetActivityCatalog
     static readonly Dictionary<string, (string Label, FleetActivityCategory Category)> Events =
         new(StringComparer.Ordinal)
         {
-            ["AgentRegistered"] = ("Device registered", FleetActivityCategory.Devices),
+            ["FleetRegistrationAccepted"] = ("Device registered", FleetActivityCategory.Devices),
             ["AgentReregistered"] = ("Device registered again", FleetActivityCategory.Devices),
             ["AgentRegistrationApproved"] = ("Approved a device", FleetActivityCategory.People),
-            ["AgentRegistrationDenied"] = ("Device registration refused", FleetActivityCategory.Devices),
+            ["FleetRegistrationRejected"] = ("Device registration refused", FleetActivityCategory.Devices),
             ["AgentAuthenticated"] = ("Device signed in", FleetActivityCategory.Devices),
             ["AgentAuthenticationFailed"] = ("Device sign-in failed", FleetActivityCategory.Devices),
             ["AgentHeartbeat"] = ("Device heartbeat", FleetActivityCategory.Devices),
@@ -45,10 +45,10 @@ public static class FleetActivityCatalog
             ["QueryCancelled"] = ("Cancelled a query", FleetActivityCategory.People),
             ["QueryResultRead"] = ("Read query results", FleetActivityCategory.People),
             ["ModelEgressAuthorized"] = ("AI analysis authorized", FleetActivityCategory.People),
-            ["ModelEgressDenied"] = ("AI analysis refused", FleetActivityCategory.People),
-            ["ModelAnalysisPerformed"] = ("AI analysis performed", FleetActivityCategory.People),
-            ["AgentEnrolled"] = ("Device enrolled", FleetActivityCategory.Devices),
-            ["EnrollmentRejected"] = ("Enrollment refused", FleetActivityCategory.Devices),
+            ["FleetModelEgressFailed"] = ("AI analysis refused", FleetActivityCategory.People),
+            ["FleetModelEgressSucceeded"] = ("AI analysis performed", FleetActivityCategory.People),
+            ["FleetEnrollmentAccepted"] = ("Device enrolled", FleetActivityCategory.Devices),
+            ["FleetEnrollmentRejected"] = ("Enrollment refused", FleetActivityCategory.Devices),
             ["EnrollmentTokenIssued"] = ("Minted an enrollment secret", FleetActivityCategory.People),
             ["EnrollmentTokenRevoked"] = ("Revoked an enrollment secret", FleetActivityCategory.People),
             ["AgentReinstated"] = ("Reinstated a device", FleetActivityCategory.People),

@@ -22,5 +22,5 @@ public sealed record FleetClientConfigurationSet
     public IReadOnlyList<string> KnownTags { get; init; } = Array.Empty<string>();
 
     /// <summary>What the console stores these sets in, recorded so a migration can be refused rather than guessed at.</summary>
-    public string ContractVersion { get; init; } = Contract.CurrentVersion;
+    public string ContractVersion { get; init; } = FleetContractVersion.Current;
 }

@@ -12,6 +12,9 @@ namespace Dalvoza.Fleet.Contracts;
 [Flags]
 public enum FleetPermission
 {
+    /// <summary>No action at all.</summary>
+    None = 0,
+
     /// <summary>See the device list, a device, its posture and the roster. Nothing else.</summary>
     View = 1 << 0,
 

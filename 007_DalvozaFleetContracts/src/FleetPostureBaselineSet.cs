@@ -33,5 +33,5 @@ public sealed record FleetPostureBaselineSet
     /// Defaults to the current constant, so a set built in this process always carries the version
     /// it was written against.
     /// </summary>
-    public string ContractVersion { get; init; } = FleetPostureBaseline.CurrentContractVersion;
+    public string ContractVersion { get; init; } = FleetContractVersion.Current;
 }

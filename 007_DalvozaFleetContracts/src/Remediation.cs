@@ -148,7 +148,7 @@ public sealed class FleetRemediationList
 {
     public IReadOnlyList<FleetRemediationSummary> Plans { get; init; } = Array.Empty<FleetRemediationSummary>();
 
-    public IReadOnlyList<FleetRemediationProvider> Providers { get; init; } = Array.Empty<FleetRemediationProvider>();
+    public IReadOnlyList<ChangeProviderInfo> Providers { get; init; } = Array.Empty<ChangeProviderInfo>();
 }
 
 public sealed class FleetRemediationCreateRequest

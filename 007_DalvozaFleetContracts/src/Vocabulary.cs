@@ -502,8 +502,8 @@ public enum CustomCheckCondition
     Unspecified,
     Exists,
     Missing,
-    Equals,
-    NotEquals,
+    Matches,
+    NotMatches,
     AtLeast,
     AtMost,
     Contains,
@@ -520,14 +520,14 @@ public enum CustomCheckKind
 public enum CustomCheckMatch
 {
     All,
-    Any,
+    AnyOf,
 }
 
 public enum CustomCheckState
 {
     Unknown,
-    Compliant,
-    NonCompliant,
+    Met,
+    NotMet,
     Refused,
     Error,
 }
@@ -536,9 +536,9 @@ public enum DeviceJoinType
 {
     Unknown,
     Workgroup,
-    DomainJoined,
-    EntraJoined,
-    HybridJoined,
+    ActiveDirectory,
+    EntraId,
+    Hybrid,
 }
 
 public enum DeviceTrustLevel
