@@ -310,7 +310,7 @@ internal sealed class RemoveAsrExclusionHandler : IFleetParameterizedOperationHa
 }
 
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
-internal static class AsrExclusionHandlers
+public static class AsrExclusionHandlers
 {
     private static Timer? _guard;
 
@@ -337,23 +337,26 @@ internal static class AsrExclusionHandlers
     public static string DefaultFolder { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Dalvoza", "AsrExclusion");
 
+    // The required rule id is set empty, which Apply never reads; the empty RequestId refuses it.
+    private static AsrExclusionParameters Empty() => new() { RuleId = string.Empty };
+
     internal static AsrExclusionParameters Parse(string? parameters)
     {
         // Empty, oversized or unparsable input yields default parameters whose empty RequestId
         // makes Apply refuse and Remove find no record.
         if (string.IsNullOrWhiteSpace(parameters) || parameters.Length > 900)
         {
-            return new AsrExclusionParameters();
+            return Empty();
         }
 
         try
         {
             return JsonSerializer.Deserialize<AsrExclusionParameters>(parameters, FleetJson.Options)
-                   ?? new AsrExclusionParameters();
+                   ?? Empty();
         }
         catch (JsonException)
         {
-            return new AsrExclusionParameters();
+            return Empty();
         }
     }
 }

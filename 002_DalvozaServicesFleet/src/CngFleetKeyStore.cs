@@ -155,7 +155,7 @@ public sealed class CngFleetKeyStore : IFleetDeviceKeyStore
                 Probe created = Create(provider, recorded);
                 if (created.Status == ProbeStatus.Found)
                 {
-                    _log.Write(FleetLogLevel.Information,
+                    _log.Write(FleetLogLevel.Info,
                         $"Created a replacement fleet device key in {provider.Provider}.");
                     return FleetDeviceKeyResult.Success(created.Key!);
                 }
@@ -184,7 +184,7 @@ public sealed class CngFleetKeyStore : IFleetDeviceKeyStore
     {
         // With hardware disabled the probe reads as ProviderUnavailable, which skips the TPM
         // creation step and goes straight to the software path.
-        Probe hardware = _tryHardware ? Open(PlatformProvider, DeviceKeyProtection.TrustedPlatformModule)
+        Probe hardware = _tryHardware ? Open(PlatformProvider, DeviceKeyProtection.Tpm)
             : new Probe(ProbeStatus.ProviderUnavailable, null, "not attempted");
 
         // Absent and ProviderUnavailable fall out of this switch; every other status ends the call
@@ -241,11 +241,11 @@ public sealed class CngFleetKeyStore : IFleetDeviceKeyStore
         // the policy check with its original detail.
         if (hardware.Status == ProbeStatus.Absent)
         {
-            Probe createdHardware = Create(PlatformProvider, DeviceKeyProtection.TrustedPlatformModule);
+            Probe createdHardware = Create(PlatformProvider, DeviceKeyProtection.Tpm);
             switch (createdHardware.Status)
             {
                 case ProbeStatus.Found:
-                    _log.Write(FleetLogLevel.Information, "Created the fleet device key in the TPM.");
+                    _log.Write(FleetLogLevel.Info, "Created the fleet device key in the TPM.");
                     return FleetDeviceKeyResult.Success(createdHardware.Key!);
 
                 case ProbeStatus.Unusable:
@@ -311,7 +311,7 @@ public sealed class CngFleetKeyStore : IFleetDeviceKeyStore
     }
 
     private static CngProvider ProviderFor(DeviceKeyProtection protection) =>
-        protection == DeviceKeyProtection.TrustedPlatformModule
+        protection == DeviceKeyProtection.Tpm
             ? PlatformProvider
             : CngProvider.MicrosoftSoftwareKeyStorageProvider;
 
@@ -402,7 +402,7 @@ public sealed class CngFleetKeyStore : IFleetDeviceKeyStore
             $"{operation} in {provider.Provider} failed with 0x{ex.HResult.ToString("X8", CultureInfo.InvariantCulture)}";
         // Key-missing and provider-unavailable outcomes are expected during the search, so only
         // retryable ones are logged as warnings.
-        _log.Write(kind is CngFailureKind.Transient ? FleetLogLevel.Warning : FleetLogLevel.Information,
+        _log.Write(kind is CngFailureKind.Transient ? FleetLogLevel.Warning : FleetLogLevel.Info,
             $"Fleet device key {description} ({kind}).", ex);
 
         return kind switch

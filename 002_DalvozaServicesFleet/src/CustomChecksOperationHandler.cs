@@ -202,7 +202,7 @@ public sealed class CustomChecksOperationHandler : IFleetParameterizedOperationH
         var sensitive = CustomCheckValidator.IsSensitiveValueName(check.ValueName);
         // The refusal is decided after the read, so the probe still opens the value. Its contents
         // are never returned or judged.
-        if (sensitive && check.Condition is not (CustomCheckCondition.Exists or CustomCheckCondition.NotExists))
+        if (sensitive && check.Condition is not (CustomCheckCondition.Exists or CustomCheckCondition.Missing))
         {
             return (CustomCheckState.Refused, null, "A credential-like value can only be checked for existence.");
         }
@@ -281,7 +281,7 @@ public sealed class CustomChecksOperationHandler : IFleetParameterizedOperationH
                 met = observation.Exists;
                 break;
 
-            case CustomCheckCondition.NotExists:
+            case CustomCheckCondition.Missing:
                 met = !observation.Exists;
                 break;
 

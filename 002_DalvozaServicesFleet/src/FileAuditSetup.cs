@@ -56,7 +56,7 @@ internal static class FileAuditSetup
             foreach (var t in targets)
                 if (t.AuditPath is { } path && EnsureRule(path, t.AuditSubtree, log, t.AuditFolderFiles)) applied++;
 
-            log.Write(FleetLogLevel.Information, $"File auditing is on for {applied} watched paths.");
+            log.Write(FleetLogLevel.Info, $"File auditing is on for {applied} watched paths.");
             // Returns true as soon as at least one path has a rule, even if other paths failed.
             return applied > 0;
         }

@@ -22,7 +22,7 @@ namespace Dalvoza.Services.Fleet;
 /// Reads <c>root\StandardCimv2</c> with <c>PolicyStore=ActiveStore</c>.
 /// </remarks>
 [SupportedOSPlatform("windows")]
-internal sealed class FirewallInventoryHandler : IFleetOperationHandler
+public sealed class FirewallInventoryHandler : IFleetOperationHandler
 {
     // ~55,000 characters is roughly 13,800 tokens; anything larger would cost the assistant a
     // large block of its context window, so this is the budget for one reply.
@@ -616,7 +616,7 @@ internal sealed class FirewallInventoryHandler : IFleetOperationHandler
         // ActiveStore exposes the merged rules the engine currently holds, which is the view
         // an administrator means by "this machine's firewall".
         var context = new ManagementNamedValueCollection { { "PolicyStore", "ActiveStore" } };
-        var options = new EnumerationOptions { Context = context, ReturnImmediately = false };
+        var options = new System.Management.EnumerationOptions { Context = context, ReturnImmediately = false };
         return new ManagementObjectSearcher(scope, new ObjectQuery(query), options);
     }
 

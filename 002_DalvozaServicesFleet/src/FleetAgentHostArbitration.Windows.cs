@@ -39,19 +39,19 @@ public static class FleetAgentHostArbitration
             // would be a duplicate agent.
             if (status is ServiceControllerStatus.Running or ServiceControllerStatus.StartPending)
             {
-                log.Write(FleetLogLevel.Information, $"The {ServiceName} service is {status}, so this process will not also register, heartbeat or poll.");
+                log.Write(FleetLogLevel.Info, $"The {ServiceName} service is {status}, so this process will not also register, heartbeat or poll.");
                 return false;
             }
 
             // Stopped, Paused and the stop, pause and continue pending states all reach this line,
             // so the host runs the loops beside such a service.
-            log.Write(FleetLogLevel.Information, $"The {ServiceName} service is installed but {status}, so this process will run the fleet loops instead.");
+            log.Write(FleetLogLevel.Info, $"The {ServiceName} service is installed but {status}, so this process will run the fleet loops instead.");
             return true;
         }
         catch (InvalidOperationException)
         {
             // Not installed.
-            log.Write(FleetLogLevel.Debug, $"No {ServiceName} service is installed; this process will run the fleet loops.");
+            log.Write(FleetLogLevel.Verbose, $"No {ServiceName} service is installed; this process will run the fleet loops.");
             return true;
         }
         catch (Exception ex)

@@ -90,7 +90,7 @@ public static class FleetRegistryWatch
                 s_files = files;
                 s_watch = watch;
                 if (extra.Count > 0)
-                    log.Write(FleetLogLevel.Information, $"Watching {extra.Count} extra registry key(s) and file(s) the portal asked for, besides the built-in list.");
+                    log.Write(FleetLogLevel.Info, $"Watching {extra.Count} extra registry key(s) and file(s) the portal asked for, besides the built-in list.");
             }
         }
         catch (Exception error)

@@ -13,7 +13,7 @@ using Microsoft.Win32;
 /// A driver with a valid Microsoft signature is an inbox driver; one that is unsigned or
 /// signed by an unknown publisher is what a review of this data looks for.
 /// </summary>
-internal sealed class KernelAssuranceHandler : IFleetOperationHandler
+public sealed class KernelAssuranceHandler : IFleetOperationHandler
 {
     public string Operation => "GetKernelAssurance";
 
@@ -195,7 +195,7 @@ internal sealed class KernelAssuranceHandler : IFleetOperationHandler
         var controls = new KernelControls();
         if (Dword(@"SYSTEM\CurrentControlSet\Control\SecureBoot\State", "UEFISecureBootEnabled") is { } secureBoot)
         {
-            controls.SecureBoot = secureBoot == 1;
+            controls = controls with { SecureBoot = secureBoot == 1 };
         }
 
         bool? vbs = null, credentialGuard = null, hvci = null;
@@ -244,19 +244,19 @@ internal sealed class KernelAssuranceHandler : IFleetOperationHandler
                 tpmVersion = (o["SpecVersion"] as string)?.Split(',')[0].Trim();
             });
 
-        controls.VbsRunning = vbs;
-        controls.HvciRunning = hvci;
-        controls.CredentialGuardRunning = credentialGuard;
-        controls.KernelCodeIntegrity = kernelCi;
-        controls.TpmReady = tpmReady;
-        controls.TpmVersion = tpmVersion;
+        controls = controls with { VbsRunning = vbs };
+        controls = controls with { HvciRunning = hvci };
+        controls = controls with { CredentialGuardRunning = credentialGuard };
+        controls = controls with { KernelCodeIntegrity = kernelCi };
+        controls = controls with { TpmReady = tpmReady };
+        controls = controls with { TpmVersion = tpmVersion };
 
         // Off here is a posture worth seeing on a server, because it is the control that
         // names this exact attack class.
-        controls.VulnerableDriverBlocklist = Dword(
+        controls = controls with { VulnerableDriverBlocklist = Dword(
             @"SYSTEM\CurrentControlSet\Control\CI\Config", "VulnerableDriverBlocklistEnable") is { } blocklist
             ? blocklist == 1
-            : null;
+            : null };
         return controls;
     }
 

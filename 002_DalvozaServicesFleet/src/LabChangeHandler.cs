@@ -253,7 +253,7 @@ internal sealed class RestoreLabChangeHandler(LabChangeEngine engine) : IFleetPa
 }
 
 [SupportedOSPlatform("windows")]
-internal static class LabChangeHandlers
+public static class LabChangeHandlers
 {
     /// <summary>The server can ask for this exact change: one named rule, and only toward block,
     /// audit or warn. There is no parameter to disable a filter, turn off ASR, or run anything.</summary>
@@ -279,13 +279,19 @@ internal static class LabChangeHandlers
 
     private static System.Threading.Timer? _guard;
 
+    // Every required member empty: the empty LeaseId makes Apply refuse it.
+    private static LabChangeParameters Empty() => new()
+    {
+        LeaseId = Guid.Empty, ExpiresUtc = default, Handler = string.Empty, RuleId = string.Empty, Action = string.Empty
+    };
+
     internal static LabChangeParameters Parse(string? parameters)
     {
         // Input that is empty or longer than 512 characters is not deserialized at all. It yields
         // default parameters, which Apply refuses.
-        if (string.IsNullOrWhiteSpace(parameters) || parameters.Length > 512) return new();
-        try { return JsonSerializer.Deserialize<LabChangeParameters>(parameters, FleetJson.Options) ?? new(); }
-        catch (JsonException) { return new(); }
+        if (string.IsNullOrWhiteSpace(parameters) || parameters.Length > 512) return Empty();
+        try { return JsonSerializer.Deserialize<LabChangeParameters>(parameters, FleetJson.Options) ?? Empty(); }
+        catch (JsonException) { return Empty(); }
     }
 
     private static string LocalClass()

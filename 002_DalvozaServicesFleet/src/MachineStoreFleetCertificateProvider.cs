@@ -26,7 +26,7 @@ public sealed class MachineStoreFleetCertificateProvider : IFleetClientCertifica
 
     public X509Certificate2? GetClientCertificate()
     {
-        if (_options.AuthenticationMode != FleetAuthenticationMode.MutualTls)
+        if (_options.AuthenticationMode != FleetAuthenticationMode.ClientCertificate)
             return null;
 
         var storeName = _options.ClientCertificateStoreName;

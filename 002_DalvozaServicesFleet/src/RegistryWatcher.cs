@@ -181,7 +181,7 @@ internal sealed class RegistryWatcher : IDisposable
                 root.Snapshot = Take(root);
             }
 
-            _log.Write(FleetLogLevel.Information,
+            _log.Write(FleetLogLevel.Info,
                 $"Registry watcher is running on {_roots.Count(r => r.Armed)} of {_roots.Count} keys.");
 
             var handles = new WaitHandle[_roots.Count + 1];

@@ -7,7 +7,6 @@ using System.Text;
 using System.Text.Json;
 using Dalvoza.Fleet.Agent;
 using Dalvoza.Fleet.Contracts;
-using Dalvoza.Fleet.Analysis;
 using Microsoft.Win32;
 
 namespace Dalvoza.Services.Fleet;
@@ -903,7 +902,7 @@ public static class WindowsSecurityOperationHandlers
             return true;
         }
         catch (Exception ex) when (
-            ex is ManagementException or COMException or UnauthorizedAccessException or TimeoutException)
+            ex is ManagementException or COMException or UnauthorizedAccessException or System.TimeoutException)
         {
             // WMI can be legitimately unavailable (for example on versions of Windows
             // that do not expose Defender or Device Guard CIM classes).

@@ -16,5 +16,8 @@ public enum AgentRegistrationOutcome
     Rejected,
 
     /// <summary>The attempt failed and may be retried.</summary>
-    Failed
+    Failed,
+
+    /// <summary>The fleet options are invalid, or no tenant could be determined; nothing was sent.</summary>
+    InvalidConfiguration
 }

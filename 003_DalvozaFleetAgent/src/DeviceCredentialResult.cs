@@ -29,8 +29,8 @@ public sealed record DeviceCredentialResult
     public bool IsNewlyIssued { get; init; }
 
     /// <summary>
-    /// Only Rejected and InvalidResponse count as final; every other failure reason, including
+    /// Only Refused and InvalidResponse count as final; every other failure reason, including
     /// none, leaves IsTerminal false so the caller may retry after RetryAfter.
     /// </summary>
-    public bool IsTerminal => Failure is DeviceCredentialFailure.Rejected or DeviceCredentialFailure.InvalidResponse;
+    public bool IsTerminal => Failure is DeviceCredentialFailure.Refused or DeviceCredentialFailure.InvalidResponse;
 }

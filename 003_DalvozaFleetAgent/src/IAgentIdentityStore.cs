@@ -7,5 +7,5 @@ public interface IAgentIdentityStore
     /// one exists.
     /// </summary>
     Task<AgentIdentity> GetOrCreateAsync(CancellationToken cancellationToken);
-    Task<AgentIdentity> TryLoadAsync(CancellationToken cancellationToken);
+    Task<AgentIdentity?> TryLoadAsync(CancellationToken cancellationToken);
 }

@@ -9,5 +9,5 @@ public interface IFleetClientCertificateProvider
     /// <summary>
     /// Windows-only, like the other certificate sources here.
     /// </summary>
-    X509Certificate2 GetClientCertificate();
+    X509Certificate2? GetClientCertificate();
 }

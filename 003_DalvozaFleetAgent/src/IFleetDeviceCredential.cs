@@ -7,7 +7,7 @@ namespace Dalvoza.Fleet.Agent;
 public interface IFleetDeviceCredential
 {
     /// <summary>What this device signs new requests with.</summary>
-    DeviceSigningCredential Current { get; }
+    DeviceSigningCredential? Current { get; }
 
     /// <summary>
     /// The server has refused a request signed with this key.

@@ -289,7 +289,7 @@ namespace Dalvoza
                 (!string.IsNullOrWhiteSpace(key) || !string.IsNullOrEmpty(bearer)))
             {
                 _service = !string.IsNullOrEmpty(bearer)
-                    ? new AiFeedbackService(endpoint.TrimEnd('/'), deployment, bearer!, useBearerToken: true)
+                    ? new AiFeedbackService(endpoint.TrimEnd('/'), deployment, bearer!, useBearer: true)
                     : new AiFeedbackService(endpoint.TrimEnd('/'), deployment, key);
 
                 if (!Messages.Any(m => m.Role == "system" && m.Content.Contains("AI chat ready")))
@@ -1160,7 +1160,7 @@ Rules:
             catch { return ""; }
         }
 
-        private readonly AiKnowledgeRetriever _retriever = new();
+        private readonly Dalvoza.AI.Core.AiKnowledgeRetriever _retriever = new();
 
         // ──────────────────────────────────────────────────────────────
         // Streaming helper — appends an assistant bubble and fills it as tokens arrive.

@@ -1,3 +1,4 @@
+using Dalvoza.Services;
 using Dalvoza.Services.Agent;
 using Dalvoza.ViewModels;
 using System;

@@ -2,7 +2,6 @@ using Dalvoza.Models;
 using Dalvoza.Services;
 using System.Text.Json;
 using Dalvoza.ViewModels;
-using Dalvoza.Views.Dialogs;
 using Microsoft.Win32;
 using System;
 using System.IO;

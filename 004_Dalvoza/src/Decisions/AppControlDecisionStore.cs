@@ -4,13 +4,13 @@ namespace Dalvoza.Decisions;
 
 public interface IAppControlDecisionStore
 {
-    Task<(DecisionStoreResult Result, IReadOnlyList<DecisionRecord> Items)> LoadAllAsync(CancellationToken ct);
+    Task<(DecisionStoreResult Result, IReadOnlyList<DecisionRecord> Records)> LoadAllAsync(CancellationToken ct);
     Task<DecisionStoreResult> GetAsync(string itemId, CancellationToken ct);
     /// <summary>
     /// Returns a list because nothing here enforces one item per key; callers must handle zero or
     /// several matches.
     /// </summary>
-    Task<(DecisionStoreResult Result, IReadOnlyList<DecisionRecord> Items)> FindByKeyAsync(string decisionKey, CancellationToken ct);
+    Task<(DecisionStoreResult Result, IReadOnlyList<DecisionRecord> Records)> FindByKeyAsync(string decisionKey, CancellationToken ct);
     Task<DecisionStoreResult> CreateAsync(IReadOnlyDictionary<string, object?> fields, CancellationToken ct);
     /// <summary>
     /// Takes an ETag so a write made against a stale copy of the item can be refused with

@@ -16,6 +16,8 @@ public static class DecisionFieldCatalog
     /// </summary>
     public const int CurrentSchemaVersion = 2;
     public const string DefaultListName = "Dalvoza App Control Decisions";
+    public const string Title = "Title";
+    public const string DecisionKeyName = "DecisionKey";
     public const int MaxTextLength = 255;
 
     /// <summary>
@@ -359,7 +361,7 @@ public sealed class DecisionStoreResult
     /// </summary>
     public bool NoOp { get; init; }
 
-    public static DecisionStoreResult Ok(DecisionRecord record)
+    public static DecisionStoreResult Ok(DecisionRecord? record = null)
     {
         return new DecisionStoreResult { Status = DecisionStoreStatus.Success, Record = record };
     }

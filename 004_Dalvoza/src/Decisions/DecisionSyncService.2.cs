@@ -124,7 +124,7 @@ public sealed class DecisionSyncService
 
                 // 401/403 is a run-level failure: stop everything rather than
                 // hammering the API for every row.
-                if (failure is not null && failure.Status is DecisionStoreStatus.Forbidden or DecisionStoreStatus.AuthenticationFailed)
+                if (failure is not null && failure.Status is DecisionStoreStatus.Forbidden or DecisionStoreStatus.Unauthorized)
                 {
                     // Only the first fatal failure is kept. Later auth failures from rows already
                     // in flight do not overwrite it, so the summary reports the failure that
@@ -491,7 +491,7 @@ public sealed class DecisionSyncService
     }
 
     private static bool IsRetryable(DecisionStoreStatus s)
-        => s is DecisionStoreStatus.Throttled or DecisionStoreStatus.ServerError;
+        => s is DecisionStoreStatus.Throttled or DecisionStoreStatus.Transient;
 
     private TimeSpan Backoff(int attempt, TimeSpan? retryAfter)
     {
@@ -509,7 +509,7 @@ public sealed class DecisionSyncService
         var result = await op().ConfigureAwait(false);
         var attempt = 1;
         // The operation runs at most MaxTransientAttempts times in total, including the first
-        // call. Only Throttled and ServerError trigger another call.
+        // call. Only Throttled and Transient trigger another call.
         while (attempt < MaxTransientAttempts && IsRetryable(status(result).Status))
         {
             // attempt - 1 starts the backoff at attempt 0, which is 500 ms.

@@ -194,7 +194,7 @@ public static class DenyRuleRecommender
             OverBlockReason = reason,
             IsAvailable = available,
             UnavailableReason = available ? "" : "This application is unsigned, so there is no publisher to deny.",
-            Xml = available ? DenyRuleBuilder.BuildPublisherDenyXml(ev, kernelMode: false) : "",
+            Xml = available ? DenyRuleBuilder.BuildPublisherDenyXml(ev, scopeToProduct: false) : "",
             Radius = radius,
         };
     }

@@ -89,7 +89,7 @@ public static class DeploymentImpactAnalyzer
             {
                 failures.Add(ToFailure(app.Group!, "Explicitly denied by a loaded policy."));
             }
-            else if (dispositions.Any(d => d == AppControlDisposition.NotApplicable
+            else if (dispositions.Any(d => d == AppControlDisposition.WouldStillBlock
                                         || d == AppControlDisposition.NoPolicies))
             {
                 // An application seen on any device with no applicable policy is counted as a

@@ -1,24 +1,6 @@
 namespace Dalvoza.Intelligence;
 
 /// <summary>
-/// How serious an enforcement problem is.
-/// </summary>
-public enum EnforcementIssueSeverity
-{
-    /// <summary>Advisory information.</summary>
-    Info = 0,
-
-    /// <summary>Worth confirming before enforcing.</summary>
-    Warning = 1,
-
-    /// <summary>Likely to break work. Enforcing without addressing this is risky.</summary>
-    High = 2,
-
-    /// <summary>Likely to break the operating system or boot. Do not enforce until resolved.</summary>
-    Blocker = 3,
-}
-
-/// <summary>
 /// A single reason the current telemetry suggests enforcement will fail, or will cost too much.
 /// </summary>
 public sealed class EnforcementIssue

@@ -33,7 +33,7 @@ public sealed class AdvancedHuntingAuthPathInfo
         },
         new AdvancedHuntingAuthPathInfo
         {
-            Path = AdvancedHuntingAuthPath.LegacyWdatp,
+            Path = AdvancedHuntingAuthPath.LegacyWindowsDefenderAtp,
             DisplayName = "Defender for Endpoint API (retiring)",
             Description = "api.securitycenter.microsoft.com · scope AdvancedQuery.Read"
         },

@@ -30,6 +30,9 @@ public sealed class AdvancedHuntingEnvironmentInfo
     public string LegacyDelegatedScope => LegacyResourceUri.TrimEnd('/') + "/AdvancedQuery.Read";
     public string GraphDelegatedScope => GraphResourceUri.TrimEnd('/') + "/ThreatHunting.Read.All";
 
+    /// <summary>The sign-in scopes: the default path (Microsoft Graph) runs hunting queries with this one.</summary>
+    public IReadOnlyList<string> Scopes => new[] { GraphDelegatedScope };
+
     /// <summary>
     /// One entry per environment value. GCC keeps the commercial Graph and login hosts, while GCC
     /// High and DoD share the api-gov hosts and differ only in their Graph host.

@@ -26,13 +26,13 @@ public sealed class AdvancedHuntingSigner
     public bool IsUsable => !string.IsNullOrWhiteSpace(IssuerTBSHash);
 
     /// <summary>
-    /// Any source other than Observed or CertificateTable is labelled as verified on a device. The
+    /// Any source other than EmbeddedSignature or DeviceFileCertificate is labelled as verified on a device. The
     /// device name is included when known.
     /// </summary>
     public string SourceLabel => Source switch
     {
-        SignerSource.Observed         => "observed at launch",
-        SignerSource.CertificateTable => "Defender certificate data",
+        SignerSource.EmbeddedSignature         => "observed at launch",
+        SignerSource.DeviceFileCertificate => "Defender certificate data",
         _                             => VerifiedOnDevice is null
                                             ? "verified on device"
                                             : $"verified on {VerifiedOnDevice}",

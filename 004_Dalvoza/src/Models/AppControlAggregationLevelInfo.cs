@@ -48,7 +48,7 @@ namespace Dalvoza.Models
             },
             new AppControlAggregationLevelInfo
             {
-                Level = AppControlAggregationLevel.PublisherProduct,
+                Level = AppControlAggregationLevel.Product,
                 DisplayName = "Publisher + product",
                 Volume = "Small",
                 Description =

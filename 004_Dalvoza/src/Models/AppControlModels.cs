@@ -21,18 +21,4 @@ namespace Dalvoza.Models
         public IReadOnlyList<string> SecurityServicesConfiguredNotRunning { get; internal set; } = Array.Empty<string>();
     }
 
-    /// <summary>
-    /// One application-control event log entry.
-    /// </summary>
-    public class AppControlEvent
-    {
-        /// <summary>
-        /// Time is kept as it is assigned, and its DateTimeKind is not normalised here.
-        /// </summary>
-        public DateTime Time { get; set; }
-        public int Id { get; set; }
-        public string Level { get; set; } = "";
-        public string Channel { get; set; } = "";
-        public string Message { get; set; } = "";
-    }
 }

@@ -7,8 +7,8 @@ namespace Dalvoza.Models;
 public enum AppControlScrutinyLevel
 {
     None,
-    Low,
-    Medium,
+    Info,
+    Check,
     High
 }
 
@@ -24,25 +24,14 @@ public enum AdvancedHuntingAuthPath
 {
     DirectMde,
     MicrosoftGraph,
-    LegacyWdatp
+    LegacyWindowsDefenderAtp
 }
 
 public enum AdvancedHuntingExportScope
 {
-    CheckedEvents,
-    CheckedPublisherGroups
-}
-
-/// <summary>
-/// Undecided is the default value, so a new or reset item starts without a decision.
-/// </summary>
-public enum AppControlDecisionState
-{
-    Undecided,
-    Allow,
-    Block,
-    Defer,
-    NeedInfo
+    SelectedEvents,
+    Publishers,
+    AllEvents
 }
 
 /// <summary>
@@ -51,7 +40,7 @@ public enum AppControlDecisionState
 public enum AppControlAggregationLevel
 {
     Publisher,
-    PublisherProduct,
+    Product,
     FileIdentity,
     FileAndPath,
     Hash
@@ -63,7 +52,10 @@ public enum AppControlDisposition
     AllowedBySelectedPolicy,
     DeniedBySelectedPolicy,
     NoPolicies,
-    NotEvaluated
+    NotEvaluated,
+    BuiltIn,
+    DeferToPublisherBlockRule,
+    WouldBlockFileLocation
 }
 
 /// <summary>
@@ -79,17 +71,19 @@ public enum AppControlFileRuleLevel
 
 public enum AppControlRuleType
 {
-    Publisher, FileAttribute, FilePath, Hash, ManagedInstaller, ManualReview
+    Publisher, FileAttribute, FilePath, Hash, ManagedInstaller, ManualReview,
+    None, Unsigned, DigestByType
 }
 
 /// <summary>
-/// Where signer details came from; Observed is the default value.
+/// Where signer details came from; EmbeddedSignature (observed at launch) is the default value.
 /// </summary>
 public enum SignerSource
 {
-    Observed,
+    EmbeddedSignature,
     /// <summary>Enumerated from the file's Authenticode certificate table on disk.</summary>
-    CertificateTable,
+    DeviceFileCertificate,
     /// <summary>Signature chain-verified on this workstation against the live file.</summary>
-    LiveVerification
+    LiveVerification,
+    Unknown
 }

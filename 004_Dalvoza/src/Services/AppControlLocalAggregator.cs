@@ -75,7 +75,7 @@ namespace Dalvoza.Services
             {
                 case AppControlAggregationLevel.Publisher:
                     return Join(ie(e.PublisherName), ie(e.IssuerName));
-                case AppControlAggregationLevel.PublisherProduct:
+                case AppControlAggregationLevel.Product:
                     return Join(ie(e.PublisherName), ie(e.IssuerName), ie(e.ProductName));
                 case AppControlAggregationLevel.FileIdentity:
                     // OriginalFileName is preferred, so renamed copies of one binary group

@@ -10,4 +10,4 @@ public enum AppControlAuthorizationConfidence { Durable, Moderate, Brittle, Manu
 /// Explicit values are used as scenario identifiers in policy output, so changing them changes the
 /// policy.
 /// </summary>
-public enum RuleScenario { UserMode = 0x0C, KernelMode = 0x83 }
+public enum RuleScenario { Development = 0x0C, Ape = 0x83 }

@@ -6,4 +6,4 @@ namespace Dalvoza.Services;
 /// Rule action and level used when building policy XML locally.
 /// </summary>
 public enum LocalRuleAction { Allow, Deny }
-public enum LocalRuleLevel { Publisher, FilePublisher, Hash, SignedVersion, FileName, FilePath }
+public enum LocalRuleLevel { Publisher, FilePublisher, Hash, FileVersion, FileName, FilePath }

@@ -80,7 +80,7 @@ public static class RuleLevelAdvisor
         // Distinguishes a signed file whose certificate hash was not recorded from a genuinely
         // unsigned one; both make every certificate-based level unavailable.
         var whySigned = !hasCert &&
-                        target.Signers.Any(s => s.Source == SignerSource.CertificateTable)
+                        target.Signers.Any(s => s.Source == SignerSource.DeviceFileCertificate)
             ? "This file is signed, but Defender did not record the certificate hash a rule needs. Verify it on a device to recover the signer, or use a hash rule."
             : "This file is not signed, so there is no certificate to anchor the rule to.";
 
@@ -103,7 +103,7 @@ public static class RuleLevelAdvisor
                 hasCert, whySigned,
                 IsRecommended: false),
 
-            new(LocalRuleLevel.SignedVersion, "Signed version",
+            new(LocalRuleLevel.FileVersion, "Signed version",
                 $"'{fileName}' at version {Coalesce(target.FileVersion, "?")} or later, from {publisher}.{recovered}".TrimEnd(),
                 RuleDurability.Moderate, RuleScope.Narrow,
                 hasCert && hasName && hasVersion,

@@ -2,7 +2,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Xml.Serialization;
 using Dalvoza.Models;
-using Microsoft.Security.ApplicationId.PolicyManagement.PolicyModel;
 
 namespace Dalvoza.Services;
 

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using ConfigCI;
 using Dalvoza.Models;
 
 namespace Dalvoza.Services;

@@ -134,9 +134,9 @@ public sealed class FileScanResult : INotifyPropertyChanged
     /// </summary>
     public string DispositionDisplay => Disposition switch
     {
-        AppControlDisposition.Allowed => "✓ Allowed",
-        AppControlDisposition.Denied => "✗ Denied",
-        AppControlDisposition.WouldBlock => "⚠ Would Block",
+        AppControlDisposition.AllowedBySelectedPolicy => "✓ Allowed",
+        AppControlDisposition.DeniedBySelectedPolicy => "✗ Denied",
+        AppControlDisposition.WouldStillBlock => "⚠ Would Block",
         AppControlDisposition.NoPolicies => "(no policies)",
         _ => "Not evaluated"
     };
@@ -147,9 +147,9 @@ public sealed class FileScanResult : INotifyPropertyChanged
     /// </summary>
     public string DispositionColor => Disposition switch
     {
-        AppControlDisposition.Allowed => "#1E7D24",
-        AppControlDisposition.Denied => "#8E1B14",
-        AppControlDisposition.WouldBlock => "#C42B1C",
+        AppControlDisposition.AllowedBySelectedPolicy => "#1E7D24",
+        AppControlDisposition.DeniedBySelectedPolicy => "#8E1B14",
+        AppControlDisposition.WouldStillBlock => "#C42B1C",
         _ => "Gray"
     };
 

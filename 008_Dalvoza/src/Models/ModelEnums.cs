@@ -5,7 +5,8 @@ namespace Dalvoza.Models;
 public enum AiAuthMode
 {
     Default,
-    InteractiveBrowser
+    InteractiveBrowser,
+    ManagedIdentity
 }
 
 public enum AiKeyStorageMode
@@ -169,18 +170,6 @@ public enum SecurityProductHealth
     SignaturesOutOfDate,
     Disabled,
     Expired
-}
-
-/// <summary>
-/// None is separate from Unknown, and severity rises from Ok toward Critical in declaration order.
-/// </summary>
-public enum StorageSeverity
-{
-    None,
-    Ok,
-    Unknown,
-    Warning,
-    Critical
 }
 
 public enum VersionHealth

@@ -14,7 +14,7 @@ using public_client;
 
 namespace Dalvoza.Services;
 
-public sealed class AdvancedHuntingService
+public sealed class AdvancedHuntingService : IGraphTokenProvider
 {
     // Client used when no custom client ID is configured.
     private const string DefaultClientId = "00000000-0000-0000-0000-000000000000";
@@ -175,6 +175,14 @@ public sealed class AdvancedHuntingService
     /// <summary>Stable Entra account id for acquiring Graph tokens off the same sign-in.</summary>
     public string? AuthenticatedHomeAccountId
         => _authResult?.Account?.HomeAccountId?.Identifier;
+
+    // IGraphTokenProvider: SharePoint decision-store access uses the Advanced Hunting sign-in.
+    public string SignedInUsername => AuthenticatedUser ?? "";
+    public string SignedInTenantId => AuthenticatedTenantId ?? "";
+    public string SignedInHomeAccountId => AuthenticatedHomeAccountId ?? "";
+    public bool UsesSharedPublicClient => UsesDefaultClientId;
+    public Task<GraphTokenResult> AcquireAsync(GraphTokenRequest request, CancellationToken ct)
+        => AcquireGraphTokenAsync(request.Scopes, request.AllowInteractive, ct);
 
     /// <summary>
     /// Silent-first Microsoft Graph token acquisition for SharePoint access. Uses the same

@@ -55,14 +55,14 @@ public sealed class AiFeedbackService
         _endpoint = endpoint; _deployment = deployment; _apiKey = apiKey; _bearerToken = null;
         _http = http ?? new HttpClient();
     }
-    /// <summary>Bearer-token auth when <paramref name="bearer"/> is true; otherwise the token is used as API key.</summary>
-    public AiFeedbackService(string endpoint, string deployment, string bearerToken, bool bearer, HttpClient? http = null)
+    /// <summary>Bearer-token auth when <paramref name="useBearer"/> is true; otherwise the token is used as API key.</summary>
+    public AiFeedbackService(string endpoint, string deployment, string bearerToken, bool useBearer, HttpClient? http = null)
     {
         _endpoint = endpoint; _deployment = deployment;
         // Only one credential is kept: bearer mode leaves _apiKey null, key mode leaves
         // _bearerToken null, so UseBearer picks the header.
-        _apiKey = null!; _bearerToken = bearer ? bearerToken : null;
-        if (!bearer) _apiKey = bearerToken;
+        _apiKey = null!; _bearerToken = useBearer ? bearerToken : null;
+        if (!useBearer) _apiKey = bearerToken;
         _http = http ?? new HttpClient();
     }
 

@@ -134,7 +134,7 @@ public static class AppControlPolicyAssemblyService
             e => (e.Event.EffectivePublisherName ?? "").ToUpperInvariant()
                 + "|" + (e.Event.EffectiveIssuerTBSHash ?? "").ToUpperInvariant()
                 + "|" + PinnedFileName(e.Recommendation!.SuggestedXml));
-        AddDeduped(usable, AppControlRuleType.FileName, ordered,
+        AddDeduped(usable, AppControlRuleType.FileAttribute, ordered,
             e => (e.Event.OriginalFileName ?? e.Event.FileDescription ?? e.Event.FileName ?? "").ToUpperInvariant());
         AddDeduped(usable, AppControlRuleType.FilePath, ordered,
             // Key on the fleet-portable form of the folder, as the comparer checks it.

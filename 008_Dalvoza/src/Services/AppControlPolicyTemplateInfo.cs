@@ -1,4 +1,3 @@
-using Dalvoza.AppControl.Core;
 
 namespace Dalvoza.Services;
 

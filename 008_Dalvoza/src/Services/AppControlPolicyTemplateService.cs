@@ -3,7 +3,6 @@ using System.Reflection;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
-using Dalvoza.AppControl.Core;
 using Dalvoza.Intelligence;
 
 namespace Dalvoza.Services;

@@ -466,7 +466,7 @@ public sealed class AppControlScannerService
 
                     // SignatureStatus is set only for invalid or errored signatures. Unsigned and
                     // verified files leave it null.
-                    if (pe.Status is LocalVerificationStatus.InvalidSignature or LocalVerificationStatus.Error)
+                    if (pe.Status is LocalVerificationStatus.SignatureInvalid or LocalVerificationStatus.Error)
                     {
                         signatureStatus = pe.Detail;
                     }

@@ -298,8 +298,8 @@ public static partial class AppLockerMigrationService
                     description, action, who, $"Path {raw}", exceptions,
                     $"{action} file rule, FilePath {expanded}",
                     notConvertible || interiorWildcard || unresolved
-                        ? AppLockerConversion.NeedsReview
-                        : AppLockerConversion.Converted,
+                        ? AppLockerConversion.Review
+                        : AppLockerConversion.Ready,
                     string.Join("\n", notes),
                     notConvertible || interiorWildcard || unresolved ? "" : xml,
                     rid, previewXml: notConvertible || interiorWildcard || unresolved
@@ -343,8 +343,8 @@ public static partial class AppLockerMigrationService
                     exceptions,
                     $"{action} file rule, Hash {data.ToUpperInvariant()[..Math.Min(16, data.Length)]}… ({source})",
                     notConvertible
-                        ? AppLockerConversion.NeedsReview
-                        : AppLockerConversion.Converted,
+                        ? AppLockerConversion.Review
+                        : AppLockerConversion.Ready,
                     string.Join("\n", notes),
                     notConvertible ? "" : xml, rid,
                     previewXml: notConvertible ? xml : null);
@@ -426,7 +426,7 @@ public static partial class AppLockerMigrationService
                     description, action, who, display, exceptions,
                     piece, type == "Appx" || !everyone || exceptions.Length > 0
                         || publisher == "*"
-                        ? AppLockerConversion.NeedsReview
+                        ? AppLockerConversion.Review
                         : AppLockerConversion.NeedsSigner,
                     string.Join("\n", notes), "", $"ID_{(allow ? "ALLOW" : "DENY")}_AL_{n}",
                     pub: new AppLockerPublisherInfo(publisher, product, binary,
@@ -452,6 +452,35 @@ public static partial class AppLockerMigrationService
             InAppControl = inAppControl, Conversion = conversion, Notes = notes,
             Xml = xml.Length > 0 ? xml : previewXml ?? "", ID = id
         };
+
+    /// <summary>
+    /// The account a rule's UserOrGroupSid names: the well-known groups by name, any other SID
+    /// as Windows resolves it, or the SID itself when it cannot be resolved (another domain, or
+    /// not on Windows).
+    /// </summary>
+    private static string Account(string sid)
+    {
+        switch (sid.Trim().ToUpperInvariant())
+        {
+            case EveryoneSid: return "Everyone";
+            case "S-1-5-32-544": return "BUILTIN\\Administrators";
+            case "S-1-5-32-545": return "BUILTIN\\Users";
+            case "S-1-5-32-546": return "BUILTIN\\Guests";
+            case "S-1-5-11": return "Authenticated Users";
+            case "S-1-5-18": return "SYSTEM";
+            case "S-1-5-19": return "LOCAL SERVICE";
+            case "S-1-5-20": return "NETWORK SERVICE";
+        }
+        try
+        {
+            return new System.Security.Principal.SecurityIdentifier(sid)
+                .Translate(typeof(System.Security.Principal.NTAccount)).Value;
+        }
+        catch (Exception)
+        {
+            return sid;
+        }
+    }
 
     private static string JoinNotes(List<string> notes, string extra)
         => string.Join("\n", notes.Append(extra));
@@ -546,7 +575,7 @@ public static partial class AppLockerMigrationService
         // Only Converted rows go in. Xml alone cannot be the filter, because Row copies the
         // preview into Xml for NeedsReview rows, so those rows also have non-empty Xml.
         var convertible = import.Rules
-            .Where(r => r.Conversion == AppLockerConversion.Converted
+            .Where(r => r.Conversion == AppLockerConversion.Ready
                 && r.Xml.Length > 0)
             .ToList();
         // With nothing converted, no XML is produced, and a count of 0 tells the caller there is

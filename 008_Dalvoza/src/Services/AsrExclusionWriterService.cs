@@ -126,8 +126,8 @@ namespace Dalvoza.Services
                 ? (expiresUtc.Value - DateTime.UtcNow).TotalHours
                 : null;
             var policyError = policy.ValidateDuration(
-                permanent: kind == AsrExclusionKind.Permanent,
-                durationHours: hours);
+                isPermanent: kind == AsrExclusionKind.Permanent,
+                requestedHours: hours);
             if (policyError is not null) errors.Add(policyError);
 
 

@@ -243,6 +243,34 @@ public static partial class AsrRuleStateService
         _ => 5
     };
 
+    // --- Policy Manager packed value ("GUID=Mode;GUID=Mode") ---
+
+    private static Dictionary<string, AsrMode> ReadPackedRegistryRules(RegistryKey hive, string keyPath, string valueName, List<string> diag)
+    {
+        var map = new Dictionary<string, AsrMode>(StringComparer.OrdinalIgnoreCase);
+        try
+        {
+            using var key = hive.OpenSubKey(keyPath);
+            // A missing key or value yields an empty map: no such policy is applied.
+            var packed = key?.GetValue(valueName)?.ToString();
+            if (string.IsNullOrWhiteSpace(packed)) return map;
+
+            foreach (var pair in packed.Split(new[] { ';', '|' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var eq = pair.IndexOf('=');
+                if (eq <= 0) continue;
+                var guid = Normalize(pair[..eq]);
+                if (guid.Length == 0) continue;
+                map[guid] = ParseMode(pair[(eq + 1)..].Trim());
+            }
+        }
+        catch (Exception ex)
+        {
+            diag.Add($"Registry '{keyPath}\\{valueName}' read failed: {ex.Message}");
+        }
+        return map;
+    }
+
     // --- Legacy classic GPO / Exploit Guard registry value (flat individual REG_SZ per rule) ---
 
     private static Dictionary<string, AsrMode> ReadExploitGuardRules(RegistryKey hive, List<string> diag)

@@ -45,7 +45,7 @@ internal static class DefenderPowerShell
     /// Runs the script, serializes everything it emits as a JSON array and
     /// deserializes that into <typeparamref name="T"/>.
     /// </summary>
-    public static async Task<(bool Ok, T? Value, string? Error)> RunJsonAsync<T>(
+    public static async Task<(bool ok, T? value, string? error)> RunJsonAsync<T>(
         string script, TimeSpan timeout, CancellationToken ct = default)
     {
         // Wrapping in @( ) makes a single object or nothing into an array, so the output is always
@@ -83,7 +83,7 @@ internal static class DefenderPowerShell
     /// Runs the script with powershell.exe and returns its standard output, or the
     /// error text when it fails, times out or cannot be started.
     /// </summary>
-    public static async Task<(bool Ok, string Output)> RunRawAsync(
+    public static async Task<(bool ok, string output)> RunRawAsync(
         string script, TimeSpan timeout, CancellationToken ct = default)
     {
         try

@@ -1,5 +1,4 @@
 using System.Globalization;
-using Dalvoza.Models.Policy;
 
 namespace Dalvoza.Services;
 
@@ -287,6 +286,18 @@ public static partial class DefenderThreatHistoryService
     }
 
     private static bool Blank(string? s) => string.IsNullOrWhiteSpace(s);
+
+    /// <summary>
+    /// Defender prefixes each resource with its kind, for example "file:_C:\x.exe" or
+    /// "containerfile:_C:\a.zip"; the prefix is dropped so the path reads as a path.
+    /// </summary>
+    private static string CleanResource(string? resource)
+    {
+        if (Blank(resource)) return "";
+        var s = resource!.Trim();
+        var marker = s.IndexOf(":_", StringComparison.Ordinal);
+        return marker > 0 ? s[(marker + 2)..].Trim() : s;
+    }
 
     /// <summary>
     /// Value 3 has no label and shows as "Unknown", the same as null and unmapped values.

@@ -689,6 +689,13 @@ public static partial class InstalledApplicationService
         @"\(?\b(x64|x86|amd64|64-bit|32-bit)\b\)?|\bv?\d+(\.\d+)+\b|\b(installer|setup)\b",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
+    /// <summary>
+    /// A name reduced for matching entries to folders: the noise removed, then only letters and
+    /// digits, lower case. "Contoso Tool (x64) 2.1 Setup" gives "contosotool".
+    /// </summary>
+    private static string NormalizeName(string? name) =>
+        new(NoiseRx.Replace(name ?? "", " ").Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
+
     /// <summary>A string with its characters in reverse order.</summary>
     internal static string Reversed(string s) => new(s.Reverse().ToArray());
 }

@@ -139,6 +139,19 @@ public static partial class MachineListParser {
         return token.Trim().Trim('"', '\'').TrimStart('\\').Trim();
     }
 
+    // A DNS or NetBIOS name (letters, digits, '-', '_', '.') or an IP address literal; rejects
+    // stray words such as "n/a" or "(none)" that appear in exported lists.
+    private static bool IsPlausibleHostName(string value) {
+        if (System.Net.IPAddress.TryParse(value, out _)) {
+            return true;
+        }
+        if (value.Length > 253 || value.StartsWith('-') || value.StartsWith('.') || value.EndsWith('-')) {
+            return false;
+        }
+        return value.All(c => char.IsAsciiLetterOrDigit(c) || c == '-' || c == '_' || c == '.')
+            && value.Split('.').All(label => label.Length is > 0 and <= 63);
+    }
+
     private static bool IsHeaderWord(string value) {
         return Array.Exists(HeaderWords, word => value.Equals(word, StringComparison.OrdinalIgnoreCase));
     }

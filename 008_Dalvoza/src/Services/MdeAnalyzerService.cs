@@ -1176,6 +1176,21 @@ public sealed class MdeAnalyzerService
             if (settings.TryGetValue("AttackSurfaceReductionRules_Actions", out var asr))
                 result.RegistrySample.Add(new MpSupportRegistryValue { KeyPath = "Get-MpPreference", Name = "ASR_Actions", Value = asr.Length > 200 ? asr[..200] : asr });
 
+            // Each configured ASR rule by name: the ids and actions are listed in the same order,
+            // and the analyzer catalog turns each rule id into its name.
+            if (settings.TryGetValue("AttackSurfaceReductionRules_Ids", out var asrIds))
+            {
+                var ids = asrIds.Trim('{', '}', ' ').Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                var actions = (asr ?? "").Trim('{', '}', ' ').Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                for (int i = 0; i < ids.Length; i++)
+                    result.RegistrySample.Add(new MpSupportRegistryValue
+                    {
+                        KeyPath = "Get-MpPreference ASR",
+                        Name = AnalyzerCatalog.Instance.Asr.RuleForGuid(ids[i].ToUpperInvariant())?.Name ?? ids[i],
+                        Value = i < actions.Length ? actions[i] : ""
+                    });
+            }
+
             // Check for important settings
             string[] importantSettings = {
                 "DisableRealtimeMonitoring", "DisableBehaviorMonitoring", "DisableIOAVProtection",

@@ -41,7 +41,7 @@ public static class MpPreferenceProvider
         {
             var scope = WmiConnection.Connect(targetMachine, DefenderScope, timeout);
             // Forward-only enumeration, so the collection can be walked only once.
-            var options = new EnumerationOptions { Timeout = timeout, ReturnImmediately = true, Rewindable = false };
+            var options = new System.Management.EnumerationOptions { Timeout = timeout, ReturnImmediately = true, Rewindable = false };
             using var searcher = new ManagementObjectSearcher(scope, new ObjectQuery($"SELECT * FROM {PreferenceClass}"), options);
             using var collection = searcher.Get();
             foreach (ManagementObject mo in collection)

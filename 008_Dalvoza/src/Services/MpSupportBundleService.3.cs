@@ -268,9 +268,9 @@ public sealed partial class MpSupportBundleService
             AddIssue(result, MpSupportIssueSeverity.Error,
                 "EDR Not Onboarded",
                 "MsSense logs indicate the device is not onboarded to MDE. EDR capabilities are inactive.",
-                detail: "Run the onboarding script from the MDE portal > Settings > Endpoints > Onboarding. " +
+                action: "Run the onboarding script from the MDE portal > Settings > Endpoints > Onboarding. " +
                         "Verify connectivity to *.securitycenter.windows.com.",
-                category: "EDR / Sense");
+                component: "EDR / Sense");
         }
 
         // SenseErrors is capped at 50, so the count shown in this message never exceeds 50.
@@ -279,8 +279,8 @@ public sealed partial class MpSupportBundleService
             AddIssue(result, MpSupportIssueSeverity.Warning,
                 "EDR Service Errors",
                 $"{result.SenseErrors.Count} errors in MsSense logs. The EDR sensor may be experiencing connectivity or permission issues.",
-                detail: "Review Sense logs for patterns. Common causes: proxy blocking, certificate issues, clock skew.",
-                category: "EDR / Sense");
+                action: "Review Sense logs for patterns. Common causes: proxy blocking, certificate issues, clock skew.",
+                component: "EDR / Sense");
         }
 
         // Never reached, because the method has already returned when no Sense files exist.
@@ -290,8 +290,8 @@ public sealed partial class MpSupportBundleService
             AddIssue(result, MpSupportIssueSeverity.Info,
                 "No EDR Logs in Bundle",
                 "No MsSense log files found in the support bundle. EDR may not be installed or logs weren't collected.",
-                detail: "Verify MDE onboarding. Re-generate the bundle with 'MpCmdRun -GetFiles'.",
-                category: "EDR / Sense");
+                action: "Verify MDE onboarding. Re-generate the bundle with 'MpCmdRun -GetFiles'.",
+                component: "EDR / Sense");
         }
     }
 
@@ -542,7 +542,7 @@ public sealed partial class MpSupportBundleService
                     SampleRaw = first.Raw ?? "",
                     SourceFile = first.SourceFile,
                     SeverityRank = severityRank,
-                    Impact = InferImpact(first.Category, g.Count()),
+                    Impact = DescribeErrorImpact(first.Category, g.Count()),
                 };
             })
             .OrderByDescending(g => g.SeverityRank)

@@ -366,7 +366,6 @@ namespace Dalvoza.Services
                 ComputeScanGaps(result);
                 DecodeCiConfigFlags(result);
                 DetectWdacArtifacts(result);
-                ParseRegistrySnapshots(result, ct);
                 ParseComponentVersions(result);
                 ParseExclusions(result);
                 ParseSenseLogs(result, ct);

@@ -536,7 +536,7 @@ public static class PolicyDiffService
         OptionType.EnabledAuditMode              => "Enabled:Audit Mode",
         OptionType.EnabledManagedInstaller       => "Enabled:Managed Installer",
         OptionType.EnabledSecureSettingPolicy    => "Enabled:Secure Setting Policy",
-        OptionType.EnabledAllowSupplementalPolicy=> "Enabled:Allow Supplemental Policies",
+        OptionType.EnabledAllowSupplementalPolicies=> "Enabled:Allow Supplemental Policies",
         OptionType.EnabledInheritDefaultPolicy   => "Enabled:Inherit Default Policy",
         OptionType.EnabledDynamicCodeSecurity    => "Enabled:Dynamic Code Security",
         OptionType.EnabledRevokedExpiredAsUnsigned=>"Enabled:Revoked Expired As Unsigned",

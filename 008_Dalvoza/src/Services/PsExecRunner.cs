@@ -42,7 +42,7 @@ public static class PsExecRunner
         {
             // A file sitting in the provisioned folder is not enough; it must also verify as
             // Microsoft-signed before it is returned.
-            if (File.Exists(candidate) && PsExecProvisioningService.VerifyMicrosoftSignature(candidate).Trusted)
+            if (File.Exists(candidate) && PsExecProvisioningService.VerifyMicrosoftSignature(candidate).Success)
                 return candidate;
         }
         return null;

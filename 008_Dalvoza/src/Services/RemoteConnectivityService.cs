@@ -27,7 +27,7 @@ public sealed class RemoteConnectivityService
 
         if (string.IsNullOrWhiteSpace(host))
         {
-            report.Checks.Add(new RemoteCheckResult("Target", false, "No target machine specified.", critical: true));
+            report.Checks.Add(new RemoteCheckResult("Target", false, "No target machine specified.", Critical: true));
             return report;
         }
 
@@ -73,16 +73,16 @@ public sealed class RemoteConnectivityService
                     + (!authed && smb.Ok
                         ? "  Tip: clearing the Domain/User/Password fields uses your current sign-in instead, which often already has access."
                         : ""),
-                critical: !string.IsNullOrWhiteSpace(user)));
+                Critical: !string.IsNullOrWhiteSpace(user)));
 
             if (!authed)
             {
                 // Running them anyway would only confirm what the scope already established,
                 // and report it as a second failure mode.
                 report.Checks.Add(new RemoteCheckResult("Remote registry", false,
-                    "Not attempted - depends on the SMB session above.", critical: false));
+                    "Not attempted - depends on the SMB session above.", Critical: false));
                 report.Checks.Add(new RemoteCheckResult("Admin share (C$)", false,
-                    "Not attempted - depends on the SMB session above.", critical: false));
+                    "Not attempted - depends on the SMB session above.", Critical: false));
             }
             else
             {
@@ -118,15 +118,15 @@ public sealed class RemoteConnectivityService
             var addresses = await Dns.GetHostAddressesAsync(host, timeoutCts.Token).ConfigureAwait(false);
             return addresses.Length > 0
                 ? new RemoteCheckResult("Name resolution", true, string.Join(", ", addresses.Select(a => a.ToString())))
-                : new RemoteCheckResult("Name resolution", false, "No addresses returned.", critical: true);
+                : new RemoteCheckResult("Name resolution", false, "No addresses returned.", Critical: true);
         }
         catch (OperationCanceledException)
         {
-            return new RemoteCheckResult("Name resolution", false, $"Timed out after {budget.TotalSeconds:0.#}s.", critical: true);
+            return new RemoteCheckResult("Name resolution", false, $"Timed out after {budget.TotalSeconds:0.#}s.", Critical: true);
         }
         catch (Exception ex)
         {
-            return new RemoteCheckResult("Name resolution", false, ex.Message, critical: true);
+            return new RemoteCheckResult("Name resolution", false, ex.Message, Critical: true);
         }
     }
 
@@ -261,7 +261,7 @@ public sealed class RemoteConnectivityService
             {
                 // The connection helper supplies its own failure text, which is shown as it
                 // stands.
-                return new RemoteCheckResult("WMI (root\\cimv2)", false, detail, critical: true);
+                return new RemoteCheckResult("WMI (root\\cimv2)", false, detail, Critical: true);
             }
 
             return new RemoteCheckResult("WMI (root\\cimv2)", true, "Connected.");

@@ -29,7 +29,13 @@ namespace Dalvoza.Services;
 /// </summary>
 public sealed class UpdateService
 {
-    private const string ManifestUrl = "https://www.vendor.example/downloads/releases/latest.json";
+    private const string DefaultManifestUrl = "https://www.vendor.example/downloads/releases/latest.json";
+
+    /// <summary>
+    /// The UpdateManifestUrl policy value when one is set (an organisation's own mirror), else the
+    /// official address. Downloads must come from the same host as the manifest.
+    /// </summary>
+    private static string ManifestUrl => ReadPolicyString("UpdateManifestUrl") ?? DefaultManifestUrl;
 
     public static UpdateService Instance { get; } = new();
 
@@ -287,6 +293,16 @@ public sealed class UpdateService
             };
         }
         catch { return true; }   // unreadable policy is the default, not a switch-off
+    }
+
+    private static string? ReadPolicyString(string name)
+    {
+        try
+        {
+            using var key = PolicyKey.Open();
+            return key.GetValue(name) is string s && !string.IsNullOrWhiteSpace(s) ? s.Trim() : null;
+        }
+        catch { return null; }
     }
 
     private static HttpClient CreateClient()

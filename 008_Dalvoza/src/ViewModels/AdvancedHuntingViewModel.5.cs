@@ -297,7 +297,7 @@ public sealed partial class AdvancedHuntingViewModel : INotifyPropertyChanged
                 IsMicrosoftSigned = first.Event.IsMicrosoftSigned,
                 IsSigned         = first.Event.IsSigned,
                 Representative   = first.Event,
-                RecommendedRuleType = first.Recommendation?.RuleType ?? AppControlRuleType.FileHash,
+                RecommendedRuleType = first.Recommendation?.RuleType ?? AppControlRuleType.Hash,
                 Recommendation      = first.Recommendation
             };
             // Selection is restored before the handler is attached, so re-checking a group here

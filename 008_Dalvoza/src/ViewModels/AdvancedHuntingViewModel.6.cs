@@ -9,9 +9,6 @@ using System.Windows;
 using System.Windows.Input;
 using Dalvoza.Models;
 using Dalvoza.Services;
-using QuestPDF.Fluent;
-using QuestPDF.Helpers;
-using QuestPDF.Infrastructure;
 
 namespace Dalvoza.ViewModels;
 
@@ -53,7 +50,7 @@ public sealed partial class AdvancedHuntingViewModel : INotifyPropertyChanged
                                                  .Where(s => !string.IsNullOrWhiteSpace(s)).Distinct(StringComparer.OrdinalIgnoreCase).Count();
         // SHA256 is preferred and AuthenticodeHash is used only when SHA256 is null. Two rows for
         // the same binary, one with each hash, therefore count as two rules.
-        plan.HashRulesNeeded          = recs.Where(e => e.Recommendation!.RuleType == AppControlRuleType.FileHash)
+        plan.HashRulesNeeded          = recs.Where(e => e.Recommendation!.RuleType == AppControlRuleType.Hash)
                                                  .Select(e => e.Event.SHA256 ?? e.Event.AuthenticodeHash ?? "")
                                                  .Where(s => !string.IsNullOrWhiteSpace(s)).Distinct(StringComparer.OrdinalIgnoreCase).Count();
         // The total is a plain sum of the four buckets. The same file recommended under two rule
@@ -220,6 +217,29 @@ public sealed partial class AdvancedHuntingViewModel : INotifyPropertyChanged
     /// <summary>Cancels the in-flight sign-in. Greys out when there is nothing to cancel.</summary>
     public ICommand CancelSignInCommand { get; private set; } = null!;
 
+    /// <summary>Browser sign-in to Defender for Endpoint; Cancel (or the three-minute limit) ends it.</summary>
+    private async Task SignInAsync()
+    {
+        _signInCts?.Dispose();
+        _signInCts = new CancellationTokenSource();
+        IsBusy = true;
+        IsSigningIn = true;
+        StatusMessage = "Signing in - complete the sign-in in the browser window…";
+        try
+        {
+            var (_, message) = await _ah.AuthenticateAsync(_signInCts.Token);
+            StatusMessage = message;
+            OnPropertyChanged(nameof(IsAuthenticated));
+            OnPropertyChanged(nameof(AuthStatus));
+            AdvanceWalkthrough();
+        }
+        finally
+        {
+            IsSigningIn = false;
+            IsBusy = false;
+        }
+    }
+
     private async Task SignOutAsync()
     {
         IsBusy = true;
@@ -264,7 +284,7 @@ public sealed partial class AdvancedHuntingViewModel : INotifyPropertyChanged
                         ? $"Fleet Impact shard {p.ShardIndex}/{p.ShardCount} · {winLabel} · {p.RowsInShard:N0} row(s), {p.RowsMergedTotal:N0} merged{retry}"
                         : $"Fleet Impact shard {p.ShardIndex}/{p.ShardCount} · {winLabel} · failed: {p.Message}";
                 });
-                result = await _ah.RunFleetImpactShardedAsync(LookbackDays, RowLimit, fleetImpactProgress, injectedFilters: shardFilters);
+                result = await _ah.RunFleetImpactShardedAsync(LookbackDays, RowLimit, fleetImpactProgress, extraFilterBlock: shardFilters);
             }
             else
             {

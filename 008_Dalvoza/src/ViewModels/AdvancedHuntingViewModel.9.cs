@@ -117,10 +117,10 @@ public sealed partial class AdvancedHuntingViewModel : INotifyPropertyChanged
             // events whose recommendation is Manual or carries no SuggestedXml
             // can't yield a usable rule. Skip those rows, and say so in the
             // status bar so the narrower count isn't silent.
-            var skippedUnusable = candidates.Count(e => e.Recommendation!.RuleType == AppControlRuleType.Manual || string.IsNullOrWhiteSpace(e.Recommendation!.SuggestedXml));
+            var skippedUnusable = candidates.Count(e => e.Recommendation!.RuleType == AppControlRuleType.ManualReview || string.IsNullOrWhiteSpace(e.Recommendation!.SuggestedXml));
             // This must use the same test as skippedUnusable, or the status counts will not add up
             // to the candidate count.
-            var usableCandidates = candidates.Where(e => e.Recommendation!.RuleType != AppControlRuleType.Manual && !string.IsNullOrWhiteSpace(e.Recommendation!.SuggestedXml)).ToList();
+            var usableCandidates = candidates.Where(e => e.Recommendation!.RuleType != AppControlRuleType.ManualReview && !string.IsNullOrWhiteSpace(e.Recommendation!.SuggestedXml)).ToList();
             // The event count is taken from the usable rows, not from the collapsed rules. For
             // example, 10 events can still collapse into 2 rule blocks.
             var totalEvents = usableCandidates.Count;

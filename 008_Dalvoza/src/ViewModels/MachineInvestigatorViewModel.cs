@@ -227,7 +227,7 @@ public sealed class MachineInvestigatorViewModel : INotifyPropertyChanged
                 snapshotProvider: () => _snapshots.TryGetValue(device, out var s) ? s : null,
                 reportProvider: () => Reports.FirstOrDefault(r =>
                     string.Equals(r.DeviceName, device, StringComparison.OrdinalIgnoreCase)),
-                huntingProvider: null);
+                collectorProvider: null);
             var prompts = Dalvoza.Models.Agent.PromptLibrary.ForDevice(device);
             // The welcome text includes LookbackDays as it was when the chat was created; a later
             // change to the window doesn't update an open chat.

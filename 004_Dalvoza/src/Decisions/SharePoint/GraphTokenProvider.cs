@@ -19,12 +19,12 @@ public interface IGraphTokenProvider
 public enum GraphTokenStatus
 {
     Success,
-    NotSignedIn,
-    InteractionRequired,
+    NeedsSignIn,
+    NeedsConsent,
     Cancelled,
     /// <summary>
     /// A token was issued but for an account other than the one expected.
     /// </summary>
-    WrongAccount,
+    AccountMismatch,
     Failed
 }

@@ -1,39 +1,17 @@
 namespace Dalvoza.Decisions.SharePoint;
 
 /// <summary>
-/// One value per way a connection to the shared list can fail, so the caller can give specific
-/// guidance.
-/// </summary>
-public enum SharePointConnectionStatus
-{
-    Connected,
-    NotConfigured,
-    InvalidConfiguration,
-    NotSignedIn,
-    TenantMismatch,
-    AccountMismatch,
-    InteractionRequired,
-    PermissionDenied,
-    SiteNotFound,
-    ListNotFound,
-    Throttled,
-    Offline,
-    Cancelled,
-    Failed
-}
-
-/// <summary>
-/// Partial means only some provisioning steps finished, so the list may be neither old nor new.
+/// Degraded means only some provisioning steps finished, so the list may be neither old nor new.
 /// </summary>
 public enum ProvisioningStatus
 {
-    Completed,
-    NothingToDo,
+    Succeeded,
+    Unchanged,
     Refused,
     Blocked,
-    PermissionDenied,
+    InsufficientPermission,
     Failed,
-    Partial
+    Degraded
 }
 
 public enum SchemaValidationStatus
@@ -47,12 +25,12 @@ public enum SchemaValidationStatus
     /// </summary>
     NewerThanSupported,
     ListNotFound,
-    Error
+    AccessDenied
 }
 
 public enum SharePointPermissionMode
 {
-    ListSelected,
+    ListsSelectedOperations,
     SiteSelected,
     SitesReadWriteAll,
     SitesManageAll

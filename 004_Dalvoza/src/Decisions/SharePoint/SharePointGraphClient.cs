@@ -43,10 +43,10 @@ public sealed class SharePointGraphClient
     public Task<GraphResponse> SendAsync(
         HttpMethod method,
         string relativeUrl,
-        object? jsonBody,
-        string? ifMatch,
-        bool allowInteractive,
-        CancellationToken ct,
+        object? jsonBody = null,
+        string? ifMatch = null,
+        bool allowInteractive = false,
+        CancellationToken ct = default,
         IReadOnlyDictionary<string, string>? headers = null)
     {
         // Rejecting scheme-bearing, protocol-relative and backslash-led paths keeps the combined
@@ -65,7 +65,7 @@ public sealed class SharePointGraphClient
     /// Sends one request to an absolute URL. The URL must still be under the configured endpoint, so this cannot
     /// be turned into a token-leaking client by a caller passing an arbitrary address.
     /// </summary>
-    public Task<GraphResponse> SendAbsoluteAsync(HttpMethod method, Uri uri, object? jsonBody, string? ifMatch, bool allowInteractive, CancellationToken ct, IReadOnlyDictionary<string, string>? headers = null)
+    public Task<GraphResponse> SendAbsoluteAsync(HttpMethod method, Uri uri, object? jsonBody = null, string? ifMatch = null, bool allowInteractive = false, CancellationToken ct = default, IReadOnlyDictionary<string, string>? headers = null)
     {
         if (!Profile.IsGraphUri(uri))
         {
@@ -143,8 +143,8 @@ public sealed class SharePointGraphClient
             catch (OperationCanceledException)
             {
                 // After a timeout a GET can be treated as offline, but a write may have been
-                // applied, so its outcome is Unknown.
-                return Fail(method == HttpMethod.Get ? DecisionStoreStatus.Offline : DecisionStoreStatus.Unknown, "The request to Microsoft Graph timed out.", requestId);
+                // applied, so its outcome is Indeterminate.
+                return Fail(method == HttpMethod.Get ? DecisionStoreStatus.Offline : DecisionStoreStatus.Indeterminate, "The request to Microsoft Graph timed out.", requestId);
             }
             catch (HttpRequestException ex)
             {
@@ -194,19 +194,19 @@ public sealed class SharePointGraphClient
         return token.Status switch
         {
             GraphTokenStatus.Cancelled => new GraphResponse { Status = DecisionStoreStatus.Cancelled, ErrorCode = "Cancelled", Message = "Sign-in was cancelled." },
-            GraphTokenStatus.WrongAccount => new GraphResponse
+            GraphTokenStatus.AccountMismatch => new GraphResponse
             {
                 Status = DecisionStoreStatus.Forbidden,
                 ErrorCode = "WrongAccount",
                 Message = token.Message.Length > 0 ? token.Message : "A different account was selected than the one signed in to Advanced Hunting.",
             },
-            GraphTokenStatus.NotSignedIn => new GraphResponse
+            GraphTokenStatus.NeedsSignIn => new GraphResponse
             {
                 Status = DecisionStoreStatus.Unauthorized,
                 ErrorCode = "NotSignedIn",
                 Message = "Sign in to Advanced Hunting first.",
             },
-            GraphTokenStatus.InteractionRequired => new GraphResponse
+            GraphTokenStatus.NeedsConsent => new GraphResponse
             {
                 Status = DecisionStoreStatus.Unauthorized,
                 ErrorCode = "InteractionRequired",
@@ -334,7 +334,7 @@ public sealed class SharePointGraphClient
         {
             HttpRequestError.NameResolutionError or HttpRequestError.ConnectionError => DecisionStoreStatus.Offline,
             HttpRequestError.SecureConnectionError or HttpRequestError.ProxyTunnelError => DecisionStoreStatus.Failed,
-            _ => method == HttpMethod.Get ? DecisionStoreStatus.Offline : DecisionStoreStatus.Unknown,
+            _ => method == HttpMethod.Get ? DecisionStoreStatus.Offline : DecisionStoreStatus.Indeterminate,
         };
     }
 

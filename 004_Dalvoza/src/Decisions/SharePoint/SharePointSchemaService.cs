@@ -88,7 +88,7 @@ public sealed class SharePointSchemaService
         if (f.Name == DecisionFieldCatalog.DecisionKeyName)
         {
             d["enforceUniqueValues"] = true;
-            d["description"] = VersionMarkerPrefix + SchemaV2.VersionNumber.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            d["description"] = VersionMarkerPrefix + DecisionFieldCatalog.CurrentSchemaVersion.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
         return d;
     }
@@ -105,7 +105,7 @@ public sealed class SharePointSchemaService
     /// the ones SharePoint keeps hidden last. Title already exists on every SharePoint list.
     /// </summary>
     public static IEnumerable<DecisionFieldDefinition> ProvisionedFields =>
-        DecisionFieldCatalog.All.Where(f => f.Name != "Title" && f.IntroducedInSchemaVersion <= SchemaV2.VersionNumber)
+        DecisionFieldCatalog.All.Where(f => f.Name != "Title" && f.IntroducedInSchemaVersion <= DecisionFieldCatalog.CurrentSchemaVersion)
             .OrderBy(f => SharePointColumnSets.Hidden.Contains(f.Name) ? 1 : 0);
 
     public async Task<SchemaValidationResult> ValidateAsync(string siteId, string listId, CancellationToken ct)
@@ -142,7 +142,7 @@ public sealed class SharePointSchemaService
 
         // Fields introduced after the supported version are ignored, so a column that is newer but
         // optional does not make the list invalid.
-        foreach (var f in DecisionFieldCatalog.All.Where(f => f.IntroducedInSchemaVersion <= SchemaV2.VersionNumber && InSet(f)))
+        foreach (var f in DecisionFieldCatalog.All.Where(f => f.IntroducedInSchemaVersion <= DecisionFieldCatalog.CurrentSchemaVersion && InSet(f)))
         {
             if (!byName.TryGetValue(f.Name, out var actual))
             {
@@ -190,22 +190,22 @@ public sealed class SharePointSchemaService
         string message;
         // The order of these checks sets precedence. A newer-than-supported version outranks wrong
         // types, and wrong types outrank repairable gaps, so one list gets exactly one status.
-        if (version > SchemaV2.VersionNumber)
+        if (version > DecisionFieldCatalog.CurrentSchemaVersion)
         {
             status = SchemaValidationStatus.NewerThanSupported;
-            message = $"The list is at schema version {version}; this Dalvoza supports version {SchemaV2.VersionNumber}. Update Dalvoza before synchronising.";
+            message = $"The list is at schema version {version}; this Dalvoza supports version {DecisionFieldCatalog.CurrentSchemaVersion}. Update Dalvoza before synchronising.";
         }
         else if (wrongType.Count > 0)
         {
             status = SchemaValidationStatus.Incompatible;
             message = "Columns exist with the wrong type and will not be changed by Dalvoza: " + string.Join("; ", wrongType);
         }
-        else if (missing.Count > 0 || notIndexed.Count > 0 || hidden.Count > 0 || version < SchemaV2.VersionNumber)
+        else if (missing.Count > 0 || notIndexed.Count > 0 || hidden.Count > 0 || version < DecisionFieldCatalog.CurrentSchemaVersion)
         {
             // Repairable metadata on an otherwise correct list: the server must be upgraded before
             // Dalvoza changes any server data (FR-5.4).
             status = SchemaValidationStatus.NeedsUpgrade;
-            message = $"The list needs a schema upgrade ({missing.Count} missing column(s), {notIndexed.Count} missing index(es), version {version} of {SchemaV2.VersionNumber}).";
+            message = $"The list needs a schema upgrade ({missing.Count} missing column(s), {notIndexed.Count} missing index(es), version {version} of {DecisionFieldCatalog.CurrentSchemaVersion}).";
             // Hidden columns do not change the counts in the message; they are appended here.
             if (hidden.Count > 0)
             {
@@ -479,12 +479,12 @@ public sealed class SharePointSchemaService
         var current = cols.FirstOrDefault(c => string.Equals(c.Name, DecisionFieldCatalog.DecisionKeyName, StringComparison.OrdinalIgnoreCase));
         // The version stamp goes on last, after columns, indexes and unhiding. It is written only
         // when the server is below the supported version, so a current list is not patched.
-        if (current != null && Evaluate(cols).ServerSchemaVersion < SchemaV2.VersionNumber)
+        if (current != null && Evaluate(cols).ServerSchemaVersion < DecisionFieldCatalog.CurrentSchemaVersion)
         {
             var mark = await _graph.SendAsync(
                 HttpMethod.Patch,
                 $"v1.0/sites/{siteId}/lists/{listId}/columns/{current.Id}",
-                new Dictionary<string, object?> { ["description"] = VersionMarkerPrefix + SchemaV2.VersionNumber.ToString(System.Globalization.CultureInfo.InvariantCulture) },
+                new Dictionary<string, object?> { ["description"] = VersionMarkerPrefix + DecisionFieldCatalog.CurrentSchemaVersion.ToString(System.Globalization.CultureInfo.InvariantCulture) },
                 ct: ct).ConfigureAwait(false);
             if (!mark.IsSuccess)
             {
@@ -497,7 +497,7 @@ public sealed class SharePointSchemaService
         // The version term uses the validation taken before any changes. If the stamp was written
         // in this run, it counts as a change.
         bool changedSomething = createdList || createdColumns.Count > 0 || indexed.Count > 0
-            || unhidden.Count > 0 || validation.ServerSchemaVersion < SchemaV2.VersionNumber;
+            || unhidden.Count > 0 || validation.ServerSchemaVersion < DecisionFieldCatalog.CurrentSchemaVersion;
         return new ProvisioningResult
         {
             Status = !final.CanSynchronize
@@ -510,7 +510,7 @@ public sealed class SharePointSchemaService
             IndexedColumns = indexed,
             Validation = final,
             Message = final.CanSynchronize
-                ? changedSomething ? $"List is ready at schema version {SchemaV2.VersionNumber}."
+                ? changedSomething ? $"List is ready at schema version {DecisionFieldCatalog.CurrentSchemaVersion}."
                     : "List already matches the schema; nothing was changed."
                 : (failedColumns.Count > 0 ? "SharePoint refused to create: " + string.Join("; ", failedColumns) + ". " : "")
                   + (final.CanSynchronizeDegraded ? "Synchronisation can run without these optional column(s)." : "Validation still fails: " + final.Message),
@@ -547,7 +547,7 @@ public sealed class SharePointSchemaService
 
         var columns = new List<ServerColumn>();
         var page = await _graph.SendAsync(HttpMethod.Get,
-            $"v1.0/sites/{siteId}/lists/{listId}/columns", ct: ct, interactive: allowInteractive).ConfigureAwait(false);
+            $"v1.0/sites/{siteId}/lists/{listId}/columns", ct: ct, allowInteractive: allowInteractive).ConfigureAwait(false);
         // Pager links are followed, within a bound.
         for (int pages = 0; ; pages++)
         {
@@ -568,7 +568,7 @@ public sealed class SharePointSchemaService
                 break;
             }
             // Continuation requests use the same interactive setting as the first page.
-            page = await _graph.SendAbsoluteAsync(HttpMethod.Get, nextUri, ct: ct, interactive: allowInteractive).ConfigureAwait(false);
+            page = await _graph.SendAbsoluteAsync(HttpMethod.Get, nextUri, ct: ct, allowInteractive: allowInteractive).ConfigureAwait(false);
         }
 
         // Dalvoza columns SharePoint keeps out of the list's column enumeration are discovered
@@ -596,7 +596,7 @@ public sealed class SharePointSchemaService
     {
         var found = new List<ServerColumn>();
         var types = await _graph.SendAsync(HttpMethod.Get,
-            $"v1.0/sites/{siteId}/lists/{listId}/contentTypes?$select=id", ct: ct, interactive: allowInteractive).ConfigureAwait(false);
+            $"v1.0/sites/{siteId}/lists/{listId}/contentTypes?$select=id", ct: ct, allowInteractive: allowInteractive).ConfigureAwait(false);
         if (!types.IsSuccess)
         {
             return found;
@@ -611,7 +611,7 @@ public sealed class SharePointSchemaService
                 continue;
             }
             var defs = await _graph.SendAsync(HttpMethod.Get,
-                $"v1.0/sites/{siteId}/lists/{listId}/contentTypes/{cid}/columns", ct: ct, interactive: allowInteractive).ConfigureAwait(false);
+                $"v1.0/sites/{siteId}/lists/{listId}/contentTypes/{cid}/columns", ct: ct, allowInteractive: allowInteractive).ConfigureAwait(false);
             // A content type whose columns cannot be read is skipped. Columns found only there
             // then stay missing.
             if (!defs.IsSuccess)

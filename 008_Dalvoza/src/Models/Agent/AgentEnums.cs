@@ -11,7 +11,7 @@ public enum AgentRole
 public enum ResearchTier
 {
     Unknown,
-    Practitioner,
+    Community,
     VendorAdjacent,
     Vendor
 }

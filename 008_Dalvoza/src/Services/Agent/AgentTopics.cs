@@ -103,6 +103,12 @@ namespace Dalvoza.Services.Agent
             ["run_local_analysis"] = AnyTopic,
         };
 
+        // A tool serves the question when it covers at least one of the topics named; a tool with
+        // no topic map serves none.
+        public static bool ToolServes(string toolName, IReadOnlyCollection<string> topics) =>
+            !string.IsNullOrWhiteSpace(toolName) && ToolTopics.TryGetValue(toolName, out var served)
+            && served.Any(topics.Contains);
+
         // A tool is universal when it covers every family.
         public static bool IsUniversalTool(string toolName) =>
             !string.IsNullOrWhiteSpace(toolName) && ToolTopics.TryGetValue(toolName, out var topics)

@@ -41,9 +41,9 @@ namespace Dalvoza.Services.Agent
                 // Only Entra sign-in uses a bearer token; every other key mode resolves an API
                 // key.
                 if (cfg.KeyMode == AiKeyStorageMode.EntraSignIn)
-                    bearer = await AiConfigStorage.AcquireBearerTokenAsync(cfg, allowInteractive: false, cancellationToken: ct).ConfigureAwait(false);
+                    bearer = await AiConfigStorage.AcquireBearerTokenAsync(cfg, interactiveLoginAllowed: false, cancellationToken: ct).ConfigureAwait(false);
                 else
-                    key = await AiConfigStorage.ResolveApiKeyAsync(cfg, allowInteractive: false, cancellationToken: ct).ConfigureAwait(false);
+                    key = await AiConfigStorage.ResolveApiKeyAsync(cfg, interactiveLoginAllowed: false, cancellationToken: ct).ConfigureAwait(false);
 
                 // The trailing slash is removed so a saved value with or without one gives the
                 // same base address.

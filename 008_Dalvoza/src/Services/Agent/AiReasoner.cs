@@ -11,10 +11,10 @@ namespace Dalvoza.Services.Agent;
 /// </summary>
 public sealed class AiReasoner : IAgentReasoner
 {
-    private readonly Func<CancellationToken, Task<global::AiFeedbackService?>> _clientFactory;
+    private readonly Func<CancellationToken, Task<Dalvoza.Services.AiFeedbackService?>> _clientFactory;
     private readonly LocalReasoner _local = new();
 
-    public AiReasoner(Func<CancellationToken, Task<global::AiFeedbackService?>>? clientFactory = null)
+    public AiReasoner(Func<CancellationToken, Task<Dalvoza.Services.AiFeedbackService?>>? clientFactory = null)
     {
         // With no factory supplied, planning and answering use AiClientFactory.TryCreateAsync;
         // tests can pass a factory that returns null to force the local path.
@@ -411,7 +411,7 @@ public sealed class AiReasoner : IAgentReasoner
         }
     }
 
-    private async Task<global::AiFeedbackService?> SafeClientAsync(CancellationToken ct)
+    private async Task<Dalvoza.Services.AiFeedbackService?> SafeClientAsync(CancellationToken ct)
     {
         // A factory that throws is treated the same as one that returns null: the caller takes the
         // local path.

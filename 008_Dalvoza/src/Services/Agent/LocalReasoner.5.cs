@@ -1,8 +1,6 @@
 using System.Text;
 using Dalvoza.Fleet.Contracts;
 using Dalvoza.Models.Agent;
-using Dalvoza.Services.Hunt;
-using Dalvoza.Services.Org;
 
 namespace Dalvoza.Services.Agent;
 

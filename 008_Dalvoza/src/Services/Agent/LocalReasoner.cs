@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Dalvoza.Models.Agent;
-using Dalvoza.Models.Agent.Rules;
 
 namespace Dalvoza.Services.Agent;
 

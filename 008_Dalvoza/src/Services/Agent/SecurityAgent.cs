@@ -354,7 +354,7 @@ public sealed class SecurityAgent
 
         // Always last, and always handed everything registered above it: it describes the
         // OTHER tools.
-        tools.Add(new AssistantTool(() => tools, snapshotProvider: null));
+        tools.Add(new AssistantTool(() => tools, snapshotFactory: null));
 
         // Unlike the default agent, this one does not get its correlation sources wired into the
         // local reasoner.
@@ -366,12 +366,19 @@ public sealed class SecurityAgent
     /// </summary>
     public static SecurityAgent CreateDefault(
         MdeKnowledgeBase knowledgeBase,
-        Func<LocalInsightReport?> localReportFactory,
-        Func<Dalvoza.Models.Agent.AgentMachineSnapshot?>? snapshotFactory = null,
+        Func<LocalInsightReport?> reportProvider,
+        Func<Dalvoza.Models.Agent.AgentMachineSnapshot?>? agentSnapshotProvider = null,
+        Task<Dalvoza.Models.Agent.AgentMachineSnapshot?>? agentSnapshotTask = null,
         IAgentReasoner? reasoner = null,
-        Func<IReadOnlyList<Dalvoza.Models.AdvancedHuntingEvent>?>? appControlEventsFactory = null,
-        Func<IReadOnlyList<Dalvoza.Models.AdvancedHuntingPolicyEvaluation>?>? appControlEvaluationsFactory = null)
+        Func<IReadOnlyList<Dalvoza.Models.AdvancedHuntingEvent>?>? eventsProvider = null,
+        Func<IReadOnlyList<Dalvoza.Models.AdvancedHuntingPolicyEvaluation>?>? evaluationsProvider = null)
     {
+        var localReportFactory = reportProvider;
+        var appControlEventsFactory = eventsProvider;
+        var appControlEvaluationsFactory = evaluationsProvider;
+        // A snapshot already being built is waited on when no provider is given.
+        var snapshotFactory = agentSnapshotProvider
+            ?? (agentSnapshotTask is null ? null : () => agentSnapshotTask.GetAwaiter().GetResult());
         var tools = new List<IAgentTool>
         {
             new DefenderStatusTool(),

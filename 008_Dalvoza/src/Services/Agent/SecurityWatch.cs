@@ -162,12 +162,12 @@ public static class SecurityWatch
     /// The current culture is used because the text is shown to the operator. For example,
     /// "firewall" becomes "Firewall".
     /// </summary>
-    private static string Capitalise(string s)
+    internal static string Capitalise(string s)
         => string.IsNullOrEmpty(s) ? s : char.ToUpper(s[0], CultureInfo.CurrentCulture) + s[1..];
 
     // Lower-cases the opening letter, unless a later word starts with a capital - that marks a name
     // ("Defender itself", "GPO / Intune") which must keep its capitals.
-    private static string Decapitalise(string s)
+    internal static string Decapitalise(string s)
     {
         // Lines 560 to 569 lower-case only the first letter. "Tamper protection was weakened"
         // becomes "tamper protection was weakened", while "Firewall set by Group Policy" is left

@@ -4,7 +4,7 @@ using Dalvoza.Services.Agent;
 namespace Dalvoza.Services.Fleet;
 /// <summary>
 /// Adapter exposing the configured diagnostic AI model as an IFleetAnalysisModel,
-/// through global::AiFeedbackService.SendChatAsync.
+/// through AiFeedbackService.SendChatAsync.
 /// </summary>
 public sealed class DalvozaFleetAnalysisModel : IFleetAnalysisModel
 {
@@ -12,7 +12,7 @@ public sealed class DalvozaFleetAnalysisModel : IFleetAnalysisModel
     {
         // A null client means no model is configured; that is surfaced as an exception, not an
         // empty reply.
-        global::AiFeedbackService client = await AiClientFactory.TryCreateAsync(cancellationToken)
+        AiFeedbackService client = await AiClientFactory.TryCreateAsync(cancellationToken)
             .ConfigureAwait(false);
 
         if (client is null)

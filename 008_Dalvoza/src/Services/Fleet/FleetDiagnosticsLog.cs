@@ -36,9 +36,9 @@ public sealed class FleetDiagnosticsLog : IFleetLog
     /// </summary>
     private static string MapLevel(FleetLogLevel level) => level switch
     {
-        FleetLogLevel.Debug => "DEBUG",
+        FleetLogLevel.Verbose => "DEBUG",
         FleetLogLevel.Info => "INFO",
-        FleetLogLevel.Warn => "WARN",
+        FleetLogLevel.Warning => "WARN",
         FleetLogLevel.Error => "ERROR",
         _ => "INFO"
     };

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Dalvoza.Models;
-using Dalvoza.Services.AppControl;
 using Dalvoza.ViewModels;
 
 namespace Dalvoza.Views.AppControl;

@@ -371,18 +371,18 @@ public sealed class AsrRulesTool : DefenderToolBase
         // is consulted. An unreadable log is then reported as unreadable rather than as zero.
         var answer = blockingRules.Count == 0
             ? "No ASR rule is in Block mode, so nothing has been blocked by ASR - any events are audit only."
-            : !blocked.Readable
+            : !blocked.QuerySucceeded
                 ? $"{blockingRules.Count} ASR rule(s) are in Block mode and can be blocking things, but I could " +
                   "not read the Defender event log to see what they actually stopped (event 1121)."
                 : blocked.Count == 0
                     ? $"Nothing has been blocked by ASR in the last 14 days - {blockingRules.Count} rule(s) are in " +
                       "Block mode and none of them fired. On a machine nobody is attacking that is the " +
                       "expected result, so it is not evidence the rules are working, only that they were not " +
-                      "needed." + (audited.Readable && audited.Count > 0
+                      "needed." + (audited.QuerySucceeded && audited.Count > 0
                           ? $" {audited.Count} operation(s) were audited without being blocked." : string.Empty)
                     : $"ASR has blocked **{blocked.Count}{(blocked.Count >= 500 ? "+" : string.Empty)} " +
                       $"operation(s) in the last 14 days**" +
-                      (blocked.Latest.HasValue ? $", most recently {blocked.Latest:yyyy-MM-dd HH:mm}" : string.Empty) +
+                      (blocked.LastSeenUtc.HasValue ? $", most recently {blocked.LastSeenUtc:yyyy-MM-dd HH:mm}" : string.Empty) +
                       $", across {blockingRules.Count} rule(s) in Block mode. Each block is Defender AV event " +
                       "1121 and names the rule GUID and the process, which is what tells a false positive " +
                       "from a real one.";

@@ -89,7 +89,7 @@ public sealed class ComplianceTool : SnapshotToolBase
             sb.ToString(),
             headline,
             citations: [Cite("Compliance", c.PolicyName, headline)],
-            directAnswer: BuildAnswer(c, request.Question));
+            answer: BuildAnswer(c, request.Question));
     }
 
     /// <summary>

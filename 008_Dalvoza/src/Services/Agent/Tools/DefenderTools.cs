@@ -502,7 +502,7 @@ public sealed class PendingRebootTool : DefenderToolBase
 
         // The reasons that are not just "Windows finished updating" - the ones that degrade a control.
         var blocking = result.Reasons
-            .Where(r => r.Severity != PendingRebootSeverity.Informational)
+            .Where(r => r.Severity != RebootSeverity.Informational)
             .ToList();
 
         string? answer = null;

@@ -1,6 +1,5 @@
 using System.Text;
 using Dalvoza.Models.Agent;
-using Dalvoza.Services.Agents;
 using Dalvoza.ViewModels;
 
 namespace Dalvoza.Services.Agent.Tools;
@@ -226,7 +225,7 @@ public sealed class DeviceFindingsTool : IAgentTool
         return Task.FromResult(AgentToolResult.Ok(
             sb.ToString().TrimEnd(),
             coveredSection, citations,
-            detailRows: null,
+            signals: null,
             answer: BuildAnswer(report, vulns, enforcement, gaps, activity)));
     }
 

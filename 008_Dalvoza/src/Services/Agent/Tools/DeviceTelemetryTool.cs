@@ -1,6 +1,6 @@
 using System.Text;
 using System.Text.Json;
-using static Dalvoza.Services.Agent.Tools.MachineInvestigationService;
+using static Dalvoza.Services.MachineInvestigationService;
 
 namespace Dalvoza.Services.Agent.Tools;
 
@@ -170,8 +170,8 @@ public sealed class DeviceTelemetryTool : IAgentTool
         var rowCount = $"{total} row{(total == 1 ? "" : "s")}";
         return Task.FromResult(AgentToolResult.Ok(
             sb.ToString().TrimEnd(),
-            rows: rowCount,
-            structured: DeviceTelemetryAnswers.Build(snap.DeviceName, answerSections, snap.Sections, Field, request.Question, _collector?.Invoke(snap.DeviceName))));
+            summary: rowCount,
+            answer: DeviceTelemetryAnswers.Build(snap.DeviceName, answerSections, snap.Sections, Field, request.Question, _collector?.Invoke(snap.DeviceName))));
     }
 
     /// <summary>

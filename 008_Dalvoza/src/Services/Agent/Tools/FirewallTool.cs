@@ -97,7 +97,7 @@ public sealed class FirewallTool : SnapshotToolBase
             sb.ToString(),
             headline,
             citations: [Cite("Firewall profiles", "Get-NetFirewallProfile / registry", headline)],
-            directAnswer: BuildAnswer(fw, disabled, allowInbound, request.Question));
+            answer: BuildAnswer(fw, disabled, allowInbound, request.Question));
     }
 
     /// <summary>

@@ -104,7 +104,7 @@ public sealed partial class KnowledgeSearchTool : IAgentTool
             md.ToString().TrimEnd(),
             $"{hits.Count} knowledge entries",
             cites,
-            topSummary: definition));
+            answer: definition));
     }
 
     /// <summary>

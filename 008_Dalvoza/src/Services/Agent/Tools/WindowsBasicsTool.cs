@@ -131,7 +131,7 @@ public sealed class WindowsBasicsTool : IAgentTool
         if (target != null)
             answer = $"Read from **{target}**, not from this machine.\n\n" + answer;
 
-        return Task.FromResult(AgentToolResult.Ok(answer, "Windows platform facts", signals: signals, summary: summary));
+        return Task.FromResult(AgentToolResult.Ok(answer, "Windows platform facts", signals: signals, answer: summary));
     }
 
     /// <summary>

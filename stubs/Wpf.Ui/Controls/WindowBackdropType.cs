@@ -1,0 +1,11 @@
+// Stands in for the WPF-UI library (not served here): the backdrop kinds a FluentWindow can ask for.
+namespace Wpf.Ui.Controls;
+
+public enum WindowBackdropType
+{
+    None,
+    Auto,
+    Mica,
+    Acrylic,
+    Tabbed
+}
