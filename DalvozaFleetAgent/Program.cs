@@ -1,7 +1,5 @@
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.ServiceProcess;
-using Azure.Identity;
 using Dalvoza.Fleet.Agent;
 using Dalvoza.Fleet.Contracts;
 using Dalvoza.Services;
@@ -54,52 +52,7 @@ public static class Program
             : new DalvozaFleetPolicyReader();
         try
         {
-            FleetAgentOptions options = FleetOptionsLoader.LoadWithPortal(policy, portal);
-
-            // Each ClientSignals switch is an opt-out, the portal's record over the device's own.
-            IFleetPolicyReader signals = options.AcceptPortalConfiguration
-                ? new PortalOverridePolicyReader(policy, portal.Load()?.Settings ?? new Dictionary<string, bool>())
-                : policy;
-            bool On(string key) => signals.GetBoolean(key) ?? true;
-
-            var handlers = new List<IFleetOperationHandler>();
-            handlers.AddRange(WindowsSecurityOperationHandlers.Create(agentVersion, options.ReportLastLoggedOnUser));
-            if (On("FleetPolicySettingsEnabled")) handlers.Add(PolicySettingsHandler.Create(options.MaxResultCharacters));
-            if (On("FleetPolicyProvenanceEnabled")) handlers.Add(PolicyProvenanceHandler.Create());
-            if (On("FleetRegistryWatchEnabled")) handlers.Add(RegistryChangesHandler.Create(options.MaxResultCharacters));
-            if (On("FleetFirewallReportingEnabled"))
-            {
-                handlers.Add(FirewallInventoryHandler.Create());
-                handlers.Add(FirewallActivityHandler.Create());
-            }
-
-            if (On("FleetKernelAssuranceEnabled")) handlers.Add(KernelAssuranceHandler.Create());
-            if (On("FleetPersistenceAuditEnabled")) handlers.Add(PersistenceInventoryHandler.Create());
-            if (On("FleetAiSecurityEnabled")) handlers.Add(AiSecurityHandler.Create());
-            if (On("FleetCustomChecksEnabled")) handlers.Add(new CustomChecksOperationHandler());
-            handlers.AddRange(LabChangeHandlers.Create());
-            handlers.AddRange(AsrExclusionHandlers.Create());
-
-            bool windows = OperatingSystem.IsWindows();
-            var platform = new FleetAgentPlatform
-            {
-                DeviceIdentity = windows ? new WindowsDeviceIdentityProvider(log) : new MachineDeviceIdentityProvider(),
-                KeyStore = windows && options.AuthenticationMode == FleetAuthenticationMode.DeviceCertificate
-                    ? new CngFleetKeyStore(options.RequireHardwareKey, log)
-                    : null,
-                EntraCertificates = windows ? new EntraDeviceCertificateLocator(log) : null,
-                TokenProvider = options.AuthenticationMode == FleetAuthenticationMode.EntraId ? new EntraFleetTokenProvider(CreateCredential()) : null,
-                ClientCertificates = options.AuthenticationMode == FleetAuthenticationMode.ClientCertificate
-                    ? new MachineStoreFleetCertificateProvider(options, log)
-                    : null,
-                DataDirectory = dataDirectory,
-                EachPoll = FleetRegistryWatch.Reconcile,
-                PollStopped = FleetRegistryWatch.Stop
-            };
-
-            log.Write(FleetLogLevel.Info, $"Dalvoza fleet agent {agentVersion} starting ({options.AuthenticationMode}, {options.ManagementServiceUri}).");
-            AgentStatus? stopped = await new FleetAgentRunner(options, log, agentVersion, platform)
-                .RunAsync(handlers, cancellationToken).ConfigureAwait(false);
+            AgentStatus? stopped = await FleetAgentHost.RunAsync(policy, portal, dataDirectory, log, agentVersion, cancellationToken).ConfigureAwait(false);
             log.Write(FleetLogLevel.Info, stopped is null ? "Dalvoza fleet agent stopped." : $"Dalvoza fleet agent stopped: the agent is {stopped}.");
             return 0;
         }
@@ -107,24 +60,6 @@ public static class Program
         {
             (policy as IDisposable)?.Dispose();
         }
-    }
-
-    /// <summary>
-    /// EntraId mode: the Entra client credentials (AZURE_TENANT_ID, AZURE_CLIENT_ID and a client
-    /// secret or certificate) in the cloud machine policy names.
-    /// </summary>
-    private static EnvironmentCredential CreateCredential()
-    {
-        FleetCloudOptions cloud = OperatingSystem.IsWindows() ? FleetCloudOptions.FromMachinePolicy() : new FleetCloudOptions();
-        Uri authority = Uri.TryCreate(cloud.AuthorityHostOverride, UriKind.Absolute, out var overridden)
-            ? overridden
-            : cloud.AzureEnvironment?.Replace("Azure", "", StringComparison.OrdinalIgnoreCase).ToUpperInvariant() switch
-            {
-                "USGOVERNMENT" or "USGOV" or "GOVERNMENT" => AzureAuthorityHosts.AzureGovernment,
-                "CHINA" => AzureAuthorityHosts.AzureChina,
-                _ => AzureAuthorityHosts.AzurePublicCloud
-            };
-        return new EnvironmentCredential(new TokenCredentialOptions { AuthorityHost = authority });
     }
 
     private static string? Argument(string[] args, string name)
@@ -168,24 +103,5 @@ internal sealed class ConsoleFleetLog : IFleetLog
         {
             Console.Error.WriteLine($"{DateTimeOffset.Now:HH:mm:ss} {level,-7} {message}{(exception is null ? "" : " " + exception.GetType().Name + ": " + exception.Message)}");
         }
-    }
-}
-
-/// <summary>
-/// The device identity where the registry's join records are not there (not Windows): the
-/// machine id and name, as a workgroup device.
-/// </summary>
-internal sealed class MachineDeviceIdentityProvider : IDeviceIdentityProvider
-{
-    public DeviceIdentity GetDeviceIdentity()
-    {
-        string? machineId = File.Exists("/etc/machine-id") ? File.ReadAllText("/etc/machine-id").Trim() : null;
-        return new DeviceIdentity
-        {
-            DeviceId = string.IsNullOrWhiteSpace(machineId) ? Environment.MachineName : machineId,
-            DeviceName = Environment.MachineName,
-            JoinType = DeviceJoinType.Workgroup,
-            OperatingSystem = RuntimeInformation.OSDescription
-        };
     }
 }

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using Dalvoza.Behaviors;
+using Dalvoza.Fleet.Agent;
 using Dalvoza.Services;
 using Dalvoza.Services.Fleet;
 using Wpf.Ui.Appearance;
@@ -59,6 +60,9 @@ public partial class App : Application
         }
 
         _fleetCts = new CancellationTokenSource();
-        _ = DesktopFleetAgentHost.RunAsync(FleetDiagnosticsLog.Instance, _fleetCts.Token);
+        string version = typeof(App).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
+        var policy = new DalvozaFleetPolicyReader();
+        _ = FleetAgentHost.RunAsync(policy, new PortalConfigurationStore(null, FleetDiagnosticsLog.Instance), null,
+            FleetDiagnosticsLog.Instance, version, _fleetCts.Token).ContinueWith(_ => policy.Dispose(), TaskScheduler.Default);
     }
 }

@@ -115,5 +115,63 @@ public partial class ApplicationRulesWindow : Wpf.Ui.Controls.FluentWindow
         }
     }
 
+    /// <summary>Saves the policy shown as a new XML file.</summary>
+    private void Save_Click(object sender, RoutedEventArgs e)
+    {
+        if (_policyXml.Length == 0) return;
+        if (!EnterpriseUiPolicy.EnsureExportAllowed(this)) return;
+        SaveXml(_policyXml, _group.ApplicationName, "Save App Control policy", "Saved");
+    }
+
+    /// <summary>
+    /// Builds the application's rules as a supplemental policy on the base chosen on the Advanced
+    /// Hunting page and saves it.
+    /// </summary>
+    private void SaveSupplemental_Click(object sender, RoutedEventArgs e)
+    {
+        if (!EnterpriseUiPolicy.EnsureExportAllowed(this)) return;
+        try
+        {
+            var basePolicyId = _ah.EffectiveBasePolicyId;
+            var result = _ah.BuildApplicationSupplemental(_group, basePolicyId);
+            if (!result.HasRules)
+            {
+                StatusText.Text = $"No usable rules for a supplemental policy ({result.SkippedManualReview:N0} need manual review).";
+                return;
+            }
+            var note = string.Equals(basePolicyId, AdvancedHuntingViewModel.AllowAllBasePolicyId, StringComparison.OrdinalIgnoreCase)
+                ? " Its base is the SDK AllowAll ID - REPLACE the BasePolicyID before deploying."
+                : $" Base policy {basePolicyId}.";
+            SaveXml(result.PolicyXml, _group.ApplicationName + " supplemental", "Save supplemental App Control policy",
+                $"{result.RuleCount:N0} rule(s) saved as a supplemental policy:", note);
+        }
+        catch (Exception ex)
+        {
+            StatusText.Text = "Could not build the supplemental policy: " + ex.Message;
+        }
+    }
+
+    private void SaveXml(string xml, string suggestedName, string title, string done, string note = "")
+    {
+        foreach (var c in System.IO.Path.GetInvalidFileNameChars()) suggestedName = suggestedName.Replace(c, '_');
+        var dialog = new Microsoft.Win32.SaveFileDialog
+        {
+            Title = title,
+            Filter = "App Control policy XML (*.xml)|*.xml|All Files|*.*",
+            DefaultExt = ".xml",
+            FileName = suggestedName + ".xml"
+        };
+        if (dialog.ShowDialog(this) != true) return;
+        try
+        {
+            File.WriteAllText(dialog.FileName, xml, System.Text.Encoding.UTF8);
+            StatusText.Text = $"{done} {System.IO.Path.GetFileName(dialog.FileName)}.{note}";
+        }
+        catch (Exception ex)
+        {
+            StatusText.Text = "Policy not saved: " + ex.Message;
+        }
+    }
+
     private void Close_Click(object sender, RoutedEventArgs e) => Close();
 }

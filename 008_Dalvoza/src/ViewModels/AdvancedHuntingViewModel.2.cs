@@ -465,7 +465,7 @@ public sealed partial class AdvancedHuntingViewModel : INotifyPropertyChanged
         var blockedDevices = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var ev in Evaluations)
         {
-            if (ev.Disposition == AppControlDisposition.Blocked && ev.Event.AggregatedSource)
+            if (ev.Disposition == AppControlDisposition.WouldStillBlock && ev.Event.AggregatedSource)
             {
                 blocked++;
                 foreach (var id in ev.Event.DeviceIds)
@@ -480,7 +480,7 @@ public sealed partial class AdvancedHuntingViewModel : INotifyPropertyChanged
         // Top blocked vendors: group evaluations by publisher and count a binary only when the
         // compare itself left it Blocked.
         var blockedVendorRows = Evaluations
-            .Where(e => e.Disposition == AppControlDisposition.Blocked && e.Event.AggregatedSource &&
+            .Where(e => e.Disposition == AppControlDisposition.WouldStillBlock && e.Event.AggregatedSource &&
                         !string.IsNullOrWhiteSpace(e.Event.EffectivePublisherName))
             .GroupBy(e => e.Event.EffectivePublisherName!, StringComparer.OrdinalIgnoreCase)
             .Select(g => new

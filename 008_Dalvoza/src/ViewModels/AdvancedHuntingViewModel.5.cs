@@ -131,8 +131,8 @@ public sealed partial class AdvancedHuntingViewModel : INotifyPropertyChanged
             var matches = _dispositionFilter switch
             {
                 "Would Still Block" => eval.Disposition == AppControlDisposition.WouldStillBlock,
-                "Allowed"           => eval.Disposition == AppControlDisposition.Allowed,
-                "Denied"            => eval.Disposition == AppControlDisposition.Denied,
+                "Allowed"           => eval.Disposition == AppControlDisposition.AllowedBySelectedPolicy,
+                "Denied"            => eval.Disposition == AppControlDisposition.DeniedBySelectedPolicy,
                 "Not Evaluated"     => eval.Disposition == AppControlDisposition.NotEvaluated,
                 _ => true
             };
@@ -293,7 +293,7 @@ public sealed partial class AdvancedHuntingViewModel : INotifyPropertyChanged
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .Count(),
                 WouldStillBlockCount = grp.Count(e => e.Disposition == AppControlDisposition.WouldStillBlock),
-                AllowedCount     = grp.Count(e => e.Disposition == AppControlDisposition.Allowed),
+                AllowedCount     = grp.Count(e => e.Disposition == AppControlDisposition.AllowedBySelectedPolicy),
                 IsMicrosoftSigned = first.Event.IsMicrosoftSigned,
                 IsSigned         = first.Event.IsSigned,
                 Representative   = first.Event,

@@ -30,8 +30,8 @@ public sealed partial class AdvancedHuntingViewModel : INotifyPropertyChanged
 
         // Rows already allowed or explicitly denied need no new rule. Rows with no recommendation
         // cannot be counted under any rule type.
-        var recs = Evaluations.Where(e => e.Disposition != AppControlDisposition.AllowedByPolicy
-                                        && e.Disposition != AppControlDisposition.ExplicitDeny
+        var recs = Evaluations.Where(e => e.Disposition != AppControlDisposition.AllowedBySelectedPolicy
+                                        && e.Disposition != AppControlDisposition.DeniedBySelectedPolicy
                                         && e.Recommendation is not null).ToList();
 
         // Deduplicate by policy rule type, not by event-list entry.
@@ -138,9 +138,9 @@ public sealed partial class AdvancedHuntingViewModel : INotifyPropertyChanged
     public bool HasSelectedEvaluation => _selectedEvaluation is not null;
 
     public int TotalEvents        => Events.Count;
-    public int WouldStillBlockCount => Evaluations.Count(e => e.Disposition == AppControlDisposition.NotAllowed);
-    public int AllowedCount       => Evaluations.Count(e => e.Disposition == AppControlDisposition.AllowedByPolicy);
-    public int ExplicitDenyCount  => Evaluations.Count(e => e.Disposition == AppControlDisposition.ExplicitDeny);
+    public int WouldStillBlockCount => Evaluations.Count(e => e.Disposition == AppControlDisposition.WouldStillBlock);
+    public int AllowedCount       => Evaluations.Count(e => e.Disposition == AppControlDisposition.AllowedBySelectedPolicy);
+    public int ExplicitDenyCount  => Evaluations.Count(e => e.Disposition == AppControlDisposition.DeniedBySelectedPolicy);
     public int UniqueSignedPublishers => Events.Where(e => e.IsSigned).Select(e => e.PublisherName ?? "").Where(p => !string.IsNullOrWhiteSpace(p))
                                               .Distinct(StringComparer.OrdinalIgnoreCase).Count();
     public int UniqueDevices      => Events.Select(e => e.DeviceName ?? e.DeviceId ?? "").Where(s => !string.IsNullOrWhiteSpace(s))
@@ -326,7 +326,7 @@ public sealed partial class AdvancedHuntingViewModel : INotifyPropertyChanged
                 Evaluations.Add(new AdvancedHuntingPolicyEvaluation
                 {
                     Event          = evt,
-                    Disposition    = AppControlDisposition.NoMatchingPolicy,
+                    Disposition    = AppControlDisposition.NotEvaluated,
                     Recommendation = AppControlPolicyComparerService.RecommendRule(evt, GetActiveRuleLevelOrder())
                 });
             }

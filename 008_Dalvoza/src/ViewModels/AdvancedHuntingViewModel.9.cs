@@ -83,7 +83,7 @@ public sealed partial class AdvancedHuntingViewModel : INotifyPropertyChanged
         return (ticked.Count > 0 ? ticked : ApplicationGroups.ToList())
             .SelectMany(g => g.Evaluations)
             .Distinct()
-            .Where(e => e.Recommendation != null && (ticked.Count > 0 || e.Disposition == AppControlDisposition.Allow))
+            .Where(e => e.Recommendation != null && (ticked.Count > 0 || e.Disposition == AppControlDisposition.WouldStillBlock))
             .ToList();
     }
 
@@ -97,7 +97,7 @@ public sealed partial class AdvancedHuntingViewModel : INotifyPropertyChanged
             // A publisher-scoped export keeps rows of any verdict. Other scopes keep only Allow
             // rows before the scope filter is applied.
             return Evaluations.Where(e => e.Recommendation != null)
-                                .Where(e => IsPublisherScopedExport || e.Disposition == AppControlDisposition.Allow)
+                                .Where(e => IsPublisherScopedExport || e.Disposition == AppControlDisposition.WouldStillBlock)
                                 .Where(IsInExportScope).ToList();
         }
 

@@ -34,8 +34,8 @@ public sealed class InstalledApplicationRow : INotifyPropertyChanged
     /// when other dispositions exist.
     /// </summary>
     public int BlockedCount => Evaluations.Count(e =>
-        e.Disposition is AppControlDisposition.WouldBlock or AppControlDisposition.WouldBlockFileLocation);
-    public int AllowedCount => Evaluations.Count(e => e.Disposition == AppControlDisposition.WouldAllow);
+        e.Disposition is AppControlDisposition.WouldStillBlock or AppControlDisposition.WouldBlockFileLocation);
+    public int AllowedCount => Evaluations.Count(e => e.Disposition == AppControlDisposition.AllowedBySelectedPolicy);
 
     private bool _isSelected;
     public bool IsSelected
@@ -87,7 +87,7 @@ public sealed class InstalledApplicationRow : INotifyPropertyChanged
         // Files without a recommendation are left out, so a blocked file with no suggested rule
         // produces no output here and can still lead to "No rules needed".
         List<AdvancedHuntingPolicyEvaluation> blocked = Evaluations
-            .Where(e => e.Recommendation is not null && e.Disposition != AppControlDisposition.WouldAllow)
+            .Where(e => e.Recommendation is not null && e.Disposition != AppControlDisposition.AllowedBySelectedPolicy)
             .ToList();
         if (blocked.Count == 0)
         {
@@ -118,7 +118,7 @@ public sealed class InstalledApplicationRow : INotifyPropertyChanged
         // Deduplicates by SHA256 and falls back to the file name when the hash is null, ignoring
         // case, so copies of the same file add only one rule.
         var blocked = Evaluations
-            .Where(e => e.Recommendation is not null && e.Disposition != AppControlDisposition.WouldAllow)
+            .Where(e => e.Recommendation is not null && e.Disposition != AppControlDisposition.AllowedBySelectedPolicy)
             .GroupBy(e => e.Event.SHA256 ?? e.Event.FileName, StringComparer.OrdinalIgnoreCase)
             .Select(g => g.First())
             .ToList();
@@ -157,7 +157,7 @@ public sealed class InstalledApplicationRow : INotifyPropertyChanged
                     : $"Partly blocked ({BlockedCount} of {FileCount})";
 
         RuleMix = string.Join(", ", Evaluations
-            .Where(e => e.Recommendation is not null && e.Disposition != AppControlDisposition.WouldAllow)
+            .Where(e => e.Recommendation is not null && e.Disposition != AppControlDisposition.AllowedBySelectedPolicy)
             .GroupBy(e => e.Recommendation!.RuleType)
             .OrderByDescending(g => g.Count())
             .Select(g => $"{g.Key} x{g.Count()}"));

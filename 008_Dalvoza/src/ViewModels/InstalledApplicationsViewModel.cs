@@ -375,7 +375,7 @@ namespace Dalvoza.ViewModels
                     : events.Select(e => new AdvancedHuntingPolicyEvaluation
                     {
                         Event = e,
-                        Disposition = AppControlDisposition.NoMatchingPolicyRule,
+                        Disposition = AppControlDisposition.NoPolicies,
                         Recommendation = AppControlPolicyComparerService.RecommendRule(e, levels)
                     }).ToList();
 
@@ -475,7 +475,7 @@ namespace Dalvoza.ViewModels
             var rows = Applications.Where(a => a.IsSelected && a.FileCount > 0).ToList();
             var evaluations = rows
                 .SelectMany(a => a.Evaluations)
-                .Where(e => e.Recommendation is not null && e.Disposition != AppControlDisposition.Trusted)
+                .Where(e => e.Recommendation is not null && e.Disposition != AppControlDisposition.AllowedBySelectedPolicy)
                 .GroupBy(e => e.Event.SHA256 ?? e.Event.FileName, StringComparer.OrdinalIgnoreCase)
                 .Select(g => g.First())
                 .ToList();
