@@ -1,9 +1,14 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using Dalvoza.Behaviors;
 using Dalvoza.Fleet.Agent;
+using Dalvoza.Fleet.Contracts;
+using Dalvoza.Fleet.Agent;
+using Dalvoza.Fleet.Contracts;
 using Dalvoza.Services;
 using Dalvoza.Services.Fleet;
 using Wpf.Ui.Appearance;

@@ -174,7 +174,7 @@ public partial class AsrExclusionDialog : FluentWindow
             return;
         var scope = ScopeGlobal.IsChecked == true
             ? AsrExclusionScope.Global
-            : AsrExclusionScope.RuleSpecific;
+            : AsrExclusionScope.PerRule;
         var (kind, expiresUtc) = ReadDuration();
         var plan = AsrExclusionWriterService.BuildPlan(
             scope, kind, _ruleGuid, _ruleName, PathBox.Text,
@@ -221,7 +221,7 @@ public partial class AsrExclusionDialog : FluentWindow
     {
         var scope = ScopeGlobal.IsChecked == true
             ? AsrExclusionScope.Global
-            : AsrExclusionScope.RuleSpecific;
+            : AsrExclusionScope.PerRule;
         var (kind, expiresUtc) = ReadDuration();
         var plan = AsrExclusionWriterService.BuildPlan(
             scope, kind, _ruleGuid, _ruleName, PathBox.Text,

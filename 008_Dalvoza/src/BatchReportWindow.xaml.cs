@@ -172,14 +172,14 @@ public partial class BatchReportWindow : FluentWindow
         var passwordForBatch = _mainVm.GetRemotePasswordCopy();
         var request = new BatchReportService.BatchRequest(
             Machines: _machines,
-            OutputFolder: outputFolder,
-            Options: options,
-            Domain: _mainVm.RemoteDomain,
-            UserName: _mainVm.RemoteUser,
-            Password: passwordForBatch,
+            OutputDirectory: outputFolder,
+            ExportOptions: options,
+            RemoteDomain: _mainVm.RemoteDomain,
+            RemoteUser: _mainVm.RemoteUser,
+            RemotePassword: passwordForBatch,
             UsePsExec: _mainVm.UsePsExec,
             PsExecPath: _mainVm.PsExecPath,
-            SnapshotTimeoutSeconds: 180);
+            PerMachineTimeoutSeconds: 180);
 
         var progress = new Progress<string>(Append);
 

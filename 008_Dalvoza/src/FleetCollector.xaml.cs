@@ -347,7 +347,7 @@ public partial class MainWindow
     {
         // The policy list is reloaded after the refresh command finishes, so it reflects the state
         // after the refresh.
-        await RunCiToolCommandAsync("--refresh");
+        await RunCiToolAsync("--refresh");
         // Also refresh the WDAC policy list
         if (DataContext is MainViewModel vm)
         {
@@ -360,7 +360,7 @@ public partial class MainWindow
         // Preset command buttons carry a known ci.exe sub-command in their Tag.
         if (sender is not System.Windows.FrameworkElement btn) return;
         if (btn.Tag is not string argline) return;
-        await RunCiToolCommandAsync(argline);
+        await RunCiToolAsync(argline);
     }
 
     private void CiToolCancel_Click(object sender, System.Windows.RoutedEventArgs e)
@@ -392,84 +392,6 @@ public partial class MainWindow
         {
             // File rules are already parsed from the XML.
         }
-    }
-
-    private async Task LoadWdacPoliciesAsync()
-    {
-        IsBusy = true;
-        var svc = new Dalvoza.Services.WdacPolicyConversionService();
-
-        var cipPolicies = Directory.EnumerateFiles(
-            @"C:\Windows\System32\CodeIntegrity\CiPolicies\Active", "*.cip");
-
-        // All active .cip files are converted concurrently; one failing conversion faults
-        // Task.WhenAll and the whole load throws.
-        var tasks = cipPolicies.Select(p => svc.ConvertAsync(p, true));
-        var results = await Task.WhenAll(tasks);
-
-        var summaryList = results.Select(r =>
-        {
-            // Extract PolicyType and BasePolicyId from the XML
-            string policyType = "Unknown";
-            // BasePolicyId defaults to the policy's own id, so a policy whose XML has no
-            // BasePolicyID element is treated as its own base.
-            string basePolicyId = r.PolicyId;
-            var xmlStr = r.Xml ?? "";
-            bool allowsSupplementals = false;
-
-            try
-            {
-                if (!string.IsNullOrWhiteSpace(xmlStr))
-                {
-                    var doc = System.Xml.Linq.XDocument.Parse(xmlStr);
-                    var root = doc.Root;
-                    if (root != null)
-                    {
-                        var ptAttr = root.Attribute("PolicyType");
-                        // The attribute value is used as written, so any value other than exactly
-                        // "Unknown" skips the id-based fallback below.
-                        if (ptAttr != null) policyType = ptAttr.Value.Trim();
-
-                        var ns = root.Name.Namespace;
-                        var bpid = root.Element(ns + "BasePolicyID");
-                        if (bpid != null) basePolicyId = bpid.Value.Trim();
-
-                        // Check for "Allow Supplemental Policies" option
-                        allowsSupplementals = doc.Descendants(ns + "Option")
-                            .Any(o => string.Equals(o.Value.Trim(), "Enabled:Allow Supplemental Policies",
-                                StringComparison.OrdinalIgnoreCase));
-                    }
-                }
-
-                // Fallback: detect from BasePolicyID when PolicyType is missing or Unknown.
-                if (policyType == "Unknown")
-                    policyType = r.PolicyId == basePolicyId ? "Base Policy" : "Supplemental Policy";
-            }
-            catch { policyType = r.PolicyId == basePolicyId ? "Base Policy" : "Supplemental Policy"; }
-
-            return new Dalvoza.Services.WdacPolicySummary
-            {
-                PolicyId = r.PolicyId,
-                Status = r.Status,
-                FileRuleCount = r.FileRuleCount,
-                SignerCount = r.SignerCount,
-                ScenarioCount = r.ScenarioCount,
-                IsSigned = r.IsSigned,
-                CipPath = r.CipPath,
-                PolicyScope = r.PolicyScope,
-                Xml = xmlStr,
-                PolicyObject = r,
-                PolicyType = policyType,
-                BasePolicyId = basePolicyId,
-                AllowsSupplementals = allowsSupplementals,
-                Full = r
-            };
-        }).OrderBy(s => s.BasePolicyId).ThenByDescending(s => s.PolicyType == "Base Policy").ThenBy(s => s.PolicyId).ToList();
-
-        // IsBusy is only reset on success; an exception from enumeration or conversion leaves it
-        // set.
-        WdacPolicies = summaryList;
-        IsBusy = false;
     }
 
     // Detect if a click originated from inside the details panel (so we don't collapse)

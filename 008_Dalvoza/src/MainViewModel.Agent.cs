@@ -15,7 +15,7 @@ public partial class MainViewModel
     {
         var status = DefenderStatus;
 
-        var policies = ((IEnumerable<Dalvoza.Services.WdacPolicySummary>?)WdacPolicies ?? Array.Empty<Dalvoza.Services.WdacPolicySummary>())
+        var policies = WdacPolicySummaries
             .Select(p => new AppControlPolicyFact
             {
                 PolicyId = p.PolicyId,

@@ -7,8 +7,9 @@ using Dalvoza.Services;
 namespace Dalvoza;
 
 /// <summary>
-/// The support bundle (MpSupportFiles.cab / MDEClientAnalyzer ZIP) the Diagnostics page shows, and
-/// the report export (PDF / HTML / JSON) that the Export and Batch Report windows run.
+/// The support bundle (MpSupportFiles.cab / MDEClientAnalyzer ZIP) the Diagnostics page shows, the
+/// Overview cards and findings, and the report export (PDF / HTML / JSON) that the Export and Batch
+/// Report windows run.
 /// </summary>
 public partial class MainViewModel
 {
@@ -70,6 +71,63 @@ public partial class MainViewModel
     {
         target.Clear();
         foreach (var item in source ?? Enumerable.Empty<T>()) target.Add(item);
+    }
+
+    // ---- overview ------------------------------------------------------------
+
+    private OverviewSnapshot? _overview;
+
+    /// <summary>The Overview page's cards and findings; null until <see cref="LoadOverviewAsync"/> has run.</summary>
+    public OverviewSnapshot? Overview { get => _overview; private set => SetField(ref _overview, value); }
+
+    /// <summary>
+    /// Builds the Overview from what the pages already hold plus the reads only the Overview needs
+    /// (onboarding, pending restart, storage, antivirus coexistence, threat history, the last day's
+    /// ASR events). A read that fails leaves its evidence unread, never "off".
+    /// </summary>
+    public async Task LoadOverviewAsync(CancellationToken ct = default)
+    {
+        var target = IsRemote ? EffectiveTargetMachine : null;
+        var defender = DefenderStatus;
+        var timeout = TimeSpan.FromSeconds(30);
+        var (onboarding, reboot, storage, coexistence) = await Task.Run(() => (
+            new MdeOnboardingService().Get(target),
+            PendingRebootService.GetStatus(target, defender?.DeviceControlState, timeout),
+            StorageHealthService.Get(target, timeout, ct: ct),
+            SecurityProductService.GetCoexistence(target, defender?.AMRunningMode, timeout)), ct).ConfigureAwait(true);
+        var threats = await DefenderThreatHistoryService.LoadAsync(ct: ct, targetMachine: target).ConfigureAwait(true);
+        var asr = await AsrEventLogService.LoadAsync(days: 1, maxEvents: 1000, ct, target).ConfigureAwait(true);
+
+        var since = DateTime.Now.AddHours(-24);
+        Overview = OverviewTriage.Build(new OverviewInputs
+        {
+            RealTimeProtection = defender?.RealTimeProtection,
+            TamperProtected = defender?.IsTamperProtected,
+            RunningMode = defender?.AMRunningMode,
+            AvProtectionGap = coexistence.HasProtectionGap,
+            AvCoexistenceSummary = coexistence.QuerySucceeded == true ? coexistence.Summary : null,
+            OnboardingState = onboarding.OnboardingState,
+            OnboardedButNotRunning = onboarding.IsOnboardedButNotRunning,
+            SenseServiceState = onboarding.SenseServiceState,
+            IsRemote = IsRemote,
+            SensorHasData = onboarding.HasData,
+            CollectedAt = LastRefreshed == DateTime.MinValue ? null : LastRefreshed,
+            SignatureAge = defender?.AntivirusSignatureAge,
+            RestartSignificant = reboot.HasSignificantReason,
+            RestartDegradesProtection = reboot.DegradesProtection,
+            RestartSummary = reboot.Summary,
+            StorageWarning = storage.HasWarning,
+            StorageCritical = storage.Severity == StorageSeverity.Critical,
+            StorageSummary = storage.Summary,
+            ThreatCount = threats.Detections.Count,
+            AsrBlocks24h = asr.Events.Count(e => e.IsBlock && e.Timestamp >= since),
+            AppControlPolicyProblems = WdacPolicyProblems.Select(p => $"{p.Policy}: {p.Reason}").ToList(),
+            // 3077/3033 are enforced Code Integrity blocks, 3076/3034 their audit-mode twins.
+            AppControlBlocks24h = AppControlEvents.Count(e => e.Id is 3077 or 3033 && e.Time >= since),
+            AppControlAudits24h = AppControlEvents.Count(e => e.Id is 3076 or 3034 && e.Time >= since),
+            DeviceControlDenied24h = DeviceControlEvents.Count(e => !string.IsNullOrEmpty(e.DeniedAccess) && e.Timestamp >= since),
+            FirewallBlocks24h = FirewallEvents.Count(e => e.Timestamp >= since),
+        }, DateTime.Now);
     }
 
     // ---- report export -------------------------------------------------------
@@ -155,10 +213,17 @@ public partial class MainViewModel
             Logs = Logs?.ToList(),
             AppControlEvents = AppControlEvents?.ToList(),
             AppControlStatus = appControl,
+            DeviceGuardStatus = new PdfExportService.DeviceGuardInfo
+            {
+                CodeIntegrityPolicyDisplay = appControl.KernelModeCodeIntegrity,
+                VbsStatusDisplay = appControl.DeviceGuardMode ?? "Unknown",
+                SecurityServicesRunningDisplay = string.Join(", ", appControl.SecurityServicesRunning),
+                SecurityServicesConfiguredDisplay = string.Join(", ", appControl.SecurityServicesRunning.Concat(appControl.SecurityServicesConfiguredNotRunning)),
+            },
             SystemInfo = CurrentSystem,
             IntuneEnrollmentStatus = IntuneEnrollmentDisplay,
             FirewallLoggingStatus = FirewallLoggingStatusMessage,
-            FirewallProfilesMultiline = FirewallProfileStatusesDisplay,
+            FirewallProfilesMultiline = string.Join("\n", FirewallProfileStatusesDisplay.Select(p => $"{p.Profile}: {(p.Enabled ? "On" : "Off")}")),
             DeviceControlPolicyStatus = DeviceControlPolicyStatus,
             DeviceControlPolicyGroupsCount = DeviceControlPolicyGroups?.Count ?? 0,
             DeviceControlPolicyRulesCount = DeviceControlPolicyRules?.Count ?? 0,

@@ -21,7 +21,7 @@ public partial class MainWindow
     private const string DcEventCopyHeader = "Timestamp\tDevice Instance\tVID\tPID\tGranted\tDenied";
 
     /// <summary>Page tag (the NavTree item's Tag) → the name of the panel element that shows it.</summary>
-    private readonly IReadOnlyDictionary<string, string> _panelMap = BuildPanelMap();
+    private readonly IReadOnlyDictionary<string, string> _panelMap = MainWindowPanels.BuildPanelMap();
     private readonly WindowStatePreferences _windowState;
     private readonly SettingsSnapshotRecorder _snapshotRecorder;
 
@@ -49,36 +49,24 @@ public partial class MainWindow
         _snapshotRecorder = new SettingsSnapshotRecorder(() => DataContext as MainViewModel);
         _snapshotRecorder.Start();
 
+        // The hosted views read the page data through these hooks.
+        PolicyAnalyzerPanel.EventsProvider = () => (DataContext as MainViewModel)?.AdvancedHuntingVm?.Events;
+        PolicyAnalyzerPanel.AskAiRequested += AskSecurityAgent;
+        AppControlRuleRecommendationsPanel.FleetDeviceCountSource = () =>
+            (DataContext as MainViewModel)?.AdvancedHuntingVm is { Events.Count: > 0 } hunting ? hunting.UniqueDevices : null;
+
         Loaded += (_, _) => ApplyPageVisibilityPolicy();
         Closing += MainWindow_Closing;
     }
 
-    /// <summary>Every page tag with its panel's name: <c>&lt;Tag&gt;Panel</c>, except FwMigration.</summary>
-    internal static IReadOnlyDictionary<string, string> BuildPanelMap()
+    /// <summary>"Ask AI" from a page: opens the Security Agent window and sends it the question.</summary>
+    private void AskSecurityAgent(string prompt)
     {
-        var map = new Dictionary<string, string>(StringComparer.Ordinal);
-        foreach (var tag in PageTags)
-        {
-            map[tag] = tag == "FwMigration" ? "FwMigrationPanel2" : tag + "Panel";
-        }
-        return map;
+        OpenSecurityAgent_Click(this, new RoutedEventArgs());
+        if (_agentChatVm is not { } chat) return;
+        chat.InputText = prompt;
+        if (chat.SendCommand.CanExecute(null)) chat.SendCommand.Execute(null);
     }
-
-    /// <summary>The 47 pages, in the order the navigation tree lists them.</summary>
-    internal static readonly string[] PageTags =
-    [
-        "Overview", "DeviceDetails", "SecurityScore", "QuickActions", "HealthSnapshot", "LiveEvents", "Diagnostics",
-        "AVStatus", "AVEvents", "AVThreats",
-        "AsrDashboard", "AsrEvents",
-        "DCOverview", "DCEvents", "DCPolicies",
-        "Firewall", "FirewallPolicies", "WfpFilters", "WfpEvents", "FwMigration", "Networking",
-        "AppControlOverview", "AppControlLogs", "AppControlDeviceStatus", "AppControlLocalPolicies",
-        "AppControlPolicyComparison", "AppControlPolicyMerge", "AppControlAdvancedHunting", "AppControlBlock",
-        "AppControlAllow", "AppControlRuleRecommendations", "AppControlReadiness", "AppControlImpact",
-        "AppLockerMigration", "PolicyAnalyzer", "WdacPolicies", "CiTool", "FileScanner",
-        "MdePolicies", "AllPolicies", "Compliance", "ComplianceSettings",
-        "KnowledgeBase", "MachineInvestigator", "AiAnalysis", "Settings", "AppUpdates",
-    ];
 
     private void MainWindow_Closing(object? sender, CancelEventArgs e)
     {

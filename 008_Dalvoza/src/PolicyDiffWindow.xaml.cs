@@ -82,7 +82,7 @@ public partial class PolicyDiffWindow : FluentWindow
 
         // Merge writes to the chosen path; a failure is reported through result.Error rather than
         // an exception, with a fallback text when Error is null.
-        var result = PolicyDiffService.Merge(sources, dlg.FileName, friendlyName: null);
+        var result = PolicyDiffService.Merge(sources, dlg.FileName, policyName: null);
 
         if (!result.Success)
         {

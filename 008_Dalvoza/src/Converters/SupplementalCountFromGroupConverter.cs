@@ -14,11 +14,11 @@ namespace Dalvoza.Converters;
 public class SupplementalCountFromGroupConverter : IValueConverter
 {
     /// <summary>True for a policy row that is a base policy (not a supplemental).</summary>
-    public static bool IsBasePolicy(object? item) => item is WdacPolicyConversionResult { IsSupplementalPolicy: false };
+    public static bool IsBasePolicy(object? item) => item is WdacPolicySummary { PolicyType: "Base Policy" };
 
     public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
         => value is IEnumerable items
-            ? items.Cast<object>().Count(i => i is WdacPolicyConversionResult { IsSupplementalPolicy: true })
+            ? items.Cast<object>().Count(i => i is WdacPolicySummary { PolicyType: "Supplemental Policy" })
             : 0;
 
     public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)

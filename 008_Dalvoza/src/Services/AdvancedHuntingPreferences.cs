@@ -23,7 +23,7 @@ public sealed class AdvancedHuntingPreferences
     public int LookbackDays { get; set; } = 30;
     public int RowLimit { get; set; } = 5000;
     public string? CustomPolicyDir { get; set; }
-    public bool RecursivePolicyScan { get; set; }
+    public bool RecursivePolicyScan { get; set; } = true;
     public bool HideMicrosoftSigned { get; set; }
     public double DrawerWidth { get; set; } = 540;
     public string? ExportPolicyTemplate { get; set; }

@@ -31,21 +31,21 @@ public sealed class AdvancedHuntingService : IGraphTokenProvider
     public AdvancedHuntingEnvironmentInfo Environment { get; set; } = AdvancedHuntingEnvironmentInfo.For(AdvancedHuntingEnvironment.Commercial);
 
     /// <summary>Which backend the query is sent to.</summary>
-    public AdvancedHuntingAuthPath AuthPath { get; set; } = AdvancedHuntingAuthPath.Both;
+    public AdvancedHuntingAuthPath AuthPath { get; set; } = AdvancedHuntingAuthPath.MicrosoftGraph;
 
     /// <summary>True when the legacy WDATP endpoint is selected. Kept so existing
     /// callers and settings binders do not need to know about the enum.</summary>
     public bool UseLegacyWdatpEndpoint
     {
-        // Reads true only for the legacy path. Both and the Graph path both read false.
+        // Reads true only for the legacy path. The Graph and direct paths read false.
         get => AuthPath == AdvancedHuntingAuthPath.LegacyWindowsDefenderAtp;
         set
         {
             // Setting true always selects legacy. Setting false moves away only from legacy, to
-            // Graph, and leaves Both or another non-legacy path unchanged.
+            // Graph, and leaves any other non-legacy path unchanged.
             if (value) { AuthPath = AdvancedHuntingAuthPath.LegacyWindowsDefenderAtp; return; }
             if (AuthPath == AdvancedHuntingAuthPath.LegacyWindowsDefenderAtp)
-                AuthPath = AdvancedHuntingAuthPath.GraphAdvancedHunting;
+                AuthPath = AdvancedHuntingAuthPath.MicrosoftGraph;
         }
     }
 
@@ -293,13 +293,13 @@ public sealed class AdvancedHuntingService : IGraphTokenProvider
         if (!IsAuthenticated)
             return new AdvancedHuntingRunResult { Success = false, ErrorMessage = "Not signed in." };
 
-        // Both sends to the Graph endpoint; only the legacy path sends to the legacy URL. Every
+        // The Graph path sends to the Graph endpoint; only the legacy path sends to the legacy URL. Every
         // other value sends to AdvancedHuntingUrl. RunQueryRawAsync repeats this mapping, so the
         // two must change together.
         var url = AuthPath switch
         {
             AdvancedHuntingAuthPath.LegacyWindowsDefenderAtp => Environment.LegacyAdvancedQueriesUrl,
-            AdvancedHuntingAuthPath.Both                     => Environment.GraphAdvancedHuntingUrl,
+            AdvancedHuntingAuthPath.MicrosoftGraph           => Environment.GraphAdvancedHuntingUrl,
             _ => Environment.AdvancedHuntingUrl
         };
         using var req = new HttpRequestMessage(HttpMethod.Post, url);
@@ -390,7 +390,7 @@ public sealed class AdvancedHuntingService : IGraphTokenProvider
         var url = AuthPath switch
         {
             AdvancedHuntingAuthPath.LegacyWindowsDefenderAtp => Environment.LegacyAdvancedQueriesUrl,
-            AdvancedHuntingAuthPath.Both                     => Environment.GraphAdvancedHuntingUrl,
+            AdvancedHuntingAuthPath.MicrosoftGraph           => Environment.GraphAdvancedHuntingUrl,
             _ => Environment.AdvancedHuntingUrl
         };
         using var req = new HttpRequestMessage(HttpMethod.Post, url);
@@ -1039,8 +1039,8 @@ public sealed class AdvancedHuntingService : IGraphTokenProvider
     /// The aggregation key per level:
     /// • Publisher      - one row per (publisher, issuer)
     /// • Product        - one row per (publisher, issuer, product name)
-    /// • OriginalFile   - one row per (publisher, issuer, original filename)
-    /// • InstallSurface - one row per (publisher, issuer, filename, folder with the user profile normalised)
+    /// • FileIdentity   - one row per (publisher, issuer, original filename)
+    /// • FileAndPath    - one row per (publisher, issuer, filename, folder with the user profile normalised)
     /// • otherwise      - one row per (SHA256, filename, folder, publisher, issuer)
     /// </summary>
     private static (string distExtract, string summarizeKey, string firstSeenBlock) BuildAggregation(AppControlAggregationLevel level)
@@ -1059,13 +1059,13 @@ public sealed class AdvancedHuntingService : IGraphTokenProvider
                     summarizeKey: "PublisherName, IssuerName, ProductNameKey",
                     firstSeenBlock: "    FileName         = AnyFileName,\n    FolderPath       = AnyFolderPath,\n    SHA256           = AnySHA256,"
                 );
-            case AppControlAggregationLevel.OriginalFile:
+            case AppControlAggregationLevel.FileIdentity:
                 return (
                     distExtract: "| extend FileKey = iff(isempty(OriginalFileName), FileName, OriginalFileName)\n",
                     summarizeKey: "PublisherName, IssuerName, FileKey",
                     firstSeenBlock: "    FileName         = AnyFileName,\n    FolderPath       = AnyFolderPath,\n    SHA256           = AnySHA256,"
                 );
-            case AppControlAggregationLevel.InstallSurface:
+            case AppControlAggregationLevel.FileAndPath:
                 // Normalise the user-profile segment so the same install under different
                 // accounts collapses to one row.
                 return (

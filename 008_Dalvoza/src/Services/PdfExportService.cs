@@ -187,7 +187,7 @@ namespace Dalvoza.Services
             {
                 writer.Heading($"App Control Events ({s.AppControlEvents?.Count ?? 0})");
                 writer.Table(new[] { "Time", "Level", "ID", "Message" },
-                    (s.AppControlEvents ?? new List<LogEntry>()).Take(MaxRowsPerSection).Select(e => new[]
+                    (s.AppControlEvents ?? new List<AppControlEvent>()).Take(MaxRowsPerSection).Select(e => new[]
                     {
                         e.Time.ToString("u", CultureInfo.InvariantCulture), e.Level ?? "", e.Id.ToString(CultureInfo.InvariantCulture), e.Message ?? ""
                     }));
@@ -371,7 +371,7 @@ namespace Dalvoza.Services
             public List<DeviceControlEvent>? DeviceControlEvents { get; set; }
             public List<PolicySetting>? Policies { get; set; }
             public List<LogEntry>? Logs { get; set; }
-            public List<LogEntry>? AppControlEvents { get; set; }
+            public List<AppControlEvent>? AppControlEvents { get; set; }
             public AppControlStatus AppControlStatus { get; set; } = new();
             public DeviceGuardInfo DeviceGuardStatus { get; set; } = new();
             public SystemInfo? SystemInfo { get; set; }

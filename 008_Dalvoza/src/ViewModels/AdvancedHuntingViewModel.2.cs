@@ -30,12 +30,12 @@ public sealed partial class AdvancedHuntingViewModel : INotifyPropertyChanged
             if (_useLegacyEndpoint != value)
             {
                 _useLegacyEndpoint = value;
-                // Turning the legacy flag on forces the DeviceAppControlEvents path. Turning it
+                // Turning the legacy flag on forces the legacy path. Turning it
                 // off falls back to the default path only if that legacy path was selected; any
                 // other path stays as it is.
                 SelectedAuthPath = value
-                    ? AdvancedHuntingAuthPathInfo.For(AdvancedHuntingAuthPath.DeviceAppControlEvents)
-                    : SelectedAuthPath.Path == AdvancedHuntingAuthPath.DeviceAppControlEvents
+                    ? AdvancedHuntingAuthPathInfo.For(AdvancedHuntingAuthPath.LegacyWindowsDefenderAtp)
+                    : SelectedAuthPath.Path == AdvancedHuntingAuthPath.LegacyWindowsDefenderAtp
                         ? AdvancedHuntingAuthPathInfo.For(default(AdvancedHuntingAuthPath))
                         : SelectedAuthPath;
                 // The SelectedAuthPath setter already raised this change and persisted prefs. This
@@ -63,7 +63,7 @@ public sealed partial class AdvancedHuntingViewModel : INotifyPropertyChanged
     public string EndpointDisplay => SelectedAuthPath.Path switch
     {
         AdvancedHuntingAuthPath.MicrosoftGraph => _ah.Environment.GraphAdvancedHuntingUrl,
-        AdvancedHuntingAuthPath.DeviceAppControlEvents => _ah.Environment.LegacyAdvancedQueriesUrl,
+        AdvancedHuntingAuthPath.LegacyWindowsDefenderAtp => _ah.Environment.LegacyAdvancedQueriesUrl,
         _ => _ah.Environment.AdvancedHuntingUrl,
     };
 
@@ -71,7 +71,7 @@ public sealed partial class AdvancedHuntingViewModel : INotifyPropertyChanged
     public string AuthScopeDisplay => SelectedAuthPath.Path switch
     {
         AdvancedHuntingAuthPath.MicrosoftGraph => _ah.Environment.GraphDelegatedScope,
-        AdvancedHuntingAuthPath.DeviceAppControlEvents => _ah.Environment.LegacyDelegatedScope,
+        AdvancedHuntingAuthPath.LegacyWindowsDefenderAtp => _ah.Environment.LegacyDelegatedScope,
         _ => _ah.Environment.DelegatedScope,
     };
 
@@ -86,7 +86,7 @@ public sealed partial class AdvancedHuntingViewModel : INotifyPropertyChanged
             _ah.AuthPath = value.Path;
             // The backing field is written directly, not through UseLegacyEndpoint, so the two
             // setters cannot call each other in a loop.
-            _useLegacyEndpoint = value.Path == AdvancedHuntingAuthPath.DeviceAppControlEvents;
+            _useLegacyEndpoint = value.Path == AdvancedHuntingAuthPath.LegacyWindowsDefenderAtp;
             OnPropertyChanged();
             OnPropertyChanged(nameof(UseLegacyEndpoint));
             OnPropertyChanged(nameof(EndpointDisplay));

@@ -320,7 +320,7 @@ public sealed partial class AdvancedHuntingViewModel : INotifyPropertyChanged
                     if (!seenKeys.Add(key)) { droppedDuplicates++; continue; }
                 }
                 Events.Add(evt);
-                // Every evaluation starts as NoMatchingPolicy. Allowed, deny and would-block
+                // Every evaluation starts as NotEvaluated. Allowed, deny and would-block
                 // dispositions come only from CompareAsync, so the counts stay at zero until a
                 // comparison runs.
                 Evaluations.Add(new AdvancedHuntingPolicyEvaluation

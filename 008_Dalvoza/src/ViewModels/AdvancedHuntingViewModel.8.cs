@@ -478,7 +478,7 @@ namespace Dalvoza.ViewModels
             if (!ExportSelectedOnly) return true;
             return SelectedExportScope switch
             {
-                AdvancedHuntingExportScope.SelectedPublishers =>
+                AdvancedHuntingExportScope.Publishers =>
                     PublisherGroups.Any(g => g.IsSelected &&
                         (g.PublisherKey ?? "") == (ev.Event.PublisherName ?? "").Trim().ToUpperInvariant()),
                 _ => ev.IsSelected
@@ -486,7 +486,7 @@ namespace Dalvoza.ViewModels
         }
 
         /// <summary>Ticked publishers only acts through their applications - widen the inventory pass.</summary>
-        private bool IsPublisherScopedExport => ExportSelectedOnly && SelectedExportScope == AdvancedHuntingExportScope.SelectedPublishers;
+        private bool IsPublisherScopedExport => ExportSelectedOnly && SelectedExportScope == AdvancedHuntingExportScope.Publishers;
 
         /// <summary>Writes ONE decided application's rules into an XML policy: a new policy, or added
         /// to an existing one. Only applications decided Allow are eligible. Returns the outcome

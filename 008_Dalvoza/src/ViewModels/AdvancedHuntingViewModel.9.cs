@@ -77,7 +77,7 @@ public sealed partial class AdvancedHuntingViewModel : INotifyPropertyChanged
     private List<AdvancedHuntingPolicyEvaluation> ApplicationViewCandidates()
     {
         var ticked = ApplicationGroups.Where(g => g.IsSelected).ToList();
-        // When no group is ticked, every group counts, but only Allow verdicts are kept. When some
+        // When no group is ticked, every group counts, but only Would Still Block verdicts are kept. When some
         // groups are ticked, every verdict in those groups is kept. Distinct removes an evaluation
         // that appears in more than one group, so it is exported once.
         return (ticked.Count > 0 ? ticked : ApplicationGroups.ToList())
@@ -94,7 +94,7 @@ public sealed partial class AdvancedHuntingViewModel : INotifyPropertyChanged
     {
         if (!_groupByApplication)
         {
-            // A publisher-scoped export keeps rows of any verdict. Other scopes keep only Allow
+            // A publisher-scoped export keeps rows of any verdict. Other scopes keep only Would Still Block
             // rows before the scope filter is applied.
             return Evaluations.Where(e => e.Recommendation != null)
                                 .Where(e => IsPublisherScopedExport || e.Disposition == AppControlDisposition.WouldStillBlock)

@@ -95,7 +95,7 @@ public sealed partial class AdvancedHuntingViewModel : INotifyPropertyChanged
     }
 
     public IReadOnlyList<AdvancedHuntingAuthPathInfo> AuthPaths { get; } = AdvancedHuntingAuthPathInfo.All;
-    private AdvancedHuntingAuthPathInfo _selectedAuthPath = AdvancedHuntingAuthPathInfo.For(AdvancedHuntingAuthPath.Delegated);
+    private AdvancedHuntingAuthPathInfo _selectedAuthPath = AdvancedHuntingAuthPathInfo.For(AdvancedHuntingAuthPath.MicrosoftGraph);
     private bool _useLegacyEndpoint;
 
     private string _statusMessage = "Idle.";
@@ -142,7 +142,7 @@ public sealed partial class AdvancedHuntingViewModel : INotifyPropertyChanged
     /// <summary>User-facing aggregation toggle.</summary>
     public IReadOnlyList<AppControlAggregationLevelInfo> AggregationLevels { get; } = AppControlAggregationLevelInfo.All;
     private AppControlAggregationLevelInfo _selectedAggregationLevel =
-        AppControlAggregationLevelInfo.For(AppControlAggregationLevel.FileLevel);
+        AppControlAggregationLevelInfo.For(AppControlAggregationLevel.Hash);
     private List<AdvancedHuntingEvent> _rawRows = new();
     public ObservableCollection<AdvancedHuntingEvent> Events { get; } = new();
 
@@ -304,14 +304,14 @@ public sealed partial class AdvancedHuntingViewModel : INotifyPropertyChanged
         _ah.Environment = _selectedEnvironment;
         _tenantId = _prefs.TenantId ?? "";
         _customClientId = _prefs.CustomClientId ?? "";
-        // An AuthPath that is missing or does not parse falls back to Delegated. The app-only path
+        // An AuthPath that is missing or does not parse falls back to Microsoft Graph. The legacy path
         // is then used only when the saved text names it.
         if (!Enum.TryParse<AdvancedHuntingAuthPath>(_prefs.AuthPath, ignoreCase: true, out var parsedAuthPath))
-            parsedAuthPath = AdvancedHuntingAuthPath.Delegated;
+            parsedAuthPath = AdvancedHuntingAuthPath.MicrosoftGraph;
         _selectedAuthPath = AdvancedHuntingAuthPathInfo.For(parsedAuthPath);
         // The legacy-endpoint flag is derived from the auth path, not read from the saved
-        // UseLegacyEndpoint value. Only AppOnly turns it on.
-        _useLegacyEndpoint = parsedAuthPath == AdvancedHuntingAuthPath.AppOnly;
+        // UseLegacyEndpoint value. Only the legacy path turns it on.
+        _useLegacyEndpoint = parsedAuthPath == AdvancedHuntingAuthPath.LegacyWindowsDefenderAtp;
         _ah.AuthPath = parsedAuthPath;
         _ah.TenantId = _tenantId;
         _ah.CustomClientId = _customClientId;

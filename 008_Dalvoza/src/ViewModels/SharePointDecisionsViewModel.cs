@@ -66,8 +66,12 @@ public sealed class SharePointDecisionsViewModel
             _ = SynchronizeAsync();
     }
 
-    /// <summary>The operator is signed in: open the configured store (silently) and synchronise.</summary>
-    public void OnSignedIn() => _ = OpenAndSynchronizeAsync();
+    /// <summary>The operator is signed in: open the configured store (silently) and synchronise; an open store was synchronised by OnQueryCompleted.</summary>
+    public void OnSignedIn()
+    {
+        if (!HasStore)
+            _ = OpenAndSynchronizeAsync();
+    }
 
     private async Task OpenAndSynchronizeAsync()
     {
@@ -114,11 +118,20 @@ public sealed class SharePointDecisionsViewModel
         var session = _session;
         var commands = _commands;
         if (session == null || commands == null) return;
-        if (NeedsMap) MapInventory(_applications, _events);
-        var summary = await session.SynchronizeQueryAsync(_applications, _events, Context(), null, CancellationToken.None).ConfigureAwait(false);
-        commands.Load(summary.Records.Values);
-        StatusText = summary.Describe();
-        DecisionsReloaded?.Invoke(this, EventArgs.Empty);
+        try
+        {
+            if (NeedsMap) MapInventory(_applications, _events);
+            var summary = await session.SynchronizeQueryAsync(_applications, _events, Context(), null, CancellationToken.None).ConfigureAwait(false);
+            commands.Load(summary.Records.Values);
+            StatusText = summary.Describe();
+            DecisionsReloaded?.Invoke(this, EventArgs.Empty);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            // A failed sync leaves the previous snapshot in place; the page keeps working on it.
+            StatusText = "SharePoint synchronisation failed: " + ex.Message;
+            Trace.WriteLine("SharePoint sync failed: " + ex.GetType().Name);
+        }
     }
 
     // ------------------------------------------------------------------ mapping

@@ -145,5 +145,5 @@ internal static class AppControlDemoData
     private static AppControlDisposition DispositionFor(AdvancedHuntingEvent ev) =>
         ev.IsMicrosoftSigned ? AppControlDisposition.BuiltIn
         : ev.IsKernelMode ? AppControlDisposition.DeferToPublisherBlockRule
-        : AppControlDisposition.Allow;
+        : AppControlDisposition.AllowedBySelectedPolicy;
 }

@@ -24,13 +24,13 @@ public partial class ImpactScannerView : UserControl
     public void RefreshIfDataAvailable() => _vm.RefreshIfDataAvailable(EvaluationSource?.Invoke());
 
     /// <summary>
-    /// The live scan passes no disposition index, while the sample scan passes 99 with the sample
-    /// evaluations that carry dispositions; this view does not show what the index selects.
+    /// The live scan leaves the fleet device count unknown, while the sample scan passes a cohort
+    /// of 99 devices with the sample evaluations that carry dispositions.
     /// </summary>
     private void Scan_Click(object sender, RoutedEventArgs e)
-        => _vm.Scan(EvaluationSource?.Invoke(), dispositionIndex: null, isSample: false);
+        => _vm.Scan(EvaluationSource?.Invoke(), fleetDeviceCount: null, isDemo: false);
 
     private void Demo_Click(object sender, RoutedEventArgs e)
         => _vm.Scan(AppControlDemoData.EvaluationsWithDispositions(),
-            99, isSample: true);
+            99, isDemo: true);
 }

@@ -155,10 +155,10 @@ public partial class PolicyAnalyzerView : System.Windows.Controls.UserControl
                 string.IsNullOrEmpty(x.FolderPath) ? x.FileName : x.FolderPath,
                 x.PolicyId,
                 x.PolicyName,
-                publisher: x.PublisherName,
-                sha256: x.SHA256,
-                fileName: x.OriginalFileName,
-                action: x.ActionType));
+                Publisher: x.PublisherName,
+                Sha256: x.SHA256,
+                OriginalFileName: x.OriginalFileName,
+                ActionType: x.ActionType));
         }
 
         Run($" Added {picked.Count} event(s) from Advanced Hunting (one per policy and folder, up to 30).");
@@ -184,8 +184,8 @@ public partial class PolicyAnalyzerView : System.Windows.Controls.UserControl
         PolicyExpander.Header = $"Policies loaded ({_report.Policies.Count}): {_report.Policies.Count(p => p.IsSupplemental)} supplemental";
         FindingsGrid.ItemsSource = _report.Findings;
 
-        var problems = _report.Findings.Count(f => f.Severity == PolicyFindingSeverity.High);
-        var warnings = _report.Findings.Count(f => f.Severity == PolicyFindingSeverity.Medium);
+        var problems = _report.Findings.Count(f => f.Severity == PolicyFindingSeverity.Problem);
+        var warnings = _report.Findings.Count(f => f.Severity == PolicyFindingSeverity.Caution);
         SummaryText.Text = $"{_report.Policies.Count} policies, {_events.Count} events checked: {problems} problem(s), {warnings} to review." + note;
 
         AskButton.IsEnabled = ExportButton.IsEnabled = true;

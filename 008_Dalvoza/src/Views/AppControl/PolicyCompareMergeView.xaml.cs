@@ -227,7 +227,7 @@ public partial class PolicyCompareMergeView : UserControl
 
         // A master with no PolicyObject, or without the audit option, gets the enforced-mode
         // warning.
-        MergeWarn.Text = master.PolicyObject?.Rules.Any(r => r.Item == OptionType.Enabled_Audit_Mode) == true
+        MergeWarn.Text = master.PolicyObject?.Rules.Any(r => r.Item == OptionType.EnabledAuditMode) == true
             ? ""
             : "The master is in enforced mode, so the merged policy will enforce too. Pick an audit-mode master to test first.";
     }

@@ -1,0 +1,179 @@
+using System.Security;
+using Dalvoza.Models;
+using Dalvoza.Services;
+
+namespace Dalvoza.Tests.Desktop.Shell;
+
+public class MainViewModelTests
+{
+    [Theory]
+    [InlineData("localhost", false)]
+    [InlineData("", false)]
+    [InlineData(".", false)]
+    [InlineData("srv01", true)]
+    [InlineData(@"\\srv01 ", true)]
+    public void Target_machine_decides_local_or_remote(string target, bool remote)
+    {
+        var vm = new MainViewModel(false) { TargetMachine = target };
+
+        Assert.Equal(remote, vm.IsRemote);
+        Assert.Equal(remote ? "srv01" : Environment.MachineName, vm.EffectiveTargetMachine);
+        Assert.StartsWith(remote ? "Remote: srv01" : "Local machine", vm.TargetMachineStatus);
+    }
+
+    [Fact]
+    public void Own_machine_name_is_local_and_a_blank_target_goes_back_to_localhost()
+    {
+        var vm = new MainViewModel(false) { TargetMachine = Environment.MachineName };
+        Assert.False(vm.IsRemote);
+
+        vm.TargetMachine = "  ";
+        vm.ApplyTargetMachineDefault();
+
+        Assert.Equal("localhost", vm.TargetMachine);
+    }
+
+    [Fact]
+    public void Remote_password_is_handed_out_as_copies_and_cleared()
+    {
+        var vm = new MainViewModel(false);
+        var password = new SecureString();
+        password.AppendChar('x');
+        vm.SetRemotePassword(password);
+
+        using (var copy = vm.GetRemotePasswordCopy())
+        {
+            Assert.NotSame(password, copy);
+            Assert.Equal(1, copy!.Length);
+        }
+        vm.SetRemotePassword(null);
+
+        Assert.Null(vm.GetRemotePasswordCopy());
+        Assert.Throws<ObjectDisposedException>(() => password.Length);
+    }
+
+    [Fact]
+    public async Task Demo_data_fills_the_pages_and_a_refresh_keeps_it()
+    {
+        var vm = new MainViewModel(false) { IsDemoDataLoaded = true };
+        vm.LoadDemoData();
+
+        Assert.NotEmpty(vm.AsrRuleStates);
+        Assert.Equal(vm.AsrRuleStates.Count, vm.AsrTotalRules);
+        Assert.Equal(vm.AsrRuleStates.Count(r => r.IsProtecting), vm.AsrBlockingCount);
+        Assert.NotEmpty(vm.DeviceControlEvents);
+        Assert.NotEmpty(vm.FirewallRules);
+        Assert.NotNull(vm.WfpFilterCount);
+        Assert.Contains("(demo data)", vm.RunModeDisplay);
+
+        vm.FirewallRules.Clear();
+        await vm.RefreshDataAsync();
+
+        Assert.NotEmpty(vm.FirewallRules);
+        Assert.NotEqual(DateTime.MinValue, vm.LastRefreshed);
+    }
+
+    [Fact]
+    public async Task Page_refresh_loads_only_its_sources_and_reports_a_failing_one()
+    {
+        var folder = Directory.CreateTempSubdirectory("dalvoza-cip").FullName;
+        var vm = new MainViewModel(false) { WdacCipDirectory = folder };
+
+        await vm.RefreshPageAsync("WdacPolicies");
+
+        Assert.Empty(vm.WdacPolicies);
+        Assert.StartsWith("Refreshed ", vm.StatusText);
+        Assert.False(vm.IsBusy);
+
+        await vm.RefreshSourcesAsync(new HashSet<string> { "Defender logs" });
+
+        if (!OperatingSystem.IsWindows())
+            Assert.Contains("Defender logs:", vm.StatusText);
+        Assert.False(vm.IsBusy);
+    }
+
+    [Fact]
+    public void Page_filters_narrow_rules_events_and_policies()
+    {
+        var vm = new MainViewModel(false);
+        vm.FirewallRules.Add(new FirewallRule { DisplayName = "Web in", Direction = "Inbound", Action = "Allow" });
+        vm.FirewallRules.Add(new FirewallRule { DisplayName = "Telnet out", Direction = "Outbound", Action = "Block" });
+        vm.DeviceControlEvents.Add(new DeviceControlEvent { GrantedAccess = "Read" });
+        vm.DeviceControlEvents.Add(new DeviceControlEvent { DeniedAccess = "Write" });
+        vm.DefenderPolicies.Add(new PolicySetting { DisplayName = "DisableRealtimeMonitoring", InterpretedValue = "1" });
+
+        vm.FirewallRuleDirectionFilter = "Outbound";
+        Assert.Equal("Telnet out", Assert.Single(vm.FilteredFirewallRules).DisplayName);
+        vm.FirewallRuleDirectionFilter = "All";
+        vm.FirewallRuleActionFilter = "Allow";
+        vm.FirewallRuleFilterText = "telnet";
+        Assert.Empty(vm.FilteredFirewallRules);
+
+        vm.DcFilter = "Denied";
+        Assert.Equal("Write", Assert.Single(vm.FilteredDeviceControlEvents).DeniedAccess);
+
+        vm.MdePolicySearchText = "realtime";
+        Assert.Single(vm.FilteredDefenderPolicies);
+        vm.MdePolicySearchText = "cloud";
+        Assert.Empty(vm.FilteredDefenderPolicies);
+    }
+
+    [Fact]
+    public void Device_control_policy_xml_reads_back_as_the_writer_writes_it()
+    {
+        const string rules = """
+            <PolicyRules><PolicyRule Id="{r1}"><Name>USB</Name>
+              <IncludedIdList><GroupId>{g1}</GroupId></IncludedIdList><ExcludedIdList><GroupId>{g2}</GroupId></ExcludedIdList>
+              <Entry Id="{e1}"><Type>Deny</Type><AccessMask>6</AccessMask><Options>0</Options><Sid>S-1-5-32-545</Sid></Entry>
+              <Entry Id="{e2}"><Type>AuditDenied</Type><AccessMask>2</AccessMask><Options>3</Options></Entry>
+            </PolicyRule></PolicyRules>
+            """;
+
+        var rule = Assert.Single(MainViewModel.ParseDeviceControlRules(rules));
+        var groups = MainViewModel.ParseDeviceControlGroups("""<Groups><Group Id="{g1}"><MatchType>MatchAny</MatchType><DescriptorIdList><VID_PID>0951_1666</VID_PID></DescriptorIdList></Group></Groups>""");
+
+        Assert.Equal(("{r1}", "USB"), (rule.Id, rule.Name));
+        Assert.Equal(["{g1}"], rule.IncludedGroupIds);
+        Assert.Equal(["{g2}"], rule.ExcludedGroupIds);
+        Assert.Equal([(1, 6, "S-1-5-32-545"), (3, 2, "")], rule.Entries.Select(e => (e.AccessLevel, e.AccessMask, e.UserSid)));
+        Assert.Equal("VID_PID=0951_1666", Assert.Single(Assert.Single(groups).Descriptors));
+        Assert.Empty(MainViewModel.ParseDeviceControlRules(null));
+    }
+
+    [Theory]
+    [InlineData(1, 0, null, null, true, "Allow", "Local")]
+    [InlineData(1, 0, 0, null, false, "Allow", "Group Policy")]
+    [InlineData(1, 1, null, 0, true, "Allow", "Group Policy")]
+    public void Firewall_profile_takes_group_policy_over_local_values(int localOn, int localIn, int? policyOn, int? policyIn, bool enabled, string inbound, string source)
+    {
+        var p = MainViewModel.ToProfileStatus("Public", localOn, localIn, 1, policyOn, policyIn, null);
+
+        Assert.Equal((enabled, inbound, "Block", source), (p.Enabled, p.EffectiveInbound, p.EffectiveOutbound, p.Source));
+    }
+
+    [Fact]
+    public void Compliance_share_leaves_out_controls_that_are_not_configured()
+    {
+        var items = new List<ComplianceItem>
+        {
+            new() { RequiredDisplay = "Enabled", Compliant = true },
+            new() { RequiredDisplay = "Enabled", Compliant = false },
+            new() { RequiredDisplay = "Not configured", Compliant = false },
+        };
+
+        Assert.Equal(50.0, MainViewModel.ComputeCompliancePercentage(items));
+        Assert.Contains("1 of 2", MainViewModel.BuildComplianceSummary(items));
+        Assert.Null(MainViewModel.ComputeCompliancePercentage([]));
+    }
+
+    [Theory]
+    [InlineData("""<SiPolicy xmlns="urn:schemas-microsoft-com:sipolicy" PolicyType="Supplemental Policy"><BasePolicyID>{B}</BasePolicyID></SiPolicy>""", "Supplemental Policy", "{B}", false)]
+    [InlineData("""<SiPolicy xmlns="urn:schemas-microsoft-com:sipolicy"><Rules><Rule><Option>Enabled:Allow Supplemental Policies</Option></Rule></Rules></SiPolicy>""", "Base Policy", "", true)]
+    [InlineData("not xml", "Base Policy", "", false)]
+    public void Wdac_summary_reads_type_base_and_supplemental_option_from_the_xml(string xml, string type, string basePolicyId, bool allowsSupplementals)
+    {
+        var summary = MainViewModel.ToSummary(new WdacPolicyConversionResult { Xml = xml });
+
+        Assert.Equal((type, basePolicyId, allowsSupplementals), (summary.PolicyType, summary.BasePolicyId, summary.AllowsSupplementals));
+    }
+}
