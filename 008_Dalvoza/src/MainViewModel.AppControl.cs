@@ -73,6 +73,8 @@ public partial class MainViewModel
     /// </summary>
     internal async Task LoadWdacPoliciesAsync(bool fullScan, bool showStatus, bool forceRefresh)
     {
+        // A load inside a refresh leaves the refresh's busy state as it found it.
+        var wasBusy = IsBusy;
         IsBusy = true;
         if (showStatus) WdacStatusText = "Loading WDAC policies…";
         try
@@ -115,7 +117,7 @@ public partial class MainViewModel
         }
         finally
         {
-            IsBusy = false;
+            IsBusy = wasBusy;
         }
     }
 

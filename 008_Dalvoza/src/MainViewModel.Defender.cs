@@ -52,6 +52,14 @@ public partial class MainViewModel
         set { if (SetField(ref _logFilter, string.IsNullOrWhiteSpace(value) ? "All" : value)) OnPropertyChanged(nameof(FilteredLogs)); }
     }
 
+    private DefenderThreatHistory? _threatHistory;
+
+    /// <summary>The Threat history page: detections and quarantine over the last 90 days.</summary>
+    public DefenderThreatHistory? ThreatHistory { get => _threatHistory; private set => SetField(ref _threatHistory, value); }
+
+    private async Task LoadThreatHistoryAsync(string? target) =>
+        ThreatHistory = await DefenderThreatHistoryService.LoadAsync(targetMachine: target);
+
     public IEnumerable<LogEntry> FilteredLogs => LogFilter == "All"
         ? Logs
         : Logs.Where(l => string.Equals(l.Level, LogFilter, StringComparison.OrdinalIgnoreCase));
@@ -274,6 +282,30 @@ public partial class MainViewModel
             }
         }
         return list;
+    }
+
+    private const string EnrollmentsPath = @"SOFTWARE\Microsoft\Enrollments";
+
+    /// <summary>The MDM (Intune) enrollment under the Enrollments key: "Enrolled (UPN)" or "Not enrolled".</summary>
+    private async Task LoadIntuneEnrollmentAsync(string? target)
+    {
+        IntuneEnrollmentDisplay = await Task.Run(() =>
+        {
+            using var hive = target is null
+                ? RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)
+                : RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, target);
+            using var enrollments = hive.OpenSubKey(EnrollmentsPath);
+            foreach (var id in enrollments?.GetSubKeyNames() ?? Array.Empty<string>())
+            {
+                using var key = enrollments!.OpenSubKey(id);
+                if (key?.GetValue("ProviderID") as string == "MS DM Server")
+                {
+                    var upn = key.GetValue("UPN") as string;
+                    return string.IsNullOrWhiteSpace(upn) ? "Enrolled" : $"Enrolled ({upn})";
+                }
+            }
+            return "Not enrolled";
+        });
     }
 
     private static void Replace<T>(ObservableCollection<T> target, IEnumerable<T> items)

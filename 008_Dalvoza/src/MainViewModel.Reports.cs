@@ -28,11 +28,15 @@ public partial class MainViewModel
             Fill(MpSupportDetections, value?.Detections);
             Fill(MpSupportLogErrors, value?.LogErrors);
             Fill(MpSupportExclusions, value?.Exclusions);
+            if (value is not null) SupportBundleVm.PopulateAnalysis(value);
             OnPropertyChanged(nameof(MpSupportIssuesCriticalCount));
             OnPropertyChanged(nameof(MpSupportIssuesErrorCount));
             OnPropertyChanged(nameof(MpSupportIssuesWarningCount));
         }
     }
+
+    /// <summary>The Diagnostics page's analysis of the current bundle: keywords, anomalies, policy conflicts, events.</summary>
+    public Dalvoza.ViewModels.SupportBundleViewModel SupportBundleVm { get; } = new();
 
     public ObservableCollection<MpSupportIssue> MpSupportIssues { get; } = new();
     public ObservableCollection<MpSupportDetectionRecord> MpSupportDetections { get; } = new();

@@ -84,6 +84,8 @@ public partial class MainViewModel
         _scanCts?.Cancel();
         var cts = _scanCts = new CancellationTokenSource();
         ScanStatusText = startText;
+        // A load inside a refresh leaves the refresh's busy state as it found it.
+        var wasBusy = IsBusy;
         IsBusy = true;
         try
         {
@@ -107,7 +109,7 @@ public partial class MainViewModel
         }
         finally
         {
-            IsBusy = false;
+            IsBusy = wasBusy;
             if (ReferenceEquals(_scanCts, cts)) _scanCts = null;
             cts.Dispose();
         }

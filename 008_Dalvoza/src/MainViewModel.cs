@@ -173,6 +173,8 @@ public partial class MainViewModel : INotifyPropertyChanged
             if (Wants("System info")) await Run("System info", () => LoadSystemInfoAsync(target));
             if (Wants("Defender status")) await Run("Defender status", () => LoadDefenderStatusAsync(target));
             if (sources is null) await Run("ASR rules", () => LoadAsrRulesAsync(target));
+            if (sources is null) await Run("Threat history", () => LoadThreatHistoryAsync(target));
+            if (Wants("Intune enrollment")) await Run("Intune enrollment", () => LoadIntuneEnrollmentAsync(target));
             if (Wants("Defender logs")) await Run("Defender logs", () => LoadDefenderLogsAsync(target));
             if (Wants("Firewall rules")) await Run("Firewall rules", () => LoadFirewallRulesAsync(target));
             if (Wants("Firewall profiles")) await Run("Firewall profiles", () => LoadFirewallProfilesAsync(target));
@@ -193,10 +195,19 @@ public partial class MainViewModel : INotifyPropertyChanged
 
     private async Task LoadSystemInfoAsync(string? target)
     {
-        var info = await Task.Run(() => new SystemInfo
+        var info = await Task.Run(() =>
         {
-            MachineName = target ?? Environment.MachineName,
-            CurrentUser = CurrentUserDisplay,
+            var host = target ?? Environment.MachineName;
+            var domain = target is null ? System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().DomainName : "";
+            return new SystemInfo
+            {
+                MachineName = host,
+                CurrentUser = CurrentUserDisplay,
+                IPAddress = string.Join(", ", System.Net.Dns.GetHostAddresses(host)
+                    .Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+                    .Select(a => a.ToString())),
+                JoinType = target is not null ? "" : string.IsNullOrEmpty(domain) ? "Workgroup" : "Domain joined (" + domain + ")",
+            };
         });
         CurrentSystem = info;
     }

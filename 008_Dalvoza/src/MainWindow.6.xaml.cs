@@ -55,6 +55,11 @@ public partial class MainWindow
         AppControlRuleRecommendationsPanel.FleetDeviceCountSource = () =>
             (DataContext as MainViewModel)?.AdvancedHuntingVm is { Events.Count: > 0 } hunting ? hunting.UniqueDevices : null;
 
+        // The SharePoint decision store is a preview feature, off unless policy turns it on.
+        SharePointSettingsButton.Visibility = PreviewFeaturesService.Instance.SharePointDecisionStoreEnabled
+            ? Visibility.Visible
+            : Visibility.Collapsed;
+
         Loaded += (_, _) => ApplyPageVisibilityPolicy();
         Closing += MainWindow_Closing;
     }
@@ -197,5 +202,22 @@ public partial class MainWindow
         installed.Status = File.Exists(save.FileName)
             ? status + await installed.CompileIfRequestedAsync(save.FileName)
             : status;
+    }
+
+    /// <summary>The Advanced Hunting page's SharePoint decision store settings.</summary>
+    private void SharePointSettings_Click(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is not MainViewModel vm) return;
+        vm.AdvancedHuntingVm ??= new AdvancedHuntingViewModel();
+        AttachDecisionSyncPrompt(vm.AdvancedHuntingVm);
+        new SharePointSettingsWindow(vm.AdvancedHuntingVm.SharePoint) { Owner = this }.ShowDialog();
+    }
+
+    /// <summary>The compliance settings page in a window of its own, over the same view model.</summary>
+    private void ComplianceManagerWindow_Click(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is not MainViewModel vm) return;
+        vm.ComplianceManagerVm ??= new ComplianceManagerViewModel(vm);
+        new ComplianceManagerWindow { Owner = this, DataContext = vm.ComplianceManagerVm }.Show();
     }
 }

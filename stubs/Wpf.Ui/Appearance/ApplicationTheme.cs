@@ -5,6 +5,5 @@ public enum ApplicationTheme
 {
     Unknown,
     Dark,
-    Light,
-    HighContrast
+    Light
 }

@@ -25,10 +25,6 @@ public class Button : System.Windows.Controls.Button
                 SetResourceReference(BackgroundProperty, "AccentFillColorDefaultBrush");
                 Foreground = Brushes.White;
                 break;
-            case ControlAppearance.Transparent:
-                Background = Brushes.Transparent;
-                ClearValue(ForegroundProperty);
-                break;
             default:
                 ClearValue(BackgroundProperty);
                 ClearValue(ForegroundProperty);

@@ -4,6 +4,5 @@ namespace Wpf.Ui.Controls;
 public enum ControlAppearance
 {
     Secondary,
-    Primary,
-    Transparent
+    Primary
 }

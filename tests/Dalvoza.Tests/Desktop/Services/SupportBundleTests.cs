@@ -71,6 +71,7 @@ public class SupportBundleTests
         using (var zip = ZipFile.Open(other, ZipArchiveMode.Create)) zip.CreateEntry("readme.txt");
         Assert.False(MdeAnalyzerService.IsAnalyzerZip(other));
         Assert.False(MdeAnalyzerService.IsAnalyzerZip(Path.Combine(dir, "none.zip")));
+        Directory.Delete(dir, true);
     }
 
     [Fact]
@@ -115,7 +116,7 @@ public class SupportBundleTests
     public async Task SupportBundle_MissingCabOrExtractionIsAnIssue()
     {
         var service = new MpSupportBundleService();
-        var missing = await service.AcquireAsync(false, CancellationToken.None, "host", customCabPath: Path.Combine(NewTempDir(), "none.cab"));
+        var missing = await service.AcquireAsync(false, CancellationToken.None, "host", customCabPath: Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".cab"));
         Assert.Contains(missing.Issues, i => i.Title == "CAB not found" && i.Severity == MpSupportIssueSeverity.Error);
         Assert.Null(missing.ExtractedRootPath);
 

@@ -27,6 +27,7 @@ public class TriageReportTests
             await vm.RefreshDataAsync();
             await vm.LoadMdeAnalyzerZipAsync(AnalyzerZip(dir));
             Assert.Contains(vm.MpSupportIssues, i => i.Title == "Sensor service stopped" && i.Severity == MpSupportIssueSeverity.Error);
+            Assert.Contains(vm.SupportBundleVm.MpSupportFiles, f => f.RelativePath == "MDEClientAnalyzer.xml");
 
             var md = Path.Combine(dir, "triage.md");
             var mdResult = await MdeTriageReportService.ExportMarkdownAsync(vm, md, CancellationToken.None);

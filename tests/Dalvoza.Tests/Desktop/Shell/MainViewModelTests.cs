@@ -85,6 +85,14 @@ public class MainViewModelTests
         Assert.StartsWith("Refreshed ", vm.StatusText);
         Assert.False(vm.IsBusy);
 
+        File.WriteAllBytes(Path.Combine(folder, "broken.cip"), [1, 2, 3]);
+        await vm.LoadWdacPoliciesAsync(fullScan: false, showStatus: true, forceRefresh: true);
+
+        var loaded = Assert.Single(vm.WdacPolicies);
+        Assert.StartsWith("Error", loaded.Status);
+        Assert.Same(loaded, Assert.Single(vm.WdacPolicyProblems).Source);
+        Assert.Contains("1 problem(s)", vm.WdacStatusText);
+
         await vm.RefreshSourcesAsync(new HashSet<string> { "Defender logs" });
 
         if (!OperatingSystem.IsWindows())
