@@ -80,28 +80,9 @@ internal static class DeviceControlEvents
     {
         try
         {
-            string? description = null, className = null;
-            using var text = new StringReader(xml);
-            using var reader = XmlReader.Create(text, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
-            // ReadElementContentAsString moves past the element itself, so only other nodes take
-            // the Read at the bottom and no sibling is skipped.
-            reader.Read();
-            while (!reader.EOF)
-            {
-                if (reader.NodeType == XmlNodeType.Element && reader.LocalName == "Data")
-                {
-                    var name = reader.GetAttribute("Name");
-                    if (name is "DeviceDescription" or "ClassName")
-                    {
-                        var value = Clip(reader.ReadElementContentAsString());
-                        if (name == "DeviceDescription") description = value;
-                        else className = value;
-                        continue;
-                    }
-                }
-                reader.Read();
-            }
-
+            var data = FileActorResolver.ReadRecord(xml, out _, out _);
+            var description = data.TryGetValue("DeviceDescription", out var text) ? Clip(text) : null;
+            var className = data.TryGetValue("ClassName", out text) ? Clip(text) : null;
             return description is null && className is null ? null : (description, className);
         }
         catch (XmlException)

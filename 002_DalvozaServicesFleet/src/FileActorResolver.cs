@@ -41,55 +41,7 @@ internal static class FileActorResolver
 
         try
         {
-            Dictionary<string, string> data = new(StringComparer.OrdinalIgnoreCase);
-            string? eventId = null;
-            DateTimeOffset at = default;
-
-            using StringReader text = new(xml);
-            using XmlReader reader = XmlReader.Create(text, new XmlReaderSettings
-            {
-                DtdProcessing = DtdProcessing.Prohibit,
-                XmlResolver = null,
-            });
-
-            // This moves onto the first node. Each branch below either consumes its element or
-            // falls through to the single Read at the bottom, so no node is skipped or read twice.
-            reader.Read();
-            while (!reader.EOF)
-            {
-                if (reader.NodeType == XmlNodeType.Element)
-                {
-                    if (reader.LocalName == "EventID")
-                    {
-                        // ReadElementContentAsString already moves past the element, so the loop
-                        // continues without a second Read.
-                        eventId = reader.ReadElementContentAsString();
-                        continue;
-                    }
-                    if (reader.LocalName == "TimeCreated")
-                    {
-                        // If SystemTime is missing or cannot be parsed, the time stays at default,
-                        // which is far outside any Match window.
-                        DateTimeOffset.TryParse(
-                            reader.GetAttribute("SystemTime"),
-                            CultureInfo.InvariantCulture,
-                            DateTimeStyles.AssumeUniversal,
-                            out at);
-                    }
-                    else if (reader.LocalName == "Data")
-                    {
-                        var name = reader.GetAttribute("Name");
-                        if (name is { Length: > 0 })
-                        {
-                            // The key is the Name attribute, compared case-insensitively. If the
-                            // same name appears twice, the later value wins.
-                            data[name] = reader.ReadElementContentAsString();
-                            continue;
-                        }
-                    }
-                }
-                reader.Read();
-            }
+            var data = ReadRecord(xml, out var eventId, out var at);
 
             // Only 4663 counts. Any other event ID, or none at all, yields null.
             if (eventId != "4663") return null;
@@ -128,6 +80,67 @@ internal static class FileActorResolver
     }
 
     /// <summary>
+    /// One Security record's own XML read into its event id, its time and its named Data values;
+    /// every Security record parser of the agent shares it (<see cref="RegistryActorResolver"/>,
+    /// <see cref="FirewallActivityHandler"/>, <see cref="DeviceControlEvents"/>). Throws
+    /// <see cref="XmlException"/> on XML that does not parse.
+    /// </summary>
+    internal static Dictionary<string, string> ReadRecord(string xml, out string? eventId, out DateTimeOffset at)
+    {
+        Dictionary<string, string> data = new(StringComparer.OrdinalIgnoreCase);
+        eventId = null;
+        at = default;
+
+        using StringReader text = new(xml);
+        using XmlReader reader = XmlReader.Create(text, new XmlReaderSettings
+        {
+            DtdProcessing = DtdProcessing.Prohibit,
+            XmlResolver = null,
+        });
+
+        // This moves onto the first node. Each branch below either consumes its element or
+        // falls through to the single Read at the bottom, so no node is skipped or read twice.
+        reader.Read();
+        while (!reader.EOF)
+        {
+            if (reader.NodeType == XmlNodeType.Element)
+            {
+                if (reader.LocalName == "EventID")
+                {
+                    // ReadElementContentAsString already moves past the element, so the loop
+                    // continues without a second Read.
+                    eventId = reader.ReadElementContentAsString();
+                    continue;
+                }
+                if (reader.LocalName == "TimeCreated")
+                {
+                    // If SystemTime is missing or cannot be parsed, the time stays at default,
+                    // which is far outside any Match window.
+                    DateTimeOffset.TryParse(
+                        reader.GetAttribute("SystemTime"),
+                        CultureInfo.InvariantCulture,
+                        DateTimeStyles.AssumeUniversal,
+                        out at);
+                }
+                else if (reader.LocalName == "Data")
+                {
+                    var name = reader.GetAttribute("Name");
+                    if (name is { Length: > 0 })
+                    {
+                        // The key is the Name attribute, compared case-insensitively. If the
+                        // same name appears twice, the later value wins.
+                        data[name] = reader.ReadElementContentAsString();
+                        continue;
+                    }
+                }
+            }
+            reader.Read();
+        }
+
+        return data;
+    }
+
+    /// <summary>
     /// Both "0x10000" and "65536" parse to the same value. A bare hex string without the prefix
     /// fails.
     /// </summary>
@@ -151,11 +164,21 @@ internal static class FileActorResolver
         string? selfProcess)
     {
         var path = Path.Combine(directory, name);
-        FileAuditWrite? best = null;
+        return Newest(writes.Where(write => string.Equals(write.Path, path, StringComparison.OrdinalIgnoreCase)), seenAt, selfProcess);
+    }
+
+    /// <summary>
+    /// Of the writes to one watched place, the newest inside the window around
+    /// <paramref name="seenAt"/>, or null; a write by the given own process does not count.
+    /// <see cref="RegistryActorResolver"/> matches its writes the same way.
+    /// </summary>
+    internal static T? Newest<T>(IEnumerable<T> writes, DateTimeOffset seenAt, string? selfProcess)
+        where T : class, IAuditWrite
+    {
+        T? best = null;
 
         foreach (var write in writes)
         {
-            if (!string.Equals(write.Path, path, StringComparison.OrdinalIgnoreCase)) continue;
             // Allows up to five seconds of clock lag after the change was seen.
             if (write.TimeUtc > seenAt.AddSeconds(5)) continue;
             if (write.TimeUtc < seenAt - Lookback) continue;
@@ -175,15 +198,24 @@ internal static class FileActorResolver
     /// from <paramref name="since"/> and capped at <paramref name="cap"/> writes.
     /// </summary>
     internal static List<FileAuditWrite> Query(DateTimeOffset since, int cap, IFleetLog log)
+        => QueryWrites(4663, "File", Parse, since, cap, log);
+
+    /// <summary>
+    /// The records with one event id from the Security log, newest first, as read by
+    /// <paramref name="parse"/>; the file and registry watchers share it.
+    /// </summary>
+    internal static List<T> QueryWrites<T>(int eventId, string watcher, Func<string, T?> parse,
+        DateTimeOffset since, int cap, IFleetLog log)
+        where T : class
     {
-        var writes = new List<FileAuditWrite>();
+        var writes = new List<T>();
         // The SystemTime comparison in the XPath filter needs a UTC ISO string with millisecond
         // precision.
         var iso = since.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
         var query = new EventLogQuery(
             "Security",
             PathType.LogName,
-            $"*[System[(EventID=4663) and TimeCreated[@SystemTime>='{iso}']]]")
+            $"*[System[(EventID={eventId}) and TimeCreated[@SystemTime>='{iso}']]]")
         {
             ReverseDirection = true,
         };
@@ -199,7 +231,7 @@ internal static class FileActorResolver
                 // A null record means the log holds no more matching records.
                 if (record is null) break;
 
-                var write = Parse(record.ToXml());
+                var write = parse(record.ToXml());
                 if (write is not null) writes.Add(write);
             }
         }
@@ -207,7 +239,7 @@ internal static class FileActorResolver
         {
             // When the log cannot be read, whatever writes were gathered so far are returned
             // instead of throwing.
-            log.Write(FleetLogLevel.Warning, $"File watcher could not read the Security log: {ex.GetType().Name}");
+            log.Write(FleetLogLevel.Warning, $"{watcher} watcher could not read the Security log: {ex.GetType().Name}");
         }
 
         return writes;

@@ -34,22 +34,7 @@ internal static class FileAuditSetup
     {
         try
         {
-            // Setting the audit policy and writing SACLs need elevation, so nothing is attempted
-            // without it.
-            if (!PolicySettingsHandler.IsElevated())
-            {
-                log.Write(FleetLogLevel.Warning, "File auditing was not turned on: the agent is not elevated.");
-                return false;
-            }
-
-            // Without the subcategory, no 4663 records are produced. Without SeSecurityPrivilege,
-            // the SACL cannot be read or written.
-            if (!RegistryAuditSetup.EnableSubcategory(log, FileSystemSubcategory)
-                || !RegistryAuditSetup.EnablePrivilege("SeSecurityPrivilege"))
-            {
-                log.Write(FleetLogLevel.Warning, "File auditing was not turned on: the audit policy or privilege could not be set.");
-                return false;
-            }
+            if (!RegistryAuditSetup.TryPrepare("File", FileSystemSubcategory, log)) return false;
 
             var applied = 0;
             // Targets without an AuditPath are skipped and do not count toward the result.

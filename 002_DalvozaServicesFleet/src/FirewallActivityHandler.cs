@@ -51,22 +51,6 @@ public sealed class FirewallActivityHandler : IFleetOperationHandler
         return JsonSerializer.Serialize(Summarize(read, now, _filters), FleetJson.Options);
     }, cancellationToken);
 
-    /// <summary>One audited connection as read from its record.</summary>
-    internal sealed record FirewallEvent(
-        DateTimeOffset Time,
-        int EventId,
-        string Action,
-        string Direction,
-        string Protocol,
-        string LocalAddress,
-        int? LocalPort,
-        string RemoteAddress,
-        int? RemotePort,
-        string Application,
-        int? ProcessId,
-        long? FilterId,
-        string Layer);
-
     /// <summary>Which connection audit is on; Unsupported off Windows, Failed when it could not be read.</summary>
     internal sealed record AuditSettings(bool ConnectionSuccess, bool ConnectionFailure, bool DropFailure, bool Unsupported, bool Failed);
 
@@ -208,11 +192,11 @@ public sealed class FirewallActivityHandler : IFleetOperationHandler
     /// The newest Security records with the given ids since <paramref name="after"/>, at most
     /// <paramref name="max"/>; truncated when more remained or the shared clock ran out.
     /// </summary>
-    internal static List<FirewallEvent> ReadEvents(DateTimeOffset after, int[] ids, int max, Stopwatch timer,
+    internal static List<WfpAuditReader.Entry> ReadEvents(DateTimeOffset after, int[] ids, int max, Stopwatch timer,
         CancellationToken cancellationToken, out bool truncated, List<string> notes)
     {
         truncated = false;
-        var events = new List<FirewallEvent>();
+        var events = new List<WfpAuditReader.Entry>();
         var iso = after.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
         var filter = string.Join(" or ", ids.Select(id => "EventID=" + id.ToString(CultureInfo.InvariantCulture)));
         try
@@ -253,39 +237,12 @@ public sealed class FirewallActivityHandler : IFleetOperationHandler
     }
 
     /// <summary>One 5152/5153/5156/5157 record's XML as an event; null when it is not one.</summary>
-    internal static FirewallEvent? Parse(string xml)
+    internal static WfpAuditReader.Entry? Parse(string xml)
     {
         if (string.IsNullOrWhiteSpace(xml)) return null;
         try
         {
-            Dictionary<string, string> data = new(StringComparer.OrdinalIgnoreCase);
-            string? eventId = null;
-            DateTimeOffset at = default;
-            using StringReader text = new(xml);
-            using XmlReader reader = XmlReader.Create(text, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
-            reader.Read();
-            while (!reader.EOF)
-            {
-                if (reader.NodeType == XmlNodeType.Element)
-                {
-                    if (reader.LocalName == "EventID")
-                    {
-                        eventId = reader.ReadElementContentAsString();
-                        continue;
-                    }
-                    if (reader.LocalName == "TimeCreated")
-                    {
-                        DateTimeOffset.TryParse(reader.GetAttribute("SystemTime"), CultureInfo.InvariantCulture,
-                            DateTimeStyles.AssumeUniversal, out at);
-                    }
-                    else if (reader.LocalName == "Data" && reader.GetAttribute("Name") is { Length: > 0 } name)
-                    {
-                        data[name] = reader.ReadElementContentAsString();
-                        continue;
-                    }
-                }
-                reader.Read();
-            }
+            var data = FileActorResolver.ReadRecord(xml, out var eventId, out var at);
 
             if (!int.TryParse(eventId, NumberStyles.Integer, CultureInfo.InvariantCulture, out var id)
                 || id is not (5152 or 5153 or 5156 or 5157)) return null;
@@ -302,7 +259,7 @@ public sealed class FirewallActivityHandler : IFleetOperationHandler
             };
 
             // Source is the local side of the flow and Dest the remote one, in either direction.
-            return new FirewallEvent(
+            return new WfpAuditReader.Entry(
                 at.ToUniversalTime(),
                 id,
                 id == 5156 ? "Allow" : "Block",

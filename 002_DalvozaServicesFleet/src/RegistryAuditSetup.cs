@@ -43,17 +43,7 @@ internal static class RegistryAuditSetup
     {
         try
         {
-            if (!PolicySettingsHandler.IsElevated())
-            {
-                log.Write(FleetLogLevel.Warning, "Registry auditing was not turned on: the agent is not elevated.");
-                return false;
-            }
-
-            if (!EnableSubcategory(log, RegistrySubcategory) || !EnablePrivilege("SeSecurityPrivilege"))
-            {
-                log.Write(FleetLogLevel.Warning, "Registry auditing was not turned on: the audit policy or privilege could not be set.");
-                return false;
-            }
+            if (!TryPrepare("Registry", RegistrySubcategory, log)) return false;
 
             var applied = 0;
             foreach (var root in roots)
@@ -67,6 +57,31 @@ internal static class RegistryAuditSetup
             log.Write(FleetLogLevel.Warning, "Registry auditing was not turned on.", ex);
             return false;
         }
+    }
+
+    /// <summary>
+    /// The steps the file and registry auditing share: elevation, the audit subcategory and the
+    /// security privilege. False, with the reason logged, when one of them is missing.
+    /// </summary>
+    internal static bool TryPrepare(string what, string subcategory, IFleetLog log)
+    {
+        // Setting the audit policy and writing SACLs need elevation, so nothing is attempted
+        // without it.
+        if (!PolicySettingsHandler.IsElevated())
+        {
+            log.Write(FleetLogLevel.Warning, $"{what} auditing was not turned on: the agent is not elevated.");
+            return false;
+        }
+
+        // Without the subcategory, no 4663 or 4657 records are produced. Without
+        // SeSecurityPrivilege, the SACL cannot be read or written.
+        if (!EnableSubcategory(log, subcategory) || !EnablePrivilege("SeSecurityPrivilege"))
+        {
+            log.Write(FleetLogLevel.Warning, $"{what} auditing was not turned on: the audit policy or privilege could not be set.");
+            return false;
+        }
+
+        return true;
     }
 
     /// <summary>

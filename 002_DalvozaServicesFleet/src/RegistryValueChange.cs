@@ -12,4 +12,4 @@ internal sealed record RegistryValueChange(string Key, string Name, string Kind,
 internal sealed record GroupPolicyWindow(DateTimeOffset? Start, DateTimeOffset? End);
 
 /// <summary>One audited registry write: when, which key and value, by whom and by which process.</summary>
-internal sealed record RegistryAuditWrite(DateTimeOffset TimeUtc, string Key, string Name, string Actor, string Process);
+internal sealed record RegistryAuditWrite(DateTimeOffset TimeUtc, string Key, string Name, string Actor, string Process) : IAuditWrite;

@@ -16,7 +16,7 @@ public partial class MainViewModel
 
     public ICommand KbSearchCommand { get; }
 
-    private MdeKnowledgeBase KnowledgeBase => _knowledgeBase ??= new MdeKnowledgeBase();
+    public MdeKnowledgeBase KnowledgeBase => _knowledgeBase ??= new MdeKnowledgeBase();
 
     private void RunKbSearch()
     {

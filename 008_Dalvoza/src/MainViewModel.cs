@@ -182,6 +182,7 @@ public partial class MainViewModel : INotifyPropertyChanged
             if (Wants("App Control logs")) await Run("App Control logs", () => LoadAppControlEventsAsync(target));
             if (Wants("WDAC policies")) await Run("WDAC policies", () => LoadWdacPoliciesAsync(fullScan: false, showStatus: false, forceRefresh: false));
             if (sources is null) await Run("Compliance", LoadComplianceAsync);
+            if (sources is null) await Run("Overview", () => LoadOverviewAsync());
             LastRefreshed = DateTime.Now;
             StatusText = failures.Count == 0
                 ? $"Refreshed {(IsRemote ? EffectiveTargetMachine : "this machine")} at {LastRefreshed:HH:mm:ss}."

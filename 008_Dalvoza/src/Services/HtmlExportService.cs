@@ -45,11 +45,7 @@ namespace Dalvoza.Services
             // The capacity is a starting size only; the builder grows if a report is bigger.
             var sb = new StringBuilder(64 * 1024);
 
-            // Title precedence: the explicit target machine first, then the collected machine
-            // name, then the bare product name. Whitespace-only values count as missing.
-            var title = string.IsNullOrWhiteSpace(s.TargetMachine)
-                ? (string.IsNullOrWhiteSpace(s.SystemInfo?.MachineName) ? "Dalvoza Report" : "Dalvoza Report - " + s.SystemInfo!.MachineName)
-                : "Dalvoza Report - " + s.TargetMachine;
+            var title = ReportTitle(s);
 
             // The verdict is worked out once, before any markup, because both the header and the
             // Dashboard show it. It comes from the snapshot alone, so a report with Dashboard left
@@ -121,6 +117,15 @@ namespace Dalvoza.Services
         }
 
         // ── Header / verdict ───────────────────────────────────────────
+
+        /// <summary>
+        /// Title precedence: the explicit target machine first, then the collected machine
+        /// name, then the bare product name. Whitespace-only values count as missing. The PDF
+        /// report carries the same title.
+        /// </summary>
+        internal static string ReportTitle(PdfExportService.Snapshot s) => string.IsNullOrWhiteSpace(s.TargetMachine)
+            ? (string.IsNullOrWhiteSpace(s.SystemInfo?.MachineName) ? "Dalvoza Report" : "Dalvoza Report - " + s.SystemInfo!.MachineName)
+            : "Dalvoza Report - " + s.TargetMachine;
 
         private enum VerdictKind { Healthy, Review, Degraded }
 
@@ -320,18 +325,19 @@ namespace Dalvoza.Services
         }
 
         private static void RenderSystemInfo(StringBuilder sb, PdfExportService.Snapshot s)
+            => KeyValueSection(sb, "system-info", "System Info", SystemInfoItems(s));
+
+        /// <summary>The System Info rows; the PDF report shows the same.</summary>
+        internal static (string Key, string? Value)[] SystemInfoItems(PdfExportService.Snapshot s) => new[]
         {
-            KeyValueSection(sb, "system-info", "System Info", new[]
-            {
-                ("Machine Name", s.SystemInfo?.MachineName ?? ""),
-                ("Current User", s.SystemInfo?.CurrentUser ?? ""),
-                ("IP Address", s.SystemInfo?.IPAddress ?? ""),
-                ("Join Type", s.SystemInfo?.JoinType ?? ""),
-                ("Is Remote", s.IsRemote ? "Yes" : "No"),
-                ("Target Machine", s.TargetMachine ?? ""),
-                ("Remote Capability Status", s.RemoteCapabilityStatus ?? "")
-            });
-        }
+            ("Machine Name", s.SystemInfo?.MachineName ?? ""),
+            ("Current User", s.SystemInfo?.CurrentUser ?? ""),
+            ("IP Address", s.SystemInfo?.IPAddress ?? ""),
+            ("Join Type", s.SystemInfo?.JoinType ?? ""),
+            ("Is Remote", s.IsRemote ? "Yes" : "No"),
+            ("Target Machine", s.TargetMachine ?? ""),
+            ("Remote Capability Status", s.RemoteCapabilityStatus ?? "")
+        };
 
         // ── Storage and encryption ────────────────────────────────────
 
@@ -449,26 +455,28 @@ namespace Dalvoza.Services
         }
 
         private static void RenderAppControlStatus(StringBuilder sb, PdfExportService.Snapshot s)
+            => KeyValueSection(sb, "app-control", "App Control Status", AppControlStatusItems(s));
+
+        /// <summary>The App Control Status rows; the PDF report shows the same.</summary>
+        internal static (string Key, string? Value)[] AppControlStatusItems(PdfExportService.Snapshot s) => new[]
         {
-            KeyValueSection(sb, "app-control", "App Control Status", new[]
-            {
-                ("Kernel Mode CI", s.AppControlStatus.KernelModeCodeIntegrity),
-                ("User Mode CI", s.AppControlStatus.UserModeCodeIntegrity),
-                ("Smart App Control", s.AppControlStatus.SmartAppControl ?? ""),
-                ("Device Guard Mode", s.AppControlStatus.DeviceGuardMode?.ToString() ?? "")
-            });
-        }
+            ("Kernel Mode CI", s.AppControlStatus.KernelModeCodeIntegrity),
+            ("User Mode CI", s.AppControlStatus.UserModeCodeIntegrity),
+            ("Smart App Control", s.AppControlStatus.SmartAppControl ?? ""),
+            ("Device Guard Mode", s.AppControlStatus.DeviceGuardMode?.ToString() ?? "")
+        };
 
         private static void RenderIntune(StringBuilder sb, PdfExportService.Snapshot s)
+            => KeyValueSection(sb, "intune", "Intune / Entra Enrollment", IntuneItems(s));
+
+        /// <summary>The Intune / Entra enrollment rows; the PDF report shows the same.</summary>
+        internal static (string Key, string? Value)[] IntuneItems(PdfExportService.Snapshot s) => new[]
         {
-            KeyValueSection(sb, "intune", "Intune / Entra Enrollment", new[]
-            {
-                ("Last Sync UTC", s.IntuneLastSyncUtc?.ToString("u", CultureInfo.InvariantCulture) ?? "Unknown"),
-                ("Enrollment Type", s.IntuneEnrollmentStatus ?? ""),
-                ("Enrollment State", s.IntuneEnrollmentState ?? ""),
-                ("UPN", s.IntuneEnrollmentUpn ?? "")
-            });
-        }
+            ("Last Sync UTC", s.IntuneLastSyncUtc?.ToString("u", CultureInfo.InvariantCulture) ?? "Unknown"),
+            ("Enrollment Type", s.IntuneEnrollmentStatus ?? ""),
+            ("Enrollment State", s.IntuneEnrollmentState ?? ""),
+            ("UPN", s.IntuneEnrollmentUpn ?? "")
+        };
 
         private static void RenderFirewallProfiles(StringBuilder sb, PdfExportService.Snapshot s)
         {
@@ -484,14 +492,15 @@ namespace Dalvoza.Services
         }
 
         private static void RenderDeviceControlPolicy(StringBuilder sb, PdfExportService.Snapshot s)
+            => KeyValueSection(sb, "dc-policy", "Device Control Policy Summary", DeviceControlPolicyItems(s));
+
+        /// <summary>The Device Control policy summary rows; the PDF report shows the same.</summary>
+        internal static (string Key, string? Value)[] DeviceControlPolicyItems(PdfExportService.Snapshot s) => new[]
         {
-            KeyValueSection(sb, "dc-policy", "Device Control Policy Summary", new[]
-            {
-                ("Status",  s.DeviceControlPolicyStatus ?? ""),
-                ("Groups",  s.DeviceControlPolicyGroupsCount.ToString("N0", CultureInfo.InvariantCulture)),
-                ("Rules",   s.DeviceControlPolicyRulesCount.ToString("N0", CultureInfo.InvariantCulture))
-            });
-        }
+            ("Status",  s.DeviceControlPolicyStatus ?? ""),
+            ("Groups",  s.DeviceControlPolicyGroupsCount.ToString("N0", CultureInfo.InvariantCulture)),
+            ("Rules",   s.DeviceControlPolicyRulesCount.ToString("N0", CultureInfo.InvariantCulture))
+        };
 
         private static void RenderWfpFilters(StringBuilder sb, PdfExportService.Snapshot s)
         {
@@ -798,14 +807,8 @@ namespace Dalvoza.Services
         {
             OpenSection(sb, "scanner", "Impact Scanner - last scan");
             sb.Append("<div class=\"kv-grid\">\n");
-            AddKv(sb, "Scope", r.ScopeDisplay ?? "");
-            AddKv(sb, "Total files", r.TotalFiles.ToString("N0", CultureInfo.InvariantCulture));
-            AddKv(sb, "Signed", r.SignedFiles.ToString("N0", CultureInfo.InvariantCulture));
-            AddKv(sb, "Unsigned", r.UnsignedFiles.ToString("N0", CultureInfo.InvariantCulture));
-            AddKv(sb, "Predicted allowed", r.PredictedAllowed.ToString("N0", CultureInfo.InvariantCulture));
-            AddKv(sb, "Predicted blocked", r.PredictedBlocked.ToString("N0", CultureInfo.InvariantCulture));
-            AddKv(sb, "Predicted audited", r.PredictedAudited.ToString("N0", CultureInfo.InvariantCulture));
-            AddKv(sb, "Policies used", r.PolicyCount.ToString("N0", CultureInfo.InvariantCulture));
+            foreach (var (key, value) in ImpactScannerItems(r))
+                AddKv(sb, key, value);
             sb.Append("</div>\n");
 
             if (r.SampleBlockedFiles != null && r.SampleBlockedFiles.Count > 0)
@@ -822,6 +825,19 @@ namespace Dalvoza.Services
             }
             CloseSection(sb);
         }
+
+        /// <summary>The Impact Scanner figures; the PDF report shows the same.</summary>
+        internal static (string Key, string? Value)[] ImpactScannerItems(PdfExportService.ImpactScannerReportSummary r) => new[]
+        {
+            ("Scope", r.ScopeDisplay ?? ""),
+            ("Total files", r.TotalFiles.ToString("N0", CultureInfo.InvariantCulture)),
+            ("Signed", r.SignedFiles.ToString("N0", CultureInfo.InvariantCulture)),
+            ("Unsigned", r.UnsignedFiles.ToString("N0", CultureInfo.InvariantCulture)),
+            ("Predicted allowed", r.PredictedAllowed.ToString("N0", CultureInfo.InvariantCulture)),
+            ("Predicted blocked", r.PredictedBlocked.ToString("N0", CultureInfo.InvariantCulture)),
+            ("Predicted audited", r.PredictedAudited.ToString("N0", CultureInfo.InvariantCulture)),
+            ("Policies used", r.PolicyCount.ToString("N0", CultureInfo.InvariantCulture))
+        };
 
         // ── HTML building blocks ───────────────────────────────────────
 

@@ -34,9 +34,7 @@ namespace Dalvoza.Services
         internal byte[] BuildPdf(Snapshot s, ExportSections include)
         {
             if (s == null) throw new ArgumentNullException(nameof(s));
-            var writer = new PageWriter(string.IsNullOrWhiteSpace(s.TargetMachine)
-                ? (string.IsNullOrWhiteSpace(s.SystemInfo?.MachineName) ? "Dalvoza Report" : "Dalvoza Report - " + s.SystemInfo!.MachineName)
-                : "Dalvoza Report - " + s.TargetMachine);
+            var writer = new PageWriter(HtmlExportService.ReportTitle(s));
 
             writer.Title(writer.DocumentTitle);
             writer.Line("Generated " + s.GeneratedUtc.ToString("u", CultureInfo.InvariantCulture) + (s.IsRemote ? "  ·  Remote" : ""));
@@ -68,16 +66,7 @@ namespace Dalvoza.Services
                     ("WFP Filters", s.WfpFilterCount?.ToString("N0", CultureInfo.InvariantCulture) ?? "Unavailable")
                 });
             if (include.HasFlag(ExportSections.SystemInfo))
-                writer.Section("System Info", new[]
-                {
-                    ("Machine Name", s.SystemInfo?.MachineName),
-                    ("Current User", s.SystemInfo?.CurrentUser),
-                    ("IP Address", s.SystemInfo?.IPAddress),
-                    ("Join Type", s.SystemInfo?.JoinType),
-                    ("Is Remote", s.IsRemote ? "Yes" : "No"),
-                    ("Target Machine", s.TargetMachine),
-                    ("Remote Capability Status", s.RemoteCapabilityStatus)
-                });
+                writer.Section("System Info", HtmlExportService.SystemInfoItems(s));
             if (include.HasFlag(ExportSections.Storage))
             {
                 writer.Heading("Storage and Encryption");
@@ -118,21 +107,9 @@ namespace Dalvoza.Services
                     ("Security Services Running", s.DeviceGuardStatus.SecurityServicesRunningDisplay)
                 });
             if (include.HasFlag(ExportSections.AppControlStatus))
-                writer.Section("App Control Status", new[]
-                {
-                    ("Kernel Mode CI", s.AppControlStatus.KernelModeCodeIntegrity),
-                    ("User Mode CI", s.AppControlStatus.UserModeCodeIntegrity),
-                    ("Smart App Control", s.AppControlStatus.SmartAppControl),
-                    ("Device Guard Mode", s.AppControlStatus.DeviceGuardMode)
-                });
+                writer.Section("App Control Status", HtmlExportService.AppControlStatusItems(s));
             if (include.HasFlag(ExportSections.IntuneEnrollment))
-                writer.Section("Intune / Entra Enrollment", new[]
-                {
-                    ("Last Sync UTC", s.IntuneLastSyncUtc?.ToString("u", CultureInfo.InvariantCulture) ?? "Unknown"),
-                    ("Enrollment Type", s.IntuneEnrollmentStatus),
-                    ("Enrollment State", s.IntuneEnrollmentState),
-                    ("UPN", s.IntuneEnrollmentUpn)
-                });
+                writer.Section("Intune / Entra Enrollment", HtmlExportService.IntuneItems(s));
             if (include.HasFlag(ExportSections.FirewallProfiles))
             {
                 writer.Heading("Firewall Profiles");
@@ -140,12 +117,7 @@ namespace Dalvoza.Services
                 if (!string.IsNullOrWhiteSpace(s.FirewallLoggingStatus)) writer.Line(s.FirewallLoggingStatus);
             }
             if (include.HasFlag(ExportSections.DeviceControlPolicy))
-                writer.Section("Device Control Policy Summary", new[]
-                {
-                    ("Status", s.DeviceControlPolicyStatus),
-                    ("Groups", s.DeviceControlPolicyGroupsCount.ToString("N0", CultureInfo.InvariantCulture)),
-                    ("Rules", s.DeviceControlPolicyRulesCount.ToString("N0", CultureInfo.InvariantCulture))
-                });
+                writer.Section("Device Control Policy Summary", HtmlExportService.DeviceControlPolicyItems(s));
             if (include.HasFlag(ExportSections.WfpFilters))
             {
                 writer.Heading("WFP Filters");
@@ -243,17 +215,7 @@ namespace Dalvoza.Services
                     ("Would-block devices", f.WouldBlockDeviceCount.ToString("N0", CultureInfo.InvariantCulture))
                 });
             if (include.HasFlag(ExportSections.ImpactScanner) && s.ImpactScanner is { } r)
-                writer.Section("Impact Scanner - last scan", new[]
-                {
-                    ("Scope", r.ScopeDisplay),
-                    ("Total files", r.TotalFiles.ToString("N0", CultureInfo.InvariantCulture)),
-                    ("Signed", r.SignedFiles.ToString("N0", CultureInfo.InvariantCulture)),
-                    ("Unsigned", r.UnsignedFiles.ToString("N0", CultureInfo.InvariantCulture)),
-                    ("Predicted allowed", r.PredictedAllowed.ToString("N0", CultureInfo.InvariantCulture)),
-                    ("Predicted blocked", r.PredictedBlocked.ToString("N0", CultureInfo.InvariantCulture)),
-                    ("Predicted audited", r.PredictedAudited.ToString("N0", CultureInfo.InvariantCulture)),
-                    ("Policies used", r.PolicyCount.ToString("N0", CultureInfo.InvariantCulture))
-                });
+                writer.Section("Impact Scanner - last scan", HtmlExportService.ImpactScannerItems(r));
 
             return writer.Finish();
         }

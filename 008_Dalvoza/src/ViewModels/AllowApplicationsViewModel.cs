@@ -1,6 +1,3 @@
-using System.Collections.ObjectModel;
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using Dalvoza.Intelligence;
 using Dalvoza.Models;
 using Dalvoza.Services;
@@ -13,47 +10,11 @@ namespace Dalvoza.ViewModels;
 /// (<see cref="AllowRuleRecommender"/>) and writes it as a supplemental policy for the policy that
 /// blocked it.
 /// </summary>
-public sealed class AllowApplicationsViewModel : INotifyPropertyChanged
+public sealed class AllowApplicationsViewModel : ApplicationPolicyViewModel<AllowRecommendation>
 {
-    private ApplicationImpactGroup? _selectedApplication;
-    private AllowRecommendation? _recommendation;
-    private string _generatedPolicyXml = "";
-    private string _status = "Run a hunt on Investigate > Advanced Hunting, or load the demo data.";
     private bool _isDemo;
 
-    public ObservableCollection<ApplicationImpactGroup> Applications { get; } = new();
-
-    /// <summary>The application to authorise; choosing one recomputes the recommendation.</summary>
-    public ApplicationImpactGroup? SelectedApplication
-    {
-        get => _selectedApplication;
-        set
-        {
-            if (ReferenceEquals(_selectedApplication, value)) return;
-            _selectedApplication = value;
-            OnPropertyChanged();
-            Recommendation = value is null ? null : AllowRuleRecommender.Recommend(value);
-            GeneratedPolicyXml = "";
-        }
-    }
-
-    public AllowRecommendation? Recommendation
-    {
-        get => _recommendation;
-        private set { _recommendation = value; OnPropertyChanged(); }
-    }
-
-    public string GeneratedPolicyXml
-    {
-        get => _generatedPolicyXml;
-        private set { _generatedPolicyXml = value; OnPropertyChanged(); }
-    }
-
-    public string Status
-    {
-        get => _status;
-        private set { _status = value; OnPropertyChanged(); }
-    }
+    public AllowApplicationsViewModel() : base("Run a hunt on Investigate > Advanced Hunting, or load the demo data.") { }
 
     /// <summary>True while the list comes from the demo data rather than a hunt.</summary>
     public bool IsDemo
@@ -73,10 +34,7 @@ public sealed class AllowApplicationsViewModel : INotifyPropertyChanged
     {
         var groups = AppControlEventAnalyzer.Analyze(events);
         IsDemo = withDemoFlag;
-        Applications.Clear();
-        foreach (var g in groups) Applications.Add(g);
-        _selectedApplication = null;
-        SelectedApplication = groups.FirstOrDefault();
+        Show(groups);
         Status = groups.Count == 0
             ? "The events hold no blocked or audited application."
             : $"{groups.Count} application(s) observed{(withDemoFlag ? " (demo data)" : "")}. Choose one and generate its allow policy.";
@@ -125,8 +83,7 @@ public sealed class AllowApplicationsViewModel : INotifyPropertyChanged
 
     public void ReportResult(string message) => Status = message;
 
-    public event PropertyChangedEventHandler? PropertyChanged;
-
-    private void OnPropertyChanged([CallerMemberName] string? name = null)
-        => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+    /// <summary>The most durable allow rule for the application (<see cref="AllowRuleRecommender"/>).</summary>
+    protected override AllowRecommendation Recommend(ApplicationImpactGroup application)
+        => AllowRuleRecommender.Recommend(application);
 }

@@ -1,6 +1,3 @@
-using System.Collections.ObjectModel;
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using Dalvoza.Intelligence;
 using Dalvoza.Models;
 using Dalvoza.Services;
@@ -12,7 +9,7 @@ namespace Dalvoza.ViewModels;
 /// rule that resists evasion for the chosen one (<see cref="DenyRuleRecommender"/>, measured
 /// against every other observed application) and writes it as a deny policy.
 /// </summary>
-public sealed class BlockApplicationsViewModel : INotifyPropertyChanged
+public sealed class BlockApplicationsViewModel : ApplicationPolicyViewModel<DenyRecommendation>
 {
     /// <summary>
     /// A deny policy deployed beside other base policies must not block what it does not name:
@@ -21,46 +18,9 @@ public sealed class BlockApplicationsViewModel : INotifyPropertyChanged
     internal const string AllowAllRuleId = "ID_ALLOW_A_1";
     private const string AllowAllRule = "<Allow ID=\"" + AllowAllRuleId + "\" FriendlyName=\"Allow everything not denied\" FileName=\"*\" />";
 
-    private IReadOnlyList<ApplicationImpactGroup> _groups = Array.Empty<ApplicationImpactGroup>();
-    private ApplicationImpactGroup? _selectedApplication;
-    private DenyRecommendation? _recommendation;
-    private string _generatedPolicyXml = "";
-    private string _status = "Run a hunt on Investigate > Advanced Hunting, or load the sample.";
     private bool _isSample;
 
-    public ObservableCollection<ApplicationImpactGroup> Applications { get; } = new();
-
-    /// <summary>The application to block; choosing one recomputes the recommendation.</summary>
-    public ApplicationImpactGroup? SelectedApplication
-    {
-        get => _selectedApplication;
-        set
-        {
-            if (ReferenceEquals(_selectedApplication, value)) return;
-            _selectedApplication = value;
-            OnPropertyChanged();
-            Recommendation = value is null ? null : DenyRuleRecommender.Recommend(value, _groups);
-            GeneratedPolicyXml = "";
-        }
-    }
-
-    public DenyRecommendation? Recommendation
-    {
-        get => _recommendation;
-        private set { _recommendation = value; OnPropertyChanged(); }
-    }
-
-    public string GeneratedPolicyXml
-    {
-        get => _generatedPolicyXml;
-        private set { _generatedPolicyXml = value; OnPropertyChanged(); }
-    }
-
-    public string Status
-    {
-        get => _status;
-        set { _status = value; OnPropertyChanged(); }
-    }
+    public BlockApplicationsViewModel() : base("Run a hunt on Investigate > Advanced Hunting, or load the sample.") { }
 
     /// <summary>True while the list comes from the built-in sample rather than a hunt.</summary>
     public bool IsSample
@@ -78,15 +38,12 @@ public sealed class BlockApplicationsViewModel : INotifyPropertyChanged
 
     public void Load(IEnumerable<AdvancedHuntingEvent> events, bool isSample)
     {
-        _groups = AppControlEventAnalyzer.Analyze(events);
+        var groups = AppControlEventAnalyzer.Analyze(events);
         IsSample = isSample;
-        Applications.Clear();
-        foreach (var g in _groups) Applications.Add(g);
-        _selectedApplication = null;
-        SelectedApplication = _groups.FirstOrDefault();
-        Status = _groups.Count == 0
+        Show(groups);
+        Status = groups.Count == 0
             ? "The events hold no application to block."
-            : $"{_groups.Count} application(s) observed{(isSample ? " (sample data)" : "")}. Choose one and generate its deny policy.";
+            : $"{groups.Count} application(s) observed{(isSample ? " (sample data)" : "")}. Choose one and generate its deny policy.";
     }
 
     /// <summary>
@@ -128,8 +85,10 @@ public sealed class BlockApplicationsViewModel : INotifyPropertyChanged
     public void ReportCompileResult(bool success, string message) =>
         Status = (success ? "" : "Error: ") + message;
 
-    public event PropertyChangedEventHandler? PropertyChanged;
-
-    private void OnPropertyChanged([CallerMemberName] string? name = null)
-        => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+    /// <summary>
+    /// The narrowest deny rule that resists evasion (<see cref="DenyRuleRecommender"/>), measured
+    /// against every other observed application.
+    /// </summary>
+    protected override DenyRecommendation Recommend(ApplicationImpactGroup application)
+        => DenyRuleRecommender.Recommend(application, Groups);
 }

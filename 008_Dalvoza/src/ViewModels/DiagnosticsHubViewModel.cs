@@ -37,6 +37,8 @@ public sealed class DiagnosticsHubViewModel : INotifyPropertyChanged
         _main = main ?? throw new ArgumentNullException(nameof(main));
         NavigateCommand = new RelayCommand(p => { if (p is string tag && tag.Length > 0) NavigationRequested?.Invoke(tag); });
         RefreshHealthCommand = new RelayCommand(_ => RefreshHealth());
+        // The checks read the Defender status, so they are built once the first refresh has read it.
+        _main.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(MainViewModel.DefenderStatus)) RefreshHealth(); };
         RefreshHealth();
         _ = StartLiveAsync();
     }
@@ -66,9 +68,14 @@ public sealed class DiagnosticsHubViewModel : INotifyPropertyChanged
 
     public ICommand RefreshHealthCommand { get; }
 
-    /// <summary>Re-evaluates the health checks from what the main view model holds now.</summary>
+    /// <summary>Re-evaluates the health checks from what the main view model holds now (nothing before the first refresh).</summary>
     public void RefreshHealth()
     {
+        if (_main.DefenderStatus is null)
+        {
+            HealthGrade = "No data yet: the checks are built when the first refresh has read the Defender status.";
+            return;
+        }
         var snapshot = MdeHealthSnapshotService.Build(_main);
         HealthRows.Clear();
         foreach (var r in snapshot.Results) HealthRows.Add(r);

@@ -1,6 +1,8 @@
 using System.Net;
+using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
 using Dalvoza.Fleet.Agent;
 using Dalvoza.Fleet.Contracts;
 using Dalvoza.Stubs.FleetServer;
@@ -102,6 +104,61 @@ internal sealed class InProcessFleetServer : IAsyncDisposable
     };
 
     public HttpClient CreateOperatorClient() => new(CreateTransport()) { BaseAddress = Address };
+
+    /// <summary>
+    /// What an agent that enrols here by its secret runs with: the options for this server and the
+    /// platform keeping its files in <paramref name="data"/>, where the secret is written.
+    /// </summary>
+    public (FleetAgentOptions Options, FleetAgentPlatform Platform) AgentSetup(TempDirectory data)
+    {
+        File.WriteAllText(data.File("enrollment.secret"), "dev-enrollment-secret");
+        var options = new FleetAgentOptions
+        {
+            Features = new FleetFeatureFlags
+            {
+                DistributedAgentsEnabled = true, AgentRegistrationEnabled = true, BrokeredMessagingEnabled = true, CapabilityDiscoveryEnabled = true
+            },
+            ManagementServiceUri = ManagementServiceUri,
+            AuthenticationMode = FleetAuthenticationMode.DeviceCertificate,
+            ExpectedTenantId = TenantId,
+            RequireHardwareKey = false,
+            RequestPollIntervalSeconds = 10
+        };
+        return (options, new FleetAgentPlatform
+        {
+            DeviceIdentity = new TestDeviceIdentityProvider(),
+            DataDirectory = data.Path,
+            CreateTransport = CreateTransport
+        });
+    }
+
+    /// <summary>Waits until <paramref name="done"/> holds; fails when the agent stopped first.</summary>
+    public static async Task WaitUntilAsync(Func<bool> done, Task running, ListFleetLog log, CancellationToken cancellationToken)
+    {
+        while (!done())
+        {
+            Assert.False(running.IsCompleted, log.ToString());
+            await Task.Delay(100, cancellationToken);
+        }
+    }
+
+    /// <summary>Queues one operation for the test device as an operator and waits for its final state.</summary>
+    public static async Task<JsonElement> RunOperationAsync(HttpClient person, string operation, Task running, ListFleetLog log,
+        CancellationToken cancellationToken)
+    {
+        var queued = await person.PostAsJsonAsync("/api/operator/operations", new { device = "test-device", operation }, cancellationToken);
+        string id = (await queued.Content.ReadFromJsonAsync<JsonElement>(cancellationToken)).GetProperty("messageId").GetString()!;
+        JsonElement state;
+        do
+        {
+            Assert.False(running.IsCompleted, log.ToString());
+            await Task.Delay(200, cancellationToken);
+            state = await person.GetFromJsonAsync<JsonElement>($"/api/operator/operations/{id}", cancellationToken);
+        }
+        while (state.GetProperty("status").GetString() is "Queued" or "Delivered");
+
+        return state;
+    }
 
     public async ValueTask DisposeAsync()
     {

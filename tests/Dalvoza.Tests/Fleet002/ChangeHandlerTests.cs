@@ -1,6 +1,8 @@
 using System.Text.Json;
 using Dalvoza.Fleet.Contracts;
 using Dalvoza.Services.Fleet;
+using Dalvoza.Tests.Agent;
+using Dalvoza.Tests.Libraries;
 
 namespace Dalvoza.Tests.Fleet002;
 
@@ -18,9 +20,9 @@ public sealed class ChangeHandlerTests
     [Fact]
     public void LabChange_AppliedThenRestored_PutsTheRuleBackAndForgetsTheLease()
     {
-        using var folder = new ScratchFolder();
+        using var folder = new TempDirectory();
         var store = new MemoryRuleStore { Rules = { [OfficeChildProcesses] = 2 } };
-        var engine = new LabChangeEngine(store, folder.Path, () => DeviceClasses.Lab, new HandClock(Start));
+        var engine = new LabChangeEngine(store, folder.Path, () => DeviceClasses.Lab, new FixedClock(Start));
         var lease = Guid.NewGuid();
 
         var applied = engine.Apply(Change(lease));
@@ -36,9 +38,9 @@ public sealed class ChangeHandlerTests
     [Fact]
     public void LabChange_RuleNeverSet_IsRemovedAgainOnRestore()
     {
-        using var folder = new ScratchFolder();
+        using var folder = new TempDirectory();
         var store = new MemoryRuleStore();
-        var engine = new LabChangeEngine(store, folder.Path, () => DeviceClasses.Test, new HandClock(Start));
+        var engine = new LabChangeEngine(store, folder.Path, () => DeviceClasses.Test, new FixedClock(Start));
         var lease = Guid.NewGuid();
 
         Assert.Equal("not set", engine.Apply(Change(lease, "Audit")).Original);
@@ -49,9 +51,9 @@ public sealed class ChangeHandlerTests
     [Fact]
     public void LabChange_RestoreHeldByPolicy_FailsAndKeepsTheLeaseForTheGuard()
     {
-        using var folder = new ScratchFolder();
+        using var folder = new TempDirectory();
         var store = new MemoryRuleStore { Rules = { [OfficeChildProcesses] = 2 } };
-        var clock = new HandClock(Start);
+        var clock = new FixedClock(Start);
         var engine = new LabChangeEngine(store, folder.Path, () => DeviceClasses.Lab, clock);
         var lease = Guid.NewGuid();
         engine.Apply(Change(lease));
@@ -75,9 +77,9 @@ public sealed class ChangeHandlerTests
     [InlineData(DeviceClasses.Lab, "Block", OfficeChildProcesses, 9)]
     public void LabChange_OutsideWhatTheAgentMayDo_IsRefusedUntouched(string deviceClass, string action, string rule, double days)
     {
-        using var folder = new ScratchFolder();
+        using var folder = new TempDirectory();
         var store = new MemoryRuleStore { Rules = { [OfficeChildProcesses] = 2 } };
-        var engine = new LabChangeEngine(store, folder.Path, () => deviceClass, new HandClock(Start));
+        var engine = new LabChangeEngine(store, folder.Path, () => deviceClass, new FixedClock(Start));
 
         Assert.Equal("Refused", engine.Apply(Change(Guid.NewGuid(), action, rule, days)).Status);
         Assert.Equal(2, store.Rules[OfficeChildProcesses]);
@@ -95,9 +97,9 @@ public sealed class ChangeHandlerTests
     [Fact]
     public void AsrExclusion_AppliedThenRemoved_TakesOffOnlyWhatTheAgentAdded()
     {
-        using var folder = new ScratchFolder();
+        using var folder = new TempDirectory();
         var store = new MemoryExclusionStore { Paths = { @"C:\Vendor\tool.exe" } };
-        var engine = new AsrExclusionEngine(store, folder.Path, new HandClock(Start));
+        var engine = new AsrExclusionEngine(store, folder.Path, new FixedClock(Start));
         var request = Guid.NewGuid();
 
         var applied = engine.Apply(new AsrExclusionParameters
@@ -123,9 +125,9 @@ public sealed class ChangeHandlerTests
     [Fact]
     public void AsrExclusion_ThatDoesNotStay_FailsAndLeavesNoLease()
     {
-        using var folder = new ScratchFolder();
+        using var folder = new TempDirectory();
         var store = new MemoryExclusionStore { HeldByPolicy = true };
-        var engine = new AsrExclusionEngine(store, folder.Path, new HandClock(Start));
+        var engine = new AsrExclusionEngine(store, folder.Path, new FixedClock(Start));
 
         var result = engine.Apply(new AsrExclusionParameters
         {
@@ -139,9 +141,9 @@ public sealed class ChangeHandlerTests
     [Fact]
     public void AsrExclusion_PastItsTime_IsTakenOffByTheGuard()
     {
-        using var folder = new ScratchFolder();
+        using var folder = new TempDirectory();
         var store = new MemoryExclusionStore();
-        var clock = new HandClock(Start);
+        var clock = new FixedClock(Start);
         var engine = new AsrExclusionEngine(store, folder.Path, clock);
         engine.Apply(new AsrExclusionParameters
         {

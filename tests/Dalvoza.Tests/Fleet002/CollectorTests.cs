@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Dalvoza.Fleet.Contracts;
 using Dalvoza.Services.Fleet;
+using Dalvoza.Tests.Agent;
 
 namespace Dalvoza.Tests.Fleet002;
 
@@ -72,7 +73,7 @@ public sealed class CollectorTests
     [Fact]
     public void AiSecurity_ReadsServersAndCredentialsFromAProfileTree()
     {
-        using var users = new ScratchFolder();
+        using var users = new TempDirectory();
         var ann = Directory.CreateDirectory(users.File("ann")).FullName;
         Directory.CreateDirectory(users.File("Public"));
         File.WriteAllText(Path.Combine(ann, ".claude.json"), """
@@ -123,7 +124,7 @@ public sealed class CollectorTests
     [Fact]
     public void SigningEvidence_OfAFileThatIsNotAProgram_IsUnknown()
     {
-        using var folder = new ScratchFolder();
+        using var folder = new TempDirectory();
         File.WriteAllText(folder.File("notes.exe"), "not a PE file");
 
         var evidence = SigningEvidenceReader.Read(folder.File("notes.exe"));

@@ -3,37 +3,6 @@ using Dalvoza.Services.Fleet;
 
 namespace Dalvoza.Tests.Fleet002;
 
-/// <summary>A temporary folder, removed afterwards.</summary>
-internal sealed class ScratchFolder : IDisposable
-{
-    public string Path { get; } = Directory.CreateTempSubdirectory("dalvoza-002-").FullName;
-
-    public string File(string name) => System.IO.Path.Combine(Path, name);
-
-    public void Dispose()
-    {
-        try { Directory.Delete(Path, recursive: true); } catch (IOException) { }
-    }
-}
-
-/// <summary>A clock the test moves by hand.</summary>
-internal sealed class HandClock(DateTimeOffset now) : TimeProvider
-{
-    public DateTimeOffset Now { get; set; } = now;
-
-    public override DateTimeOffset GetUtcNow() => Now;
-}
-
-internal sealed class QuietLog : IFleetLog
-{
-    public List<string> Lines { get; } = [];
-
-    public void Write(FleetLogLevel level, string message, Exception? exception = null)
-    {
-        lock (Lines) Lines.Add($"{level}: {message}");
-    }
-}
-
 /// <summary>Defender's ASR rules as a dictionary; HeldByPolicy makes writes not stay, as a policy would.</summary>
 internal sealed class MemoryRuleStore : IAsrRuleStore
 {

@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Text.Json;
 using Dalvoza.Fleet.Agent;
 using Dalvoza.Fleet.Contracts;
@@ -15,26 +14,11 @@ public sealed class ServerRunTests
     {
         await using var server = await InProcessFleetServer.StartAsync("--FleetServer:PollSeconds=1");
         using var data = new TempDirectory();
-        File.WriteAllText(data.File("enrollment.secret"), "dev-enrollment-secret");
         var log = new ListFleetLog();
-        var options = new FleetAgentOptions
-        {
-            Features = new FleetFeatureFlags
-            {
-                DistributedAgentsEnabled = true, AgentRegistrationEnabled = true, BrokeredMessagingEnabled = true, CapabilityDiscoveryEnabled = true
-            },
-            ManagementServiceUri = server.ManagementServiceUri,
-            AuthenticationMode = FleetAuthenticationMode.DeviceCertificate,
-            ExpectedTenantId = InProcessFleetServer.TenantId,
-            RequireHardwareKey = false,
-            RequestPollIntervalSeconds = 10
-        };
+        var (options, platform) = server.AgentSetup(data);
         var polls = 0;
-        var runner = new FleetAgentRunner(options, log, "1.2.3", new FleetAgentPlatform
+        var runner = new FleetAgentRunner(options, log, "1.2.3", platform with
         {
-            DeviceIdentity = new TestDeviceIdentityProvider(),
-            DataDirectory = data.Path,
-            CreateTransport = server.CreateTransport,
             EachPoll = l => { Interlocked.Increment(ref polls); FleetRegistryWatch.Reconcile(l); },
             PollStopped = FleetRegistryWatch.Stop
         });
@@ -46,25 +30,11 @@ public sealed class ServerRunTests
         try
         {
             // Enrolment and registration first: the server queues only for a device it knows.
-            while (server.State.Devices is not [{ RegisteredAtUtc: not null }])
-            {
-                Assert.False(running.IsCompleted, log.ToString());
-                await Task.Delay(100, stop.Token);
-            }
+            await InProcessFleetServer.WaitUntilAsync(() => server.State.Devices is [{ RegisteredAtUtc: not null }], running, log, stop.Token);
 
             async Task<JsonElement> Run(string operation)
             {
-                var queued = await person.PostAsJsonAsync("/api/operator/operations", new { device = "test-device", operation }, stop.Token);
-                string id = (await queued.Content.ReadFromJsonAsync<JsonElement>(stop.Token)).GetProperty("messageId").GetString()!;
-                JsonElement state;
-                do
-                {
-                    Assert.False(running.IsCompleted, log.ToString());
-                    await Task.Delay(200, stop.Token);
-                    state = await person.GetFromJsonAsync<JsonElement>($"/api/operator/operations/{id}", stop.Token);
-                }
-                while (state.GetProperty("status").GetString() is "Queued" or "Delivered");
-
+                var state = await InProcessFleetServer.RunOperationAsync(person, operation, running, log, stop.Token);
                 Assert.True(state.GetProperty("status").GetString() == "Succeeded", state.ToString() + log);
                 return JsonDocument.Parse(state.GetProperty("result").GetString()!).RootElement.Clone();
             }

@@ -3,13 +3,14 @@ using Dalvoza.Fleet.Agent;
 using Dalvoza.Fleet.Contracts;
 using System.ServiceProcess;
 using Dalvoza.Services.Fleet;
+using Dalvoza.Tests.Agent;
 
 namespace Dalvoza.Tests.Fleet002;
 
 /// <summary>How the agent program starts 002: options from policy and the portal, and operations through the dispatcher.</summary>
 public sealed class StartTests
 {
-    private static PortalConfigurationStore Portal(ScratchFolder folder, Dictionary<string, bool> settings)
+    private static PortalConfigurationStore Portal(TempDirectory folder, Dictionary<string, bool> settings)
     {
         var store = new PortalConfigurationStore(folder.File("portal-configuration.json"));
         Assert.True(store.Save(new AgentClientConfiguration { Revision = "r1", Settings = settings }));
@@ -19,7 +20,7 @@ public sealed class StartTests
     [Fact]
     public void LoadWithPortal_ReadsFleetPolicyAndLetsThePortalSwitchOff()
     {
-        using var folder = new ScratchFolder();
+        using var folder = new TempDirectory();
         var policy = new MemoryPolicy(new()
         {
             ["FleetDistributedAgentsEnabled"] = 1, ["FleetBrokeredMessagingEnabled"] = 1, ["FleetRegistryWatchEnabled"] = 1,
@@ -40,7 +41,7 @@ public sealed class StartTests
     [Fact]
     public void LoadWithPortal_DeviceThatRefusesThePortal_KeepsItsOwnSwitches()
     {
-        using var folder = new ScratchFolder();
+        using var folder = new TempDirectory();
         var policy = new MemoryPolicy(new() { ["FleetRegistryWatchEnabled"] = 1, ["FleetAcceptPortalConfiguration"] = 0 });
 
         var options = FleetOptionsLoader.LoadWithPortal(policy, Portal(folder, new() { ["FleetRegistryWatchEnabled"] = false }));
@@ -56,7 +57,7 @@ public sealed class StartTests
     [InlineData("MutualTls", FleetAuthenticationMode.Unsupported)]
     public void LoadWithPortal_ReadsTheAuthenticationModeByNameOrNumber(string? value, FleetAuthenticationMode expected)
     {
-        using var folder = new ScratchFolder();
+        using var folder = new TempDirectory();
         var values = new Dictionary<string, object>();
         if (value is not null) values["FleetAuthenticationMode"] = value;
 
@@ -75,7 +76,7 @@ public sealed class StartTests
         var options = new FleetAgentOptions();
         var dispatcher = new FleetOperationDispatcher(
             [RegistryChangesHandler.Create(options.MaxResultCharacters), FirewallActivityHandler.Create(), AiSecurityHandler.Create()],
-            options, new FleetServerClock(TimeProvider.System), new QuietLog());
+            options, new FleetServerClock(TimeProvider.System), new ListFleetLog());
 
         var result = await dispatcher.ExecuteAsync(new AgentMessageEnvelope { MessageId = Guid.NewGuid(), Operation = operation }, "device-1", default);
 
@@ -94,6 +95,6 @@ public sealed class StartTests
     {
         ServiceControllerStatus Query() => status ?? throw (Exception)Activator.CreateInstance(failure!)!;
 
-        Assert.Equal(expected, FleetAgentHostArbitration.ShouldDesktopHostRunAgent(new QuietLog(), Query));
+        Assert.Equal(expected, FleetAgentHostArbitration.ShouldDesktopHostRunAgent(new ListFleetLog(), Query));
     }
 }

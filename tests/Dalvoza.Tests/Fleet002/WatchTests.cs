@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Dalvoza.Fleet.Contracts;
 using Dalvoza.Services.Fleet;
+using Dalvoza.Tests.Agent;
 
 namespace Dalvoza.Tests.Fleet002;
 
@@ -63,14 +64,14 @@ public sealed class WatchTests
     [Fact]
     public void FileWatch_ReportsAnAddedFileToTheSinkWithItsOrigin()
     {
-        using var folder = new ScratchFolder();
+        using var folder = new TempDirectory();
         File.WriteAllText(folder.File("before.cfg"), "kept");
         var received = new List<RegistryChangeEvent>();
         using var arrived = new ManualResetEventSlim();
         // A Group Policy refresh running right now: a file write then cannot be told from it.
         List<GroupPolicyWindow> windows() => [new GroupPolicyWindow(DateTimeOffset.UtcNow.AddMinutes(-1), null)];
 
-        using (var watcher = new FileChangeWatcher(new QuietLog(), audit: false, events =>
+        using (var watcher = new FileChangeWatcher(new ListFleetLog(), audit: false, events =>
                {
                    lock (received) received.AddRange(events);
                    arrived.Set();

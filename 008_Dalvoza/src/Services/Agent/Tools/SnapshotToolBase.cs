@@ -6,9 +6,9 @@ namespace Dalvoza.Services.Agent.Tools;
 /// Base for the tools that answer from the dashboard's machine snapshot rather than reading the
 /// machine themselves. Modelled on <see cref="DefenderToolBase"/>: the derived tool supplies its
 /// name, description, triggers and an Execute over the snapshot; this class fetches the snapshot
-/// and turns a missing snapshot or a failure into a result instead of an exception.
+/// and turns a missing one into a result; <see cref="DefenderToolBase"/> turns a failure into one.
 /// </summary>
-public abstract class SnapshotToolBase : IAgentTool
+public abstract class SnapshotToolBase : DefenderToolBase
 {
     private readonly Func<AgentMachineSnapshot?> _snapshot;
 
@@ -17,36 +17,20 @@ public abstract class SnapshotToolBase : IAgentTool
         _snapshot = snapshot;
     }
 
-    public abstract string Name { get; }
-    public abstract string Description { get; }
-    public abstract IReadOnlyList<string> Triggers { get; }
-
     protected abstract AgentToolResult Execute(AgentMachineSnapshot snap, AgentToolRequest request);
 
-    public async Task<AgentToolResult> ExecuteAsync(AgentToolRequest request, CancellationToken ct = default)
+    /// <summary>
+    /// The snapshot factory may build the snapshot on first use, so it runs here, off the caller's
+    /// thread like the Defender tools' reads.
+    /// </summary>
+    protected sealed override AgentToolResult Execute(AgentToolRequest request, CancellationToken ct)
     {
-        try
-        {
-            // The snapshot factory may build the snapshot on first use, so it runs off the
-            // caller's thread like the Defender tools' reads.
-            return await Task.Run(() =>
-            {
-                var snap = _snapshot();
-                return snap is null
-                    ? AgentToolResult.Unavailable(
-                        "The machine snapshot has not been collected yet. Refresh the dashboard and ask again.")
-                    : Execute(snap, request);
-            }, ct).ConfigureAwait(false);
-        }
-        catch (OperationCanceledException) { throw; }
-        catch (Exception e)
-        {
-            return AgentToolResult.Fail($"{Name} failed: {e.Message}");
-        }
+        var snap = _snapshot();
+        return snap is null
+            ? AgentToolResult.Unavailable(
+                "The machine snapshot has not been collected yet. Refresh the dashboard and ask again.")
+            : Execute(snap, request);
     }
-
-    protected static AgentCitation Cite(string label, string source, string? detail = null) =>
-        new() { Label = label, Source = source, Detail = detail };
 
     /// <summary>
     /// Blank and whitespace values are shown as "unknown" so the report never prints an empty
