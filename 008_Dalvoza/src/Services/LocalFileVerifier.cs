@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using Dalvoza.Models;
+using Dalvoza.Services.Fleet;
 
 namespace Dalvoza.Services;
 
@@ -82,9 +83,9 @@ public static class LocalFileVerifier
         var signer = new AdvancedHuntingSigner
         {
             PublisherName = leaf.GetNameInfo(X509NameType.SimpleName, forIssuer: false),
-            PublisherTBSHash = TbsHash(leaf),
+            PublisherTBSHash = EmbeddedSignatureReader.TbsHash(leaf),
             IssuerName = leaf.GetNameInfo(X509NameType.SimpleName, forIssuer: true),
-            IssuerTBSHash = issuer is null ? null : TbsHash(issuer),
+            IssuerTBSHash = issuer is null ? null : EmbeddedSignatureReader.TbsHash(issuer),
             Source = SignerSource.LiveVerification,
             VerifiedAtUtc = DateTime.UtcNow,
             VerifiedOnDevice = Environment.MachineName
@@ -168,26 +169,6 @@ public static class LocalFileVerifier
             return chain.ChainElements.Count > 1 ? chain.ChainElements[1].Certificate : null;
         }
         catch (CryptographicException)
-        {
-            return null;
-        }
-    }
-
-    /// <summary>Hash of the certificate's to-be-signed part, with the digest its signature algorithm uses.</summary>
-    private static string? TbsHash(X509Certificate2 certificate)
-    {
-        try
-        {
-            var tbs = new AsnReader(certificate.RawData, AsnEncodingRules.DER).ReadSequence().ReadEncodedValue();
-            return Convert.ToHexString(certificate.SignatureAlgorithm.Value switch
-            {
-                "1.2.840.113549.1.1.12" or "1.2.840.10045.4.3.3" => SHA384.HashData(tbs.Span),
-                "1.2.840.113549.1.1.13" or "1.2.840.10045.4.3.4" => SHA512.HashData(tbs.Span),
-                "1.2.840.113549.1.1.5" or "1.2.840.10040.4.3" or "1.2.840.10045.4.1" => SHA1.HashData(tbs.Span),
-                _ => SHA256.HashData(tbs.Span)
-            });
-        }
-        catch (Exception ex) when (ex is AsnContentException or CryptographicException)
         {
             return null;
         }
