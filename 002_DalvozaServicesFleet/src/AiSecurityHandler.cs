@@ -22,7 +22,7 @@ using Evidence = AppControlEvidenceOperationHandlers;
 /// The privileged pass (SYSTEM) sees every profile on the machine, which is what gives this feature its basis: an AI
 /// server registered by one user is still something that machine runs and is still reachable.
 /// </summary>
-public sealed class AiSecurityHandler : IFleetOperationHandler
+internal sealed class AiSecurityHandler : IFleetOperationHandler
 {
 	private static readonly TimeSpan CollectionTimeout = TimeSpan.FromSeconds(50);
 

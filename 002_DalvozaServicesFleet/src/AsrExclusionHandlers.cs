@@ -310,7 +310,7 @@ internal sealed class RemoveAsrExclusionHandler : IFleetParameterizedOperationHa
 }
 
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
-public static class AsrExclusionHandlers
+internal static class AsrExclusionHandlers
 {
     private static Timer? _guard;
 

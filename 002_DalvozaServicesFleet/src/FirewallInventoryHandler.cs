@@ -22,7 +22,7 @@ namespace Dalvoza.Services.Fleet;
 /// Reads <c>root\StandardCimv2</c> with <c>PolicyStore=ActiveStore</c>.
 /// </remarks>
 [SupportedOSPlatform("windows")]
-public sealed class FirewallInventoryHandler : IFleetOperationHandler
+internal sealed class FirewallInventoryHandler : IFleetOperationHandler
 {
     // ~55,000 characters is roughly 13,800 tokens; anything larger would cost the assistant a
     // large block of its context window, so this is the budget for one reply.

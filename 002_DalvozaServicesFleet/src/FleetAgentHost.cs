@@ -44,8 +44,17 @@ public static class FleetAgentHost
         if (On("FleetPersistenceAuditEnabled")) handlers.Add(PersistenceInventoryHandler.Create());
         if (On("FleetAiSecurityEnabled")) handlers.Add(AiSecurityHandler.Create());
         if (On("FleetCustomChecksEnabled")) handlers.Add(new CustomChecksOperationHandler());
+        handlers.AddRange(AppControlEvidenceOperationHandlers.Create(On("FleetAppControlReportingEnabled"), On("FleetAppControlFileScanEnabled")));
+        if (On("FleetSoftwareTrustEnabled")) handlers.Add(SoftwareTrustHandler.Create());
+        if (On("FleetHealthSignalsEnabled"))
+        {
+            handlers.Add(HealthSignalsHandler.Create());
+            handlers.Add(AsrEventsHandler.Create());
+        }
+
         handlers.AddRange(LabChangeHandlers.Create());
         handlers.AddRange(AsrExclusionHandlers.Create());
+        handlers.Add(SelfTestsHandler.Create(options.ManagementServiceUri));
 
         bool windows = OperatingSystem.IsWindows();
         var platform = new FleetAgentPlatform

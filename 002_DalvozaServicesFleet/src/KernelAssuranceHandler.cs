@@ -13,7 +13,7 @@ using Microsoft.Win32;
 /// A driver with a valid Microsoft signature is an inbox driver; one that is unsigned or
 /// signed by an unknown publisher is what a review of this data looks for.
 /// </summary>
-public sealed class KernelAssuranceHandler : IFleetOperationHandler
+internal sealed class KernelAssuranceHandler : IFleetOperationHandler
 {
     public string Operation => "GetKernelAssurance";
 

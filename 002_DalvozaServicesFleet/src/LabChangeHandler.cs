@@ -253,7 +253,7 @@ internal sealed class RestoreLabChangeHandler(LabChangeEngine engine) : IFleetPa
 }
 
 [SupportedOSPlatform("windows")]
-public static class LabChangeHandlers
+internal static class LabChangeHandlers
 {
     /// <summary>The server can ask for this exact change: one named rule, and only toward block,
     /// audit or warn. There is no parameter to disable a filter, turn off ASR, or run anything.</summary>

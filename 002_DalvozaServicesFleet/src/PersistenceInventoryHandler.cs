@@ -13,7 +13,7 @@ namespace Dalvoza.Services.Fleet;
 
 // Read-only local Administrators, Run-key, Startup-folder and scheduled-task inventory. It never changes a
 // principal or starts, repairs, enables, disables, or runs anything.
-public sealed class PersistenceInventoryHandler : IFleetOperationHandler
+internal sealed class PersistenceInventoryHandler : IFleetOperationHandler
 {
     private static readonly TimeSpan CollectionTimeout = TimeSpan.FromSeconds(50);
     private static readonly XNamespace TaskNs = "http://schemas.microsoft.com/windows/2004/02/mit/task";

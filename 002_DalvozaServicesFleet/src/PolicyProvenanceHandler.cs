@@ -13,7 +13,7 @@ namespace Dalvoza.Services.Fleet;
 /// and the channel signals say which mechanisms are present.
 /// </summary>
 [SupportedOSPlatform("windows")]
-public sealed class PolicyProvenanceHandler : IFleetOperationHandler
+internal sealed class PolicyProvenanceHandler : IFleetOperationHandler
 {
     private const string RegistryClientSideExtension = @"{35378EAC-683F-11D2-A89A-00C04FBBCFA2}";
 

@@ -12,7 +12,7 @@ using Dalvoza.Fleet.Contracts;
 namespace Dalvoza.Services.Fleet;
 
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
-public sealed partial class PolicySettingsHandler : IFleetOperationHandler
+internal sealed partial class PolicySettingsHandler : IFleetOperationHandler
 {
     // Depth limit and an absolute ceiling on settings: a policy hive is not huge, but a planted one could be.
     internal const int MaxDepth = 12;

@@ -12,7 +12,7 @@ namespace Dalvoza.Services.Fleet;
 /// without any channel of its own.
 /// </summary>
 [SupportedOSPlatform("windows")]
-public sealed class RegistryChangesHandler : IFleetOperationHandler
+internal sealed class RegistryChangesHandler : IFleetOperationHandler
 {
     private readonly int _resultLimit;
 

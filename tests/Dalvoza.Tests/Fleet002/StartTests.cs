@@ -71,11 +71,22 @@ public sealed class StartTests
     [InlineData(FleetOperations.GetRegistryChanges, "available", "false")]
     [InlineData(FleetOperations.GetFirewallActivity, "readiness", "\"Unsupported\"")]
     [InlineData(FleetOperations.GetAiSecurity, "available", "true")]
+    // No registry, event log or running Windows program here, and no request for the parameterised two.
+    [InlineData(FleetOperations.GetInstalledApplications, "available", "false")]
+    [InlineData(FleetOperations.GetAppControlEvents, "available", "false")]
+    [InlineData(FleetOperations.GetApplicationFiles, "reason", "\"The request does not name an application.\"")]
+    [InlineData(FleetOperations.GetAppControlPolicyContent, "available", "false")]
+    [InlineData(FleetOperations.GetSoftwareTrust, "available", "false")]
+    [InlineData(FleetOperations.GetHealthSignals, "available", "false")]
+    [InlineData(FleetOperations.GetAsrEvents, "available", "false")]
+    [InlineData(FleetOperations.RunSelfTests, "version", "1")]
     public async Task Dispatcher_RunsTheHandlersTheProgramCollects(string operation, string property, string expected)
     {
         var options = new FleetAgentOptions();
         var dispatcher = new FleetOperationDispatcher(
-            [RegistryChangesHandler.Create(options.MaxResultCharacters), FirewallActivityHandler.Create(), AiSecurityHandler.Create()],
+            [RegistryChangesHandler.Create(options.MaxResultCharacters), FirewallActivityHandler.Create(), AiSecurityHandler.Create(),
+             .. AppControlEvidenceOperationHandlers.Create(true, true), SoftwareTrustHandler.Create(), HealthSignalsHandler.Create(),
+             AsrEventsHandler.Create(), SelfTestsHandler.Create(null)],
             options, new FleetServerClock(TimeProvider.System), new ListFleetLog());
 
         var result = await dispatcher.ExecuteAsync(new AgentMessageEnvelope { MessageId = Guid.NewGuid(), Operation = operation }, "device-1", default);
