@@ -48,6 +48,17 @@ public sealed class HealthTests
     }
 
     [Fact]
+    public void AsrEvents_PastTheirCaps_AreCutAndSaySo()
+    {
+        var events = Enumerable.Range(0, 90).Select(i => Asr(1121, i, $"00000000-0000-0000-0000-{i % 30:D12}")).ToList();
+
+        var result = AsrEventsHandler.Summarize(events, Now, "PC-1", cut: false);
+
+        Assert.Equal((AsrEventsResult.MaxRules, AsrEventsResult.MaxEvents, 90, true),
+            (result.Rules.Count, result.Events.Count, result.EventsRead, result.Truncated));
+    }
+
+    [Fact]
     public async Task SelfTests_RunInOrder_SkipWhatTheDeviceLacks_AndFailWhatHangs()
     {
         var result = await SelfTestsHandler.Run(
