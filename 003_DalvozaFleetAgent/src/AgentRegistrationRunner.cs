@@ -153,8 +153,17 @@ public sealed class AgentRegistrationRunner
             CorrelationId = Guid.NewGuid()
         };
 
-        FleetClientResult<AgentRegistrationResponse> result =
-            await _client.RegisterAsync(request, cancellationToken).ConfigureAwait(false);
+        FleetClientResult<AgentRegistrationResponse> result;
+        try
+        {
+            result = await _client.RegisterAsync(request, cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            // A request that could not be made (no Entra access token to be had) fails like an unreachable service.
+            _log.Write(FleetLogLevel.Warning, "Fleet registration could not be sent.", ex);
+            result = FleetClientResult<AgentRegistrationResponse>.Failure(null, ex.Message, null);
+        }
 
         // Success requires both the flag and a non-null value; a success flag with no response
         // body falls through and is treated as a failure.

@@ -196,7 +196,9 @@ public static partial class FleetAnalysisSanitizer
 
         foreach (var literal in literals)
         {
-            if (!string.IsNullOrWhiteSpace(literal) && IndexOfWord(text, literal) >= 0)
+            // The evidence is JSON, so a literal is also looked for as JSON writes it (CONTOSO\\jdoe).
+            if (!string.IsNullOrWhiteSpace(literal)
+                && (IndexOfWord(text, literal) >= 0 || IndexOfWord(text, System.Text.Json.JsonSerializer.Serialize(literal, WriteOptions)[1..^1]) >= 0))
             {
                 return true;
             }
@@ -231,9 +233,10 @@ public static partial class FleetAnalysisSanitizer
         {
             case System.Text.Json.Nodes.JsonObject obj:
                 var copy = new System.Text.Json.Nodes.JsonObject();
+                // A value inside an object under an identity key (lastLoggedOnUser.account) is masked like the object.
                 foreach (var (name, child) in obj)
                 {
-                    copy[SanitizeText(name, redaction, replacements)] = SanitizeNode(child, name, redaction, replacements);
+                    copy[SanitizeText(name, redaction, replacements)] = SanitizeNode(child, IsRedactedKey(key, redaction) ? key : name, redaction, replacements);
                 }
                 return copy;
             case System.Text.Json.Nodes.JsonArray array:
@@ -282,7 +285,7 @@ public static partial class FleetAnalysisSanitizer
             case System.Text.Json.Nodes.JsonObject obj:
                 foreach (var (name, child) in obj)
                 {
-                    CollectKeyedValues(child, name, redaction, literals);
+                    CollectKeyedValues(child, IsRedactedKey(key, redaction) ? key : name, redaction, literals);
                 }
                 break;
             case System.Text.Json.Nodes.JsonArray array:

@@ -52,7 +52,7 @@ public static partial class Redactor
     /// Keeps the key name and separator, including an opening quote, and masks only the value;
     /// values shorter than four characters stay visible.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex(@"(?<k>(?:api[_-]?key|access[_-]?key|secret|password|pwd|token|sig|sas|client[_-]?secret|accountkey)\s*)(?<s>[=:]\s*""?)[^\s"";,&]{4,}", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant, 250)] private static partial System.Text.RegularExpressions.Regex KeyValue();
+    [System.Text.RegularExpressions.GeneratedRegex(@"(?<k>(?:api[_-]?key|access[_-]?key|secret|password|pwd|token|sig|sas|client[_-]?secret|accountkey)""?\s*)(?<s>[=:]\s*""?)[^\s"";,&]{4,}", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant, 250)] private static partial System.Text.RegularExpressions.Regex KeyValue();
 
     public static string Redact(string? text)
     {

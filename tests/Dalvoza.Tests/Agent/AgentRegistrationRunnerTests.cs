@@ -66,4 +66,29 @@ public sealed class AgentRegistrationRunnerTests
             Assert.Equal("test-device-id", result.DeviceId);
         }
     }
+
+    [Fact]
+    public async Task An_access_token_that_cannot_be_had_is_retried_until_the_agent_is_stopped()
+    {
+        using var data = new TempDirectory();
+        using var stop = new CancellationTokenSource();
+        var log = new ListFleetLog();
+        var options = new FleetAgentOptions
+        {
+            Features = new FleetFeatureFlags { DistributedAgentsEnabled = true, AgentRegistrationEnabled = true },
+            ManagementServiceUri = new Uri("https://fleet.test/api/fleet/"),
+            AuthenticationMode = FleetAuthenticationMode.EntraId,
+            ManagementAudience = "api://dalvoza-fleet",
+            ExpectedTenantId = Tenant
+        };
+        // No token provider: the token is refused before any request leaves.
+        Task<AgentStatus?> running = new FleetAgentRunner(options, log, "1.0.0",
+            new FleetAgentPlatform { DeviceIdentity = new TestDeviceIdentityProvider(), DataDirectory = data.Path }).RunAsync([], stop.Token);
+
+        await InProcessFleetServer.WaitUntilAsync(() => log.ToString().Contains("trying again"), running, log, CancellationToken.None);
+        stop.Cancel();
+
+        Assert.Null(await running);
+        Assert.Contains("No access token is available", log.ToString());
+    }
 }

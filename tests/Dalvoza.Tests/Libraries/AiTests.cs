@@ -69,6 +69,7 @@ public class AiLibraryTests
     [InlineData("Authorization: Bearer abcdefgh12345", "Authorization: Bearer [redacted]")]
     [InlineData("id eyJhbGciOiJI.eyJzdWIiOiIx.c2lnbmF0", "id [redacted]")]
     [InlineData("password=\"hunter22\" user=bob", "password=\"[redacted]\" user=bob")]
+    [InlineData("{\"password\": \"hunter22\"}", "{\"password\": \"[redacted]\"}")]
     [InlineData("pwd=abc", "pwd=abc")]   // short values stay visible
     [InlineData(null, "")]
     public void Redactor_masks_secrets(string? text, string expected)

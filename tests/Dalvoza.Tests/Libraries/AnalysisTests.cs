@@ -83,6 +83,26 @@ public class FleetAnalysisServiceTests
     }
 
     [Theory]
+    [InlineData(null, null)]
+    [InlineData(@"CONTOSO\jdoe at 09:00", "HW-AI-002")]   // free text repeating the account is refused
+    public async Task User_names_in_the_compliance_summary_never_reach_the_model(string? note, string? code)
+    {
+        var summary = System.Text.Json.JsonSerializer.Serialize(new
+        {
+            percentPassed = 75,
+            lastLoggedOnUser = Dalvoza.Services.Fleet.WindowsSecurityOperationHandlers.LastLoggedOnUserFrom(@"CONTOSO\jdoe", null, "Jane Doe"),
+            note,
+        }, FleetJson.Options);
+        var model = new Model();
+        var outcome = await Service(model, new Authorizer(), new InMemoryAuditEventWriter()).AnalyzeAsync(
+            Result(new FleetQueryAgentResult { AgentId = AgentA, Status = FleetMessageStatus.Succeeded, ResultJson = summary }),
+            "Who logged on?", Guid.NewGuid(), "op", "why", null, default);
+        Assert.Equal(code, outcome.ErrorCode);
+        Assert.DoesNotContain("jdoe", model.UserPrompt ?? "");
+        Assert.DoesNotContain("Jane Doe", model.UserPrompt ?? "");
+    }
+
+    [Theory]
     [InlineData("mismatch", "HW-AI-002")]
     [InlineData("expired", "HW-AI-002")]
     [InlineData("denied", "HW-AI-009")]
