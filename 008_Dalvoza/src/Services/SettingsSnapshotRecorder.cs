@@ -6,6 +6,7 @@ using System.ServiceProcess;
 using System.Text.Json;
 using System.Threading;
 using System.Windows;
+using Dalvoza.Services.Agent;
 
 namespace Dalvoza.Services;
 
@@ -71,17 +72,102 @@ public sealed class SettingsSnapshotRecorder : IDisposable
         if (Interlocked.Exchange(ref _running, 1) == 1) return null;
         try
         {
-            // The fleet agent's writer serves both: same folders, same file shape, same pruning.
-            // The desktop adds what its UI has already loaded to the summary.
-            var loaded = new Dictionary<string, object?>();
-            AddLoadedValues(loaded);
-            return SettingsSnapshotWriter.WriteIfDue(_interval, loaded, force);
+            var folder = WritableFolder();
+            if (folder is null) return null;
+            if (!force)
+            {
+                var last = NewestSnapshotUtc(folder);
+                // With the 8 hour default and 10 minutes of slack, a snapshot 7h55m old is
+                // replaced, one 7h45m old is not; no snapshot at all always records.
+                if (last is { } t && DateTime.UtcNow - t < _interval - Slack) return null;
+            }
+
+            var doc = Build();
+            var path = Write(folder, doc);
+            Prune(folder);
+            return path;
         }
         catch { return null; }
         finally { Volatile.Write(ref _running, 0); }
     }
 
+    // ---- where the snapshots go ------------------------------------------
+
+    /// <summary>Machine folder first, falling back to the per-user folder
+    /// when that is not writable.</summary>
+    public static string? WritableFolder()
+    {
+        foreach (var folder in Folders())
+        {
+            try
+            {
+                Directory.CreateDirectory(folder);
+                // The probe name carries the process id so two processes testing the same folder
+                // do not delete each other's probe.
+                var probe = Path.Combine(folder, ".write-test-" + Environment.ProcessId);
+                File.WriteAllText(probe, "");
+                File.Delete(probe);
+                return folder;
+            }
+            catch { }
+        }
+        return null;
+    }
+
+    public static IReadOnlyList<string> Folders() =>
+        [SettingsTimeline.DefaultCacheFolder(), UserFolder()];
+
+    public static string UserFolder() =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                     "Dalvoza", "cache");
+
+    private static DateTime? NewestSnapshotUtc(string folder)
+    {
+        try
+        {
+            // Max over an empty sequence of nullable values is null, so an empty folder reads as
+            // "no snapshot yet".
+            return new DirectoryInfo(folder).GetFiles("snapshot_*.json")
+                .Select(f => (DateTime?)f.LastWriteTimeUtc).Max();
+        }
+        catch { return null; }
+    }
+
     // ---- what it records -------------------------------------------------
+
+    private Dictionary<string, object?> Build()
+    {
+        // The inventory is capped at 10000 values; the meta block below records whether the cap
+        // was hit.
+        var inventory = PolicyInventoryService.Collect(10000);
+        var summary = new Dictionary<string, object?>
+        {
+            ["Hostname"] = Environment.MachineName,
+            ["OsVersion"] = Environment.OSVersion.VersionString,
+        };
+        AddLoadedValues(summary);
+        return new Dictionary<string, object?>
+        {
+            ["SchemaVersion"] = "1.0",
+            ["CollectedUtc"] = DateTime.UtcNow,
+            ["MachineName"] = Environment.MachineName,
+            ["OsVersion"] = Environment.OSVersion.VersionString,
+            ["CollectorVersion"] = typeof(SettingsSnapshotRecorder).Assembly.GetName().Version?.ToString() ?? "",
+            ["Summary"] = summary,
+            ["PolicyInventory"] = inventory.Values,
+            // The cap and the omissions, so the timeline can say what a
+            // snapshot does not contain rather than reading as "nothing set".
+            ["PolicyInventoryMeta"] = new PolicyInventoryMeta
+            {
+                ValueCount = inventory.Count,
+                Truncated = inventory.Truncated,
+                Elevated = inventory.Elevated,
+                TruncatedRoots = inventory.TruncatedRoots,
+                CountsByArea = inventory.CountsByArea,
+                Unreadable = inventory.Unreadable,
+            },
+        };
+    }
 
     /// <summary>What this user's UI has already produced — the same numbers the
     /// UI shows, without re-running any of the collection.</summary>
@@ -150,6 +236,36 @@ public sealed class SettingsSnapshotRecorder : IDisposable
         catch { }
     }
 
+    private static string Write(string folder, Dictionary<string, object?> doc)
+    {
+        // The name's timestamp has second resolution, so two forced records within the same second
+        // share a name and the later replaces the earlier.
+        var name = $"snapshot_{Environment.MachineName}_{DateTime.UtcNow:yyyyMMddTHHmmssZ}.json";
+        var path = Path.Combine(folder, name);
+        // Written whole then moved into place, so a reader never sees half a file.
+        var tmp = path + ".tmp";
+        File.WriteAllText(tmp, JsonSerializer.Serialize(doc));
+        File.Move(tmp, path, overwrite: true);
+        return path;
+    }
+
+    private static void Prune(string folder)
+    {
+        // Counted by file rather than age, so a machine that was off for a month
+        // does not immediately discard its own history.
+        try
+        {
+            // Newest first, so the 90 most recent by write time are kept and anything older is
+            // deleted. A file that cannot be deleted is left for the next pass.
+            foreach (var old in new DirectoryInfo(folder).GetFiles("snapshot_*.json")
+                         .OrderByDescending(f => f.LastWriteTimeUtc).Skip(MaxFiles))
+            {
+                try { old.Delete(); } catch { }
+            }
+        }
+        catch { }
+    }
+
     public void Dispose()
     {
         // A callback already running may still finish after the timer is disposed.
@@ -158,4 +274,7 @@ public sealed class SettingsSnapshotRecorder : IDisposable
 
     private static readonly TimeSpan FirstCheck = TimeSpan.FromMinutes(3);
     private static readonly TimeSpan CheckEvery = TimeSpan.FromMinutes(30);
+    /// <summary>So a check that lands just short of the interval still takes
+    /// the slot instead of waiting for the next check.</summary>
+    private static readonly TimeSpan Slack = TimeSpan.FromMinutes(10);
 }

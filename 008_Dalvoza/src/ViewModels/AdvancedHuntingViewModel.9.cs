@@ -452,11 +452,11 @@ public sealed partial class AdvancedHuntingViewModel : INotifyPropertyChanged
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
     }
 
-    // Regexes for query transforms, built once: the `| where ActionType == 'X'`
-    // filter (optionally chained with `or`), and the marked policy-rule
-    // exclusion, vendor/product filter and device filter blocks.
+    // Regexes for query transforms, built once: the main query's `| where ActionType == 'X'`
+    // filter (optionally chained with `or`; the SignerInfo block's SigningInformation filter is
+    // passed over), and the marked policy-rule exclusion, vendor/product filter and device filter blocks.
     private static readonly Regex _actionTypeFilterRegex =
-        new(@"\|\s*where\s+ActionType\s*==\s*'[^']+'(?:\s*or\s+ActionType\s*==\s*'[^']+')*",
+        new(@"\|\s*where\s+ActionType\s*==\s*'(?!AppControlCodeIntegritySigningInformation')[^']+'(?:\s*or\s+ActionType\s*==\s*'[^']+')*",
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
     /// <summary>
     /// Each block is matched from its BEGIN marker to its END marker, including an optional
