@@ -33,5 +33,6 @@ public enum OptionType
     /// The only member whose text begins with Disabled; turning it on switches script enforcement
     /// off.
     /// </summary>
-    [System.Xml.Serialization.XmlEnum("Disabled:Script Enforcement")] DisabledScriptEnforcement
+    [System.Xml.Serialization.XmlEnum("Disabled:Script Enforcement")] DisabledScriptEnforcement,
+    [System.Xml.Serialization.XmlEnum("Enabled:Intelligent Security Graph Authorization")] EnabledIntelligentSecurityGraphAuthorization
 }

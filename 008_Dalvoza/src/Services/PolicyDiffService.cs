@@ -544,6 +544,7 @@ public static class PolicyDiffService
         OptionType.EnabledAdvancedBootOptionsMenu=> "Enabled:Advanced Boot Options Menu",
         OptionType.EnabledUpdatePolicyNoReboot   => "Enabled:Update Policy No Reboot",
         OptionType.DisabledScriptEnforcement     => "Disabled:Script Enforcement",
+        OptionType.EnabledIntelligentSecurityGraphAuthorization => "Enabled:Intelligent Security Graph Authorization",
         _ => opt.ToString(),
     };
 

@@ -1,10 +1,11 @@
 using System.Xml.Linq;
 using Dalvoza.Models;
 using Dalvoza.Services;
+using Dalvoza.ViewModels;
 
 namespace Dalvoza.Tests.Desktop.AppControlServices;
 
-/// <summary>App Control policy building: assembly from a template, append, diff and merge, adding a rule to a deployed policy.</summary>
+/// <summary>App Control policy building: assembly from a template, append, diff and merge, adding a rule to a deployed policy; Advanced Hunting query presets.</summary>
 public sealed class AppControlPolicyBuildingTests : IDisposable
 {
     private static readonly XNamespace Si = "urn:schemas-microsoft-com:sipolicy";
@@ -70,6 +71,21 @@ public sealed class AppControlPolicyBuildingTests : IDisposable
         var root = XDocument.Parse(result.PolicyXml).Root!;
         Assert.Equal("Base Policy", (string?)root.Attribute("PolicyType"));
         Assert.Equal(root.Element(Si + "PolicyID")!.Value, root.Element(Si + "BasePolicyID")!.Value);
+    }
+
+    [Theory]
+    [InlineData("Block events only", "| where ActionType in ('AppControlCodeIntegrityPolicyBlocked','AppControlCIScriptBlocked')")]
+    [InlineData("Drivers only (.sys)", "| where FileName endswith '.sys'")]
+    public void A_hunting_preset_filters_the_main_query_and_leaves_the_SignerInfo_block_as_written(string preset, string filter)
+    {
+        static string SignerInfo(string q) => q[q.IndexOf("let SignerInfo", StringComparison.Ordinal)..q.IndexOf("let CertInfo", StringComparison.Ordinal)];
+        static string Main(string q) => q[q.LastIndexOf("\nDeviceEvents", StringComparison.Ordinal)..];
+        var presets = new AdvancedHuntingViewModel().QueryPresets;
+
+        var query = presets.Single(p => p.Name == preset).Build(30, 5000);
+
+        Assert.Equal(SignerInfo(presets[0].Build(30, 5000)), SignerInfo(query));
+        Assert.Contains(filter, Main(query));
     }
 
     [Fact]

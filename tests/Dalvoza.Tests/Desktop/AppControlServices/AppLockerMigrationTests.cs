@@ -50,7 +50,8 @@ public sealed class AppLockerMigrationTests
         var doc = XDocument.Parse(xml);
         Assert.Contains(doc.Descendants(Si + "Allow"), a => ((string?)a.Attribute("FilePath"))?.EndsWith(@"\Contoso\*") == true);
         Assert.Equal("ABCDEF0123", (string?)doc.Descendants(Si + "Deny").Single().Attribute("Hash"));
-        var signer = doc.Descendants(Si + "Signer").Single();
+        // The base template brings its own signers; the migrated one is the signer scoped to a file attribute.
+        var signer = doc.Descendants(Si + "Signer").Single(s => s.Element(Si + "FileAttribRef") is not null);
         Assert.Equal(Tbs, (string?)signer.Element(Si + "CertRoot")!.Attribute("Value"));
         var attribId = (string?)signer.Element(Si + "FileAttribRef")!.Attribute("RuleID");
         var attrib = doc.Descendants(Si + "FileAttrib").Single(a => (string?)a.Attribute("ID") == attribId);

@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Dalvoza.Models;
@@ -40,6 +41,28 @@ public sealed class FileAndFirewallTests : IDisposable
 
         Assert.Equal(AppControlDisposition.AllowedBySelectedPolicy, results[0].Disposition);
         Assert.Equal(AppControlDisposition.WouldStillBlock, results[1].Disposition);
+    }
+
+    [Theory]
+    [InlineData(AppControlPolicyTemplate.AllowMicrosoft)]
+    [InlineData(AppControlPolicyTemplate.SignedAndReputable)]
+    public async Task A_base_template_allows_a_Microsoft_signed_file_and_blocks_an_unsigned_one(AppControlPolicyTemplate template)
+    {
+        // A runtime DLL on this machine; a runtime built without Authenticode signatures leaves nothing to test.
+        var signed = Directory.EnumerateFiles(RuntimeEnvironment.GetRuntimeDirectory(), "*.dll")
+            .FirstOrDefault(f => LocalFileVerifier.Verify(f).Status == LocalVerificationStatus.Verified);
+        if (signed is null) return;
+        var sources = new[] { new AppControlPolicySource { FilePath = Write("base.xml", AppControlPolicyTemplateService.ReadTemplate(template)), IsSelected = true } };
+        await new AppControlPolicyComparerService().LoadPolicySourcesAsync(sources);
+
+        var scanner = new AppControlScannerService();
+        var results = new List<FileScanResult> { await scanner.ScanFileAsync(signed), await scanner.ScanFileAsync(Write("unsigned.dll", "not a portable executable")) };
+        await scanner.EvaluateAgainstPoliciesAsync(results, sources);
+
+        Assert.Equal(AppControlDisposition.AllowedBySelectedPolicy, results[0].Disposition);
+        Assert.Equal(AppControlDisposition.WouldStillBlock, results[1].Disposition);
+        Assert.Equal(template == AppControlPolicyTemplate.SignedAndReputable,
+            sources[0].PolicyObject!.Rules.Any(r => r.Item == OptionType.EnabledIntelligentSecurityGraphAuthorization));
     }
 
     [Fact]
