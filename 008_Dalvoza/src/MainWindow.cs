@@ -830,6 +830,26 @@ public partial class MainWindow
         }
     }
 
+    private void AhExportSupplementalPolicy_Click(object sender, RoutedEventArgs e)
+    {
+        if (!EnterpriseUiPolicy.EnsureExportAllowed(this)) return;
+        if (DataContext is not MainViewModel vm || vm.AdvancedHuntingVm == null)
+        {
+            return;
+        }
+        var dlg = new SaveFileDialog
+        {
+            Title = "Export supplemental policy",
+            Filter = "App Control policy (*.xml)|*.xml|All Files|*.*",
+            FileName = $"WDAC-AH-Supplemental-{DateTime.Now:yyyyMMdd-HHmm}.xml",
+            DefaultExt = ".xml"
+        };
+        if (dlg.ShowDialog(this) == true)
+        {
+            vm.AdvancedHuntingVm.ExportSupplementalPolicyCommand.Execute(dlg.FileName);
+        }
+    }
+
     /// <summary>
     /// Returns null when the DataContext is not a MainViewModel or has no installed-apps view
     /// model, and every handler below then does nothing.

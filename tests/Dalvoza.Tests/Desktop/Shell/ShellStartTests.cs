@@ -1,5 +1,8 @@
 using System.Text.RegularExpressions;
+using System.Windows.Input;
+using System.Xml.Linq;
 using Dalvoza.Services;
+using Dalvoza.ViewModels;
 
 namespace Dalvoza.Tests.Desktop.Shell;
 
@@ -71,5 +74,17 @@ public class ShellStartTests
         Assert.Contains("InstalledAppsRules_Click", handlers);
         Assert.True(handlers.Count >= 166, $"only {handlers.Count} handlers found");
         Assert.Empty(handlers.Where(h => !MainWindowXaml.Contains($"\"{h}\"")));
+    }
+
+    [Fact]
+    public void Advanced_hunting_page_binds_or_calls_every_command_of_its_view_model()
+    {
+        var x = XNamespace.Get("http://schemas.microsoft.com/winfx/2006/xaml");
+        var panel = XDocument.Parse(MainWindowXaml).Descendants().Single(e => (string?)e.Attribute(x + "Name") == "AppControlAdvancedHuntingPanel").ToString();
+        var windowCode = string.Join("\n", Directory.GetFiles(Path.Combine(RepoRoot(), "008_Dalvoza", "src"), "*.cs").Select(File.ReadAllText));
+        var commands = typeof(AdvancedHuntingViewModel).GetProperties().Where(p => p.Name.EndsWith("Command") && p.PropertyType == typeof(ICommand)).Select(p => p.Name).ToList();
+
+        Assert.Equal(55, commands.Count);
+        Assert.Empty(commands.Where(c => !panel.Contains("{Binding " + c + "}") && !windowCode.Contains("." + c)));
     }
 }
