@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Text.Json;
 using System.Xml.Linq;
 using Dalvoza.Models;
 using Dalvoza.Services;
@@ -57,6 +58,46 @@ public partial class MainViewModel
     public int AddPolicyStep { get => _addPolicyStep; private set => SetField(ref _addPolicyStep, value); }
 
     public string AddPolicyName { get => _addPolicyName; set => SetField(ref _addPolicyName, value ?? ""); }
+
+    /// <summary>
+    /// The Security log's device events (002's DeviceControlEvents); its reader sees this machine only.
+    /// </summary>
+    private async Task LoadDeviceControlEventsAsync(string? target)
+    {
+        Replace(DeviceControlEvents, []);
+        try
+        {
+            if (target is null)
+                Replace(DeviceControlEvents, ToDeviceControlEvents(await Task.Run(() => Dalvoza.Services.Fleet.DeviceControlEvents.Collect(DateTimeOffset.UtcNow))));
+        }
+        finally
+        {
+            OnPropertyChanged(nameof(FilteredDeviceControlEvents));
+        }
+    }
+
+    /// <summary>
+    /// The reader's recent events (its JSON form, as the agent reports it) as the events page's rows:
+    /// a device installation refused by policy (6423) is denied, a recognized device (6416) granted.
+    /// </summary>
+    internal static List<DeviceControlEvent> ToDeviceControlEvents(object collected)
+    {
+        var json = JsonSerializer.SerializeToElement(collected);
+        if (!json.GetProperty("available").GetBoolean())
+            throw new InvalidOperationException("the Security log could not be read (" + json.GetProperty("reason").GetString() + ")");
+        return json.GetProperty("recent").EnumerateArray().Select(e =>
+        {
+            var blocked = e.GetProperty("blocked").GetBoolean();
+            var time = e.GetProperty("timeUtc");
+            return new DeviceControlEvent
+            {
+                Timestamp = time.ValueKind == JsonValueKind.Null ? default : time.GetDateTime().ToLocalTime(),
+                InstancePathId = string.Join(" · ", new[] { e.GetProperty("Description").GetString(), e.GetProperty("ClassName").GetString() }.Where(v => v is not null)),
+                GrantedAccess = blocked ? "" : "Recognized",
+                DeniedAccess = blocked ? "Installation" : "",
+            };
+        }).ToList();
+    }
 
     // ---- edit panel ------------------------------------------------------------------------------
 

@@ -1,6 +1,9 @@
 using System.Collections.ObjectModel;
 using Dalvoza.Models;
 using Dalvoza.Services;
+using Dalvoza.Fleet.Contracts;
+using Dalvoza.Services.Fleet;
+using Dalvoza.ViewModels;
 using Microsoft.Win32;
 
 namespace Dalvoza;
@@ -86,6 +89,52 @@ public partial class MainViewModel
     {
         Replace(FirewallEvents, events);
         OnPropertyChanged(nameof(FilteredFirewallEvents));
+    }
+
+    /// <summary>
+    /// The Security log's filtering platform connection events (002's WfpAuditReader, over the Wfp
+    /// Events page's window) and what the audit policy lets it see. The reader sees this machine only.
+    /// </summary>
+    private async Task LoadFirewallDropsAsync(string? target)
+    {
+        SetFirewallEvents([]);
+        if (target is not null)
+        {
+            FirewallLoggingStatusMessage = "Firewall events are read from this machine's Security log only.";
+            return;
+        }
+        var result = await Task.Run(() => WfpAuditReader.Read(WfpEventsViewModel.WindowHours, WfpEventsViewModel.MaxEvents, CancellationToken.None));
+        SetFirewallEvents(result.Entries.Select(ToFirewallLogEntry));
+        FirewallLoggingStatusMessage = result.Status.Readiness switch
+        {
+            FirewallReadiness.Unsupported or FirewallReadiness.Error => "Firewall events cannot be read here. " + string.Join(" ", result.Notes),
+            FirewallReadiness.NotEnabled => "Filtering platform auditing is off, so no firewall events are recorded (see Wfp Events).",
+            _ => $"{result.Entries.Count:N0} firewall event(s) in the last {WfpEventsViewModel.WindowHours} hours"
+                 + (result.Truncated ? " (newest shown)" : "")
+                 + (result.Status.BlocksAudited ? "" : "; blocked connections are not audited") + ".",
+        };
+    }
+
+    /// <summary>
+    /// One audit event as a firewall log row. The reader keeps the local side in Local*; the row,
+    /// like pfirewall.log, names the sender as the source, so an inbound event swaps the sides.
+    /// </summary>
+    internal static FirewallLogEntry ToFirewallLogEntry(WfpAuditReader.Entry e)
+    {
+        var inbound = e.Direction == "Inbound";
+        return new FirewallLogEntry
+        {
+            Timestamp = e.Time.LocalDateTime,
+            Action = e.Action,
+            Protocol = e.Protocol,
+            SourceIp = inbound ? e.RemoteAddress : e.LocalAddress,
+            DestinationIp = inbound ? e.LocalAddress : e.RemoteAddress,
+            SourcePort = inbound ? e.RemotePort : e.LocalPort,
+            DestinationPort = inbound ? e.LocalPort : e.RemotePort,
+            Info = inbound ? "RECEIVE" : e.Direction == "Outbound" ? "SEND" : "",
+            Path = e.Application,
+            Pid = e.ProcessId,
+        };
     }
 
     private const string FirewallPolicyPath = @"SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy";

@@ -178,6 +178,8 @@ public partial class MainViewModel : INotifyPropertyChanged
             if (Wants("Defender logs")) await Run("Defender logs", () => LoadDefenderLogsAsync(target));
             if (Wants("Firewall rules")) await Run("Firewall rules", () => LoadFirewallRulesAsync(target));
             if (Wants("Firewall profiles")) await Run("Firewall profiles", () => LoadFirewallProfilesAsync(target));
+            if (Wants("Firewall drops")) await Run("Firewall drops", () => LoadFirewallDropsAsync(target));
+            if (Wants("Device Control events")) await Run("Device Control events", () => LoadDeviceControlEventsAsync(target));
             if (Wants("Device Control policy")) await Run("Device Control policy", () => LoadDeviceControlPolicyAsync(target));
             if (Wants("App Control logs")) await Run("App Control logs", () => LoadAppControlEventsAsync(target));
             if (Wants("WDAC policies")) await Run("WDAC policies", () => LoadWdacPoliciesAsync(fullScan: false, showStatus: false, forceRefresh: false));

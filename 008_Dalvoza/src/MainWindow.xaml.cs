@@ -117,6 +117,12 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             if (tag == "AiAnalysis")
                 vm.AiAnalysisVm ??= new AiAnalysisViewModel(vm);
 
+            // Networking and Compliance Settings — created as their buttons create them
+            if (tag == "Networking")
+                vm.NetworkingVm ??= new AdvancedNetworkingViewModel();
+            if (tag == "ComplianceSettings")
+                vm.ComplianceManagerVm ??= new ComplianceManagerViewModel(vm);
+
             // ASR events page — lazy init
             if (tag == "AsrEvents" && vm.AsrEventsVm == null)
             {

@@ -1,6 +1,7 @@
 using System.Security;
 using Dalvoza.Models;
 using Dalvoza.Services;
+using Dalvoza.Services.Fleet;
 
 namespace Dalvoza.Tests.Desktop.Shell;
 
@@ -183,5 +184,56 @@ public class MainViewModelTests
         var summary = MainViewModel.ToSummary(new WdacPolicyConversionResult { Xml = xml });
 
         Assert.Equal((type, basePolicyId, allowsSupplementals), (summary.PolicyType, summary.BasePolicyId, summary.AllowsSupplementals));
+    }
+
+    [Fact]
+    public async Task Leaving_demo_mode_replaces_the_demo_firewall_and_device_events_with_the_readers()
+    {
+        var vm = new MainViewModel(false) { IsDemoDataLoaded = true };
+        vm.LoadDemoData();
+        vm.IsDemoDataLoaded = false;
+
+        await vm.RefreshSourcesAsync(new HashSet<string> { "Firewall drops", "Device Control events" });
+
+        Assert.Empty(vm.FirewallEvents);
+        Assert.Empty(vm.DeviceControlEvents);
+        if (!OperatingSystem.IsWindows())
+        {
+            Assert.StartsWith("Firewall events cannot be read here.", vm.FirewallLoggingStatusMessage);
+            Assert.Contains("Device Control events:", vm.StatusText);
+        }
+    }
+
+    [Theory]
+    [InlineData("Outbound", "10.0.0.5", 50000, "192.0.2.10", 443, "SEND")]
+    [InlineData("Inbound", "192.0.2.10", 443, "10.0.0.5", 50000, "RECEIVE")]
+    public void Audit_event_becomes_a_firewall_row_with_the_sender_as_source(string direction, string sourceIp, int sourcePort, string destinationIp, int destinationPort, string info)
+    {
+        var at = new DateTimeOffset(2026, 5, 1, 8, 0, 0, TimeSpan.Zero);
+        var row = MainViewModel.ToFirewallLogEntry(new WfpAuditReader.Entry(at, 5157, "Block", direction, "TCP",
+            "10.0.0.5", 50000, "192.0.2.10", 443, @"\device\harddiskvolume3\tool.exe", 4242, 70001, "ALE Auth Connect v4"));
+
+        Assert.Equal((at.LocalDateTime, "Block", "TCP", @"\device\harddiskvolume3\tool.exe", 4242), (row.Timestamp, row.Action, row.Protocol, row.Path, row.Pid));
+        Assert.Equal((sourceIp, sourcePort, destinationIp, destinationPort, info), (row.SourceIp, row.SourcePort, row.DestinationIp, row.DestinationPort, row.Info));
+    }
+
+    [Fact]
+    public void Device_events_become_granted_and_denied_rows_and_an_unreadable_log_is_reported()
+    {
+        var at = new DateTime(2026, 5, 1, 8, 0, 0, DateTimeKind.Utc);
+        var rows = MainViewModel.ToDeviceControlEvents(new
+        {
+            available = true,
+            recent = new object[]
+            {
+                new { timeUtc = (DateTime?)at, blocked = false, Description = "SanDisk Cruzer", ClassName = (string?)"USB" },
+                new { timeUtc = (DateTime?)null, blocked = true, Description = (string?)null, ClassName = (string?)"WPD" },
+            }
+        });
+
+        Assert.Equal((at.ToLocalTime(), "SanDisk Cruzer · USB", "Recognized", ""), (rows[0].Timestamp, rows[0].InstancePathId, rows[0].GrantedAccess, rows[0].DeniedAccess));
+        Assert.Equal(("WPD", "", "Installation"), (rows[1].InstancePathId, rows[1].GrantedAccess, rows[1].DeniedAccess));
+        Assert.Contains("EventLogException", Assert.Throws<InvalidOperationException>(() =>
+            MainViewModel.ToDeviceControlEvents(new { available = false, reason = "EventLogException" })).Message);
     }
 }

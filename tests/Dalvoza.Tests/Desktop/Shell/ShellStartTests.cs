@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using Dalvoza.Services;
+using Dalvoza.ViewModels;
 
 namespace Dalvoza.Tests.Desktop.Shell;
 
@@ -71,5 +72,28 @@ public class ShellStartTests
         Assert.Contains("InstalledAppsRules_Click", handlers);
         Assert.True(handlers.Count >= 166, $"only {handlers.Count} handlers found");
         Assert.Empty(handlers.Where(h => !MainWindowXaml.Contains($"\"{h}\"")));
+    }
+
+    [Fact]
+    public void Page_commands_and_view_results_are_bound_and_objects_show_their_fields()
+    {
+        foreach (var type in new[] { typeof(AsrEventsViewModel), typeof(QuickActionsViewModel), typeof(MachineInvestigatorViewModel), typeof(AiAnalysisViewModel) })
+            foreach (var command in type.GetProperties().Select(p => p.Name).Where(n => n.EndsWith("Command")))
+                Assert.Matches($@"\{{Binding (\w+\.)*{command}[,}}]", MainWindowXaml);
+
+        var views = Path.Combine(RepoRoot(), "008_Dalvoza", "src", "Views");
+        foreach (var (view, results) in new[]
+                 {
+                     ("AppControl/ImpactScannerView.xaml", "Report. Issues FailedApplications Status ShowEmptyState HasReport"),
+                     ("Firewall/WfpEventsView.xaml", "Events Status ShowGuidance IsLoading"),
+                     ("AppControl/PolicyCompareMergeView.xaml", "FilteredView ShowInAll ShowOnlyInOne ShowOnlyInSome ShowConflicts VisibleCountText"),
+                 })
+        {
+            var xaml = File.ReadAllText(Path.Combine(views, view));
+            Assert.All(results.Split(' '), r => Assert.Contains("{Binding " + r, xaml));
+        }
+
+        Assert.DoesNotMatch(@"Text=""\{Binding (DefenderStatus|ActionLog)[,}]|Content=""\{Binding DefenderStatus\}"" />|Messages\}"" />", MainWindowXaml);
+        Assert.Contains("SelectedItem=\"{Binding SelectedKqlQuery}\"", MainWindowXaml);
     }
 }
