@@ -26,7 +26,7 @@ public static partial class LogSanitizer
     [GeneratedRegex(@"\b\d{1,3}\.\d{1,3}\.\d{1,3}\.\d{1,3}\b", RegexOptions.CultureInvariant)]
     private static partial Regex Ipv4Regex { get; }
 
-    [GeneratedRegex(@"(?<![\w:])(?:[A-Fa-f0-9]{1,4}:){2,7}[A-Fa-f0-9]{1,4}(?![\w:])", RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"(?<![\w:])(?:(?:[A-Fa-f0-9]{1,4}:){2,7}[A-Fa-f0-9]{1,4}|(?:[A-Fa-f0-9]{1,4}(?::[A-Fa-f0-9]{1,4}){0,6})?::(?:[A-Fa-f0-9]{1,4}(?::[A-Fa-f0-9]{1,4}){0,6})?)(?![\w:])", RegexOptions.CultureInvariant)]
     private static partial Regex Ipv6Regex { get; }
 
     [GeneratedRegex(@"\b[\w.\-+']+@[\w\-]+(?:\.[\w\-]+)+\b", RegexOptions.CultureInvariant)]

@@ -327,8 +327,8 @@ public class AuditAndLogTests
 
     [Fact]
     public void Redact_masks_tokens_addresses_and_principals()
-        => Assert.Equal("[redacted] [redacted] [redacted] [redacted] ok",
-            LogSanitizer.Redact("Bearer abc.def eyJhbGciOiJIUzI1NiJ9.eyJzdWIiOiIxMjM0NTY3ODkwIn0.sig alice@contoso.com fe80:0:0:0:1:2:3:4 ok"));
+        => Assert.Equal("[redacted] [redacted] [redacted] [redacted] [redacted] ok",
+            LogSanitizer.Redact("Bearer abc.def eyJhbGciOiJIUzI1NiJ9.eyJzdWIiOiIxMjM0NTY3ODkwIn0.sig alice@contoso.com fe80:0:0:0:1:2:3:4 fe80::1 ok"));
 }
 
 public class RequestGuardTests
