@@ -291,9 +291,10 @@ internal static partial class AiMcpConfigReader
     var found = new List<string>();
     foreach (var arg in args)
     {
-      // A flag value is split at '=' only when the argument has no ':', so "--root=C:\data" stays
-      // whole and is judged by its drive-letter prefix below, while "--root=~/x" yields "~/x".
-      var value = arg.Contains('=', StringComparison.Ordinal) && !arg.Contains(':', StringComparison.Ordinal)
+      // A flag value is split at '=' only when no ':' precedes it, so "--root=C:\data" yields
+      // "C:\data" and is judged by its drive-letter prefix below, while "--root=~/x" yields "~/x".
+      var value = arg.Contains('=', StringComparison.Ordinal) && (!arg.Contains(':', StringComparison.Ordinal)
+        || arg.IndexOf('=', StringComparison.Ordinal) < arg.IndexOf(':', StringComparison.Ordinal))
         ? arg[(arg.IndexOf('=', StringComparison.Ordinal) + 1)..] : arg;
       value = value.Trim('"', '\'');
       if (value.Length < 1)
