@@ -108,7 +108,21 @@ internal sealed class AsrExclusionEngine
             // The record is written before the exclusion is added, so a crash in between leaves a
             // record that Remove or the guard can still act on, never an exclusion nobody owns.
             Write(lease);
-            _store.Add(lease.Path);
+            try
+            {
+                _store.Add(lease.Path);
+            }
+            catch
+            {
+                // A failed Add leaves no exclusion to own, so its record is dropped before the error
+                // is reported.
+                if (!Has(_store.Read(), lease.Path))
+                {
+                    Delete(lease.RequestId);
+                }
+
+                throw;
+            }
             // Read back because Add can return without the change holding; the record is then
             // dropped so it does not claim an exclusion that is not there.
             if (!Has(_store.Read(), lease.Path))

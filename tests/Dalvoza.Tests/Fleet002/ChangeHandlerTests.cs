@@ -122,20 +122,23 @@ public sealed class ChangeHandlerTests
         Assert.Equal([@"C:\Vendor\tool.exe"], store.Paths);
     }
 
-    [Fact]
-    public void AsrExclusion_ThatDoesNotStay_FailsAndLeavesNoLease()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void AsrExclusion_ThatDoesNotStay_FailsAndLeavesNoLease(bool addThrows)
     {
         using var folder = new TempDirectory();
-        var store = new MemoryExclusionStore { HeldByPolicy = true };
+        var store = new MemoryExclusionStore { HeldByPolicy = true, AddThrows = addThrows };
         var engine = new AsrExclusionEngine(store, folder.Path, new FixedClock(Start));
-
-        var result = engine.Apply(new AsrExclusionParameters
+        var request = new AsrExclusionParameters
         {
             RequestId = Guid.NewGuid(), RuleId = OfficeChildProcesses, Path = @"C:\LineOfBusiness\app.exe", NotAfterUtc = Start.AddHours(1)
-        });
+        };
 
-        Assert.Equal("Failed", result.Status);
+        Assert.Equal("Failed", engine.Apply(request).Status);
         Assert.Empty(Directory.GetFiles(folder.Path));
+        // A console that retries the same request is not told it was applied.
+        Assert.Equal("Failed", engine.Apply(request).Status);
     }
 
     [Fact]

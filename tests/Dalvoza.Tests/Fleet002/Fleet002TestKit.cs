@@ -27,11 +27,13 @@ internal sealed class MemoryExclusionStore : IAsrExclusionStore
 {
     public List<string> Paths { get; } = [];
     public bool HeldByPolicy { get; set; }
+    public bool AddThrows { get; set; }
 
     public IReadOnlyList<string> Read() => Paths.ToList();
 
     public void Add(string path)
     {
+        if (AddThrows) throw new System.Runtime.InteropServices.COMException("Defender refused the change.");
         if (!HeldByPolicy) Paths.Add(path);
     }
 
