@@ -232,6 +232,11 @@ public sealed class CustomChecksOperationHandler : IFleetParameterizedOperationH
         {
             // Hash conditions judge the hex digest held in Alternate, not the version. A file over
             // the size cap reports the text "(too large to hash)" in that place.
+            if (observation.Alternate == "(too large to hash)")
+            {
+                return (CustomCheckState.Unknown, observation.Alternate, "The file is too large to hash.");
+            }
+
             return (Judge(check, observation, observation.Alternate), observation.Alternate, null);
         }
 
