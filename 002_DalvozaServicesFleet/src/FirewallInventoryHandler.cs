@@ -549,7 +549,7 @@ internal sealed class FirewallInventoryHandler : IFleetOperationHandler
 
         if (encryption is > 0)
         {
-            parts.Add(encryption == 2 ? "Encryption required" : "Encryption allowed");
+            parts.Add(encryption == 2 ? "Encryption dynamic" : "Encryption required");
         }
 
         return parts.Count == 0 ? null : string.Join("; ", parts);
