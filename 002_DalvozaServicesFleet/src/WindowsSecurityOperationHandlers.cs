@@ -163,7 +163,7 @@ public static class WindowsSecurityOperationHandlers
             systemCurrentBuild = ReadCurrentBuild(),
             reportedPolicyCount = policies?.Count,
             enforcedPolicyCount = policies?.Count(p => p.IsEnforced == true),
-            supplementalPolicyCount = policies?.Count(p => p.IsSystemPolicy != true),
+            supplementalPolicyCount = policies?.Count(p => p.IsSystemPolicy != true && p.BasePolicyId is not null && !string.Equals(p.PolicyId, p.BasePolicyId, StringComparison.OrdinalIgnoreCase)),
             policies = policies?.OrderBy(p => p.IsSystemPolicy == true).ThenBy(p => p.FriendlyName, StringComparer.OrdinalIgnoreCase).Take(50).Select(p =>
                 new
                 {
