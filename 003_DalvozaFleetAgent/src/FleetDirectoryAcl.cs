@@ -6,7 +6,7 @@ namespace Dalvoza.Fleet.Agent;
 
 /// <summary>
 /// Windows equivalent of the per-account chmod 700 in the AppV5 foundation. Restricts the fleet
-/// identity directory to SYSTEM, the Administrators group and authenticated users with inheritance
+/// identity directory to SYSTEM, the Administrators group and the account running the agent with inheritance
 /// enabled, matching the AppV5.Agent, so the agent process does not rely on
 /// permissions inherited from its installation path.
 /// </summary>
@@ -53,8 +53,8 @@ internal static class FleetDirectoryAcl
     {
         yield return (new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), FileSystemRights.FullControl);
         yield return (new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), FileSystemRights.FullControl);
-        // Authenticated users get read and execute, so any signed-in account can read the identity
-        // directory's contents but not change them.
-        yield return (new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), FileSystemRights.ReadAndExecute);
+        // The account running the agent gets full control, so the agent can read and write the
+        // identity directory's contents while other signed-in accounts cannot open them.
+        yield return (WindowsIdentity.GetCurrent().User!, FileSystemRights.FullControl);
     }
 }
