@@ -249,9 +249,9 @@ namespace Dalvoza
         {
             if (Id != 3076) return;
 
-            // Publisher, issuer and signature type are not reset here, so values from an earlier
-            // call survive and take precedence below.
+            // Every audit field is reset, so each call reads the current XML afresh.
             AuditFileName = AuditProcessName = AuditPolicyName = AuditProductName = AuditFileVersion = null;
+            AuditPublisherName = AuditIssuerName = AuditSignatureType = null;
 
             var xml = Xml;
             var extra = ExtraXmlMerged;
@@ -305,9 +305,9 @@ namespace Dalvoza
             AuditPolicyName = GetFirst("PolicyName", "PolicyID", "PolicyGUID");
             AuditProductName = GetFirst("ProductName", "FileDescription", "Product");
             AuditFileVersion = GetFirst("FileVersion", "Version");
-            AuditPublisherName = AuditPublisherName ?? GetFirst("PublisherName", "OPUSInfo");
-            AuditIssuerName = AuditIssuerName ?? GetFirst("IssuerName");
-            AuditSignatureType = AuditSignatureType ?? GetFirst("SignatureType");
+            AuditPublisherName = GetFirst("PublisherName", "OPUSInfo");
+            AuditIssuerName = GetFirst("IssuerName");
+            AuditSignatureType = GetFirst("SignatureType");
 
             // Labeled lines in the rendered message fill in any field the XML data nodes left
             // empty.
@@ -437,12 +437,12 @@ namespace Dalvoza
                 var idx = msg.IndexOf(key + ":", StringComparison.OrdinalIgnoreCase);
                 if (idx >= 0)
                 {
-                    var tail = msg.Substring(idx + key.Length + 1).Trim();
+                    var tail = msg.Substring(idx + key.Length + 1).TrimStart(' ', '\t');
                     // grab until end-of-line
                     var stop = tail.IndexOfAny(new[] { '\r', '\n' });
-                    // When the line break is the first character, stop is 0 and the whole tail is
-                    // kept.
-                    var part = stop > 0 ? tail.Substring(0, stop).Trim() : tail;
+                    // When the line break is the first character, stop is 0 and the value is
+                    // empty.
+                    var part = stop >= 0 ? tail.Substring(0, stop).Trim() : tail;
                     if (!string.IsNullOrWhiteSpace(part)) return TrimValue(part);
                 }
             }
