@@ -133,7 +133,7 @@ public sealed class DecisionCandidateFactory
                     FirstSeen = Utc(exact.Min(e => e.Timestamp)),
                     LastSeen = Utc(exact.Max(e => e.Timestamp)),
                     DeviceCount = app.DeviceCount,
-                    EventCount = app.EventCount,
+                    EventCount = shas.Count > 1 ? exact.Sum(e => e.AggregatedSource ? Math.Max(1, e.EventCount ?? 1) : 1) : app.EventCount,
                     Versions = app.Versions.ToList(),
                     LastObservedActionType = latest?.ActionType ?? "",
                     LastObservedDisposition = Disposition(app),
