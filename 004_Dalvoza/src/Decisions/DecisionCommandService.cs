@@ -352,7 +352,16 @@ public sealed class DecisionCommandService
             if (problems.Count > 0) return Finish(entry, DecisionRowState.Conflict, string.Join(" ", problems));
             entry.State = DecisionRowState.Saving;
             Raise(entry);
-            var result = await _sync.ReapplyAfterReviewAsync(entry.ConflictServer, entry.Pending, Actor, ct).ConfigureAwait(false);
+            DecisionSaveResult result;
+            try
+            {
+                result = await _sync.ReapplyAfterReviewAsync(entry.ConflictServer, entry.Pending, Actor, ct).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                // The row returns to Conflict so both resolution choices stay available.
+                return Finish(entry, DecisionRowState.Conflict, "Reapply cancelled; the edit is kept locally.");
+            }
             // reviewedServer makes a repeated conflict use the reviewed version as the new
             // baseline, so the next review compares against it instead of the older snapshot.
             return Apply(entry, result, reviewedServer: entry.ConflictServer);
