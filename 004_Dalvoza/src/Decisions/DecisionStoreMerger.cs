@@ -159,6 +159,8 @@ public sealed class DecisionStoreMerger
                 {
                     report.Created++;
                     report.CompletedKeys.Add(src1.DecisionKey);
+                    // An empty entry marks the key as created here; a later item with it re-reads the target.
+                    targetByKey[src1.DecisionKey] = new List<DecisionRecord>();
                     continue;
                 }
                 // Anything but "unknown" failed before the item existed, so it is reported.
@@ -180,7 +182,22 @@ public sealed class DecisionStoreMerger
                 }
                 // The one found item is merged like any existing one, so source telemetry newer
                 // than the created copy is still folded in.
+                targetByKey[src1.DecisionKey] = new List<DecisionRecord>();
                 existing = after.ToList();
+            }
+
+            // A key created during this run is read back so this item merges into the created one.
+            if (existing.Count == 0)
+            {
+                var (found, items) = await target.FindByKeyAsync(src1.DecisionKey, ct).ConfigureAwait(false);
+                if (!found.IsSuccess || items.Count == 0)
+                {
+                    report.Fail(Name(src1), found.IsSuccess
+                        ? "the item created for this key could not be found"
+                        : $"lookup failed ({found.Status}): {found.Message}");
+                    continue;
+                }
+                existing = items.ToList();
             }
 
             // With two or more items for one key, none is edited, since picking one would be a
