@@ -285,7 +285,8 @@ public sealed class DecisionSyncService
             // again so a retry cannot duplicate it.
             if (attempt > 0)
             {
-                var (find, existing) = await _store.FindByKeyAsync(c.Identity.Key, ct).ConfigureAwait(false);
+                var (find, existing) = await WithTransientRetry(
+                    () => _store.FindByKeyAsync(c.Identity.Key, ct), r => r.Item1, ct).ConfigureAwait(false);
                 if (find.IsSuccess && existing.Count == 1)
                 {
                     var viaUpdate = await UpdateTelemetryAsync(existing[0], c, ctx, ct).ConfigureAwait(false);
@@ -297,9 +298,9 @@ public sealed class DecisionSyncService
                 }
                 if (find.IsSuccess && existing.Count > 1)
                     return (Outcome.Duplicate, null, find);
-                // A failed lookup that is retryable does not stop the loop. The create is then
-                // tried again without knowing if the row exists.
-                if (!find.IsSuccess && !IsRetryable(find.Status))
+                // A lookup that still fails after its transient retries stops the loop, so the
+                // create is never tried again without knowing if the row exists.
+                if (!find.IsSuccess)
                     return (Outcome.Failed, null, find);
             }
 
