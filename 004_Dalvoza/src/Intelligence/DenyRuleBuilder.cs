@@ -81,8 +81,9 @@ namespace Dalvoza.Intelligence
                 sb.Append($" FileDescription=\"{Escape(ev.FileDescription)}\"");
             }
 
-            // A minimum version of zero makes the deny match every version of the file.
-            sb.AppendLine(" MinimumFileVersion=\"0.0.0.0\" />");
+            // On a deny the version bound acts as an upper limit, so the highest version makes the
+            // deny match every version of the file.
+            sb.AppendLine(" MinimumFileVersion=\"65535.65535.65535.65535\" />");
             return sb.ToString();
         }
 
