@@ -103,14 +103,13 @@ public sealed class DeploymentImpactReport
             // Without assessed coverage the counts below mean nothing, so this check must stay
             // first. Otherwise a report with all counts at zero would read as ready.
             if (!CoverageKnown) return "Not assessed";
-            // Ready needs both zero blocks and zero unknowns. A fleet with no predicted blocks but
-            // with applications that could not be assessed still falls through to "Coverage
-            // incomplete".
-            if (ExpectedBlocks == 0 && Unknown == 0) return "Ready to enforce";
+            // Ready needs zero blocks, zero unknowns and no blocker findings. A fleet with no
+            // predicted blocks but with applications that could not be assessed still falls
+            // through to "Coverage incomplete".
+            if (ExpectedBlocks == 0 && Unknown == 0 && BlockerCount == 0) return "Ready to enforce";
             // Blockers are checked before predicted blocks so that an operating-system or boot
-            // risk is never reported as mere breakage. This branch is only reached when
-            // ExpectedBlocks or Unknown is non-zero, so a blocker with no blocks and no unknowns
-            // still reads as ready.
+            // risk is never reported as mere breakage. This branch is reached whenever a blocker
+            // exists, since the ready check above requires none.
             if (BlockerCount > 0) return "Not safe to enforce";
             // Reached only with no blocker findings. Any predicted block outranks missing data
             // here.
