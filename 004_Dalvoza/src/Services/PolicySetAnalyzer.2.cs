@@ -51,7 +51,7 @@ public static class PolicySetAnalyzer
         {
             Policies = parsed,
             Findings = findings
-                .GroupBy(f => f.Id + "|" + f.Title)          // one event produces the same note per matching rule; say it once
+                .GroupBy(f => f.Id + "|" + f.Title + "|" + f.Policies)          // one event produces the same note per matching rule; say it once
                 .Select(g => g.First())
                 .OrderByDescending(f => f.Severity)
                 .ToList(),
