@@ -17,6 +17,8 @@ namespace Dalvoza.Services;
 public sealed class WdacPolicyConversionService
 {
     private static readonly XmlAttributeOverrides SchemaSafeOverrides = BuildSchemaSafeOverrides();
+    private static readonly XmlSerializer SchemaSafeSerializer =
+        new XmlSerializer(typeof(Microsoft.Security.CodeIntegrity.SiPolicy), SchemaSafeOverrides);
 
     // ── Public API: Single policy conversion ──
 
@@ -259,7 +261,7 @@ public sealed class WdacPolicyConversionService
         var ns = new XmlSerializerNamespaces();
         ns.Add(string.Empty, "urn:schemas-microsoft-com:sipolicy");
 
-        var serializer = new XmlSerializer(typeof(Microsoft.Security.CodeIntegrity.SiPolicy), SchemaSafeOverrides);
+        var serializer = SchemaSafeSerializer;
 
         // UTF-8 StringWriter — the XML declaration announces UTF-8.
         using var sw = new Utf8StringWriter();
