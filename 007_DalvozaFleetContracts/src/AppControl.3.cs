@@ -58,7 +58,8 @@ public static class AppControlImpact
         {
             AppControlImpactOutcome.Applies =>
                 action == AppControlRuleAction.Allow ? "Would be unblocked" : "Would be blocked",
-            AppControlImpactOutcome.PartlyApplies => "Partly unblocked",
+            AppControlImpactOutcome.PartlyApplies =>
+                action == AppControlRuleAction.Allow ? "Partly unblocked" : "Partly blocked",
             AppControlImpactOutcome.DoesNotApply => "Rule would not apply",
             AppControlImpactOutcome.Unknown => "Unknown",
             AppControlImpactOutcome.Stale => "Stale inventory",
