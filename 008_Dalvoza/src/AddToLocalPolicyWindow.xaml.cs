@@ -359,15 +359,21 @@ public partial class AddToLocalPolicyWindow : Wpf.Ui.Controls.FluentWindow
 
             // RefreshPolicyAsync handles its own errors, so a failed refresh does not undo or fail
             // the rule that was already applied.
+            var refreshNote = string.Empty;
             if (RefreshAfterApply.IsChecked == true)
+            {
+                StatusText.Text = string.Empty;
                 await RefreshPolicyAsync().ConfigureAwait(true);
+                refreshNote = StatusText.Text;
+            }
 
             MessageBox.Show(
                 this,
-                result.Message + (result.BackupPath == null ? string.Empty : "\n\nPrevious policy backed up to:\n" + result.BackupPath),
+                result.Message + (result.BackupPath == null ? string.Empty : "\n\nPrevious policy backed up to:\n" + result.BackupPath) +
+                (string.IsNullOrEmpty(refreshNote) ? string.Empty : "\n\n" + refreshNote),
                 "Rule added",
                 MessageBoxButton.OK,
-                MessageBoxImage.Information);
+                string.IsNullOrEmpty(refreshNote) ? MessageBoxImage.Information : MessageBoxImage.Warning);
 
             // Setting DialogResult closes the window and returns true to ShowDialog.
             DialogResult = true;
@@ -399,8 +405,15 @@ public partial class AddToLocalPolicyWindow : Wpf.Ui.Controls.FluentWindow
             });
             // Process.Start may return null without starting a process; in that case there is
             // nothing to wait for.
-            if (process != null)
-                await process.WaitForExitAsync().ConfigureAwait(true);
+            if (process == null)
+            {
+                StatusText.Text = "Policy rebuilt, but CiTool.exe could not be started, so restart to apply it.";
+                return;
+            }
+
+            await process.WaitForExitAsync().ConfigureAwait(true);
+            if (process.ExitCode != 0)
+                StatusText.Text = $"Policy rebuilt, but the refresh exited with code {process.ExitCode}, so restart to apply it.";
         }
         catch (Exception ex)
         {
