@@ -31,8 +31,7 @@ public static class DataGridColumnLayout
         "IsPinned", typeof(bool), typeof(DataGridColumnLayout), new PropertyMetadata(false));
 
     /// <summary>
-    /// One debounce timer per grid. Entries are never removed, so the dictionary keeps every grid
-    /// that ever scheduled a save alive.
+    /// One debounce timer per grid. Entries are removed when the grid unloads.
     /// </summary>
     private static readonly Dictionary<DataGrid, DispatcherTimer> SaveTimers = new();
 
@@ -60,6 +59,8 @@ public static class DataGridColumnLayout
         // Remove before add so that setting the key again never stacks duplicate Loaded handlers.
         grid.Loaded -= OnGridLoaded;
         grid.Loaded += OnGridLoaded;
+        grid.Unloaded -= OnGridUnloaded;
+        grid.Unloaded += OnGridUnloaded;
         // Restore if the layout key is attached after the grid has already loaded.
         if (grid.IsLoaded)
         {
@@ -74,6 +75,29 @@ public static class DataGridColumnLayout
         // save on first load.
         Restore(grid);
         Subscribe(grid);
+    }
+
+    private static void OnGridUnloaded(object sender, RoutedEventArgs e)
+    {
+        if (sender is not DataGrid grid) return;
+        grid.ColumnReordered -= OnColumnChanged;
+        var widthDescriptor = DependencyPropertyDescriptor.FromProperty(DataGridColumn.ActualWidthProperty, typeof(DataGridColumn));
+        var visibilityDescriptor = DependencyPropertyDescriptor.FromProperty(DataGridColumn.VisibilityProperty, typeof(DataGridColumn));
+        foreach (var column in _columnOwners.Where(p => p.Value == grid).Select(p => p.Key).ToList())
+        {
+            widthDescriptor?.RemoveValueChanged(column, OnColumnPropertyChanged);
+            visibilityDescriptor?.RemoveValueChanged(column, OnColumnPropertyChanged);
+            _columnOwners.Remove(column);
+        }
+        if (SaveTimers.TryGetValue(grid, out var timer))
+        {
+            if (timer.IsEnabled)
+            {
+                timer.Stop();
+                Save(grid);
+            }
+            SaveTimers.Remove(grid);
+        }
     }
 
     private static void Subscribe(DataGrid grid)
