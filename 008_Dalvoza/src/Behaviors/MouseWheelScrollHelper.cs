@@ -62,6 +62,14 @@ internal static class MouseWheelScrollHelper
             return;
         }
 
+        // The preview tunnels from the outermost viewer inward, so only the viewer nearest to the
+        // element under the mouse decides whether to forward the wheel.
+        var nearest = FindAncestor<ScrollViewer>(e.OriginalSource as DependencyObject);
+        if (nearest is not null && !ReferenceEquals(nearest, inner))
+        {
+            return;
+        }
+
         // The search starts at the parent, because the inner ScrollViewer would otherwise match
         // itself.
         var outer = FindAncestor<ScrollViewer>(VisualTreeHelper.GetParent(inner));
