@@ -59,7 +59,8 @@ public static class RowDetailsToggle
                 }
             }
             row.DetailsVisibility = Visibility.Visible;
-            // Expanding also selects the row; collapsing leaves the selection as it is.
+            // Expanding also makes the row the only selected one; collapsing leaves the selection as it is.
+            grid.UnselectAll();
             row.IsSelected = true;
         }
         else
