@@ -32,7 +32,7 @@ public partial class App : Application
         AppDiagnostics.Install(this);
         LocalDataMigration.Run();
         MouseWheelScrollHelper.EnsureRegistered();
-        ApplicationThemeManager.Apply(ApplicationTheme.Unknown, WindowBackdropType.Mica, updateAccent: true);
+        ApplicationThemeManager.ApplySystemTheme(updateAccent: true);
 
         var options = CommandLineOptions.Parse(e.Args);
         var window = new MainWindow();

@@ -339,8 +339,8 @@ public partial class MainWindow
 
         string? tag = selectedItem.Tag?.ToString();
         // Any tag other than Dark or Light, including a missing tag, falls back to following the
-        // system theme; Unknown is the value that tells the theme manager to do that. The window's
-        // current backdrop type is kept.
+        // system theme through the theme manager's system-theme call. For Dark and Light the
+        // window's current backdrop type is kept.
         switch (tag)
         {
             case "Dark":
@@ -351,7 +351,7 @@ public partial class MainWindow
                 break;
             case "System":
             default:
-                ApplicationThemeManager.Apply(ApplicationTheme.Unknown, WindowBackdropType, updateAccent: true);
+                ApplicationThemeManager.ApplySystemTheme(updateAccent: true);
                 break;
         }
     }

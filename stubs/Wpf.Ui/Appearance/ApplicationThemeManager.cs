@@ -1,5 +1,6 @@
 // Stands in for the WPF-UI library (not served here): switches the application's light/dark brushes
-// (Unknown follows the system's app theme) and the backdrop of every open FluentWindow.
+// (ApplySystemTheme follows the system's app theme; Apply ignores Unknown) and the backdrop of every
+// open FluentWindow.
 using System.Windows;
 using System.Windows.Media;
 using Wpf.Ui.Controls;
@@ -10,16 +11,14 @@ public static class ApplicationThemeManager
 {
     private static readonly Color Accent = Color.FromRgb(0x00, 0x67, 0xC0);
 
+    public static void ApplySystemTheme(bool updateAccent) =>
+        Apply(SystemUsesDarkTheme() ? ApplicationTheme.Dark : ApplicationTheme.Light, WindowBackdropType.Mica, updateAccent);
+
     public static void Apply(ApplicationTheme applicationTheme, WindowBackdropType backgroundEffect, bool updateAccent)
     {
-        if (Application.Current is not { } app) return;
+        if (applicationTheme == ApplicationTheme.Unknown || Application.Current is not { } app) return;
 
-        bool dark = applicationTheme switch
-        {
-            ApplicationTheme.Dark => true,
-            ApplicationTheme.Light => false,
-            _ => SystemUsesDarkTheme(),
-        };
+        bool dark = applicationTheme == ApplicationTheme.Dark;
 
         var resources = app.Resources;
         resources["ApplicationBackgroundBrush"] = Brush(dark ? "#202020" : "#F3F3F3");
