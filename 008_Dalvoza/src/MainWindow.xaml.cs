@@ -329,7 +329,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         // would return null and the sub-tab would stay unselected.
         Dispatcher.BeginInvoke(new Action(() =>
         {
-            var innerTabs = FindVisualChild<TabControl>(top);
+            var innerTabs = top.Content as TabControl ?? FindVisualChild<TabControl>(top.Content as DependencyObject);
             var selected = FindTabByHeader(innerTabs, parts[1]);
             if (selected is not null)
             {
