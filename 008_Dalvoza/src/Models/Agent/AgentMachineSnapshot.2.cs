@@ -226,7 +226,7 @@ namespace Dalvoza.Models.Agent
         private bool _isStreaming;
 
         public AgentRole Role { get; init; }
-        public string Content { get => _content; set { if (_content == value) return; _content = value; OnPropertyChanged(); OnPropertyChanged(nameof(HasContent)); OnPropertyChanged(nameof(CanExpand)); } }
+        public string Content { get => _content; set { if (_content == value) return; _content = value; OnPropertyChanged(); OnPropertyChanged(nameof(HasContent)); OnPropertyChanged(nameof(IsThinking)); OnPropertyChanged(nameof(CanExpand)); } }
         /// <summary>
         /// Falls back to Content while no separate full text has been set, so readers always get
         /// some text.
