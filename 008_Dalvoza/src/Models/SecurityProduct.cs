@@ -80,7 +80,7 @@ namespace Dalvoza.Models
 
         /// <summary>Defender stood down for a third-party product that is installed but NOT protecting - no active AV anywhere, the dangerous combination.</summary>
         public bool HasProtectionGap =>
-            DefenderStoodDown && ThirdParty.Any(p =>
+            DefenderStoodDown && !ThirdParty.Any(p => p.Health == SecurityProductHealth.Healthy) && ThirdParty.Any(p =>
                 p.Health is SecurityProductHealth.Disabled or SecurityProductHealth.SignaturesOutOfDate or SecurityProductHealth.Expired);
 
         /// <summary>
