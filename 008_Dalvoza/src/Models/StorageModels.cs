@@ -173,9 +173,11 @@ namespace Dalvoza.Models
                 // a permission limit.
                 if (!EncryptionRead)
                     return "Disk capacity is healthy. BitLocker state could not be read - that query needs elevation, so this is a permission limit and not a finding.";
-                return sys != null
+                return sys is { BitLockerProtected: true, FreePercent: not null }
                     ? $"{sys.Letter} is encrypted and has {sys.FreeDisplay} free ({sys.FreePercent:F0}%)."
-                    : "Storage is healthy.";
+                    : sys != null
+                        ? $"{sys.Letter} encryption: {sys.EncryptionDisplay}; {sys.CapacityDisplay}."
+                        : "Storage is healthy.";
             }
         }
     }
