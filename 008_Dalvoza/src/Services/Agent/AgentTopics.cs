@@ -119,7 +119,7 @@ namespace Dalvoza.Services.Agent
         /// </summary>
         public static bool HasDedicatedTool(IReadOnlyCollection<string> topics) =>
             topics.Count > 0 && ToolTopics.Any(entry =>
-                entry.Value.Length != AnyTopic.Length && topics.Contains(entry.Key, StringComparer.OrdinalIgnoreCase));
+                entry.Value.Length != AnyTopic.Length && entry.Value.Any(t => topics.Contains(t, StringComparer.OrdinalIgnoreCase)));
 
         public static IReadOnlyCollection<string> Detect(string? question)
         {
