@@ -1,3 +1,5 @@
+using System.Runtime.CompilerServices;
+
 namespace Dalvoza.Services.Agent;
 
 /// <summary>
@@ -9,6 +11,8 @@ public static class AiStateNotifier
 {
     private static readonly object Gate = new();
     private static readonly List<WeakReference<Action>> Subscribers = new();
+    private static readonly ConditionalWeakTable<object, List<Action>> Anchors = new();
+    private static readonly List<Action> StaticHandlers = new();
 
     /// <summary>Registers a handler to invoke when the workspace's AI state may have changed.</summary>
     public static void Subscribe(Action handler)
@@ -18,8 +22,12 @@ public static class AiStateNotifier
 
         lock (Gate)
         {
-            // Only a weak reference is kept, so a lambda captured nowhere else can be collected
-            // and silently stop being called.
+            // The delegate is anchored to its target, so it lives as long as the consumer does,
+            // while the list itself only keeps a weak reference.
+            if (handler.Target is { } target)
+                Anchors.GetOrCreateValue(target).Add(handler);
+            else
+                StaticHandlers.Add(handler);
             Subscribers.Add(new WeakReference<Action>(handler));
         }
     }
