@@ -81,7 +81,12 @@ public static class AskedWindowParser
         // Named phrases are lowercase and compared ordinally, so the question is lowercased first.
         var q = question.ToLowerInvariant();
 
-        // Quantified matches run first, so a phrase with a unit word, such as "last week" or "this
+        // "day before yesterday" holds a bare "day" that would read as one day, so it is checked
+        // before anything else.
+        if (q.Contains(Named[0].Phrase, StringComparison.Ordinal))
+            return new AskedWindow(Named[0].Window, Named[0].Description);
+
+        // Quantified matches run next, so a phrase with a unit word, such as "last week" or "this
         // month", gets its window and label from ParseQuantified, not from the Named table.
         var quantified = ParseQuantified(q);
         if (quantified is not null) return quantified;
