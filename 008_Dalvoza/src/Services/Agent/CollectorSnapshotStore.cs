@@ -102,11 +102,12 @@ public static class CollectorSnapshotStore
     private static DateTime? Time(JsonElement root, string name)
     {
         if (!root.TryGetProperty(name, out var value)) return null;
-        // A timestamp with no zone parses as Kind Unspecified, and ToUniversalTime treats that as
-        // local time, so a bare value is shifted by the local offset here.
-        if (value.ValueKind == JsonValueKind.String && value.TryGetDateTime(out var direct)) return direct.ToUniversalTime();
+        // A timestamp with no zone parses as Kind Unspecified and is taken as UTC rather than
+        // shifted by the local offset.
+        if (value.ValueKind == JsonValueKind.String && value.TryGetDateTime(out var direct))
+            return direct.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(direct, DateTimeKind.Utc) : direct.ToUniversalTime();
         // Fallback for strings TryGetDateTime rejects; a value with no zone is taken as UTC here,
-        // unlike the branch above.
+        // as in the branch above.
         return value.ValueKind == JsonValueKind.String && DateTime.TryParse(value.GetString(), CultureInfo.InvariantCulture,
             DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var parsed)
             ? parsed : null;
