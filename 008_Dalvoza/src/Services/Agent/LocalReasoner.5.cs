@@ -202,6 +202,8 @@ public sealed partial class LocalReasoner : IAgentReasoner
             "how do i remediate", "how to remediate", "how do i resolve", "how to resolve",
             "how do i address", "how to address", "what do i do about", "what do i need to do",
             "steps to fix", "what is the fix", "whats the fix", "give me the fix", "show me how to fix",
+            "how do i correct", "how do i turn on", "how do i enable", "how do i harden", "what would i do about",
+            "steps to remediate", "how do i sort", "walk me through fixing",
         }) q = q.Replace(phrase, " ", StringComparison.Ordinal);
 
         // Every word left after the scaffolding is stripped is compared with this list. A single
