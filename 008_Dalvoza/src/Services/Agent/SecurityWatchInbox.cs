@@ -21,6 +21,9 @@ public static class SecurityWatchInbox
     private static readonly object Gate = new();
     private static readonly TimeSpan Keep = TimeSpan.FromDays(30);
 
+    // Set by Load when the file exists but could not be read; guarded by Gate like every Load.
+    private static bool LoadFailed;
+
     private static string PathOnDisk => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         "Dalvoza", "dalvoza-watch-pending.json");
@@ -54,9 +57,9 @@ public static class SecurityWatchInbox
                     FoundUtc = DateTime.UtcNow,
                 });
             }
-            // Saves even when nothing was new; this also rewrites the file without the entries the
-            // load dropped as expired.
-            Save(all);
+            // Saves even when nothing was new, unless the file could not be read; this also rewrites
+            // the file without the entries the load dropped as expired.
+            if (!LoadFailed) Save(all);
         }
     }
 
@@ -106,6 +109,7 @@ public static class SecurityWatchInbox
 
     private static List<Item> Load()
     {
+        LoadFailed = false;
         try
         {
             if (!File.Exists(PathOnDisk))
@@ -121,10 +125,16 @@ public static class SecurityWatchInbox
             // disappears on the next load.
             return parsed.Where(i => i.WhenUtc > cutoff).ToList();
         }
+        catch (JsonException)
+        {
+            // Content that does not parse reads as empty, and the next save then replaces it with
+            // only what was added after.
+            return new List<Item>();
+        }
         catch
         {
-            // An unreadable file reads as empty, and the next save then replaces it with only what
-            // was added after.
+            // A file that could not be read reads as empty, and Add leaves it untouched.
+            LoadFailed = true;
             return new List<Item>();
         }
     }
