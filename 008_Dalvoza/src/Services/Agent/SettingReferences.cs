@@ -85,6 +85,7 @@ public static class SettingReferences
         PolicyKey = DefPol + @"\Exclusions",
         LocalKey  = DefLoc + @"\Exclusions",
         ValueName = "one value per exclusion, the name being the excluded item",
+        NotInRegistry = true,
         Values    = "The value's data is ignored; presence of the name is what excludes it.",
         Causes    = new[]
         {
@@ -104,7 +105,7 @@ public static class SettingReferences
 
     /// <summary>
     /// Builds the three firewall profile entries. regProfile is the registry name of the profile,
-    /// and the same string is appended to both the policy key and the local key.
+    /// appended to the local key; the policy key uses PrivateProfile in place of StandardProfile.
     /// </summary>
     private static SettingReference FirewallEntry(string name, string regProfile, string what) => new()
     {
@@ -117,7 +118,8 @@ public static class SettingReferences
                     (regProfile == "StandardProfile" ? "PrivateProfile" : regProfile) + "/EnableFirewall",
         Gpo       = @"Computer Configuration > Windows Settings > Security Settings > Windows Defender " +
                     "Firewall with Advanced Security > Windows Defender Firewall Properties",
-        PolicyKey = @"HKLM\SOFTWARE\Policies\Microsoft\WindowsFirewall\" + regProfile,
+        PolicyKey = @"HKLM\SOFTWARE\Policies\Microsoft\WindowsFirewall\" +
+                    (regProfile == "StandardProfile" ? "PrivateProfile" : regProfile),
         LocalKey  = @"HKLM\SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\" + regProfile,
         ValueName = "EnableFirewall",
         Values    = "1 = on, 0 = off.",
@@ -646,6 +648,7 @@ public static class SettingReferences
             PolicyKey = DefPol + Eg + @"\ASR\Rules",
             LocalKey  = DefLoc + Eg + @"\ASR\Rules",
             ValueName = "one value per rule GUID",
+            NotInRegistry = true,
             Values    = "0 = off, 1 = block, 2 = audit, 6 = warn.",
             Causes    = new[]
             {
