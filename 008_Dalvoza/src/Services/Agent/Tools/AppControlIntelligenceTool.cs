@@ -117,7 +117,7 @@ namespace Dalvoza.Services.Agent.Tools
                 return AnswerReadiness(groups);
             }
 
-            if (Mentions(q, "risky", "risk", "path rule", "user-writable", "writable"))
+            if (Mentions(q, "risky", "risk", "path rule", "user-writable", "writable") && !Mentions(q, "top risk"))
             {
                 return AnswerRisky(groups);
             }
@@ -135,10 +135,10 @@ namespace Dalvoza.Services.Agent.Tools
 
             if (named is not null)
             {
-                // Within a named application, block terms win over allow terms. Because "blocked"
-                // contains "block", "why is X blocked" is answered with a deny rule rather than
-                // with the explanation.
-                if (Mentions(q, "block", "deny", "remove", "stop"))
+                // Within a named application, block terms win over allow terms. "blocked" and
+                // "unblock" are not counted as block terms, so "why is X blocked" gets the
+                // explanation and "unblock X" gets the allow rule.
+                if (Mentions(q.Replace("unblock", "").Replace("blocked", ""), "block", "deny", "remove", "stop"))
                     return AnswerHowToBlock(named, groups);
 
                 if (Mentions(q, "allow", "authorise", "authorize", "unblock", "permit"))
