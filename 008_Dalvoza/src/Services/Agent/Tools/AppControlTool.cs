@@ -763,11 +763,13 @@ public sealed class AppControlTool : SnapshotToolBase
     private static string? ExtractBlockedFile(string? message)
     {
         if (string.IsNullOrWhiteSpace(message)) return null;
-        // This matches a native volume path and captures everything up to the next space or comma.
-        // For example, "\Device\HarddiskVolume3\Windows\App\foo.exe" captures
-        // "Windows\App\foo.exe".
-        var m = System.Text.RegularExpressions.Regex.Match(message,
-            @"\\Device\\HarddiskVolume\d+\\(?<p>[^\s,]+)");
+        // This matches a native volume path, spaces included, up to the first extension that is
+        // followed by a space, comma, parenthesis or the end. The last such path is taken, since
+        // the loading process is named before the file. For example,
+        // "\Device\HarddiskVolume3\Windows\App\foo.exe" captures "Windows\App\foo.exe".
+        var all = System.Text.RegularExpressions.Regex.Matches(message,
+            @"\\Device\\HarddiskVolume\d+\\(?<p>[^,()]+?\.\w+)(?=[\s,()]|$)");
+        var m = all.Count > 0 ? all[all.Count - 1] : System.Text.RegularExpressions.Match.Empty;
         if (m.Success)
         {
             var p = m.Groups["p"].Value;
