@@ -70,7 +70,7 @@ public sealed class ComplianceTool : SnapshotToolBase
         {
             sb.AppendLine();
             sb.AppendLine(
-                $"{Math.Max(0, c.TotalItems - c.CompliantItems)} control(s) are failing, "
+                $"{Math.Max(Math.Max(0, c.TotalItems - c.CompliantItems), c.StigTotal - c.StigCompliant)} control(s) are failing, "
                 + "but this snapshot did not record which ones. Refresh the dashboard's compliance view "
                 + "to capture the per-control detail.");
         }
@@ -138,7 +138,7 @@ public sealed class ComplianceTool : SnapshotToolBase
         {
             return failed == 0 && stigFailed == 0
                 ? $"{figure} - every evaluated control on this machine is passing."
-                : $"{figure} - **{failed} control(s) are failing**, but this snapshot did "
+                : $"{figure} - **{Math.Max(failed, stigFailed)} control(s) are failing**, but this snapshot did "
                   + "not record which ones, so I cannot name them. Refresh the dashboard's compliance "
                   + "view and ask again.";
         }
