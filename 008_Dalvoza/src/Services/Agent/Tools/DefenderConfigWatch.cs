@@ -300,8 +300,9 @@ internal sealed class DefenderConfigWatch
         {
             case SettingKind.ProtectiveWhenZero:
             {
-                long? oldN = ParseNumber(oldValue), newN = ParseNumber(newValue);
-                // A missing or non-numeric value on either side falls through to None.
+                // A missing old value means the switch did not exist yet, which is the same as 0.
+                long? oldN = string.IsNullOrWhiteSpace(oldValue) ? 0 : ParseNumber(oldValue), newN = ParseNumber(newValue);
+                // A missing new value, or a non-numeric value on either side, falls through to None.
                 if (oldN.HasValue && newN.HasValue && newN != oldN)
                 {
                     // Two different non-zero values, for example 1 to 2, give None. Only crossing
