@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.Eventing.Reader;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -29,6 +30,7 @@ public sealed class EventLogTool : IAgentTool
         ("Microsoft-Windows-CodeIntegrity/Operational", "App Control (CI)"),
         ("Microsoft-Windows-SENSE/Operational", "EDR (Sense)"),
         ("Microsoft-Windows-Windows Firewall With Advanced Security/Firewall", "Firewall"),
+        ("Microsoft-Windows-AppLocker/EXE and DLL", "AppLocker"),
         ("Microsoft-Windows-AppLocker/MSI and Script", "AppLocker"),
     };
 
@@ -149,7 +151,7 @@ public sealed class EventLogTool : IAgentTool
         // The query compares against UTC SystemTime, so sinceUtc must be UTC. That is why Analyze
         // uses UtcNow.
         string query =
-            $"*[System[TimeCreated[@SystemTime>='{sinceUtc:yyyy-MM-ddTHH:mm:ss.fffZ}']]]";
+            $"*[System[TimeCreated[@SystemTime>='{sinceUtc.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture)}']]]";
 
         var eventQuery = new EventLogQuery(channel, PathType.LogName, query) { Session = session };
         // Reverse order, so if a channel is busy the counts come from the most recent events
