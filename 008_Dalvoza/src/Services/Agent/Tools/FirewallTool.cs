@@ -197,6 +197,14 @@ public sealed class FirewallTool : SnapshotToolBase
                      + "appears to - every listening service is reachable unless a rule specifically "
                      + "blocks it, which is the opposite of how a firewall is normally reasoned about.";
 
+            List<string> unread = [.. fw.Profiles
+                .Where(p => p.Enabled is null || string.IsNullOrWhiteSpace(p.InboundAction))
+                .Select(p => p.Profile)];
+            if (unread.Count > 0)
+                return "**I cannot confirm it.** The enabled state or default inbound action was not read for "
+                     + string.Join(", ", unread) + ", so whether those profiles filter anything is unknown. "
+                     + "Run `Get-NetFirewallProfile -PolicyStore ActiveStore` to see their effective state.";
+
             return $"**Yes** - all {fw.Profiles.Count} profiles are enabled and every one blocks inbound "
                  + "by default, which is the posture you want.";
         }
@@ -207,9 +215,9 @@ public sealed class FirewallTool : SnapshotToolBase
         if (shape.Mentions("default inbound", "inbound action", "default outbound", "outbound action",
                            "inbound", "outbound"))
         {
-            // Only inbound actions are listed here, even when the question mentions outbound.
+            // Both the inbound and outbound default actions are listed for each profile.
             string actions = string.Join("; ", fw.Profiles.Select(p =>
-                p.Profile + " " + Or(p.InboundAction)));
+                p.Profile + " inbound " + Or(p.InboundAction) + ", outbound " + Or(p.OutboundAction)));
 
             return allowInbound.Count > 0
                 ? actions + ". **" + string.Join(", ", allowInbound) + " default to allowing inbound**, "
