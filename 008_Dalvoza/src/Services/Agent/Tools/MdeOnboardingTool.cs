@@ -36,8 +36,7 @@ public sealed class MdeOnboardingTool : DefenderToolBase
 
     protected override AgentToolResult Execute(AgentToolRequest request, CancellationToken ct)
     {
-        // TargetMachine is passed to the service, but the event counts below call CountRecent
-        // without it, so they read the local SENSE log.
+        // TargetMachine is passed to the service and to CountRecent, so both read the same machine.
         var info = new MdeOnboardingService().Get(request.TargetMachine);
 
         if (!info.HasData)
@@ -49,11 +48,12 @@ public sealed class MdeOnboardingTool : DefenderToolBase
 
         // 101 and 126 are added into one start-failure count; each is capped at 500 events by
         // CountRecent.
-        var startFailures = CountRecent(SenseChannel, 101, 14) + CountRecent(SenseChannel, 126, 14);
-        var authFailures = CountRecent(SenseChannel, 405, 14);
+        var startFailures = CountRecent(SenseChannel, 101, 14, request.TargetMachine) +
+                            CountRecent(SenseChannel, 126, 14, request.TargetMachine);
+        var authFailures = CountRecent(SenseChannel, 405, 14, request.TargetMachine);
         // The connectivity count is only displayed; it feeds neither the degraded flag nor the
         // answer text.
-        var connectivity = CountRecent(SenseChannel, 67, 14);
+        var connectivity = CountRecent(SenseChannel, 67, 14, request.TargetMachine);
         var senseRunning = string.Equals(info.SenseServiceState, "Running", StringComparison.OrdinalIgnoreCase);
         // Degraded depends only on event counts, not on service state; a stopped service with a
         // clean log is not flagged here.
@@ -235,15 +235,17 @@ public sealed class MdeOnboardingTool : DefenderToolBase
         return $"This machine is onboarded (OrgId {info.OrgIdDisplay}) with a healthy sensor.";
     }
 
-    private static int CountRecent(string channel, int id, int days)
+    private static int CountRecent(string channel, int id, int days, string? machine)
     {
         try
         {
             // The "s" format has no zone, so "Z" is appended; the time comes from UtcNow, so it
             // matches the UTC SystemTime in the query.
             var since = DateTime.UtcNow.AddDays(-days).ToString("s") + "Z";
+            using var session = WmiConnection.IsLocal(machine) ? null : new EventLogSession(machine);
             using var reader = new EventLogReader(new EventLogQuery(channel, PathType.LogName,
-                $"*[System[EventID={id} and TimeCreated[@SystemTime>='{since}']]]"));
+                $"*[System[EventID={id} and TimeCreated[@SystemTime>='{since}']]]")
+                { Session = session ?? EventLogSession.GlobalSession });
             int n = 0;
             // Events are disposed as they are counted, and the count stops at 500, so a noisy log
             // gives 500, not its true total.
