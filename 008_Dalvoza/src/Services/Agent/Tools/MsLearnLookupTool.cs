@@ -91,7 +91,7 @@ public sealed class MsLearnLookupTool : IAgentTool
             lock (Cache) Cache[query] = (DateTime.UtcNow, result);
             return result;
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex)
         {
             return AgentToolResult.Unavailable(
