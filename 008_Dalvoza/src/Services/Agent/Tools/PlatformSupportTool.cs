@@ -290,7 +290,8 @@ public sealed class PlatformSupportTool : IAgentTool
         new()
         {
             Name = "Automated investigation and response",
-            Aliases = ["automated investigation", "air", "auto investigation", "automated remediation"],
+            // No bare "air" alias: it would also match "repair", "pair" and "air-gapped".
+            Aliases = ["automated investigation", " air ", " air?", " air,", "(air)", "auto investigation", "automated remediation"],
             WinClient = new(Support.Partial, "**retired as a separate experience on 1 September 2026.** Its detection and response behaviour now runs automatically inside the antivirus stack; it can no longer be triggered manually"),
             Server2012R2 = new(Support.Partial, "was preview only, and requires the unified agent. See the retirement note"),
             Server2016 = new(Support.Partial, "was preview only, and requires the unified agent. See the retirement note"),
@@ -580,8 +581,9 @@ public sealed class PlatformSupportTool : IAgentTool
         return PlatformColumn.None;
     }
 
+    // The question is padded with spaces, so an alias such as " air " also matches at either end.
     private static List<PlatformFeature> DetectFeatures(string q) =>
-        Features.Where(f => f.Aliases.Any(a => q.Contains(a))).ToList();
+        Features.Where(f => f.Aliases.Any(a => (" " + q + " ").Contains(a))).ToList();
 
     private static IReadOnlyList<AgentCitation> Citations(List<PlatformFeature> features, PlatformColumn platform)
     {
