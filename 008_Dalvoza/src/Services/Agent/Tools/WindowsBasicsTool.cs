@@ -662,13 +662,15 @@ public sealed class WindowsBasicsTool : IAgentTool
         }
 
         (bool domain, string domainName) = DomainMembership(target);
+        // A null name on a machine not reported as joined means the membership query failed.
+        bool domainKnown = domain || domainName != null;
 
         string type = (domain, aad) switch
         {
             (true, true) => "Hybrid Entra ID joined",
             (false, true) => "Entra ID joined",
             (true, false) => "On-premises Active Directory joined",
-            _ => "Workgroup (not joined)"
+            _ => domainKnown ? "Workgroup (not joined)" : "Unknown (domain membership could not be read)"
         };
 
         sb.AppendLine("### Join state");
@@ -676,7 +678,7 @@ public sealed class WindowsBasicsTool : IAgentTool
         sb.AppendLine($"| | |");
         sb.AppendLine("|---|---|");
         sb.AppendLine($"| Type | **{type}** |");
-        if (domainName != null) sb.AppendLine($"| Domain | {domainName} |");
+        if (!string.IsNullOrEmpty(domainName)) sb.AppendLine($"| Domain | {domainName} |");
         if (tenant != null) sb.AppendLine($"| Entra tenant | {tenant} |");
         sb.AppendLine();
         sb.AppendLine("This decides where policy comes from, and therefore where a fix has to be made to survive a rebuild:");
@@ -689,13 +691,15 @@ public sealed class WindowsBasicsTool : IAgentTool
                 ? "- Entra joined means Intune is the policy authority. A setting made locally with PowerShell will not survive a rebuild and can be removed by anyone with local admin."
                 : domain
                     ? "- Domain joined means Group Policy is the policy authority. Check the GPO before changing anything locally, or the next refresh will revert it."
-                    : $"- Not joined, so there is no central policy authority. Everything on {Subject(target)} is configured locally, which means nothing here survives a reimage and anyone with local admin can change it.");
+                    : domainKnown
+                        ? $"- Not joined, so there is no central policy authority. Everything on {Subject(target)} is configured locally, which means nothing here survives a reimage and anyone with local admin can change it."
+                        : $"- I could not read the domain membership on {Subject(target)}, so I cannot tell you where its policy comes from.");
 
         sig["win:aadjoined"] = aad ? 1 : 0;
         sig["win:domainjoined"] = domain ? 1 : 0;
 
         return ($"{Cap(Subject(target))} is **{type}**" +
-                (domainName != null ? $" (domain {domainName})" : "") +
+                (!string.IsNullOrEmpty(domainName) ? $" (domain {domainName})" : "") +
                 (tenant != null ? $", Entra tenant {tenant}" : "") + ".", true);
     }
 
@@ -885,16 +889,17 @@ public sealed class WindowsBasicsTool : IAgentTool
             // The WMI class is absent when there is no TPM at all; fall through to the driver key.
         }
 
-        // Where WMI is unavailable, the TPM service registry entry records whether the device
-        // exists. Start = 0 means it loads at boot.
+        // Where WMI is unavailable, the TPM service registry entry exists on every install, so
+        // presence is taken only from a recorded SpecVersion. Start = 0 means it loads at boot.
         int? start = ReadDword(target, @"SYSTEM\CurrentControlSet\Services\TPM", "Start");
-        if (start != null)
+        string spec = ReadString(target, @"SOFTWARE\Microsoft\Tpm", "SpecVersion");
+        if (start != null && spec != null)
         {
             // Start 0 to 3 (boot, system, automatic, manual) counts as enabled; 4 is disabled.
             enabled = start <= 3;
             // The same first-field rule as the WMI path, applied to the registry copy of
             // SpecVersion.
-            version = ReadString(target, @"SOFTWARE\Microsoft\Tpm", "SpecVersion")?.Split(',')[0].Trim() ?? "unknown";
+            version = spec.Split(',')[0].Trim();
             return true;
         }
 
@@ -982,8 +987,8 @@ public sealed class WindowsBasicsTool : IAgentTool
             {
                 bool joined = Convert.ToBoolean(o["PartOfDomain"] ?? false, System.Globalization.CultureInfo.InvariantCulture);
                 // The domain name is returned only when joined, because for a workgroup machine
-                // the Domain property holds the workgroup name.
-                return (joined, joined ? o["Domain"] as string : null);
+                // the Domain property holds the workgroup name; a workgroup read gives an empty name.
+                return (joined, joined ? o["Domain"] as string : string.Empty);
             }
         }
         catch
