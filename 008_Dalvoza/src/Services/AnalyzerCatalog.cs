@@ -141,11 +141,21 @@ public sealed class AnalyzerCatalog
     {
         [JsonPropertyName("docsRoot")] public string DocsRoot { get; set; } = "";
         /// <summary>
-        /// The case-insensitive comparer applies only to this default instance. Collections created
-        /// while deserialising may not keep it, so lookup case behaviour can depend on that.
+        /// The case-insensitive comparer is kept for collections assigned while deserialising,
+        /// since each assigned collection is copied into a case-insensitive one.
         /// </summary>
-        [JsonPropertyName("rules")] public Dictionary<string, AsrRuleEntry> Rules { get; set; } = new(StringComparer.OrdinalIgnoreCase);
-        [JsonPropertyName("actionTypes")] public Dictionary<string, AsrActionTypeEntry> ActionTypes { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+        private Dictionary<string, AsrRuleEntry> _rules = new(StringComparer.OrdinalIgnoreCase);
+        private Dictionary<string, AsrActionTypeEntry> _actionTypes = new(StringComparer.OrdinalIgnoreCase);
+        [JsonPropertyName("rules")] public Dictionary<string, AsrRuleEntry> Rules { get => _rules; set => _rules = IgnoreCase(value); }
+        [JsonPropertyName("actionTypes")] public Dictionary<string, AsrActionTypeEntry> ActionTypes { get => _actionTypes; set => _actionTypes = IgnoreCase(value); }
+
+        private static Dictionary<string, TValue> IgnoreCase<TValue>(Dictionary<string, TValue>? source)
+        {
+            var result = new Dictionary<string, TValue>(StringComparer.OrdinalIgnoreCase);
+            if (source is not null)
+                foreach (var kv in source) result[kv.Key] = kv.Value;
+            return result;
+        }
 
         /// <summary>Rule metadata for a rule GUID (braceless, case-insensitive), or null if unknown.</summary>
         public AsrRuleEntry? RuleForGuid(string? guid)
