@@ -515,9 +515,12 @@ namespace Dalvoza.Services
             {
                 storedGuid = await ResolveStoredRuleGuidAsync(record.RuleGuid, ct)
                     .ConfigureAwait(false);
-                // Null also comes back when the Get-MpPreference query itself failed, and that
-                // case is still marked Reverted here.
-                if (storedGuid is null)
+                // Null also comes back when the Get-MpPreference query itself failed, so live
+                // state is re-read before the row is marked Reverted.
+                var live = storedGuid is null ? await IsExclusionPresentAsync(record, ct).ConfigureAwait(false) : true;
+                if (live is null)
+                    return (false, "Could not read Defender's current exclusions; nothing was changed.");
+                if (live == false)
                 {
                     // Defender has no exclusions for this rule at all - already gone.
                     record.Status = "Reverted";
@@ -751,7 +754,7 @@ try {{
                 $cur = ([string]$id) -replace '[{{}}]',''
                 if ($cur -ieq $want) {{ return $cur }}
             }}
-        }} catch {{ }}
+        }} catch {{ throw }}
         return $null
     }}
 
@@ -928,7 +931,9 @@ finally {{
         }
 
         private static string QuoteForPowerShell(string value)
-            => "'" + (value ?? "").Replace("'", "''") + "'";
+            => "'" + (value ?? "").Replace("'", "''")
+                   .Replace("\u2018", "\u2018\u2018").Replace("\u2019", "\u2019\u2019")
+                   .Replace("\u201A", "\u201A\u201A").Replace("\u201B", "\u201B\u201B") + "'";
 
         private static bool IsDangerouslyBroad(string path)
         {
