@@ -313,7 +313,7 @@ Emit $rep.TopScans      'Scan';",
                 Action = "Confirm whether DisableScanningNetworkFiles is appropriate for this " +
                          "estate - it is the Defender default for good reason, and re-enabling " +
                          "scanning of network files is a common cause of estate-wide slowness.",
-                ReducesProtection = false
+                ReducesProtection = true
             });
         }
 
