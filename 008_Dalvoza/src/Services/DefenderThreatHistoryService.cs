@@ -20,7 +20,7 @@ public sealed class DefenderThreatDetection
     public string?   DomainUser     { get; init; }
     /// <summary>
     /// True while the threat is unresolved: detected, allowed, or with its
-    /// status not cleared.
+    /// quarantine failed.
     /// </summary>
     public bool IsActive => StatusId is 1 or 5 or 102;
 
@@ -321,12 +321,11 @@ public static partial class DefenderThreatHistoryService
         4 => "Removed",
         5 => "Allowed",
         6 => "Blocked",
-        102 => "No status cleared",
-        103 => "Quarantine failed",
-        104 => "Remove failed",
-        105 => "Allow failed",
-        106 => "Abort failed",
-        107 => "Clean failed",
+        102 => "Quarantine failed",
+        103 => "Remove failed",
+        104 => "Allow failed",
+        105 => "Abort failed",
+        106 => "Clean failed",
         _       => id?.ToString(CultureInfo.InvariantCulture) ?? "Unknown"
     };
 
