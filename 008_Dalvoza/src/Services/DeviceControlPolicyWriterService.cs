@@ -43,7 +43,7 @@ public sealed class DeviceControlPolicyWriterService
             {
                 using var baseKey = RegistryKey.OpenBaseKey(
                     RegistryHive.LocalMachine,
-                    RegistryView.Default);
+                    RegistryView.Registry64);
                 using var key = baseKey.OpenSubKey(PolicyManagerPath, writable: true);
                 if (key is null)
                     return (false, "Failed to open registry key. Run as Administrator.");
