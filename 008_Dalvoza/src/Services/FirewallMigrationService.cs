@@ -285,7 +285,7 @@ namespace Dalvoza.Services
             var ruleGroups = rules.Select(rule => new Dictionary<string, object?>
             {
                 ["@odata.type"] = "#microsoft.graph.deviceManagementConfigurationGroupSettingValue",
-                ["children"] = BuildRuleChildren(rule)
+                ["children"] = BuildRuleChildren(rule, hasTemplate ? templateSettingMap : null)
             }).ToList<object>();
 
             var rulesetGroupCollection = new Dictionary<string, object?>
