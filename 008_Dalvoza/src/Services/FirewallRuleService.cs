@@ -253,6 +253,8 @@ public sealed class FirewallRuleService
                 ReturnImmediately = true,
                 Rewindable = false
             };
+            if (policyStore != null)
+                options.Context.Add("PolicyStore", policyStore);
 
             // Query all rules from the firewall
             var query = new ObjectQuery("SELECT * FROM MSFT_NetFirewallRule");
@@ -302,6 +304,12 @@ public sealed class FirewallRuleService
 
         // Use Get-NetFirewallRule -PolicyStore which supports -CimSession
         var psCmd = $"Get-NetFirewallRule -PolicyStore {storeName} | Select-Object DisplayName,InstanceID,Direction,Action,Enabled,Profile,Description,DisplayGroup,PolicyStoreSource,PolicyStoreSourceType | ConvertTo-Csv -NoTypeInformation";
+        if (IsRemote(targetMachine))
+        {
+            if (!IsSafeHostName(targetMachine!)) return rules;
+            var idx = psCmd.IndexOf(" | ", StringComparison.Ordinal);
+            psCmd = $"$s = New-CimSession -ComputerName '{targetMachine}' -ErrorAction Stop; {psCmd[..idx]} -CimSession $s{psCmd[idx..]}; Remove-CimSession $s";
+        }
         var psi = new ProcessStartInfo("powershell.exe",
             $"-NoProfile -NonInteractive -Command \"{psCmd}\"")
         {
@@ -362,6 +370,8 @@ public sealed class FirewallRuleService
     private static List<FirewallRule> ParseNetshRules(string? targetMachine, CancellationToken ct)
     {
         var rules = new List<FirewallRule>();
+        // netsh here only reads the local computer, so it has nothing to offer for a remote one.
+        if (IsRemote(targetMachine)) return rules;
 
         // Build the netsh command
         var cmd = "advfirewall firewall show rule name=all verbose";
