@@ -960,9 +960,10 @@ namespace Dalvoza.Services
             var lower = s.ToLowerInvariant();
             // Keyword groups are tried in order: ok, then warn, then bad, and the first match
             // wins. A label that holds words from two groups therefore takes the earlier group's
-            // class. Matching is on substrings of the lower-cased text, so "Enabled (audit)" is
-            // ok, not warn.
-            if (lower.Contains("on") || lower.Contains("enabled") || lower.Contains("running") || lower.Contains("healthy") || lower.Contains("connected"))
+            // class. Matching is on substrings of the lower-cased text, except that "on" must be
+            // a whole word and "disconnected" does not count as "connected", so "Enabled (audit)"
+            // is ok, not warn.
+            if (lower.Split(new[] { ' ', '(', ')', ',', ':', '-', '/', '\t' }, StringSplitOptions.RemoveEmptyEntries).Contains("on") || lower.Contains("enabled") || lower.Contains("running") || lower.Contains("healthy") || (lower.Contains("connected") && !lower.Contains("disconnected")))
                 return ("ok", s);
             if (lower.Contains("audit") || lower.Contains("degraded") || lower.Contains("partial"))
                 return ("warn", s);

@@ -49,6 +49,7 @@ public class ReportExportTests
     [InlineData("Enabled (audit)", "ok")]
     [InlineData("Partial", "warn")]
     [InlineData("Stopped", "bad")]
+    [InlineData("Real-time protection disabled", "bad")]
     [InlineData("  unknown ", "unknown")]
     [InlineData("Something else", "unknown")]
     public void HtmlReport_PillarClassTriesOkThenWarnThenBad(string state, string expected)
