@@ -556,6 +556,13 @@ public static partial class InstalledApplicationService
         if (root.Equals("Users", StringComparison.OrdinalIgnoreCase) && parts.Length <= 4)
             return true; // Users\<name>, and the profile folders directly below it
 
+        // The shared AppData folders and Local\Programs, which hold many programs.
+        if (root.Equals("Users", StringComparison.OrdinalIgnoreCase) && parts.Length <= 6
+            && parts[3].Equals("AppData", StringComparison.OrdinalIgnoreCase)
+            && (parts.Length == 5 || (parts[4].Equals("Local", StringComparison.OrdinalIgnoreCase)
+                && parts[5].Equals("Programs", StringComparison.OrdinalIgnoreCase))))
+            return true;
+
         // An installer's cache, not an install.
         if (parts.Any(p => p.Equals("Package Cache", StringComparison.OrdinalIgnoreCase)
             || (p.Equals("Installer", StringComparison.OrdinalIgnoreCase)
