@@ -71,9 +71,10 @@ public static class LocalEventFileLocator
         // attempt.
         target.LocalDetails = result.Display;
 
-        // A usable signer from the local copy is added independent of whether the result itself is
-        // verified.
-        if (result.Signer is { IsUsable: true } signer &&
+        // A usable signer from a local copy whose hash did not mismatch is added independent of
+        // whether the result itself is verified.
+        if (result.Status != LocalVerificationStatus.HashMismatch &&
+            result.Signer is { IsUsable: true } signer &&
             !target.Signers.Any(s => string.Equals(s.IssuerTBSHash, signer.IssuerTBSHash, StringComparison.OrdinalIgnoreCase)))
         {
             // Signers are de-duplicated by IssuerTBSHash, so repeated verification of one event
