@@ -644,10 +644,9 @@ namespace Dalvoza.Services
 
             if (disabled.Count > 0)
             {
-                // If any disabled profile is Domain, the combined finding drops to High, even when
-                // Public or Private is also off. Only when every disabled profile is non-domain is
-                // it Critical.
-                var domain = disabled.Any(p => p.Profile.Contains("Domain", StringComparison.OrdinalIgnoreCase));
+                // The combined finding is High only when every disabled profile is Domain. If
+                // Public or Private is also off, it is Critical.
+                var domain = disabled.All(p => p.Profile.Contains("Domain", StringComparison.OrdinalIgnoreCase));
                 outp.Add(new LocalInsight
                 {
                     Id = "FW-PROFILE-OFF", Severity = domain ? InsightSeverity.High : InsightSeverity.Critical,
