@@ -203,7 +203,7 @@ public sealed class MachineInvestigationService
                 rows.Add(dict);
             }
         }
-        catch { /* malformed JSON — return partial */ }
+        catch { throw; /* malformed JSON — caller records the section as failed */ }
         return rows;
     }
 
