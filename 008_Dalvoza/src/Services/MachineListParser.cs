@@ -32,9 +32,11 @@ public static partial class MachineListParser {
         // endings behave the same.
         string[] lines = content.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
-        // The input is treated as tabular when its first data line contains a comma, semicolon or tab.
+        // The input is treated as tabular when it has more than one data line and its first data line
+        // contains a comma, semicolon or tab; a single line is read as a flat list.
         string? firstDataLine = lines.Select(l => l.Trim()).FirstOrDefault(l => l.Length > 0 && !IsComment(l));
-        bool looksTabular = firstDataLine is not null && firstDataLine.IndexOfAny(new[] { ',', ';', '\t' }) >= 0;
+        bool looksTabular = firstDataLine is not null && firstDataLine.IndexOfAny(new[] { ',', ';', '\t' }) >= 0
+            && lines.Select(l => l.Trim()).Count(l => l.Length > 0 && !IsComment(l)) > 1;
 
         int nameColumn = 0;
         bool columnMapped = false;

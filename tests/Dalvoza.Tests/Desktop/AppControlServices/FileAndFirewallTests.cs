@@ -134,6 +134,7 @@ public sealed class FileAndFirewallTests : IDisposable
     [InlineData("pc01\r\npc-02.contoso.test\nn/a\n(none)\n# comment", "pc01,pc-02.contoso.test")]
     [InlineData("ComputerName,Owner\npc01,ops\npc01,dup", "pc01")]
     [InlineData("\"\\\\PC03\" pc04", "PC03,pc04")]
+    [InlineData("pc01, pc02;pc03", "pc01,pc02,pc03")]
     public void MachineListParser_keeps_plausible_host_names(string text, string expected) =>
         Assert.Equal(expected.Split(','), MachineListParser.Parse(text));
 }
