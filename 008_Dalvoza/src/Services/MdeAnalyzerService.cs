@@ -2127,11 +2127,11 @@ public sealed class MdeAnalyzerService
             {
                 string content = File.ReadAllText(path);
                 string lower = content.ToLowerInvariant();
-                // These checks scan the whole file, not a single entry. A "0" or "1" anywhere
-                // together with the keywords sets the flag.
-                if (lower.Contains("tls 1.2") && lower.Contains("enabled") && lower.Contains("0"))
+                // These checks scan the whole file, not a single entry. A flag is set when the
+                // value name is followed by the offending value (0 for Enabled, 1 for DisabledByDefault).
+                if (lower.Contains("tls 1.2") && System.Text.RegularExpressions.Regex.IsMatch(lower, @"\benabled""?\s*(?:[:=]|reg_dword)\s*(?:dword:|0x)?0+\b"))
                     tlsIssues.Add("TLS 1.2 may be disabled");
-                if (lower.Contains("tls 1.2") && lower.Contains("disabledbydefault") && lower.Contains("1"))
+                if (lower.Contains("tls 1.2") && System.Text.RegularExpressions.Regex.IsMatch(lower, @"\bdisabledbydefault""?\s*(?:[:=]|reg_dword)\s*(?:dword:|0x)?0*1\b"))
                     tlsIssues.Add("TLS 1.2 DisabledByDefault=1");
 
                 var lines = content.Split('\n');
