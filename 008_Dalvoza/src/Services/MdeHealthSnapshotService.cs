@@ -428,8 +428,9 @@ public static class MdeHealthSnapshotService
             r.Verdict  = "Unknown";
             r.Detail   = "Load an MpSupport bundle (Diagnostics → Run) for onboarding telemetry.";
         }
-        else if (state.Contains("Onboarded", StringComparison.OrdinalIgnoreCase)
-              || state.Contains("Success", StringComparison.OrdinalIgnoreCase))
+        else if (!state.Contains("Not", StringComparison.OrdinalIgnoreCase)
+              && (state.Contains("Onboarded", StringComparison.OrdinalIgnoreCase)
+              || state.Contains("Success", StringComparison.OrdinalIgnoreCase)))
         {
             r.Severity = HealthSeverity.Good;
             r.Verdict  = "Onboarded";
