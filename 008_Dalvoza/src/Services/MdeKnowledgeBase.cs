@@ -1743,7 +1743,7 @@ public sealed class MdeKnowledgeBase
                 Query = @"DeviceFileEvents
 | where Timestamp > ago(7d)
 | where ActionType == ""FileCreated"" or ActionType == ""FileModified""
-| where FolderPath matches regex @""^[D-Z]:\\\\""
+| where FolderPath matches regex @""^[D-Z]:\\""
 | where not(FolderPath startswith ""C:\\"")
 | project Timestamp, DeviceName, ActionType, FileName, FolderPath,
           InitiatingProcessFileName, FileSize
