@@ -102,7 +102,8 @@ public static class MdeLiveExclusionsService
         }
 
         // --- Registry lists ---------------------------------------------------
-        // Always read from the local registry in addition to WMI.
+        // Read from the local registry in addition to WMI when the target is this machine.
+        if (WmiConnection.IsLocal(targetMachine))
         try
         {
             // Counted as a difference because the WMI pass may already have filled the sink.
@@ -319,7 +320,7 @@ public static class MdeLiveExclusionsService
             // Leading "*" and "." are stripped, so "*.exe", ".exe" and "exe" all compare as "exe".
             string ext = v.TrimStart('*', '.').TrimEnd();
             if (dangerousExt.Contains(ext)) return "High";
-            if (ext == "*") return "High";               // wildcard extension
+            if (ext == "*" || ext.Length == 0) return "High";               // wildcard extension
             return "Low";
         }
 
