@@ -656,12 +656,12 @@ function expandAll(open) {
         // A null or whitespace-only state becomes "" and is classed as "unknown".
         var s = (state ?? "").Trim().ToLowerInvariant();
         if (string.IsNullOrEmpty(s) || s == "unknown") return "unknown";
-        // Checks run in order and the first match wins, and "on" is a substring test. That makes
-        // "Off", "Connected", "None", "Not configured" and "Monitoring" all return "ok" before the
-        // later checks ever run. So the "bad" branch is reached only by words that contain none of
+        // Checks run in order and the first match wins. "on" and "connected" are matched as whole
+        // words, so "None", "Not configured", "Monitoring" and "Disconnected" do not return "ok".
+        // The "bad" branch is reached only by words that contain none of
         // the earlier fragments, for example "Disabled" fails "enabled" only because it is
         // lowercased whole.
-        if (s.Contains("on") || s.Contains("enabled") || s.Contains("running") || s.Contains("healthy") || s.Contains("connected")) return "ok";
+        if (System.Text.RegularExpressions.Regex.IsMatch(s, @"\bon\b") || s.Contains("enabled") || s.Contains("running") || s.Contains("healthy") || System.Text.RegularExpressions.Regex.IsMatch(s, @"\bconnected\b")) return "ok";
         if (s.Contains("audit") || s.Contains("degraded") || s.Contains("partial")) return "warn";
         if (s.Contains("off") || s.Contains("disabled") || s.Contains("stopped") || s.Contains("error") || s.Contains("failed")) return "bad";
         return "unknown";
