@@ -80,7 +80,7 @@ namespace Dalvoza.Services
                             current = new ScanReport
                             {
                                 EventId = int.Parse(m.Groups["id"].Value),
-                                HeaderLocalTime = DateTime.TryParse(m.Groups["dt"].Value, CultureInfo.CurrentCulture, DateTimeStyles.None, out var lt) ? lt : (DateTime?)null
+                                HeaderLocalTime = DateTime.TryParse(m.Groups["dt"].Value, CultureInfo.InvariantCulture, DateTimeStyles.None, out var lt) ? lt : (DateTime?)null
                             };
                             continue;
                         }
