@@ -216,7 +216,7 @@ public sealed partial class MpSupportBundleService
         if (senseFiles.Count == 0) return;
 
         var orgIdRx = new Regex(@"OrgId[=:\s]+(?<id>[0-9a-fA-F\-]{36})", RegexOptions.IgnoreCase);
-        var onboardRx = new Regex(@"(onboard(ed|ing)|successfully\s+registered|sense\s+service\s+started)", RegexOptions.IgnoreCase);
+        var onboardRx = new Regex(@"(onboarded|successfully\s+registered|sense\s+service\s+started)", RegexOptions.IgnoreCase);
         var errRx = new Regex(@"(error|fail(ed|ure)?|cannot|unable|timeout|refused|unauthorized)", RegexOptions.IgnoreCase);
         var notOnboardedRx = new Regex(@"(not\s+onboarded|onboarding\s+state.*not|no\s+valid.*onboarding)", RegexOptions.IgnoreCase);
 
@@ -255,8 +255,8 @@ public sealed partial class MpSupportBundleService
         }
 
         // "Not Onboarded" wins over "Onboarded" if both patterns showed up in any file. The
-        // onboarding pattern also matches text such as "onboarding failed", so a negative line can
-        // still set the positive flag.
+        // onboarding pattern needs "onboarded", so text such as "onboarding failed" does not
+        // set the positive flag.
         result.SenseOnboardingState = isNotOnboarded ? "Not Onboarded"
             : isOnboarded ? "Onboarded"
             : senseFiles.Count > 0 ? "Unknown (logs present)"
