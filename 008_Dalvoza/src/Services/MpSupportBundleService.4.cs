@@ -499,12 +499,12 @@ public sealed partial class MpSupportBundleService
 
         // Generate issues from event log insights
         var updateFailures = result.EventInsights.Count(i => i.Category == "Updates" && i.Severity == "Error");
-        // 1008 and 1118 are only ever produced by the Defender provider switch, so this counts
-        // failed remediations of both kinds.
-        var remediationFailures = result.EventInsights.Count(i => i.EventId is 1008 or 1118);
+        // Only the Defender provider switch files 1008 and 1118 under Threat Detection, so this
+        // counts failed remediations of both kinds.
+        var remediationFailures = result.EventInsights.Count(i => i.Category == "Threat Detection" && i.EventId is 1008 or 1118);
         // Combines RTP disabled (5001), RTP failed to start (3002) and engine failure (5008) into
         // one count. A single occurrence is enough to raise a Critical issue.
-        var rtpDisables = result.EventInsights.Count(i => i.EventId is 5001 or 3002 or 5008);
+        var rtpDisables = result.EventInsights.Count(i => i.Category == "Protection" && i.EventId is 5001 or 3002 or 5008);
 
         // One failure is enough for an issue, and the count appears in the title.
         if (remediationFailures > 0)
