@@ -116,7 +116,7 @@ public sealed partial class MpSupportBundleService
         // Suppress matches where the error is a success/zero value (JSON fields, status codes, etc.)
         var successExclusion = new Regex(@"
 (?ix)
-  ""error""\s*:\s*""         # JSON fields with empty error values like {""error"":""""}
+  ""error""\s*:\s*""""       # JSON fields with empty error values like {""error"":""""}
 | Error:0[,0]*\s*$           # Status code lines e.g. Error:0,0,0 meaning no error
 | Error\s+1:\s+Incorrect     # fsutil/system info files
 | hr=0x0[,}\s]               # HRESULT success inside error-like context
@@ -252,9 +252,9 @@ public sealed partial class MpSupportBundleService
                 var trimmed = line.Trim();
 
                 // Deduplicate identical lines within the same file to prevent massive error inflation
-                var key = $"{fileName}|{processedLines}|{trimmed}";
-                // The key includes the line number, so identical text on different lines of one
-                // file is kept; only an exact repeat of file, line and text is dropped.
+                var key = $"{fileName}|{trimmed}";
+                // The key is file and text, so identical text on different lines of one
+                // file is captured only once.
                 if (seenLogKeys.Contains(key)) continue;
                 seenLogKeys.Add(key);
 
@@ -643,11 +643,11 @@ public sealed partial class MpSupportBundleService
         string Classify(string rel)
         {
             var lower = rel.ToLowerInvariant();
-            // Order matters: any path containing "log" is Logs first, so an .evtx file under a
-            // folder with "log" in its name is never classed as EventLogs.
+            // Order matters: .evtx files are EventLogs first, then any path containing "log" is
+            // Logs.
+            if (lower.EndsWith(".evtx")) return "EventLogs";
             if (lower.Contains("log")) return "Logs";
             if (lower.EndsWith(".reg")) return "Registry";
-            if (lower.EndsWith(".evtx")) return "EventLogs";
             if (lower.Contains("policy") || lower.Contains("config")) return "Config";
             if (lower.Contains("quarantine") || lower.Contains("qfile")) return "Quarantine";
             return "Misc";
