@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Diagnostics.Eventing.Reader;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -569,7 +570,7 @@ namespace Dalvoza.Services
                         // far.
                         blockEventId = int.Parse(h.Groups["id"].Value);
                         // Parse local time (assume local -> later converted)
-                        if (DateTime.TryParse(h.Groups["dt"].Value, out var localDt))
+                        if (DateTime.TryParse(h.Groups["dt"].Value, CultureInfo.InvariantCulture, DateTimeStyles.None, out var localDt))
                         {
                             blockLocalTime = localDt; // will convert
                         }
