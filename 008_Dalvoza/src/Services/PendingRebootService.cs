@@ -209,7 +209,8 @@ public static class PendingRebootService
         }
         catch
         {
-            // WMI unavailable - registry check already ran.
+            // WMI unavailable - registry check already ran; the caller marks the result partial.
+            throw;
         }
     }
 
@@ -252,7 +253,7 @@ public static class PendingRebootService
                 });
             }
         }
-        catch { /* ignore */ }
+        catch { throw; }
     }
 
     private static void CheckPendingFileRenames(RegistryKey hklm, List<PendingRebootReason> reasons)
