@@ -270,7 +270,7 @@ public sealed class RemoteAuthScope : IDisposable
     /// Field order and types follow the Win32 NETRESOURCE layout. Reordering the fields breaks the
     /// marshalling.
     /// </summary>
-    [StructLayout(LayoutKind.Sequential)]
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private sealed class NETRESOURCE
     {
         public int dwScope;
