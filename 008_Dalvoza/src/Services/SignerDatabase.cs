@@ -64,8 +64,13 @@ public static class SignerDatabase
 
     static List<KnownSigner> LoadUser()
     {
+        return ReadUser() ?? [];
+    }
+
+    static List<KnownSigner>? ReadUser()
+    {
         try { return File.Exists(UserPath) ? JsonSerializer.Deserialize<List<KnownSigner>>(File.ReadAllText(UserPath), Json) ?? [] : []; }
-        catch { return []; }
+        catch { return null; }
     }
 
     /// <summary>Merge signers into the user's file and report how many were new.</summary>
@@ -76,8 +81,10 @@ public static class SignerDatabase
             _builtIn ??= LoadBuiltIn();
             // Built-in and already-saved keys both count as known, so re-adding a built-in signer
             // writes nothing.
-            var have = new HashSet<string>(_builtIn.Concat(LoadUser()).Select(s => s.Key));
-            var all = LoadUser();
+            var all = ReadUser();
+            // A user file that cannot be read is left as it is and nothing is added.
+            if (all is null) return 0;
+            var have = new HashSet<string>(_builtIn.Concat(all).Select(s => s.Key));
             var added = 0;
             foreach (var s in signers)
             {
