@@ -277,7 +277,7 @@ public static class StorageHealthService
             3 => "Decrypting" + suffix,
             4 => "Encryption paused",
             5 => "Decryption paused",
-            _ when isProtected == false => "Not encrypted",
+            _ when isProtected == false && conversion != 1 => "Not encrypted",
             _ => method switch
             {
                 0 => "Not encrypted",
