@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using Dalvoza.Fleet.Contracts;
 
@@ -243,8 +244,10 @@ public sealed class UpdateService
         if (string.IsNullOrEmpty(self) || !TrySubject(self, out var ourPublisher))
             return true;   // running unsigned (development builds), nothing to compare
 
-        // Compares certificate subject strings only, case-insensitively.
-        return TrySubject(msiPath, out var installerPublisher)
+        // Requires a valid, trusted signature on the installer, then compares certificate subject
+        // strings case-insensitively.
+        return SignatureTrusted(msiPath)
+            && TrySubject(msiPath, out var installerPublisher)
             && string.Equals(ourPublisher, installerPublisher, StringComparison.OrdinalIgnoreCase);
     }
 
@@ -262,6 +265,66 @@ public sealed class UpdateService
             subject = string.Empty;
             return false;
         }
+    }
+
+    private static readonly Guid GenericVerifyV2 = new("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct WinTrustFileInfo
+    {
+        public uint cbStruct;
+        public string pcwszFilePath;
+        public IntPtr hFile;
+        public IntPtr pgKnownSubject;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinTrustData
+    {
+        public uint cbStruct;
+        public IntPtr pPolicyCallbackData;
+        public IntPtr pSIPClientData;
+        public uint dwUIChoice;
+        public uint fdwRevocationChecks;
+        public uint dwUnionChoice;
+        public IntPtr pFile;
+        public uint dwStateAction;
+        public IntPtr hWVTStateData;
+        public IntPtr pwszURLReference;
+        public uint dwProvFlags;
+        public uint dwUIContext;
+        public IntPtr pSignatureSettings;
+    }
+
+    [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+    private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid action, ref WinTrustData data);
+
+    /// <summary>True when the file's signature is intact and chains to a trusted root.</summary>
+    private static bool SignatureTrusted(string path)
+    {
+        try
+        {
+            var info  = new WinTrustFileInfo { cbStruct = (uint)Marshal.SizeOf<WinTrustFileInfo>(), pcwszFilePath = path };
+            var pFile = Marshal.AllocHGlobal(Marshal.SizeOf<WinTrustFileInfo>());
+            try
+            {
+                Marshal.StructureToPtr(info, pFile, false);
+                var data = new WinTrustData
+                {
+                    cbStruct      = (uint)Marshal.SizeOf<WinTrustData>(),
+                    dwUIChoice    = 2,   // no UI
+                    dwUnionChoice = 1,   // file
+                    pFile         = pFile
+                };
+                return WinVerifyTrust(IntPtr.Zero, GenericVerifyV2, ref data) == 0;
+            }
+            finally
+            {
+                Marshal.DestroyStructure<WinTrustFileInfo>(pFile);
+                Marshal.FreeHGlobal(pFile);
+            }
+        }
+        catch { return false; }
     }
 
     private void Set(string status, ReleaseManifest? available)
