@@ -722,8 +722,29 @@ namespace Dalvoza.ViewModels
 
             // `in~` / `!in~` are case-insensitive — same machinery the policy
             // exclusion layer uses.
-            AppendVendorClause(block, "PublisherName", publishers, include);
-            AppendVendorClause(block, "ProductName", products, include);
+            if (include && publishers.Count > 0 && products.Count > 0)
+            {
+                // Include mode keeps an event whose vendor and product were picked together, or
+                // whose vendor (or product) was picked on a row that names nothing else.
+                var picked = VendorProducts.Where(v => v.IsSelected).ToList();
+                static string List(IEnumerable<string?> values) => string.Join(", ", values
+                    .Where(v => !string.IsNullOrWhiteSpace(v)).Distinct(StringComparer.OrdinalIgnoreCase)
+                    .Take(3000).Select(v => "@'" + v!.Replace("'", "''") + "'"));
+                var both = picked.Where(v => !string.IsNullOrWhiteSpace(v.PublisherName) && !string.IsNullOrWhiteSpace(v.ProductName)).ToList();
+                var vendorOnly = List(picked.Where(v => string.IsNullOrWhiteSpace(v.ProductName)).Select(v => v.PublisherName));
+                var productOnly = List(picked.Where(v => string.IsNullOrWhiteSpace(v.PublisherName)).Select(v => v.ProductName));
+                var clauses = new List<string>();
+                if (both.Count > 0)
+                    clauses.Add($"(PublisherName in~ ({List(both.Select(v => v.PublisherName))}) and ProductName in~ ({List(both.Select(v => v.ProductName))}))");
+                if (vendorOnly.Length > 0) clauses.Add($"PublisherName in~ ({vendorOnly})");
+                if (productOnly.Length > 0) clauses.Add($"ProductName in~ ({productOnly})");
+                block.AppendLine("| where " + string.Join(" or ", clauses));
+            }
+            else
+            {
+                AppendVendorClause(block, "PublisherName", publishers, include);
+                AppendVendorClause(block, "ProductName", products, include);
+            }
             block.Append(VendorFilterMarkerEnd);
 
             // This shares the insertion logic, so the vendor block also lands before the first

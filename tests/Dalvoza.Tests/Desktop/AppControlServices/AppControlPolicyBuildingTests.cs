@@ -89,6 +89,23 @@ public sealed class AppControlPolicyBuildingTests : IDisposable
     }
 
     [Fact]
+    public void An_include_vendor_filter_keeps_a_vendor_picked_without_a_product()
+    {
+        var vm = new AdvancedHuntingViewModel();
+        vm.VendorProducts.Clear();
+        vm.VendorProducts.Add(new VendorProductEntry { PublisherName = "Contoso", ProductName = "Tools", IsSelected = true });
+        vm.VendorProducts.Add(new VendorProductEntry { PublisherName = "Fabrikam", IsSelected = true });
+        try
+        {
+            vm.IncludeVendorProductFilter = true;
+            vm.ApplyVendorProductFilterToKql();
+
+            Assert.Contains("| where (PublisherName in~ (@'Contoso') and ProductName in~ (@'Tools')) or PublisherName in~ (@'Fabrikam')", vm.KqlQuery);
+        }
+        finally { vm.IncludeVendorProductFilter = false; }
+    }
+
+    [Fact]
     public void AppendTo_skips_rules_already_present_and_raises_the_version()
     {
         var template = AppControlPolicyTemplateInfo.For(AppControlPolicyTemplate.DefaultWindows);
