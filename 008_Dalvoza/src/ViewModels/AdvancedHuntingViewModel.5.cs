@@ -322,7 +322,7 @@ public sealed partial class AdvancedHuntingViewModel : INotifyPropertyChanged
         var desired = grp.IsSelected;
         foreach (var eval in Evaluations)
         {
-            var ekey = (eval.Event.PublisherName ?? "").Trim().ToUpperInvariant();
+            var ekey = (eval.Event.EffectivePublisherName ?? "").Trim().ToUpperInvariant();
             // Event keys are normalised the same way as PublisherKey, so an ordinal compare is
             // enough.
             if (ekey == key)

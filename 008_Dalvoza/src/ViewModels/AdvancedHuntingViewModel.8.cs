@@ -480,7 +480,7 @@ namespace Dalvoza.ViewModels
             {
                 AdvancedHuntingExportScope.Publishers =>
                     PublisherGroups.Any(g => g.IsSelected &&
-                        (g.PublisherKey ?? "") == (ev.Event.PublisherName ?? "").Trim().ToUpperInvariant()),
+                        (g.PublisherKey ?? "") == (ev.Event.EffectivePublisherName ?? "").Trim().ToUpperInvariant()),
                 _ => ev.IsSelected
             };
         }
