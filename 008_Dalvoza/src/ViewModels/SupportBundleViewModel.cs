@@ -109,9 +109,9 @@ namespace Dalvoza.ViewModels
             {
                 EventSearchText = "";
                 ProviderFilter = "";
-                ShowErrors = false;
+                ShowErrors = true;
                 ShowWarnings = false;
-                ShowInfo = true;
+                ShowInfo = false;
             });
 
         /// <summary>
@@ -138,6 +138,7 @@ namespace Dalvoza.ViewModels
 
             foreach (var f in result.Files) MpSupportFiles.Add(f);
             foreach (var rv in result.RegistrySample) MpSupportRegistrySample.Add(rv);
+            OnPropertyChanged(nameof(RegistrySampleCount));
             foreach (var es in result.EventLogs) MpSupportEventLogs.Add(es);
 
             // Must run after the summaries and anomalies are built, since the totals are read from
