@@ -259,8 +259,15 @@ public partial class PolicyAnalyzerView : System.Windows.Controls.UserControl
             return;
         }
 
-        File.WriteAllText(dialog.FileName, _report.ToText());
-        SummaryText.Text = "Saved " + dialog.FileName;
+        try
+        {
+            File.WriteAllText(dialog.FileName, _report.ToText());
+            SummaryText.Text = "Saved " + dialog.FileName;
+        }
+        catch (Exception ex)
+        {
+            SummaryText.Text = "Could not save the file: " + ex.Message;
+        }
     }
 
     private void Ask_Click(object sender, RoutedEventArgs e)
