@@ -278,7 +278,10 @@ public sealed class AppControlPolicyComparerService
         // A rule with nothing to compare (a package rule, for instance) never matches an event.
         if (named.Count == 0 && !versioned) return false;
         if (named.Any(a => !string.Equals(a.Rule.Trim(), a.Event?.Trim(), StringComparison.OrdinalIgnoreCase))) return false;
-        return VersionInRange(ev.FileVersion, rule.MinimumFileVersion, rule.MaximumFileVersion);
+        // On a deny the minimum version acts as an upper limit: that version and every earlier one match.
+        return rule is Deny
+            ? VersionInRange(ev.FileVersion, "", rule.MinimumFileVersion)
+            : VersionInRange(ev.FileVersion, rule.MinimumFileVersion, rule.MaximumFileVersion);
     }
 
     private static bool VersionInRange(string? fileVersion, string minimum, string maximum)

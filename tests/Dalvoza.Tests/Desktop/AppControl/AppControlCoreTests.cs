@@ -126,6 +126,29 @@ public class AppControlCoreTests
         finally { dir.Delete(recursive: true); }
     }
 
+    [Fact]
+    public async Task A_file_attribute_deny_built_from_an_event_denies_that_file_at_every_version()
+    {
+        var target = Event("bad.exe", @"C:\Users\ann\Downloads\", version: "3.1.0.0");
+        var deny = Intelligence.DenyRuleBuilder.BuildFileAttributeDenyXml(target);
+        var id = System.Text.RegularExpressions.Regex.Match(deny, "<Deny ID=\"([^\"]+)\"").Groups[1].Value;
+        var xml = SupplementalXml()
+            .Replace("<FileRules>", "<FileRules>" + deny)
+            .Replace("<FileRuleRef RuleID=\"ID_DENY_BAD\" />", $"<FileRuleRef RuleID=\"ID_DENY_BAD\" /><FileRuleRef RuleID=\"{id}\" />");
+        var dir = Directory.CreateTempSubdirectory("dalvoza-deny");
+        try
+        {
+            File.WriteAllText(Path.Combine(dir.FullName, "deny.xml"), xml);
+            var comparer = new AppControlPolicyComparerService();
+            var sources = comparer.EnumeratePolicyFiles(dir.FullName, recursive: false).ToList();
+            await comparer.LoadPolicySourcesAsync(sources);
+
+            var result = Assert.Single(comparer.Evaluate(new[] { target }, sources, new[] { AppControlFileRuleLevel.Hash }));
+            Assert.Equal(AppControlDisposition.DeniedBySelectedPolicy, result.Disposition);
+        }
+        finally { dir.Delete(recursive: true); }
+    }
+
     [Theory]
     [InlineData(@"\Device\HarddiskVolume4\Users\ann\AppData\Local\App", true, false, @"%OSDRIVE%\Users\*\AppData\Local\App")]
     [InlineData(@"C:\Program Files\Contoso\", false, true, @"%OSDRIVE%\Program Files\Contoso")]
