@@ -10,7 +10,7 @@ namespace Dalvoza.Fleet.Contracts;
 // and record deployment progress only.
 
 // AppControlDeploymentChannel/State live in Vocabulary.cs; AppControlRingStatus, AppControlDeploymentStage
-// and AppControlDeploymentHistoryEntry in AppControlDeployments.cs (the copies their callers use).
+// and AppControlDeploymentHistoryEntry in AppControlDeploymentRings.cs (the copies their callers use).
 
 /// <summary>Full plan view for the deployment editor / detail panel.</summary>
 public sealed record AppControlDeploymentPlan
