@@ -7,12 +7,9 @@ using System.Windows;
 using Dalvoza.Behaviors;
 using Dalvoza.Fleet.Agent;
 using Dalvoza.Fleet.Contracts;
-using Dalvoza.Fleet.Agent;
-using Dalvoza.Fleet.Contracts;
 using Dalvoza.Services;
 using Dalvoza.Services.Fleet;
 using Wpf.Ui.Appearance;
-using Wpf.Ui.Controls;
 
 namespace Dalvoza;
 
