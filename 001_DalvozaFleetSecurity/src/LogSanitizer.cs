@@ -60,10 +60,10 @@ public static partial class LogSanitizer
         var wroteSpace = false;
         var truncated = false;
 
-        foreach (var typeCharacter in value)
+        foreach (var original in value)
         {
             // Newlines, tabs, and other controls become ordinary spaces, so they cannot forge a log entry
-            var character = char.IsControl(typeCharacter) || char.IsWhiteSpace(typeCharacter) ? ' ' : typeCharacter;
+            var character = char.IsControl(original) || char.IsWhiteSpace(original) ? ' ' : original;
 
             if (character == ' ')
             {
