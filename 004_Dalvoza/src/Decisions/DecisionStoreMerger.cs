@@ -130,12 +130,12 @@ public sealed class DecisionStoreMerger
             .GroupBy(r => r.DecisionKey, StringComparer.Ordinal)
             .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.Ordinal);
 
-        foreach (var src1 in incoming)
+        foreach (var item in incoming)
         {
             ct.ThrowIfCancellationRequested();
             // An item without a key cannot be matched, so it is skipped without being counted as
             // evaluated.
-            if (string.IsNullOrEmpty(src1.DecisionKey)) continue;
+            if (string.IsNullOrEmpty(item.DecisionKey)) continue;
 
             report.Evaluated++;
             // Reports every tenth item, plus after each merge, so a long run shows movement
@@ -143,7 +143,7 @@ public sealed class DecisionStoreMerger
             if (report.Evaluated % 10 == 0) progress?.Report(report);
 
             // One tenant per item. Without this, copying a site can change tenant under a key.
-            if (!Guid.TryParse(src1.TenantId, out var sTid) || sTid.ToString("D") != tenant)
+            if (!Guid.TryParse(item.TenantId, out var sTid) || sTid.ToString("D") != tenant)
             {
                 report.SkippedForeignTenant++;
                 continue;
@@ -152,47 +152,47 @@ public sealed class DecisionStoreMerger
             // A miss here means the key was absent when the target was read; a create made
             // meanwhile by someone else is only caught through an indeterminate create or a later
             // conflict.
-            if (!targetByKey.TryGetValue(src1.DecisionKey, out var existing))
+            if (!targetByKey.TryGetValue(item.DecisionKey, out var existing))
             {
-                var create = await target.CreateAsync(CreateFields(src1), ct).ConfigureAwait(false);
+                var create = await target.CreateAsync(CreateFields(item), ct).ConfigureAwait(false);
                 if (create.IsSuccess)
                 {
                     report.Created++;
-                    report.CompletedKeys.Add(src1.DecisionKey);
+                    report.CompletedKeys.Add(item.DecisionKey);
                     // An empty entry marks the key as created here; a later item with it re-reads the target.
-                    targetByKey[src1.DecisionKey] = new List<DecisionRecord>();
+                    targetByKey[item.DecisionKey] = new List<DecisionRecord>();
                     continue;
                 }
                 // Anything but "unknown" failed before the item existed, so it is reported.
                 if (create.Status != DecisionStoreStatus.Indeterminate)
                 {
-                    report.Fail(Name(src1), $"create failed ({create.Status}): {create.Message}");
+                    report.Fail(Name(item), $"create failed ({create.Status}): {create.Message}");
                     continue;
                 }
                 // The create may have succeeded and only the response was lost. One
                 // existing item means it worked; none means it did not; more than one
                 // is a key conflict either way.
-                var (lookup, after) = await target.FindByKeyAsync(src1.DecisionKey, ct).ConfigureAwait(false);
+                var (lookup, after) = await target.FindByKeyAsync(item.DecisionKey, ct).ConfigureAwait(false);
                 if (!lookup.IsSuccess || after.Count != 1)
                 {
-                    report.Fail(Name(src1), lookup.IsSuccess
+                    report.Fail(Name(item), lookup.IsSuccess
                         ? $"create was indeterminate and {after.Count} item(s) have this key"
                         : $"lookup failed ({lookup.Status}): {lookup.Message}");
                     continue;
                 }
                 // The one found item is merged like any existing one, so source telemetry newer
                 // than the created copy is still folded in.
-                targetByKey[src1.DecisionKey] = new List<DecisionRecord>();
+                targetByKey[item.DecisionKey] = new List<DecisionRecord>();
                 existing = after.ToList();
             }
 
             // A key created during this run is read back so this item merges into the created one.
             if (existing.Count == 0)
             {
-                var (found, items) = await target.FindByKeyAsync(src1.DecisionKey, ct).ConfigureAwait(false);
+                var (found, items) = await target.FindByKeyAsync(item.DecisionKey, ct).ConfigureAwait(false);
                 if (!found.IsSuccess || items.Count == 0)
                 {
-                    report.Fail(Name(src1), found.IsSuccess
+                    report.Fail(Name(item), found.IsSuccess
                         ? "the item created for this key could not be found"
                         : $"lookup failed ({found.Status}): {found.Message}");
                     continue;
@@ -204,12 +204,12 @@ public sealed class DecisionStoreMerger
             // guess.
             if (existing.Count > 1)
             {
-                report.Fail(Name(src1), $"{existing.Count} items share this DecisionKey; remove the duplicates in the list");
+                report.Fail(Name(item), $"{existing.Count} items share this DecisionKey; remove the duplicates in the list");
                 continue;
             }
 
             // Existing items are never recreated; only a patch of differing fields is sent.
-            await MergeIntoAsync(target, existing[0], src1, report, ct).ConfigureAwait(false);
+            await MergeIntoAsync(target, existing[0], item, report, ct).ConfigureAwait(false);
             progress?.Report(report);
         }
 
