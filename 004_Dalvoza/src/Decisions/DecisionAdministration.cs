@@ -256,7 +256,7 @@ public sealed class DecisionMergeService
         // jump and is written.
         if (changed.Keys.All(onlyCounters.Contains)
             && (!changed.ContainsKey("LastSeen")
-                || (DecisionCandidateFactory.Max(existing.LastSeen, c.LastSeen ?? ctx.QueryTimeUtc) is { } seen
+                || (update["LastSeen"] is DateTime seen
                     && (seen - (existing.LastSeen ?? DateTime.MinValue)) < TimeSpan.FromDays(1))))
         {
             return null;
