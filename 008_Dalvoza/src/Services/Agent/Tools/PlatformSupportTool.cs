@@ -581,9 +581,12 @@ public sealed class PlatformSupportTool : IAgentTool
         return PlatformColumn.None;
     }
 
-    // The question is padded with spaces, so an alias such as " air " also matches at either end.
-    private static List<PlatformFeature> DetectFeatures(string q) =>
-        Features.Where(f => f.Aliases.Any(a => (" " + q + " ").Contains(a))).ToList();
+    // The question is padded with spaces, once, so an alias such as " air " also matches at either end.
+    private static List<PlatformFeature> DetectFeatures(string q)
+    {
+        var padded = " " + q + " ";
+        return Features.Where(f => f.Aliases.Any(a => padded.Contains(a))).ToList();
+    }
 
     private static IReadOnlyList<AgentCitation> Citations(List<PlatformFeature> features, PlatformColumn platform)
     {
