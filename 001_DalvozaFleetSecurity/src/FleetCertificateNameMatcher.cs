@@ -54,8 +54,8 @@ public static class FleetCertificateNameMatcher
     }
 
     /// <summary>
-    /// Every name the certificate asserts, independent of the device's self-reported identity.
-    /// Each is <see cref="NormalizeHostName"/> normalized and deduplicated; empties are dropped.
+    /// Every name the certificate asserts, independent of the device's self-reported identity:
+    /// its DNS names, or its common name when it has none. Each is <see cref="NormalizeHostName"/> normalized and deduplicated; empties are dropped.
     /// </summary>
     public static ImmutableArray<string> AssertedNames(FleetCertificateIdentity certificate)
     {
@@ -73,10 +73,10 @@ public static class FleetCertificateNameMatcher
             }
         }
 
-        // The common name is appended after the DNS names, so in the returned array it always
-        // comes last and is skipped when it duplicates one of them.
+        // The common name counts only when the certificate carries no DNS name: RFC 6125 forbids
+        // identifying a host by its CN when any subjectAltName is present.
         var commonName = NormalizeHostName(certificate.SubjectCommonName);
-        if (commonName.Length > 0 && !names.Contains(commonName))
+        if (commonName.Length > 0 && names.Count == 0)
         {
             names.Add(commonName);
         }

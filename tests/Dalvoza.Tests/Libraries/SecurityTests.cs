@@ -148,6 +148,14 @@ public class DeviceCertificateTests
     [InlineData("", "host", null, false)]
     public void Names_corroborate_on_exact_match_or_first_label_against_a_short_name(string asserted, string? deviceName, string? fqdn, bool expected)
         => Assert.Equal(expected, FleetCertificateNameMatcher.Corroborates(asserted, deviceName, fqdn));
+
+    [Fact]
+    public void A_common_name_corroborates_only_when_the_certificate_has_no_dns_name()
+    {
+        var withSan = new FleetCertificateIdentity("AB", "legacy-pc", ["host.example.com"], "CN=CA", Now, Now, "01");
+        Assert.False(FleetCertificateNameMatcher.Corroborates(withSan, "legacy-pc", null));
+        Assert.True(FleetCertificateNameMatcher.Corroborates(withSan with { DnsNames = [] }, "legacy-pc", null));
+    }
 }
 
 public class DeviceAttestationTests
