@@ -252,7 +252,9 @@ public sealed class SharePointConnectionService
     {
         if (!System.Enum.TryParse(settings.CloudEnvironment, out AdvancedHuntingEnvironment cloud))
             return Result(SharePointConnectionStatus.InvalidConfiguration, $"Unknown cloud environment '{settings.CloudEnvironment}'.");
-        var profile = SharePointCloudProfile.For(cloud);
+        SharePointCloudProfile profile;
+        try { profile = SharePointCloudProfile.For(cloud); }
+        catch (System.NotSupportedException ex) { return Result(SharePointConnectionStatus.InvalidConfiguration, ex.Message); }
 
         var link = settings.SiteUrl?.Trim() ?? "";
         if (!System.Uri.TryCreate(link, System.UriKind.Absolute, out var uri)

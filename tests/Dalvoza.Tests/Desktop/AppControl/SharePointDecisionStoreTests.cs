@@ -191,6 +191,15 @@ public class SharePointDecisionStoreTests
         Assert.Equal(stored["fields"]!["DecisionKey"]!.GetValue<string>(), Assert.Single(records).DecisionKey);
     }
 
+    [Fact]
+    public async Task A_sharing_link_in_a_cloud_without_SharePoint_is_an_invalid_configuration()
+    {
+        using var http = new HttpClient(new FakeGraph());
+        var settings = new SharePointDecisionStoreSettings { SiteUrl = "https://contoso.sharepoint.com/sites/sec", CloudEnvironment = "7" };
+        var resolved = await new SharePointConnectionService(http, new Tokens()).ResolveSharingLinkAsync(settings, false, CancellationToken.None);
+        Assert.Equal(SharePointConnectionStatus.InvalidConfiguration, resolved.Status);
+    }
+
     [Theory]
     [InlineData("https://contoso.sharepoint.com/sites/sec/Lists/Decisions/AllItems.aspx", true, "contoso.sharepoint.com:/sites/sec")]
     [InlineData("https://contoso.sharepoint.com/", true, "contoso.sharepoint.com")]
