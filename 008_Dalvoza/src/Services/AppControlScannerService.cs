@@ -348,10 +348,9 @@ public sealed class AppControlScannerService
                 using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
                     @"SYSTEM\CurrentControlSet\Control\CI\Policy");
 
+                // The key exists on every system, policy or not, so it only supplies the options.
                 if (key is not null)
                 {
-                    isEnforced = true;
-                    
                     // Check for managed installer option (0x00002000)
                     var options = key.GetValue("Options");
                     if (options is int optInt)
@@ -372,9 +371,8 @@ public sealed class AppControlScannerService
                 if (Directory.Exists(activePolicyPath))
                 {
                     var policies = Directory.GetFiles(activePolicyPath, "*.cip");
-                    // The file count is used only when neither WMI nor the registry found a
-                    // policy. Otherwise the WMI count stands, which may be 0 when only the
-                    // registry key exists.
+                    // The file count is used only when WMI found no policy. Otherwise the WMI
+                    // count stands.
                     if (policies.Length > 0 && !isEnforced)
                     {
                         isEnforced = true;
@@ -739,6 +737,8 @@ public sealed class AppControlScannerService
                 query.ReverseDirection = true;
 
                 using var reader = new EventLogReader(query);
+                // The hash is read by name: the file's flat SHA256, the digest the scan computes.
+                using var flatHashSelector = new EventLogPropertySelector(new[] { "Event/EventData/Data[@Name='SHA256 Flat Hash']" });
 
                 EventRecord? record;
                 var count = 0;
@@ -763,16 +763,16 @@ public sealed class AppControlScannerService
 
                     count++;
 
-                    // Index 5, the hash, is the highest property read, so records with fewer than
-                    // six properties are skipped. That makes the Count guards on the next lines
-                    // always true.
+                    // Records with fewer than six properties are skipped. That makes the Count
+                    // guards on the next lines always true.
                     if (record.Properties is null || record.Properties.Count < 6)
                     {
                         continue;
                     }
 
                     var filePath = record.Properties.Count > 1 ? record.Properties[1].Value?.ToString() ?? "" : "";
-                    var sha256 = record.Properties.Count > 5 ? record.Properties[5].Value?.ToString()?.ToLowerInvariant() ?? "" : "";
+                    var sha256 = ((EventLogRecord)record).GetPropertyValues(flatHashSelector)[0] is byte[] flatHash
+                        ? Convert.ToHexString(flatHash).ToLowerInvariant() : "";
                     var publisher = record.Properties.Count > 3 ? record.Properties[3].Value?.ToString() ?? "" : "";
 
                     if (string.IsNullOrEmpty(sha256))
