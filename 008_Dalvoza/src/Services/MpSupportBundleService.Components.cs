@@ -20,9 +20,9 @@ public sealed partial class MpSupportBundleService
     {
         if (string.IsNullOrWhiteSpace(result.CiConfigFlags)) return;
 
-        // CiConfigFlags may be stored as hex or decimal number
-        if (!int.TryParse(result.CiConfigFlags, System.Globalization.NumberStyles.HexNumber, null, out var flags)
-            && !int.TryParse(result.CiConfigFlags, out flags)) return;
+        // CiConfigFlags may be stored as a decimal or a hex number; digits alone read as decimal
+        if (!int.TryParse(result.CiConfigFlags, out var flags)
+            && !int.TryParse(result.CiConfigFlags, System.Globalization.NumberStyles.HexNumber, null, out flags)) return;
 
         var decoded = new List<string>();
         // Each set bit adds one name, in bit order. Bits above 0x80 are ignored, so a value of
