@@ -185,16 +185,13 @@ namespace Dalvoza.ViewModels
             WalkthroughStep = AdvancedHuntingWalkthroughStep.Off; // force a transition
             AdvanceWalkthrough();
             // Because the step was just forced to Off, the AdvanceWalkthrough call above always
-            // returns immediately, so this branch always runs. It checks Events before
-            // PolicySources, unlike AdvanceWalkthrough, so a user with events but no policies
-            // starts at RunQuery. The next drawer toggle or HasCompared change then moves the tour
-            // back to Policies.
+            // returns immediately, so this branch always runs, in AdvanceWalkthrough's order.
             if (WalkthroughStep == AdvancedHuntingWalkthroughStep.Off)
             {
                 // AdvanceWalkthrough no-ops while Off, so pick the first step directly.
                 WalkthroughStep = !IsAuthenticated ? AdvancedHuntingWalkthroughStep.SignIn :
-                                  Events.Count == 0 ? AdvancedHuntingWalkthroughStep.RunQuery :
                                   PolicySources.Count == 0 ? (IsPoliciesDrawerOpen ? AdvancedHuntingWalkthroughStep.LoadPolicies : AdvancedHuntingWalkthroughStep.Policies) :
+                                  Events.Count == 0 ? AdvancedHuntingWalkthroughStep.RunQuery :
                                   !HasCompared ? AdvancedHuntingWalkthroughStep.Compare : AdvancedHuntingWalkthroughStep.Done;
             }
         }
