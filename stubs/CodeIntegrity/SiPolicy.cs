@@ -17,7 +17,8 @@ public enum OptionType
     EnabledUnsignedSystemIntegrityPolicy,
     EnabledAdvancedBootOptionsMenu,
     EnabledUpdatePolicyNoReboot,
-    DisabledScriptEnforcement
+    DisabledScriptEnforcement,
+    EnabledIntelligentSecurityGraphAuthorization
 }
 
 public class SiPolicy

@@ -323,10 +323,11 @@ public sealed class WdacPolicyConversionService
             PolicyTypeSpecified = src.PolicyTypeSpecified
         };
 
-        // Rules
+        // Rules (an option the local model has no member for is left out, not renamed)
         if (src.Rules != null)
             foreach (var r in src.Rules)
-                custom.Rules.Add(new RuleType { Item = MapOption(r.Item) });
+                if (MapOption(r.Item) is { } option)
+                    custom.Rules.Add(new RuleType { Item = option });
 
         // EKUs (unknown OIDs may have null Value — use empty hex string)
         if (src.EKUs != null)
@@ -382,7 +383,7 @@ public sealed class WdacPolicyConversionService
         return custom;
     }
 
-    private static OptionType MapOption(Microsoft.Security.CodeIntegrity.OptionType o) => o switch
+    private static OptionType? MapOption(Microsoft.Security.CodeIntegrity.OptionType o) => o switch
     {
         Microsoft.Security.CodeIntegrity.OptionType.EnabledUMCI => OptionType.EnabledUMCI,
         Microsoft.Security.CodeIntegrity.OptionType.EnabledAuditMode => OptionType.EnabledAuditMode,
@@ -396,7 +397,8 @@ public sealed class WdacPolicyConversionService
         Microsoft.Security.CodeIntegrity.OptionType.EnabledAdvancedBootOptionsMenu => OptionType.EnabledAdvancedBootOptionsMenu,
         Microsoft.Security.CodeIntegrity.OptionType.EnabledUpdatePolicyNoReboot => OptionType.EnabledUpdatePolicyNoReboot,
         Microsoft.Security.CodeIntegrity.OptionType.DisabledScriptEnforcement => OptionType.DisabledScriptEnforcement,
-        _ => OptionType.EnabledUMCI,
+        Microsoft.Security.CodeIntegrity.OptionType.EnabledIntelligentSecurityGraphAuthorization => OptionType.EnabledIntelligentSecurityGraphAuthorization,
+        _ => null,
     };
 
     private static FileRuleBase? MapFileRule(object? fr)
