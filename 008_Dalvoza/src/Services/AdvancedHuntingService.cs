@@ -533,7 +533,7 @@ public sealed class AdvancedHuntingService : IGraphTokenProvider
             outcome.RawRowsAdded += run.RawRowCount;
             // Only RawRowsAdded counts server rows. The merged dictionary may grow by fewer rows,
             // because rows with the same key collapse.
-            foreach (var ev in run.Events) MergeFleetRow(merged, ev);
+            foreach (var ev in run.Events) MergeFleetRow(merged, ev, level);
             return outcome;
         }
 
@@ -768,7 +768,8 @@ public sealed class AdvancedHuntingService : IGraphTokenProvider
     /// <summary>
     /// Merges a single shard row into the cross-shard dictionary.
     ///
-    /// Dedup key is <c>(SHA256, FileName, FolderPath, PublisherName, IssuerName)</c>;
+    /// Dedup key is the query's grouping key at <paramref name="level"/> (see
+    /// <see cref="BuildAggregation"/>), by default <c>(SHA256, FileName, FolderPath, PublisherName, IssuerName)</c>;
     /// DeviceName and DeviceId are deliberately not part of it.
     ///
     /// Merging strategy when the key already exists:
@@ -781,15 +782,26 @@ public sealed class AdvancedHuntingService : IGraphTokenProvider
     /// </summary>
     private static void MergeFleetRow(
         Dictionary<string, AdvancedHuntingEvent> merged,
-        AdvancedHuntingEvent ev)
+        AdvancedHuntingEvent ev,
+        AppControlAggregationLevel level)
     {
         const string sep = "|";
-        var key = string.Join(sep,
-            ev.SHA256 ?? "",
-            ev.FileName ?? "",
-            ev.FolderPath ?? "",
-            ev.PublisherName ?? "",
-            ev.IssuerName ?? "");
+        // Columns outside the grouping key carry any() values that differ between shards, so
+        // they stay out of the key.
+        var key = level switch
+        {
+            AppControlAggregationLevel.Publisher => string.Join(sep, ev.PublisherName ?? "", ev.IssuerName ?? ""),
+            AppControlAggregationLevel.Product => string.Join(sep, ev.PublisherName ?? "", ev.IssuerName ?? "", ev.ProductName ?? ""),
+            AppControlAggregationLevel.FileIdentity => string.Join(sep, ev.PublisherName ?? "", ev.IssuerName ?? "",
+                string.IsNullOrEmpty(ev.OriginalFileName) ? ev.FileName ?? "" : ev.OriginalFileName),
+            AppControlAggregationLevel.FileAndPath => string.Join(sep, ev.PublisherName ?? "", ev.IssuerName ?? "", ev.FileName ?? "", ev.FolderPath ?? ""),
+            _ => string.Join(sep,
+                ev.SHA256 ?? "",
+                ev.FileName ?? "",
+                ev.FolderPath ?? "",
+                ev.PublisherName ?? "",
+                ev.IssuerName ?? ""),
+        };
 
         // The key omits DeviceId and DeviceName, so rows for the same file identity from different
         // shards collapse into one entry. Null fields become empty strings, so a null value and an
