@@ -415,6 +415,10 @@ public partial class MainWindow
 
     private void FileRulesExpander_PreviewMouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
+        // Clicks inside the expanded content (the Show all button, the rules grid) are left to it.
+        if (sender is System.Windows.Controls.Expander { Content: System.Windows.Media.Visual content }
+            && e.OriginalSource is System.Windows.Media.Visual source && content.IsAncestorOf(source))
+            return;
         // Marking the event handled stops the enclosing row from also reacting to the click, so
         // the expander's state is toggled here by hand.
         e.Handled = true;
