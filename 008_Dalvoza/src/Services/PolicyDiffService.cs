@@ -262,6 +262,8 @@ public static class PolicyDiffService
             // Dedupe accumulators — first-policy wins on conflict.
             var fileRuleEls   = new Dictionary<string, (XElement El, string Id)>(StringComparer.OrdinalIgnoreCase);
             var signerEls     = new Dictionary<string, (XElement El, string Id)>(StringComparer.OrdinalIgnoreCase);
+            // EKU definitions the kept signers refer to, by ID; the first policy's definition wins.
+            var ekuEls        = new Dictionary<string, XElement>(StringComparer.OrdinalIgnoreCase);
             // The HashSet keeps each option only once when several policies set it.
             var optionTypes   = new HashSet<OptionType>();
             // scenario ID → list of signers attached, plus file-rule refs to carry.
@@ -369,7 +371,12 @@ public static class PolicyDiffService
                         // A null EKU list is treated as empty, and the same applies to
                         // FileAttribRefs below.
                         foreach (var eku in s.CertEKUs ?? new List<CertEKU>())
+                        {
                             el.Add(new XElement(ns + "CertEKU", new XAttribute("ID", eku.ID)));
+                            if (!ekuEls.ContainsKey(eku.ID) && po.EKUs.FirstOrDefault(d => d.ID == eku.ID) is { } def)
+                                ekuEls[eku.ID] = new XElement(ns + "EKU", new XAttribute("ID", def.ID), new XAttribute("Value", def.Value),
+                                    string.IsNullOrWhiteSpace(def.FriendlyName) ? null : new XAttribute("FriendlyName", def.FriendlyName));
+                        }
 
                         // FileAttribRefs — remap the source ID to the merged ID, so the
                         // reference still points at the right rule after the
@@ -472,6 +479,7 @@ public static class PolicyDiffService
                     new XElement(ns + "Rules",
                         optionTypes.Select(o => new XElement(ns + "Rule",
                             new XElement(ns + "Option", GetOptionXmlValue(o))))),
+                    new XElement(ns + "EKUs", ekuEls.Values),
                     new XElement(ns + "FileRules",
                         fileRuleEls.Values.Select(v => v.El)),
                     new XElement(ns + "Signers",

@@ -145,6 +145,11 @@ public sealed class AppControlPolicyBuildingTests : IDisposable
         Assert.Single(fileRules, e => e.Kind == PolicyDiffService.DiffKind.InAll);
         Assert.Equal(2, fileRules.Count(e => e.Kind == PolicyDiffService.DiffKind.OnlyInOne));
 
+        // A signer limited to an EKU carries that EKU's definition into the merge.
+        sources[1].PolicyObject!.EKUs.Add(new Eku { ID = "ID_EKU_STORE", Value = "010a2b0601040182374c0301" });
+        sources[1].PolicyObject!.Signers.Add(new Signer { ID = "ID_SIGNER_STORE", Name = "Store", CertRoot = new CertRoot { Type = "Wellknown", Value = "06" },
+            CertEKUs = { new CertEKU { ID = "ID_EKU_STORE" } } });
+
         var merged = Path.Combine(_dir, "merged.xml");
         var result = PolicyDiffService.Merge(sources, merged, policyName: "Merged");
         Assert.True(result.Success, result.Error);
@@ -152,6 +157,7 @@ public sealed class AppControlPolicyBuildingTests : IDisposable
         var doc = XDocument.Load(merged);
         Assert.Equal(new[] { Sha('A'), Sha('B'), Sha('C') },
             doc.Descendants(Si + "Allow").Select(a => (string)a.Attribute("Hash")!).OrderBy(h => h));
+        Assert.Equal("010a2b0601040182374c0301", (string?)doc.Descendants(Si + "EKU").Single(e => (string?)e.Attribute("ID") == "ID_EKU_STORE").Attribute("Value"));
 
         Assert.False(PolicyDiffService.Merge(sources.Take(1), merged).Success);
     }
