@@ -704,10 +704,11 @@ public sealed partial class MpSupportBundleService
         // Last-resort discovery: scan the live Windows Defender platform folder.
         // This is useful when the support bundle does not contain any binaries or log
         // lines that display the platform version.
-        if (string.IsNullOrWhiteSpace(result.PlatformVersion))
+        if (string.IsNullOrWhiteSpace(result.PlatformVersion)
+            && string.Equals(result.SourceCabPath, DefaultCabPath, StringComparison.OrdinalIgnoreCase))
         {
-            // This reads the machine running the analysis, not the machine that produced the
-            // bundle, so the version may not belong to the bundle.
+            // This reads the machine running the analysis, so it is asked only for this
+            // machine's own bundle.
             var discovered = TryDiscoverPlatformVersionFromLiveSystem();
             if (!string.IsNullOrWhiteSpace(discovered))
             {
