@@ -55,7 +55,8 @@ public static class FleetCertificateNameMatcher
 
     /// <summary>
     /// Every name the certificate asserts, independent of the device's self-reported identity:
-    /// its DNS names, or its common name when it has none. Each is <see cref="NormalizeHostName"/> normalized and deduplicated; empties are dropped.
+    /// its DNS names, or its common name when it has none. Each is <see cref="NormalizeHostName"/> normalized
+    /// and deduplicated; empties are dropped.
     /// </summary>
     public static ImmutableArray<string> AssertedNames(FleetCertificateIdentity certificate)
     {
